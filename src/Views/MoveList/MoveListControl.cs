@@ -1,0 +1,17 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Dallenex.Windows.Chess;
+using Dallenex.Windows.Localization;
+using Dallenex.Windows.Services;
+using Dallenex.Windows.Services.Library;
+using DallenexColors = Dallenex.Windows.Services.Colors;
+
+namespace Dallenex.Windows.Views.MoveList;
+
+public partial class MoveListControl
+{
+}

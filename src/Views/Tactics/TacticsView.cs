@@ -1,0 +1,17 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Dallenex.Windows.Localization;
+using Dallenex.Windows.Services;
+using Dallenex.Windows.Services.Library;
+using Dallenex.Windows.Services.Tactics;
+using DallenexColors = Dallenex.Windows.Services.Colors;
+
+namespace Dallenex.Windows.Views.Tactics;
+
+public partial class TacticsView
+{
+}

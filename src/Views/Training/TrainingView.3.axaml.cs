@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Dallenex.Windows.Views.Training;
+
+public partial class TrainingView : UserControl
+{
+}
