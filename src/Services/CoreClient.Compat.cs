@@ -1,4 +1,3 @@
-using Dallenex.Windows.Views.Database;
 using Dallenex.Windows.Localization;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;

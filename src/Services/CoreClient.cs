@@ -1,6 +1,5 @@
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Localization;
-using Dallenex.Windows.Views.Database;
 using Dallenex.Windows.Views.Insights;
 using Dallenex.Windows.Views.Training;
 using System.Collections.Concurrent;

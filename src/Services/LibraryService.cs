@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Dallenex.Windows.Services.Library;
-using Dallenex.Windows.Services.PgnProcessing;
 
 namespace Dallenex.Windows.Services;
 

@@ -20,13 +20,6 @@ public enum ArrowZone
     Corpus = 3,
 }
 
-public enum DeadPositionKind
-{
-    BareKings = 0,
-    LonelyMinor = 1,
-    SameColourBishops = 2,
-}
-
 public enum DestinationDuCoup
 {
     Avancer = 0,
@@ -66,13 +59,6 @@ public enum ExplorerVerdict
     LichessNotFound = 7,
     LichessFailed = 8,
     Data = 9,
-}
-
-public enum QueuedGameStateKind
-{
-    None = 0,
-    Queued = 1,
-    Analyzing = 2,
 }
 
 /// <summary>

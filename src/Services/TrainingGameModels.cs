@@ -17,4 +17,4 @@ public sealed record TrainingReviewStep(
     string Fen,
     string From,
     string To,
-    string Comment);
+    string? Comment);

@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.Messaging;
 using Dallenex.Windows.Localization;
-using Dallenex.Windows.Messages;
 using Dallenex.Windows.Theme;
 using Dallenex.Windows.ViewModels;
 using Dallenex.Windows.Views.Chrome;

@@ -11,7 +11,6 @@ using Avalonia.Platform.Storage;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Views.Packs;
-using Dallenex.Windows.Views.Profile;
 
 namespace Dallenex.Windows.Views;
 

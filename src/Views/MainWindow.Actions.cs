@@ -12,11 +12,8 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Dallenex.Windows.Services;
-using Dallenex.Windows.Services.Audio;
-using Dallenex.Windows.Services.Coaching;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Localization;
-using Dallenex.Windows.Models;
 using Dallenex.Windows.ViewModels;
 using Dallenex.Windows.Views.Library;
 using Dallenex.Windows.Views.Sheets;
@@ -90,21 +87,6 @@ public partial class MainWindow : Window
         // The library view is only rebuilt if it has already been created.
         if (_library != null) await RecomposeLibrary();
         RefreshStatus();
-    }
-
-    public async Task InstallPackAsync()
-    {
-        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-            Title = "Installer un paquet",
-            AllowMultiple = false,
-            FileTypeFilter = new[] { new FilePickerFileType("Paquet Régence") { Patterns = new[] { "*.dallenex" } } },
-        }).ConfigureAwait(true);
-        // A picked file with no local path (TryGetLocalPath returns null) ends the install
-        // silently, because OpenPackAsync takes a path.
-        var path = files.Count > 0 ? files[0].TryGetLocalPath() : null;
-        if (string.IsNullOrEmpty(path)) return;
-        await OpenPackAsync(path).ConfigureAwait(true);
     }
 
     /// <summary>Ouvre une partie PGN dans le moteur de jeu (Fichier ▸ Ouvrir une partie).</summary>

@@ -20,7 +20,7 @@ using Dallenex.Windows.Views.Settings;
 using Dallenex.Windows.Views.Studies;
 using Dallenex.Windows.Views.Training;
 using Dallenex.Windows.Views.Welcome2;
-using Dallenex.Windows.Services.LibraryScanner;
+using static Dallenex.Windows.Services.LibraryScanner;
 
 namespace Dallenex.Windows.Views
 {

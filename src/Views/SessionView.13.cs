@@ -9,7 +9,6 @@ using Dallenex.Windows.Services;
 
 using Dallenex.Windows.Services.Library;
 
-using Dallenex.Windows.Views.Chessboard;
 
 using Dallenex.Windows.Views.Explorer;
 

@@ -11,12 +11,10 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using Dallenex.Windows.Audio;
 using Dallenex.Windows.Chess;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
-using Dallenex.Windows.ViewModels.Sessions;
 using Dallenex.Windows.Views.MoveList;
 
 namespace Dallenex.Windows.Views;

@@ -10,13 +10,11 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
-using Dallenex.Windows.Services.Analysis;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.ViewModels;
 using Dallenex.Windows.Views.InspectorPanels;
 using Dallenex.Windows.Views.MoveList;
 using Dallenex.Windows.Views.Tabs;
-using Dallenex.Windows.Windows;
 
 namespace Dallenex.Windows.Views;
 

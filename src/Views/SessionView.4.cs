@@ -10,7 +10,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
-using Dallenex.Windows.Services.Moteur;
 using Dallenex.Windows.ViewModels;
 using Dallenex.Windows.Views.Inspector;
 using Dallenex.Windows.Views.InspectorPanels;

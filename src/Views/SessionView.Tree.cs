@@ -6,7 +6,6 @@ using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Views.InspectorPanels;
 using Dallenex.Windows.Views.MoveList;
-using Dallenex.Windows.Views.Overlays;
 
 namespace Dallenex.Windows.Views;
 

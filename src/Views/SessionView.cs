@@ -135,7 +135,6 @@ public partial class SessionView : UserControl
     private HalfMove? _ephemeralRoot;
     private HalfMove? _ephemeralTip;
     private QueuedGameState? _queueState;
-    private string? _rootComment;
     private readonly Dictionary<HalfMove, HalfMove> _preferredChild = new();
     private HalfMove? _preferredFromRoot;
     private HalfMove? _designated;

@@ -1,5 +1,4 @@
 using System;
-using Dallenex.Windows.Services.Chess;
 
 namespace Dallenex.Windows.Services.Library;
 

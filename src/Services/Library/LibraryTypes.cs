@@ -4,31 +4,6 @@ using System.Threading.Tasks;
 
 namespace Dallenex.Windows.Services.Library;
 
-public enum BrowserPlaceKind
-{
-    All = 0,
-    Online = 1,
-    Library = 2,
-    Unfiled = 3,
-    Folder = 4,
-    Tag = 5,
-    SavedView = 6,
-    Position = 7,
-}
-
-public enum CritereKind
-{
-    Ouvertures = 0,
-    Joueur = 1,
-    Adversaire = 2,
-    Resultats = 3,
-    Cadences = 4,
-    Periode = 5,
-    Tags = 6,
-    Analysees = 7,
-    Recherche = 8,
-}
-
 /// <summary>
 /// Outcome of a migration check, kept distinct so a first run can be told apart from a version
 /// change.

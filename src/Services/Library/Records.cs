@@ -114,18 +114,6 @@ public sealed class LibraryGameRecord
   public string DisplayTitle => $"{White} – {Black}";
 }
 
-public interface ICriteresLisibles
-{
-  int NombreOuvertures { get; }
-  string? Joueur { get; }
-  string? Adversaire { get; }
-  int NombreResultats { get; }
-  int NombreCadences { get; }
-  int NombreTags { get; }
-  bool AnalyseesSeulement { get; }
-  string? Recherche { get; }
-}
-
 public sealed class SmartFolderCriteriaRecord : ICriteresLisibles
 {
   [JsonPropertyName("ecoCodes")] public List<string> EcoCodes { get; set; } = new();
@@ -151,6 +139,7 @@ public sealed class SmartFolderCriteriaRecord : ICriteresLisibles
   [JsonIgnore] string? ICriteresLisibles.Adversaire => OpponentContains;
   [JsonIgnore] int ICriteresLisibles.NombreResultats => Results.Count;
   [JsonIgnore] int ICriteresLisibles.NombreCadences => TimeClasses.Count;
+  [JsonIgnore] bool ICriteresLisibles.APeriode => DateFrom != null || DateTo != null;
   [JsonIgnore] int ICriteresLisibles.NombreTags => RequiredTagIds.Count;
   [JsonIgnore] bool ICriteresLisibles.AnalyseesSeulement => AnalyzedOnly;
   [JsonIgnore] string? ICriteresLisibles.Recherche => SearchText;

@@ -3,9 +3,7 @@ using System.Text;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using Dallenex.Windows.Models;
 using Dallenex.Windows.ViewModels;
-using Dallenex.Windows.ViewModels.EngineLab;
 using Dallenex.Windows.Views.MoveList;
 
 namespace Dallenex.Windows.Services.PdfReport;

@@ -9,10 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Dallenex.Cli;
-using Dallenex.Core.Application;
 using Dallenex.Windows.Localization;
-using Dallenex.Windows.ViewModels.Exercises;
 using Dallenex.Windows.Views.Dialogs;
 
 namespace Dallenex.Windows.Views.Exercises;

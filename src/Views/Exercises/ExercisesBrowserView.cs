@@ -13,11 +13,7 @@ using Avalonia.Threading;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
-using Dallenex.Windows.Services.Training;
 using static Dallenex.Windows.Services.Library.StudiesStore;
-using Dallenex.Windows.Views.BoardThemes;
-using Dallenex.Windows.Views.LibraryBrowser;
-using Dallenex.Windows.Views.Openings;
 using Dallenex.Windows.Views.Training;
 
 namespace Dallenex.Windows.Views.Exercises;
@@ -508,33 +504,6 @@ public partial class ExercisesBrowserView : UserControl
         _lotDragOrigin = e.GetPosition(this);
         _lotDragCandidate = row;
         _lotDragTrigger = e;
-    }
-
-    private async void OnLotPointerMoved(object? sender, PointerEventArgs e)
-    {
-        if (_lotDragOrigin is not { } origin || _lotDragCandidate is not { } row
-            || _lotDragTrigger is null)
-        {
-            return;
-        }
-        var position = e.GetPosition(this);
-        if (Math.Abs(position.X - origin.X) < DragThreshold
-            && Math.Abs(position.Y - origin.Y) < DragThreshold)
-        {
-            return;
-        }
-        var trigger = _lotDragTrigger;
-        ResetLotDrag();
-        // The drag state is already reset here, so a sender that is not a visual simply ends the
-        // gesture.
-        if (sender is not Visual sourceVisual)
-        {
-            return;
-        }
-        var data = new DataTransfer();
-        data.Add(DataTransferItem.Create(ExerciseDataFormat, row.Label));
-        data.Add(DataTransferItem.Create(LotIdFormat, row.LotId.ToString()));
-        await DragDrop.DoDragDropAsync(trigger, data, DragDropEffects.Move);
     }
 
     private void OnLotPointerReleased(object? sender, PointerReleasedEventArgs e)

@@ -5,7 +5,6 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Media;
 using Dallenex.Windows.Localization;
-using Dallenex.Windows.Repertory;
 using Dallenex.Windows.Views.InspectorPanels;
 using Dallenex.Windows.Views.MoveList;
 

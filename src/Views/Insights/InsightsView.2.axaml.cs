@@ -6,7 +6,6 @@ namespace Dallenex.Windows.Views.Insights
 {
     public partial class InsightsView : UserControl
     {
-        public InsightsView() => InitializeComponent();
 
         /// <summary>
         /// Returns fresh brushes on every call, so each caller owns its own set.

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
-using Dallenex.Data;
 using Path = System.IO.Path;
 
 namespace Dallenex.Windows.Views.Insights;

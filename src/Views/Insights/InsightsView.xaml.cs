@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Dallenex.Windows.Services.Api;
 using Dallenex.Windows.ViewModels;
 
 namespace Dallenex.Windows.Views.Insights;
@@ -152,10 +151,4 @@ public partial class InsightsView : UserControl
         return separator;
     }
 
-    /// <summary>
-    /// GetResourceObservable tracks the control's resource lookup, so the value updates when the
-    /// theme's resources change.
-    /// </summary>
-    private static void BindResource(Control target, AvaloniaProperty property, string key)
-        => target.Bind(property, target.GetResourceObservable(key));
 }

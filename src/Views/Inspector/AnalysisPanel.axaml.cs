@@ -11,7 +11,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using AvaloniaColor = Avalonia.Media.Color;
-using Dallenex.Windows.Shell;
 using Dallenex.Windows.Views.MoveList;
 
 namespace Dallenex.Windows.Views.Inspector;
@@ -95,34 +94,6 @@ public partial class AnalysisPanel : UserControl
     /// <summary>Raised with the index of the line row under the pointer, or <see langword="null"/> when the
     /// row is left.</summary>
     public event Action<int?>? LineHovered;
-
-    private async void OnPvTokenEntered(object? sender, PointerEventArgs e)
-    {
-        // A hover surface the grid's analyses pane shares with the docked panel — it fires nothing: the
-        // grid's mini previews hover the move list, not these rows.
-        if (PreviewProvider == null || Tag is PanelSurface.Analyses) return;
-        if (sender is not Control { Tag: PvMove move } glyph) return;
-        // Each hover takes a fresh sequence number; only the await whose number is still current
-        // may open the popup, so a slow preview from an earlier glyph never paints over a later
-        // one.
-        int sequence = ++_previewSequence;
-        MiniPreview? preview;
-        try
-        {
-            // The provider is asked for the board after MoveIndex + 1 moves, so the first glyph
-            // (index 0) previews the position after that move.
-            preview = await PreviewProvider(move.Line.RawMoves, move.MoveIndex + 1,
-                CancellationToken.None);
-        }
-        catch
-        {
-            return; // a preview that cannot be built is no preview — never a crash from a hover
-        }
-        // Overtaken by a newer hover or exit, or unbuildable: either way the popup stays as it is.
-        if (sequence != _previewSequence || preview == null) return; // overtaken or unbuildable
-        MovePreview.Show(PreviewPopup, PreviewBoard, PreviewMoves, preview, glyph,
-            PieceDesign, ColorBlind, _ => false);
-    }
 
     private void OnLineRowExited(object? sender, PointerEventArgs e)
     {

@@ -100,6 +100,7 @@ public sealed class BranchRow : INotifyPropertyChanged
    /// </summary>
    public bool HasClassSymbol => ClassSymbol.Length > 0;
    public bool HasNag => Nag.Length > 0;
+   public bool ShowNag => HasNag;
    public bool HasName => Name.Length > 0;
    public bool HasPreview => Preview.Length > 0;
    public bool HasComment => Comment.Length > 0;

@@ -6,19 +6,16 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Dallenex.Windows.Engine;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.ViewModels;
 using Dallenex.Windows.Views.MoveList;
 using Dallenex.Windows.Views.Tabs;
-using Oui = Dallenex.Windows.Views.InspectorPanels.BranchesTab;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media.Imaging;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Views.Explorer;
-using Dallenex.Windows.Views.GameCards;
 
 namespace Dallenex.Windows.Views.InspectorPanels;
 

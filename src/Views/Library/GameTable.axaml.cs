@@ -33,8 +33,6 @@ namespace Dallenex.Windows.Views.Library
         private int _dragIndex = -1;
         private PointerPressedEventArgs? _dragTrigger;
         private const double DragThreshold = 6.0;
-        private static readonly DataFormat<string> GameIndexesFormat =
-            DataFormat.CreateStringApplicationFormat("x-dallenex-game-indexes");
 
         public event Action<int>? GameOpenRequested;
         public event Action<IReadOnlyList<int>>? SelectionChangedEvent;
@@ -548,40 +546,6 @@ namespace Dallenex.Windows.Views.Library
             _dragOrigin = e.GetPosition(this);
             _dragIndex = index;
             _dragTrigger = e;
-        }
-
-        private async void OnGamePointerMoved(object? sender, PointerEventArgs e)
-        {
-            if (_dragOrigin == null || _dragTrigger == null)
-            {
-                return;
-            }
-            var pos = e.GetPosition(this);
-            // The drag starts only once the pointer has moved at least DragThreshold pixels on one
-            // axis. A simple click or double-click therefore never starts a drag.
-            if (Math.Abs(pos.X - _dragOrigin.Value.X) < DragThreshold
-                && Math.Abs(pos.Y - _dragOrigin.Value.Y) < DragThreshold)
-            {
-                return;
-            }
-            var trigger = _dragTrigger;
-            var dragged = _dragIndex;
-            // Drag state is cleared before the await, so further move events during the drag
-            // operation cannot start a second drag.
-            ResetGameDrag();
-
-            // Glisser une rangee hors de la selection ne transporte que
-            // cette rangee.
-            var sel = SelectedIndexes;
-            // Dragging a selected row carries the whole selection. Dragging any other row carries
-            // only that row, and the selection is left unchanged.
-            var indexes = sel.Contains(dragged) ? sel.ToArray() : new[] { dragged };
-
-            var data = new DataTransfer();
-            // The indexes are written as newline-separated decimal text, for example "3\n5\n8".
-            // GameIndexesFrom parses this same layout.
-            data.Set(GameIndexesFormat, string.Join("\n", indexes));
-            await DragDrop.DoDragDropAsync(trigger, data, DragDropEffects.Copy);
         }
 
         private void OnGamePointerReleased(object? sender, PointerReleasedEventArgs e) => ResetGameDrag();

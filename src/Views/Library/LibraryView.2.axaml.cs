@@ -6,8 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Dallenex.Windows.Localization;
-using Dallenex.Windows.PositionSearch;
-using Dallenex.Windows.State;
 using Dallenex.Windows.Theme;
 
 namespace Dallenex.Windows.Views.Library;

@@ -12,10 +12,6 @@ namespace Dallenex.Windows.Views.Library;
 
 public partial class LibraryView : UserControl
 {
-    public LibraryView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Deferred query: re-evaluated on each enumeration, so it reflects later IsActive changes.

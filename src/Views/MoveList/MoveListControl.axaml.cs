@@ -13,17 +13,6 @@ using Dallenex.Windows.Services;
 
 namespace Dallenex.Windows.Views.MoveList
 {
-    /// <summary>
-    /// Mode d'affichage des variantes dans la liste des coups. <see cref="Calcule"/> est le
-    /// défaut.
-    /// </summary>
-    public enum VariationDisplayMode { Calcule, Repliees, Depliees, Cachees }
-
-    /// <summary>
-    /// Mode d'affichage des commentaires dans la liste des coups. <see cref="Compact"/> est le
-    /// défaut.
-    /// </summary>
-    public enum CommentDisplayMode { Compact, PleinPanneau, ColonneDroite }
 
     /// <summary>
     /// Affichage de la liste des coups : colonnes numéro / blanc / noir, variantes imbriquées et

@@ -8,7 +8,6 @@ using Dallenex.Windows.Chess;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
-using DallenexColors = Dallenex.Windows.Services.Colors;
 
 namespace Dallenex.Windows.Views.MoveList;
 

@@ -30,11 +30,6 @@ public partial class PackComposerView : UserControl
     private static readonly IDataTemplate TabTemplate =
         new FuncDataTemplate<object>((_, _) => BuildTab());
 
-    public PackComposerView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildTab()
     {
         var button = new Button();

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Dallenex.Windows.Backend;
 
 namespace Dallenex.Windows.Views.Packs;
 

@@ -19,10 +19,6 @@ namespace Dallenex.Windows.Views.Packs;
 
 public partial class PackComposerView : UserControl
 {
-    public PackComposerView()
-    {
-        this.InitializeComponent();
-    }
 
     private void InitializeComponent()
     {

@@ -11,7 +11,7 @@ namespace Dallenex.Windows.Views.Packs
     /// requests as Confirmed and Cancelled so the host screen never subscribes to the view model
     /// directly.
     /// </summary>
-    public class PackComposerView : UserControl
+    public partial class PackComposerView : UserControl
     {
         public PackComposerViewModel Model { get; } = new PackComposerViewModel();
 
@@ -37,7 +37,5 @@ namespace Dallenex.Windows.Views.Packs
             IReadOnlyList<PackComposerPlace> lieuxParties, IReadOnlyList<PackComposerGame> parties)
             => Model.Load(lieuxEtudes, etudes, lieuxExercices, exercices, lieuxParties, parties);
 
-        private void InitializeComponent()
-            => AvaloniaXamlLoader.Load(this);
     }
 }

@@ -11,10 +11,6 @@ namespace Dallenex.Windows.Views.Packs;
 /// </summary>
 public partial class PackInstallView : UserControl
 {
-   public PackInstallView()
-   {
-      InitializeComponent();
-   }
 
    private static Control BuildSummaryPanel()
    {

@@ -249,6 +249,3 @@ public sealed partial class PackInstallViewModel : ObservableObject
             : Loc.T("Paquets.AucunElementRetenu");
     }
 }
-
-/// <summary>What the install page hands back to <see cref="PackInstallWindow"/> (§7.2, §7.6.6).</summary>
-public sealed record PackInstallChoice(IReadOnlyList<string> SelectedItemIds, string ConflictPolicy);

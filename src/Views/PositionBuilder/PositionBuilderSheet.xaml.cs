@@ -15,10 +15,8 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using Dallenex.Core.Chess;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Theme;
-using Dallenex.Windows.Views.GameView;
 
 namespace Dallenex.Windows.Views.PositionBuilder;
 

@@ -6,6 +6,7 @@ namespace Dallenex.Windows.Views.PositionBuilder;
 public sealed record ValidationLine(string Text)
 {
     public string Bullet => "• " + Text;
+    public string Message => Text;
 }
 
 /// <summary>

@@ -13,7 +13,7 @@ using Avalonia.Threading;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Licensing;
-using Dallenex.Windows.Services.Online;
+using LicenseManager = Dallenex.Windows.Services.Licensing.LicenseManager;
 
 namespace Dallenex.Windows.Views.Settings
 {

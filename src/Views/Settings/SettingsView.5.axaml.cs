@@ -1,4 +1,3 @@
-using Dallenex.Windows.Accounts;
 using System;
 using System.ComponentModel;
 using Avalonia;
@@ -17,20 +16,6 @@ namespace Dallenex.Windows.Views.Settings;
 
 public partial class SettingsView : UserControl
 {
-    /// <summary>
-    /// Runs only when the sender is a Button whose Tag is a string and an AccountsManager instance
-    /// exists; otherwise it does nothing. As an async void handler, any exception from
-    /// SetPrimaryAccountAsync is raised on the UI dispatcher, not to a caller.
-    /// </summary>
-    private async void OnSetPrimaryAccount(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: string id } || AccountsManager.Instance == null)
-        {
-            return;
-        }
-
-        await AccountsManager.Instance.SetPrimaryAccountAsync(id);
-    }
 
     /// <summary>
     /// Builds one row with no DataContext of its own. Every path binding here resolves against the

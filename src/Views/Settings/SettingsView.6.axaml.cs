@@ -15,10 +15,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
-using Dallenex.Windows.Managers;
 using Dallenex.Windows.Theme;
-using Dallenex.Windows.Tiles;
-using Dallenex.Windows.Helpers;
 
 namespace Dallenex.Windows.Views.Settings;
 

@@ -213,39 +213,6 @@ public partial class SettingsView : UserControl
         e.Handled = true;
     }
 
-    private void OnNewUsernameChanged(object? sender, TextChangedEventArgs e)
-        => RefreshAccountsState();
-
-    private void OnNewUsernameKeyDown(object? sender, KeyEventArgs e)
-    {
-        // Enter goes through the same path as the Add button, including the duplicate check and
-        // validation.
-        if (e.Key == Key.Enter) { OnAddAccount(sender, e); e.Handled = true; }
-    }
-
-    private void OnAddAccount(object? sender, RoutedEventArgs e)
-    {
-        var username = (NewUsernameBox.Text ?? string.Empty).Trim();
-        // A blank or whitespace-only name does nothing and keeps the box's contents.
-        if (username.Length == 0) return;
-
-        var added = Settings.AddAccount(_newPlatform, username);
-        // The box is cleared even when the account was a duplicate, before the alert is shown.
-        NewUsernameBox.Text = string.Empty;
-        RefreshAccountsState();
-
-        if (!added)
-        {
-            _ = ShowInfoAlertAsync("Account Already Added", "That account is already in the list.");
-            return;
-        }
-
-        // Optional early check: flag a username that doesn't exist. Skip on
-        // failure — validation is best-effort and never blocks adding.
-        if (AccountValidator != null)
-            _ = CheckAccountExistsAsync(username, _newPlatform);
-    }
-
     private async Task CheckAccountExistsAsync(string username, OnlinePlatform platform)
     {
         bool? exists;
@@ -343,13 +310,6 @@ public partial class SettingsView : UserControl
         };
         RefreshTextScaleSegments();
         e.Handled = true;
-    }
-
-    private void RefreshTextScaleSegments()
-    {
-        SetSegment(TextScaleNormal, Settings.TextScale == TextScaleMode.Normal);
-        SetSegment(TextScaleLarge, Settings.TextScale == TextScaleMode.Large);
-        SetSegment(TextScaleXLarge, Settings.TextScale == TextScaleMode.ExtraLarge);
     }
 
     private void OnTooltipsToggled(object? sender, RoutedEventArgs e)

@@ -6,9 +6,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Dallenex.Windows.Resources;
-using Dallenex.Windows.Services.Core;
-using Dallenex.Windows.Services.Export;
 
 namespace Dallenex.Windows.Views.Sheets;
 

@@ -4,7 +4,6 @@ using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MediaColor = Avalonia.Media.Color;
 using Dallenex.Windows.Services;
-using Dallenex.Services;
 using Dallenex.Windows.Localization;
 
 namespace Dallenex.Windows.Views.Sheets;

@@ -125,6 +125,7 @@ public sealed class SmartFolderCriteria:ICriteresLisibles
     string ICriteresLisibles.Adversaire=>OpponentContains!;
     int ICriteresLisibles.NombreResultats=>Results.Count;
     int ICriteresLisibles.NombreCadences=>TimeClasses.Count;
+    bool ICriteresLisibles.APeriode=>DateFrom!=null||DateTo!=null;
     int ICriteresLisibles.NombreTags=>RequiredTagIds.Count;
     /// <summary>
     /// The flag is exposed unchanged, so the summary always matches the filter state.

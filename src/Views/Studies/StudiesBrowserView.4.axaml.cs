@@ -17,12 +17,4 @@ namespace Dallenex.Windows.Views.Studies;
 
 public partial class StudiesBrowserView : UserControl
 {
-    /// <summary>
-    /// Only loads the XAML; the handlers it names (OnFolderPressed, OnTileContext, and the others)
-    /// must exist on this class or loading fails.
-    /// </summary>
-    public StudiesBrowserView()
-    {
-        InitializeComponent();
-    }
 }

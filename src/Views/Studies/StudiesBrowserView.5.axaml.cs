@@ -8,9 +8,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Dallenex.Windows.Resources;
 using Dallenex.Windows.Services;
-using Dallenex.Windows.Services.Core;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Views.MoveList;
 
@@ -22,11 +20,6 @@ namespace Dallenex.Windows.Views.Studies;
 /// </summary>
 public partial class StudiesBrowserView : UserControl
 {
-    /// <summary>
-    /// Order is the sort cycle's only rule here; values are the three sort modes, by recency, title
-    /// or side.
-    /// </summary>
-    private enum SortKey { Recent, Title, Color }
 
     private partial class XamlClosure_38
     {

@@ -16,11 +16,8 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Dallenex.Windows.Chess;
 using Dallenex.Windows.Localization;
-using Dallenex.Windows.Models.Opening;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
-using Dallenex.Windows.Services.Opening;
-using Dallenex.Windows.Utils;
 using Dallenex.Windows.Views.Training;
 using StoreMeta = Dallenex.Windows.Services.Library.StudyMetaRecord;
 

@@ -7,8 +7,6 @@ using Avalonia.Threading;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
-using Dallenex.Windows.Services.Tactics;
-using DallenexColors = Dallenex.Windows.Services.Colors;
 
 namespace Dallenex.Windows.Views.Tactics;
 

@@ -1,4 +1,3 @@
-using Dallenex.Services;
 using Dallenex.Windows.Services;
 
 namespace Dallenex.Windows.Views.Training;

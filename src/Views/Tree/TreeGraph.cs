@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Dallenex.Windows.Chess;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
-using DallenexColors = Dallenex.Windows.Services.Colors;
 using Dallenex.Windows.Services.Library;
 
 namespace Dallenex.Windows.Views.Tree;
