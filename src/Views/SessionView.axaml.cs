@@ -156,10 +156,6 @@ public partial class SessionView : UserControl
     {
         SonderApresMiseEnPage();
     }
-    private static void AppendLogLine(string line, ref lu state)
-    {
-        state.log.AppendLine(line);
-    }
 
     /// <summary>
     /// Keys longer than 8 characters are cut to their first 8. Shorter keys pass through unchanged,

@@ -88,7 +88,7 @@ namespace Dallenex.Windows.Views.Chrome {
         // Repère le champ qui vient de prendre le focus et ses limites de sélection.
         // RoutingStrategies.Bubble sur la fenêtre écoute le focus partout : l'événement
         // remonte du champ jusqu'à elle.
-        private void SurPriseDeFocus(object sender, FocusChangedEventArgs e) {
+        private void SurPriseDeFocus(object sender, GotFocusEventArgs e) {
             if (e.Source is not Visual source) return;
             // Focus taken by a menu item is not text input; keeping the previous field lets Edit
             // act on it.

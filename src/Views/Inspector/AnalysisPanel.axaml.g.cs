@@ -108,7 +108,7 @@ namespace Dallenex.Windows.Views.Inspector
 				return (AnalysisPanel)rootProvider.RootObject;
 			}
 
-			private static CompiledBinding CreateBinding(IServiceProvider provider, IPropertyInfo property)
+			private static CompiledBindingExtension CreateBinding(IServiceProvider provider, IPropertyInfo property)
 			{
 				var path = new CompiledBindingPathBuilder()
 					.Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)

@@ -55,7 +55,7 @@ public partial class PackComposerView : UserControl
             return panel;
         }
 
-        private static CompiledBinding CreateBinding(IPropertyInfo property, IServiceProvider serviceProvider)
+        private static CompiledBindingExtension CreateBinding(IPropertyInfo property, IServiceProvider serviceProvider)
         {
             // The single-step path reads through an INotifyPropertyChanged accessor, so the target
             // updates only when the source raises PropertyChanged.

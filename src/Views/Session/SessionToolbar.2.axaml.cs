@@ -587,7 +587,7 @@ public partial class SessionToolbar : UserControl
     /// Paths are resolved by reflection against the DataContext at run time, so a misspelled path
     /// shows as an empty or default value rather than a build error.
     /// </summary>
-    private static ReflectionBinding Bound(string path) => new(path);
+    private static Binding Bound(string path) => new(path);
 
     /// <summary>
     /// Dynamic resource lookup, so brushes and font sizes update when the theme resources change.

@@ -222,7 +222,7 @@ public partial class StudiesBrowserView : UserControl
     /// Null when the row's study is no longer in the store, for example after a reload; callers
     /// skip such rows.
     /// </summary>
-    private Dallenex.Windows.Services.Library.StudyEntry? EntryOf(StudyRow row) =>
+    private Dallenex.Windows.Services.StudyEntry? EntryOf(StudyRow row) =>
         Store.Entries.FirstOrDefault(e => e.Id == row.Id);
 
     /// <summary>La sélection a changé (ou la liste a été reconstruite) : on remet le

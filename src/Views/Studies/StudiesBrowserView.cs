@@ -53,7 +53,7 @@ public partial class StudiesBrowserView : UserControl
     public event EventHandler? HomeRequested;
     public event Action<string, string>? StudyOpenRequested;
     /// <summary>Asks the view model to open an entry's version-history pane.</summary>
-    public event Action<Dallenex.Windows.Services.Library.StudyEntry>? SnapshotsRequested;
+    public event Action<Dallenex.Windows.Services.StudyEntry>? SnapshotsRequested;
     /// <summary>Paths of dropped PGN/PACE files (drag-and-drop import).</summary>
     public event Action<string, IReadOnlyList<string>>? FileImportRequested;
     /// <summary>Asks the view model to run a training card (single study or a folder / library).</summary>
