@@ -33,9 +33,9 @@ public partial class SettingsView : UserControl
     private OnlinePlatform _newPlatform = OnlinePlatform.Lichess;
     private LicenseSnapshot _license = LicenseManager.Shared.Snapshot;
 
-    public SettingsView() : this(new Settings()) { }
+    public SettingsView() : this(new Services.Settings()) { }
 
-    public SettingsView(Settings settings)
+    public SettingsView(Services.Settings settings)
     {
         Settings = settings;
         InitializeComponent();
@@ -75,7 +75,7 @@ public partial class SettingsView : UserControl
         _loading = false;
     }
 
-    public Settings Settings { get; }
+    public Services.Settings Settings { get; }
 
     /// <summary>Validates an online username against its platform. Returns
     /// null when it can't be determined (offline/rate-limited), so a transient
