@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Dallenex.Windows.Chess;
 
 namespace Dallenex.Windows.Views;
 

@@ -16,6 +16,7 @@ using Dallenex.Windows.Views.Inspector;
 using Dallenex.Windows.Views.InspectorPanels;
 using Dallenex.Windows.Views.MoveList;
 using Dallenex.Windows.Views.Session;
+using Dallenex.Windows.Chess;
 
 namespace Dallenex.Windows.Views;
 

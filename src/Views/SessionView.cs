@@ -24,6 +24,7 @@ using Dallenex.Windows.Theme;
 using Avalonia.Controls.Primitives;
 using Dallenex.Windows.Views.Explorer;
 using Dallenex.Windows.Localization;
+using Dallenex.Windows.Chess;
 namespace Dallenex.Windows.Views;
 
 /// <summary>

@@ -10,6 +10,7 @@ using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Views.Training;
+using Dallenex.Windows.Chess;
 
 namespace Dallenex.Windows.Views;
 

@@ -15,6 +15,7 @@ using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using static Dallenex.Windows.Services.Library.StudiesStore;
 using Dallenex.Windows.Views.Training;
+using Dallenex.Windows.Chess;
 
 namespace Dallenex.Windows.Views.Exercises;
 

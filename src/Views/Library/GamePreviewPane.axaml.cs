@@ -7,6 +7,7 @@ using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.ViewModels;
 using Dallenex.Windows.Views.MoveList;
+using Dallenex.Windows.Chess;
 
 namespace Dallenex.Windows.Views.Library;
 

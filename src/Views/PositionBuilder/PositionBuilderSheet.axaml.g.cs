@@ -17,6 +17,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Theme;
+using Dallenex.Windows.Chess;
 
 namespace Dallenex.Windows.Views.PositionBuilder {
 
