@@ -212,7 +212,7 @@ public static class AppSettings
     /// Every change resets a single 500 ms timer. For example, changes at 0, 200 and 400 ms cause
     /// one write at about 900 ms.
     /// </summary>
-    private static void Save()
+    internal static void Save()
     {
         // Repousse la sauvegarde : les rafales de changements n'écrivent qu'une fois (sur le
         // minuteur, pas sur le thread d'affichage — l'écriture est synchrone), et le flag

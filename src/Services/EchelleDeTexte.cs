@@ -80,7 +80,7 @@ public static class EchelleDeTexte
         Apply();
         AppSettings.Current.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName is null or nameof(AppSettings.TextScale)) Apply();
+            if (e.PropertyName is null or nameof(Settings.TextScale)) Apply();
         };
     }
 }

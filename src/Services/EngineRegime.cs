@@ -51,7 +51,7 @@ public static class EngineRegime
         {
             // A null property name signals that every property may have changed, so it is handled
             // too.
-            if (e.PropertyName is not (null or nameof(AppSettings.QuietAnalysis)))
+            if (e.PropertyName is not (null or nameof(Settings.QuietAnalysis)))
             {
                 return;
             }

@@ -88,7 +88,7 @@ public static class ExplorerPresentation
         {
             // The prefix is kept as the database name, for example "masters:abc" gives BaseLichess
             // "masters" and IdEnLigne "abc".
-            return new(ExplorerCibleKind.LichessOnline,
+            return new(ExplorerCibleKind.PartieEnLigne,
                 BaseLichess: banc[0], IdEnLigne: banc[1]);
         }
 

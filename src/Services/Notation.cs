@@ -29,7 +29,7 @@ public static class Notation
         {
             // A null property name means every property changed, so the notation may have changed
             // as well.
-            if (e.PropertyName is null or nameof(AppSettings.Notation))
+            if (e.PropertyName is null or nameof(Settings.Notation))
                 Changed?.Invoke(null, EventArgs.Empty);
         };
     }

@@ -334,7 +334,7 @@ public sealed class ServiceChannel : IDisposable
                                                 Action<JsonElement>? onEvent = null,
                                                 Func<string, bool>? evenementsVoulus = null,
                                                 int timeoutMs = 30000, bool killOnCancel = false,
-                                                CancellationToken cancel = default)
+                                                CancellationToken cancel = default, bool keepAliveOnEvents = false)
     {
         var id = default(int);
 
@@ -386,8 +386,15 @@ public sealed class ServiceChannel : IDisposable
         // Task.Delay gets the cancel token, so cancellation wakes this wait at once; the
         // ThrowIfCancellationRequested just after turns that into an OperationCanceledException
         // rather than a timeout.
-        var done = await Task.WhenAny(pending.Done.Task, Task.Delay(timeoutMs, cancel)).ConfigureAwait(false);
-        cancel.ThrowIfCancellationRequested();
+        // keepAliveOnEvents: each intermediate event restarts the timeout.
+        Task done;
+        long Silence() => Environment.TickCount64 - Interlocked.Read(ref pending.DernierSigne);
+        do
+        {
+            var delai = keepAliveOnEvents ? (int)Math.Max(1, timeoutMs - Silence()) : timeoutMs;
+            done = await Task.WhenAny(pending.Done.Task, Task.Delay(delai, cancel)).ConfigureAwait(false);
+            cancel.ThrowIfCancellationRequested();
+        } while (keepAliveOnEvents && !ReferenceEquals(done, pending.Done.Task) && Silence() < timeoutMs);
         if (!ReferenceEquals(done, pending.Done.Task))
         {
             // The entry is removed before ApresExpiration, so a late reply to this id is treated
@@ -582,6 +589,7 @@ public sealed class ServiceChannel : IDisposable
                     // Le terminal part toujours ; les événements intermédiaires
                     // sont filtrés ici, dans le fil de lecture.
                     var terminal = tri.Evenement == "error" || pending.IsTerminal(tri.Evenement);
+                    Interlocked.Exchange(ref pending.DernierSigne, Environment.TickCount64);
                     if (terminal)
                     {
                         _pending.TryRemove(tri.Id, out _);
@@ -916,6 +924,7 @@ public sealed class ServiceChannel : IDisposable
         public Action<JsonElement>? OnEvent;
         public Func<string, bool>? Veut;
         public Func<string, bool> IsTerminal = _ => true;
+        public long DernierSigne = Environment.TickCount64;
         public readonly TaskCompletionSource<JsonElement> Done =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
     }

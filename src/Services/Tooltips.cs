@@ -69,7 +69,7 @@ public static class Tooltips
         AppSettings.Current.PropertyChanged += (_, e) =>
         {
             // A null property name means "all properties changed", so it also triggers a reapply.
-            if (e.PropertyName is null or nameof(AppSettings.TooltipsEnabled)) Apply();
+            if (e.PropertyName is null or nameof(Settings.TooltipsEnabled)) Apply();
         };
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
 using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Animation.Easings;
 using Avalonia.Media;
 
 namespace Dallenex.Windows.Views;
@@ -14,6 +17,9 @@ public sealed class EvalBarControl : Avalonia.Controls.Control
 
     public static readonly StyledProperty<bool> FlippedProperty =
         AvaloniaProperty.Register<EvalBarControl, bool>(nameof(Flipped));
+
+    public static readonly StyledProperty<string?> EvalTextProperty =
+        AvaloniaProperty.Register<EvalBarControl, string?>(nameof(EvalText));
 
     static readonly IBrush White = new SolidColorBrush(Color.Parse("#f0f0f0"));
     static readonly IBrush Black = new SolidColorBrush(Color.Parse("#333333"));
@@ -30,9 +36,29 @@ public sealed class EvalBarControl : Avalonia.Controls.Control
         set => SetValue(FlippedProperty, value);
     }
 
+    /// <summary>The evaluation as text ("+1.2", "M3"), shown at the leading side's end.</summary>
+    public string? EvalText
+    {
+        get => GetValue(EvalTextProperty);
+        set => SetValue(EvalTextProperty, value);
+    }
+
     static EvalBarControl()
     {
-        AffectsRender<EvalBarControl>(WinPercentProperty, FlippedProperty);
+        AffectsRender<EvalBarControl>(WinPercentProperty, FlippedProperty, EvalTextProperty);
+    }
+
+    // A new WinPercent eases out to its value.
+    public EvalBarControl() => Transitions =
+        [new DoubleTransition { Property = WinPercentProperty, Duration = TimeSpan.FromMilliseconds(350), Easing = new CubicEaseOut() }];
+
+    /// <summary>Sets the bar with no animation.</summary>
+    public void SetWinPercentImmediate(double value)
+    {
+        var transitions = Transitions;
+        Transitions = null;
+        WinPercent = value;
+        Transitions = transitions;
     }
 
     public override void Render(DrawingContext context)
@@ -52,5 +78,13 @@ public sealed class EvalBarControl : Avalonia.Controls.Control
         // The wedge is a plain rectangle, so the clip keeps its corners inside the rounded rail.
         using (context.PushClip(new RoundedRect(bounds, radius)))
             context.FillRectangle(White, wedge);
+        if (string.IsNullOrEmpty(EvalText) || bounds.Width < 8) return;
+        // The text sits at the end of the side ahead: white's end when at least even.
+        bool whiteAhead = WinPercent >= 50;
+        var text = new FormattedText(EvalText, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
+            Typeface.Default, Math.Max(7, bounds.Width * 0.42), whiteAhead ? Black : White);
+        bool atBottom = whiteAhead != Flipped;
+        double x = (bounds.Width - text.Width) / 2, y = atBottom ? bounds.Height - text.Height - 3 : 3;
+        context.DrawText(text, new Point(x, y));
     }
 }

@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             SizeToContent = SizeToContent.Height,
             CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = FindResource("BackgroundPrimary") as IBrush,
+            Background = this.FindResource("BackgroundPrimary") as IBrush,
             Content = new ScrollViewer { Content = sheet, MaxHeight = 640 }
         };
         // The result is set only on confirmation; closing the dialog any other way leaves it null,
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
 
     private async Task<string?> PromptText(string title, string watermark, string initial)
     {
-        var box = new TextBox { Text = initial, PlaceholderText = watermark, MinWidth = 260 };
+        var box = new TextBox { Text = initial, Watermark = watermark, MinWidth = 260 };
         // IsDefault and IsCancel bind Enter to OK and Escape to cancel.
         var ok = new Button { Content = "OK", Classes = { "primary" }, IsDefault = true };
         var cancel = new Button { Content = "Annuler", IsCancel = true };
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
             SizeToContent = SizeToContent.Height,
             CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = FindResource("BackgroundPrimary") as IBrush,
+            Background = this.FindResource("BackgroundPrimary") as IBrush,
             Content = new StackPanel
             {
                 Margin = new Avalonia.Thickness(16),
@@ -394,7 +394,7 @@ public partial class MainWindow : Window
             Height = 690,
             MinWidth = 860,
             MinHeight = 480,
-            Background = FindResource("BackgroundPrimary") as IBrush,
+            Background = this.FindResource("BackgroundPrimary") as IBrush,
             Content = new Border
             {
                 Padding = new Avalonia.Thickness(0, 10, 0, 0),
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
                         try
                         {
                             var profile = await new CoreClient().ValidateAccountAsync(
-                                platform == OnlinePlatform.Chess ? "chesscom" : "lichess", username);
+                                platform == OnlinePlatform.Chesscom ? "chesscom" : "lichess", username);
                             return profile.Exists;
                         }
                         catch

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         // The label carries the number of files found by the scan.
         var button = new Button { Content = "Importer « Parties PGN » (" + found.Count + ")" };
         button.Classes.Add("quiet");
-        button.Click += async (_, __) => { await ImportPgnFiles(); };
+        button.Click += async (_, __) => { await ImportLibraryAsync(); };
         _library.ToolbarTrailingContent = button;
     }
 
@@ -159,14 +159,52 @@ public partial class MainWindow : Window
             sheet.Consulted += (platform, username, token) =>
             {
                 Veil.Children.Remove(veil);
-                // Consulting and confirming both load the games for that username. The task is not
-                // awaited, so the sheet closes immediately.
-                _ = ChargerEphemere(platform, f => f.SourceUsername == username, username);
+                TraceAccounts("avant consulter " + username);
+                var pill = new LibraryAccount
+                {
+                    Id = Guid.NewGuid(),
+                    Username = username,
+                    Platform = platform == OnlinePlatform.Lichess ? LibraryPlatform.Lichess : LibraryPlatform.Chesscom,
+                    IsEphemeral = true
+                };
+                // Any earlier session entry for the same user on the same platform is removed first,
+                // with case-insensitive names, so consulting twice leaves a single pill.
+                _sessionAccounts.RemoveAll(a => a.Username.Equals(username, StringComparison.OrdinalIgnoreCase) && a.Platform == pill.Platform);
+                _sessionAccounts.Add(pill);
+                // A single session token is kept, so consulting another account replaces the previous
+                // one, even when the new token is null.
+                _sessionToken = token;
+                RefreshLibraryAccounts();
+                TraceAccounts("après consulter " + username);
+                ToggleAccountAndRefill();
             };
             sheet.Confirmed += (platform, username, token) =>
             {
                 Veil.Children.Remove(veil);
-                _ = ChargerEphemere(platform, f => f.SourceUsername == username, username);
+                TraceAccounts("avant connecter " + username);
+                var existing = AppSettings.Current.Accounts
+                    .FirstOrDefault(a => a.Platform == platform && a.Username.Equals(username, StringComparison.OrdinalIgnoreCase));
+                if (existing != null)
+                {
+                    // An account already saved for this platform and name is only reactivated, so
+                    // connecting again never duplicates it.
+                    existing.IsActive = true;
+                }
+                else
+                {
+                    var account = new OnlineAccount(platform, username);
+                    // The first account ever added becomes primary; accounts added later never take
+                    // that flag here.
+                    if (AppSettings.Current.Accounts.Count == 0) account.IsPrimary = true;
+                    AppSettings.Current.Accounts.Add(account);
+                }
+                // A null token leaves the stored token untouched rather than erasing it.
+                if (token != null) AppSettings.Current.LichessToken = token;
+
+                ToastCenter.Info(Loc.T("Fenetre.Compte") + username + Loc.T("Fenetre.Connecte"));
+                RefreshLibraryAccounts();
+                TraceAccounts("après connecter " + username);
+                if (_library is not null) ToggleAccountAndRefill();
             };
         }
 
@@ -190,9 +228,9 @@ public partial class MainWindow : Window
                 .ToList();
 
         /// Analyse des lignes sélectionnées du GameTable.
-        private System.Threading.Tasks.Task AnalyzeSelection(bool force) => AnalyzeRows(_librarySelection, force);
+        private System.Threading.Tasks.Task AnalyzeSelection(bool force = false) => AnalyzeRows(_librarySelection, force);
 
-        private async System.Threading.Tasks.Task AnalyzeRows(IReadOnlyList<int> indexes, bool force)
+        private async System.Threading.Tasks.Task AnalyzeRows(IReadOnlyList<int> indexes, bool force = false)
         {
             TraceRows("avant analyse");
             // Parties en ligne : importées d'abord, avec analyse.
@@ -382,7 +420,7 @@ public partial class MainWindow : Window
             ToastCenter.Success(records.Count + (records.Count > 1 ? " parties rangées dans " : " partie rangée dans ") + where);
         }
 
-        private async System.Threading.Tasks.Task ApplyTagToRows(IReadOnlyList<int> indexes, Guid tagId, bool toggle)
+        private async System.Threading.Tasks.Task ApplyTagToRows(IReadOnlyList<int> indexes, Guid tagId, bool toggle = false)
         {
             var records = RecordsAt(indexes);
             if (records.Count == 0) return;

@@ -71,11 +71,11 @@ public partial class MainWindow : Window
         await RafraichirEtudesDeLaPositionAsync(fen);
         LancerRechercheEnLigne(fen);
 
-        // Only game hits, those with no StudyId, get a ply count. ToDictionary throws if two of
+        // Only hits on the played line get a ply count. ToDictionary throws if two of
         // these hits share a GameId.
         _positionPlies = trouvees
-            .Where(h => h.StudyId is null)
-            .ToDictionary(h => h.GameId, h => h.PlyCount);
+            .Where(h => h.PlyDeLaPosition is not null)
+            .ToDictionary(h => h.GameId, h => h.PlyDeLaPosition!.Value);
         // The membership set takes every hit's GameId, study hits included. Its size is the count
         // shown on the position place and in the studies header.
         _positionGameIds = trouvees.Select(h => h.GameId).ToHashSet();
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
     MainWindow.LibraryComposition ComposeForPlace(IReadOnlyList<LibraryGameRecord> locals)
     {
         var enLigneEnabled = ActiveOnlineAccounts();
-        var comptes = enLigneEnabled.Select(a => AccountKey(a.Source, a.AccountId)).ToList();
+        var comptes = enLigneEnabled.Select(a => AccountKey(a.Platform, a.Username)).ToList();
 
         var compteRendu = UnifiedComposition.Compose(
             _place.IncludesLocal, locals, _place.IncludesOnline, comptes, _onlineByAccount);
@@ -428,7 +428,7 @@ public partial class MainWindow : Window
         {
             var dossier = BrowserPlace.Folder(folder.Id);
             var nomDossier = folder.Name;
-            var (labelEntrainer, commandeEntrainer) = TrainingScope(dossier, nomDossier);
+            var (labelEntrainer, commandeEntrainer) = DrillVisibleAction(dossier, nomDossier);
             library.Items.Add(new PlaceItem
             {
                 Place = dossier,
@@ -472,7 +472,7 @@ public partial class MainWindow : Window
         {
             var vue = BrowserPlace.SavedView(smartFolder.Id);
             var nomVue = smartFolder.Name;
-            var (labelEntrainer, commandeEntrainer) = TrainingScope(vue, nomVue);
+            var (labelEntrainer, commandeEntrainer) = DrillVisibleAction(vue, nomVue);
             vues.Items.Add(new PlaceItem
             {
                 Place = vue,

@@ -72,13 +72,10 @@ public partial class MainWindow : Window
         var s = new TagEditorSheet(); configurer(s);
         // TrySetResult makes the first of cancel or confirm win. A later call leaves the result
         // unchanged.
-        s.RaiseCancel = () => tcs.TrySetResult(null);
-        s.OnPrimary = () => { var n = s.TagName; tcs.TrySetResult((n, s.Kind)); };
-        SheetHostExtensions.Show(this, titre, s, new SheetButtonsEntry(
-            tag: "TagEditor", widthPercent: 0.46, heightPercent: 0.45, onCancel: s.RaiseCancel,
-            buttons: new[] { new SheetButtonSpec(new SheetButtonConfig(
-                Dallenex.Windows.Localization.Loc.T("Feuilles.NomEntreeSansChoix"), "Primary", true, false),
-                () => s.RaisePrimary()) }));
+        var voile = Voiler(s);
+        s.Cancelled += () => { Devoiler(voile); tcs.TrySetResult(null); };
+        s.Confirmed += (n, kind) => { Devoiler(voile); tcs.TrySetResult((n, kind)); };
+        s.FocusName();
         return tcs.Task;
     }
 

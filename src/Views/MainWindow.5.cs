@@ -67,13 +67,7 @@ public partial class MainWindow : Window
             // Generation runs on a worker thread so writing a large combined PDF does not freeze
             // the UI; the path is read from the picked file beforehand, and the toast below only
             // runs once generation has completed.
-            await Task.Run(() =>
-            {
-                if (single)
-                    PdfReportService.Generate(inputs[0], path);
-                else
-                    PdfReportService.GenerateBatch(inputs, path);
-            });
+            await Task.Run(() => PdfFinishExport(single, inputs, path));
             ToastCenter.Success(single
                 ? Loc.T("Fenetre.RapportPdfGenere") + file.Name
                 : $"PDF généré · {inputs.Count} parties");

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     {
         Id = a.Id,
         Username = a.Username,
-        Platform = a.Platform == OnlinePlatform.Lichess ? LibraryPlatform.Lichess : LibraryPlatform.ChessCom,
+        Platform = a.Platform == OnlinePlatform.Lichess ? LibraryPlatform.Lichess : LibraryPlatform.Chesscom,
         IsActive = a.IsActive,
     };
 

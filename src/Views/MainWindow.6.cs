@@ -40,7 +40,7 @@ public partial class MainWindow : Window
                         try { return PgnText.Read(chemin); }
                         catch { return null; }
                     },
-                    ids => _Etiquetes(ids, couleurs))
+                    ids => NomsEtiquettes(ids, couleurs))
                 .Select(b => new PackDraft(b.Nature, b.Titre, b.Pgn, b.CheminDeDossier, b.Etiquettes, b.CouleurEtude, b.Rang))
                 .ToList();
 

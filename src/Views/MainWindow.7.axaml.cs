@@ -26,44 +26,40 @@ public partial class MainWindow : Window
     private void OpenUrlButton_OnClick(object? sender, RoutedEventArgs e)
     {
         CloseOpenUrlSheet();
-        var sheet = new OpenGameUrlSheet();
-        sheet.Cancel += () => CloseOpenUrlSheet();
-        sheet.Confirm += async url =>
+        ShowOpenUrlSheet();
+    }
+
+    private async void OnUrlSheetOpen(OpenGameUrlSheet sheet, string url)
+    {
+        sheet.SetLoading();
+        try
         {
-            sheet.SetLoading();
-            try
-            {
-                var game = await new CoreClient().GameByUrlAsync(url);
-                // The sheet is closed only after the game arrived; on failure it stays open
-                // showing the error so the URL can be corrected.
-                CloseOpenUrlSheet();
-                OpenUrlGame(game);
-            }
-            catch (UrlGameException ex)
-            {
-                sheet.SetError(ex.Message);
-            }
-            catch (Exception ex)
-            {
-                sheet.SetError($"Récupération impossible — {ex.Message}");
-            }
-        };
-        Sheet.Open(sheet);
-
-        // The sheet is opened before the clipboard is read, so it appears at once and the URL is
-        // filled in later when the asynchronous read completes.
-        PrefillFromClipboard();
-
-        async void PrefillFromClipboard()
-        {
-            // Without a top-level window or clipboard, prefilling is skipped and the field stays
-            // empty.
-            var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-            if (clipboard is null) return;
-
-            var text = await clipboard.TryGetTextAsync();
-            if (!string.IsNullOrWhiteSpace(text)) sheet.SetUrl(text);
+            var game = await new CoreClient().GameByUrlAsync(url);
+            // The sheet is closed only after the game arrived; on failure it stays open
+            // showing the error so the URL can be corrected.
+            CloseOpenUrlSheet();
+            OpenUrlGame(game);
         }
+        catch (UrlGameException ex)
+        {
+            sheet.SetError(ex.Message);
+        }
+        catch (Exception ex)
+        {
+            sheet.SetError($"Récupération impossible — {ex.Message}");
+        }
+    }
+
+    /// <summary>Préremplit la feuille avec le presse-papiers, s'il contient du texte.</summary>
+    private async void OnUrlSheetPaste(OpenGameUrlSheet sheet)
+    {
+        // Without a top-level window or clipboard, prefilling is skipped and the field stays
+        // empty.
+        var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+        if (clipboard is null) return;
+
+        var text = await clipboard.TryGetTextAsync();
+        if (!string.IsNullOrWhiteSpace(text)) sheet.SetUrl(text);
     }
 
     /// <summary>Import d'une étude en ligne : le chargement valide l'identifiant, récupère
@@ -130,16 +126,16 @@ public partial class MainWindow : Window
             }
         };
 
-        PrefillFromClipboard();
+        OnStudySheetPaste(sheet);
+    }
 
-        async void PrefillFromClipboard()
-        {
-            var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-            if (clipboard is null) return;
+    private async void OnStudySheetPaste(ImportLichessStudySheet sheet)
+    {
+        var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+        if (clipboard is null) return;
 
-            var text = await clipboard.TryGetTextAsync();
-            if (!string.IsNullOrWhiteSpace(text)) sheet.SetInput(text);
-        }
+        var text = await clipboard.TryGetTextAsync();
+        if (!string.IsNullOrWhiteSpace(text)) sheet.SetInput(text);
     }
 
     private void SignalNewFolder(System.Nullable<System.Guid> folder)
@@ -150,10 +146,10 @@ public partial class MainWindow : Window
     /// <summary>Choix d'installation d'un pack, présenté sous le voile.</summary>
     private void ShowPackInstallChoice(string chemin)
     {
-        var sheet = new PackInstallSheet();
+        var sheet = new PackInstallView();
         var voile = new Border { Child = sheet };
         sheet.Cancelled += FermerVoile;
-        sheet.Chosen += choix =>
+        sheet.Confirmed += choix =>
         {
             FermerVoile();
             ApplyPackAsync(chemin, choix);
@@ -170,7 +166,7 @@ public partial class MainWindow : Window
     /// <summary>Ouverture d'étude, entraînement et création d'exercice depuis l'écran Exercices.</summary>
     private void WireExercisesView(ExercisesBrowserView exercises)
     {
-        exercises.OpenStudyRequested += path =>
+        exercises.OpenRequested += path =>
         {
             try
             {
@@ -178,7 +174,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                ToastCenter.Error(Loc.T("Fenetre.EtudeIllisible") + ex.Message);
+                ToastCenter.Error(Loc.T("Fenetre.ExerciceIllisible") + ex.Message);
             }
         };
 
@@ -295,7 +291,7 @@ public partial class MainWindow : Window
             }
         };
 
-        sheet.CloseRequested += () => window.Close();
+        sheet.Closed += () => window.Close();
 
         // The list is filled once at wiring time, before any request arrives.
         RefreshSnapshots();
@@ -329,70 +325,5 @@ public partial class MainWindow : Window
 
             await SwitchLibraryMode("all");
         };
-    }
-
-    /// <summary>Feuille de compte sous le voile : consulter un compte le temps de la session,
-    /// ou le connecter durablement.</summary>
-    private void ShowAccountSheet()
-    {
-        var sheet = new AddAccountSheet();
-        var veil = new Border { Child = sheet };
-        sheet.Cancelled += CloseVeil;
-
-        sheet.Consult += (platform, username, token) =>
-        {
-            CloseVeil();
-            TraceAccounts("avant consulter " + username);
-            var pill = new LibraryAccount
-            {
-                Id = Guid.NewGuid(),
-                Username = username,
-                Platform = platform == OnlinePlatform.Lichess ? LibraryPlatform.Lichess : LibraryPlatform.ChessCom,
-                IsEphemeral = true
-            };
-            // Any earlier session entry for the same user on the same platform is removed first,
-            // with case-insensitive names, so consulting twice leaves a single pill.
-            _sessionAccounts.RemoveAll(a => a.Username.Equals(username, StringComparison.OrdinalIgnoreCase) && a.Platform == pill.Platform);
-            _sessionAccounts.Add(pill);
-            // A single session token is kept, so consulting another account replaces the previous
-            // one, even when the new token is null.
-            _sessionToken = token;
-            RefreshLibraryAccounts();
-            TraceAccounts("après consulter " + username);
-            ToggleAccountAndRefill();
-        };
-
-        sheet.Connect += (platform, username, token) =>
-        {
-            CloseVeil();
-            TraceAccounts("avant connecter " + username);
-            var existing = AppSettings.Current.Accounts
-                .FirstOrDefault(a => a.Platform == platform && a.Username.Equals(username, StringComparison.OrdinalIgnoreCase));
-            if (existing != null)
-            {
-                // An account already saved for this platform and name is only reactivated, so
-                // connecting again never duplicates it.
-                existing.IsActive = true;
-            }
-            else
-            {
-                var account = new OnlineAccount(platform, username);
-                // The first account ever added becomes primary; accounts added later never take
-                // that flag here.
-                if (AppSettings.Current.Accounts.Count == 0) account.IsPrimary = true;
-                AppSettings.Current.Accounts.Add(account);
-            }
-            // A null token leaves the stored token untouched rather than erasing it.
-            if (token != null) AppSettings.Current.LichessToken = token;
-
-            ToastCenter.Info(Loc.T("Fenetre.Compte") + username + Loc.T("Fenetre.Connecte"));
-            RefreshLibraryAccounts();
-            TraceAccounts("après connecter " + username);
-            if (_library is not null) ToggleAccountAndRefill();
-        };
-
-        Veil.Children.Add(veil);
-
-        void CloseVeil() => Veil.Children.Remove(veil);
     }
 }

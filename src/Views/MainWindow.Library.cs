@@ -198,8 +198,8 @@ public partial class MainWindow
 		var needle = _librarySearch.Trim();
 		if (needle.Length > 0)
 		{
-			records = records.Where(r => Contains(r.White, needle) || Contains(r.Black, needle)
-				|| Contains(r.EcoName, needle) || Contains(r.EcoCode, needle)).ToList();
+			records = records.Where(r => ContainsIgnoreCase(r.White, needle) || ContainsIgnoreCase(r.Black, needle)
+				|| ContainsIgnoreCase(r.EcoName, needle) || ContainsIgnoreCase(r.EcoCode, needle)).ToList();
 		}
 		return records;
 	}
@@ -337,17 +337,7 @@ public partial class MainWindow
 		{
 			return;
 		}
-		var accounts = AppSettings.Current.Accounts.Select(a => new LibraryAccount
-		{
-			Username = a.Username,
-			Platform = a.Platform switch
-			{
-				"lichess" => GameSourceKind.Lichess,
-				"chesscom" => GameSourceKind.Chesscom,
-				_ => GameSourceKind.Local
-			},
-			IsActive = a.IsActive
-		}).ToList();
+		var accounts = AppSettings.Current.Accounts.Select(ToLibraryAccount).ToList();
 		// Session accounts are appended after the saved ones, so the saved accounts keep their
 		// places in the pill.
 		accounts.AddRange(_sessionAccounts);

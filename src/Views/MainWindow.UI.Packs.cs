@@ -110,7 +110,7 @@ public partial class MainWindow
             && !_ephemeralIds.Contains(_visible[i].Id));
 
     private async Task<List<LibraryGameRecord>> ImportEphemeral(
-        IReadOnlyList<LibraryGameRecord> picked, bool analyze, Guid? folderId)
+        IReadOnlyList<LibraryGameRecord> picked, bool analyze = false, Guid? folderId = null)
     {
         // An empty pick shows a notice and returns an empty list rather than null, so callers can
         // always count the result.
@@ -233,11 +233,11 @@ public partial class MainWindow
         // does not reuse a folder from a previous import.
         _importedFolder = null;
         _importedCount = 0;
-        sheet.Closed += () => CloseImportLichessStudySheet();
-        sheet.BackRequested += () => OnStudySheetBack(sheet);
+        sheet.Closed += FinishImportLichessStudy;
+        sheet.BackRequested += ClearStudyChapters;
         sheet.PasteRequested += () => OnStudySheetPaste(sheet);
-        sheet.LoadRequested += input => OnStudySheetLoad(sheet, input);
-        sheet.ImportRequested += chapters => OnStudySheetImport(sheet, chapters);
+        WireLichessStudySheet(sheet);
+        sheet.ImportRequested += chapters => ImportSelectedStudyChapters(sheet, chapters);
         sheet.FocusField();
     }
 
@@ -334,6 +334,7 @@ public partial class MainWindow
         sheet.PasteRequested += () => OnUrlSheetPaste(sheet);
         sheet.OpenRequested += url => OnUrlSheetOpen(sheet, url);
         sheet.FocusField();
+        OnUrlSheetPaste(sheet);
     }
 
     private bool CloseOpenUrlSheet()
@@ -378,7 +379,7 @@ public partial class MainWindow
         if (picked.Count == 0) return;
         // A picked file with no local path is passed as an empty string; the core's plan step
         // reports the failure.
-        await OpenPackAsync(picked[0].TryGetLocalPath() ?? "");
+        await OpenPackAsync(Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(picked[0]) ?? "");
     }
 
     /// <summary>Ouvre un paquet déjà situé (fichier en argument,
@@ -418,25 +419,8 @@ public partial class MainWindow
         };
         view.Confirmed += async choix =>
         {
-            using var _ = Wait.Show("Paquet.Installe");
-            ImportedPack imported;
-            try
-            {
-                imported = await CoreClient.PackInstallAsync(choix);
-            }
-            catch (Exception error)
-            {
-                ToastCenter.Error(Loc.T("Erreur."), error.Message);
-                return;
-            }
-            finally { Veil.Children.Remove(veil); }
-            ReportImportSkips(imported);
-            await RecomposeLibrary();
-            // The message key is picked in order: two or more columns, then studies, then games.
-            // With none of these, the key is null.
-            OnImportDone(imported.Width >= 2 ? "Paquet.Installe.2Colonnes"
-                : imported.Studies.Count > 0 ? "Paquet.Installe.Etudes"
-                : imported.Games.Count > 0 ? "Paquet.Installe.Parties" : null);
+            Veil.Children.Remove(veil);
+            await ApplyPackAsync(chemin, choix);
         };
     }
 
@@ -489,88 +473,11 @@ public partial class MainWindow
         view.Confirmed += demande =>
         {
             Devoiler(veil);
-            // Fire-and-forget: errors inside WritePackAsync surface as toasts, not to this
+            // Fire-and-forget: errors inside CreerPaquetAsync surface as toasts, not to this
             // handler.
-            _ = WritePackAsync(demande, retenuesEtudes, retenusExercices, retenuesParties);
+            _ = CreerPaquetAsync(retenuesEtudes, retenusExercices, retenuesParties, demande);
         };
         view.FocusName();
-    }
-
-    private async Task WritePackAsync(Packs.PackExportRequest demande,
-        IReadOnlyList<StudyEntry> etudes, IReadOnlyList<StudyEntry> exercices,
-        IReadOnlyList<LibraryGameRecord> parties)
-    {
-        // A blank author is saved as null, so the field starts empty next time.
-        AppSettings.Current.PackAuthor =
-            string.IsNullOrWhiteSpace(demande.Author) ? null : demande.Author;
-        AppSettings.Current.Save();
-
-        var corps = new PackChoice(
-            etudes.Select(ElementEtude).ToList(),
-            exercices.Select(ElementEtude).ToList(),
-            []);
-        var parents = new PackParentFolder[]
-        {
-            new("Etudes", "Études", null),
-            new("Exercices", "Exercices", null),
-        };
-        var acquis = new List<VerifiedGame>();
-        foreach (var partie in parties)
-        {
-            VerifiedGame? verifiee = null;
-            try
-            {
-                verifiee = await CoreClient.VerifyGameAsync(partie.Pgn, partie.SourceDocument);
-            }
-            catch (Exception error)
-            {
-                Diagnostic.Report("paquet.partie", error);
-            }
-            // A game that fails verification is skipped with a toast, and the rest of the pack is
-            // still written.
-            if (verifiee == null)
-            {
-                ToastCenter.Error(Loc.T("Erreur."),
-                    string.Format(Loc.T("PackComposer.PartieNonExportee"), NomPartie(partie)));
-                continue;
-            }
-            acquis.Add(verifiee);
-            AjouterPartieAuCorps(corps, parents, NomPartie(partie), partie.FolderId,
-                verifiee, parties);
-        }
-        // Stops only when something was selected but nothing survived verification. A selection
-        // that was empty from the start still goes to the core.
-        if (corps.Studies.Count + corps.Exercises.Count + parties.Count > 0
-            && corps.Studies.Count + corps.Exercises.Count + acquis.Count == 0)
-        {
-            ToastCenter.Error(Loc.T("Erreur."), Loc.T("Importer.RienAEnvoyer"));
-            return;
-        }
-
-        // Uses the Brilliant glyph's fill color and id when that glyph exists; otherwise both are
-        // passed as null.
-        var fond = TypeMove.Available.FirstOrDefault(t => t.Role == MoveGlyphRole.Brilliant);
-        string? chemin;
-        using (Wait.Show("Etude.Exporter.Preparation"))
-        {
-            try
-            {
-                chemin = await CoreClient.PackCreateAsync(new PackCreatePlan(corps, acquis,
-                    demande.Name, demande.Author, demande.Format,
-                    fond?.FillColor.Admis.ToCoreStrings(), fond?.Id));
-            }
-            catch (Exception error)
-            {
-                ToastCenter.Error(Loc.T("Erreur."), error.Message);
-                chemin = null;
-            }
-        }
-        // A failed creation has already been reported inside the wait scope.
-        if (chemin == null) return;
-
-        var dereference = await SaveGroupedPgn(File.ReadAllText(chemin), demande.Name);
-        if (!string.IsNullOrEmpty(dereference))
-            ToastCenter.Info(Loc.T("Etude.Copie.Export"), dereference);
     }
 
     private Border Voiler(Control contenu)

@@ -45,9 +45,9 @@ namespace Dallenex.Windows.Views
         private LibraryView? _library;
         private SmartFolderCriteriaRecord? _insightsCriteria;
         private string? _libraryMode;
-        private List<LibraryGameRecord>? _visible;
-        private List<int>? _librarySelection;
-        private string? _librarySearch;
+        private List<LibraryGameRecord> _visible = new();
+        private List<int> _librarySelection = new();
+        private string _librarySearch = string.Empty;
         private LibraryQuery.SortKey? _librarySortKey;
         private bool _librarySortAscending;
         private YearMonth? _selectedMonth;
@@ -61,7 +61,7 @@ namespace Dallenex.Windows.Views
         private Avalonia.Controls.Border? _batchSheetVeil;
         private InsightsView? _insights;
         private CancellationTokenSource? _insightsRecompute;
-        private BrowserPlace? _place;
+        private BrowserPlace _place = BrowserPlace.All;
         private bool _clearSelectionOnNextPaint;
         private Dictionary<Guid, int>? _positionPlies;
         private HashSet<Guid>? _positionGameIds;
@@ -70,7 +70,7 @@ namespace Dallenex.Windows.Views
         private CancellationTokenSource? _previewCancel;
         private readonly Dictionary<string, List<OnlineGameDto>> _onlineByAccount = new();
         private readonly HashSet<string> _onlineFetched = new();
-        private IReadOnlySet<Guid>? _ephemeralIds;
+        private IReadOnlySet<Guid> _ephemeralIds = new HashSet<Guid>();
         private bool _unifiedFetching;
         private int _onlinePage;
         private const int OnlinePageSize = 50;
@@ -91,6 +91,37 @@ namespace Dallenex.Windows.Views
 
         // --- game windows ---
         public static IReadOnlyList<GameWindow> FenetresDePartie => OpenGames;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            Instance = this;
+            _edition = new MenuEdition(Chrome.Menu, this);
+            Chrome.Menu.CommandInvoked += OnMenuCommand;
+            KeyDown += OnWindowKeyDown;
+            Closing += OnHubClosing;
+            Closed += OnWindowClosed;
+            Opened += InstallDiagnostics;
+            Opened += RefreshServiceState;
+            Opened += (_, _) =>
+            {
+                if (!AppSettings.Current.OnboardingSeen) ShowOnboarding();
+                RunAutoPage(Banc.Variable("DALLENEX_AUTO_PAGE"), Banc.Variable("DALLENEX_AUTO_DEMO") == "1");
+                if (Banc.Variable("DALLENEX_AUTO_LICHESS") is { Length: > 0 } etude) RunAutoLichessImport(etude);
+                if (Banc.Variable("DALLENEX_AUTO_PDF") is { Length: > 0 } pdf) _ = BenchExportPdf(pdf);
+            };
+            PropertyChanged += (_, e) =>
+            {
+                if (e.Property == WindowStateProperty) AdjustMarginForState(WindowState);
+            };
+            ToastCenter.Published += OnToast;
+            VeilleDuService.Change += OnServiceChange;
+            AppSettings.Current.PropertyChanged += OnSettingsPropertyChanged;
+            AttachLicense();
+            RefreshMenuChrome();
+            ShowWelcome();
+            RefreshStatus();
+        }
 
         /// <summary>
         /// Only folders and saved views can supply drill games; any other place kind, or a saved
@@ -158,7 +189,7 @@ namespace Dallenex.Windows.Views
             return OpenGame(OperaGame, "Morphy — Partie de l'Opéra (1858)", null);
         }
 
-        public GameWindow? OpenGame(string pgn, string title, string? sourcePath, bool liveGame = false, int? plyDOuverture = null, PartieDeConteneur? origineConteneur = null)
+        public GameWindow? OpenGame(string pgn, string title, string? sourcePath = null, bool liveGame = false, int? plyDOuverture = null, PartieDeConteneur? origineConteneur = null)
         {
             // While the license is blocked, no game window is created; the user is sent to the
             // license settings instead and callers get null.
@@ -278,7 +309,7 @@ namespace Dallenex.Windows.Views
             _insightsCriteria = null;
             var welcome = new Welcome2View();
             welcome.BrowseGamesRequested += (_, _) => ShowLibrary();
-            welcome.OpenPgnRequested += async (_, _) => await OpenPgn();
+            welcome.OpenPgnRequested += async (_, _) => await OpenPgnGameAsync();
             welcome.NewGameRequested += (_, _) => NewGame();
             welcome.OpenFromUrlRequested += (_, _) => ShowOpenUrlSheet();
             welcome.DemoRequested += (_, _) => OpenGame(OperaGame, "Morphy — Partie de l'Opéra (1858)", null);
@@ -309,6 +340,7 @@ namespace Dallenex.Windows.Views
         /// </summary>
         private void CablerBlocsConditionnels(Welcome2View welcome)
         {
+            void AfficherProgressionAnalyse() => RefreshWelcomeBatchProgress(welcome);
             BatchAnalysisQueue.Shared.Changed += AfficherProgressionAnalyse;
             welcome.DetachedFromVisualTree += (_, _) => BatchAnalysisQueue.Shared.Changed -= AfficherProgressionAnalyse;
             AfficherProgressionAnalyse();
@@ -439,7 +471,7 @@ namespace Dallenex.Windows.Views
             };
             studies.SnapshotsRequested += entry => ShowStudySnapshots(entry);
             studies.FileImportRequested += (nom, parties) => ShowImportStudiesFromFileSheet(nom, parties);
-            studies.TrainingRequested += req => StartTrainingInNewWindow(req);
+            studies.TrainingRequested += req => LaunchTrainingStudy(req);
             studies.ImportLichessRequested += (_, _) => ShowImportLichessStudySheet();
             studies.StudyStatsRequested += ShowRepertoireStats;
             Host.Content = studies;
@@ -458,19 +490,7 @@ namespace Dallenex.Windows.Views
         {
             var exercises = new ExercisesBrowserView();
             exercises.HomeRequested += ShowWelcome;
-            exercises.OpenRequested += path =>
-            {
-                try
-                {
-                    OpenGame(PgnText.Read(path), Path.GetFileNameWithoutExtension(path), path);
-                }
-                catch (Exception ex)
-                {
-                    ToastCenter.Error(Loc.T("Fenetre.ExerciceIllisible") + ex.Message);
-                }
-            };
-            exercises.TrainingRequested += request => StartTrainingInNewWindow(request);
-            exercises.NewExerciseRequested += dossier => ShowNewExerciseDialog(dossier);
+            WireExercisesView(exercises);
             Host.Content = exercises;
         }
 
@@ -514,37 +534,31 @@ namespace Dallenex.Windows.Views
                 Width = 520,
                 Height = 520,
                 CanResize = false,
-                Background = FindResource("BackgroundPrimary") as Avalonia.Media.IBrush,
+                Background = this.FindResource("BackgroundPrimary") as Avalonia.Media.IBrush,
                 Content = sheet,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
             };
-            sheet.CreateRequested += name =>
-            {
-                try
-                {
-                    // Create, and delete below, return the updated snapshot list, which replaces
-                    // what the sheet shows.
-                    sheet.Entries = LibraryService.Studies.SaveStudySnapshot(entry.Id, name);
-                }
-                catch (Exception ex)
-                {
-                    ToastCenter.Error(Loc.T("Fenetre.InstantaneEnregistrement") + ex.Message);
-                }
-            };
-            sheet.RestoreRequested += item =>
-            {
-                // A null result means nothing was restored and no window opens.
-                if (LibraryService.Studies.RestoreStudySnapshot(entry.Id, item.FileName) is { } restored)
-                {
-                    OpenGame(PgnText.Read(restored.FilePath), entry.Title, restored.FilePath);
-                }
-            };
-            sheet.DeleteRequested += item => sheet.Entries = LibraryService.Studies.DeleteStudySnapshot(entry.Id, item.FileName);
-            sheet.Closed += () => window.Close();
+            WireStudySnapshots(sheet, entry, window);
             sheet.SetStudyTitle(entry.Title);
-            sheet.Entries = LibraryService.Studies.StudySnapshots(entry.Id);
             // The window is shown owned by the hub, which is what centres it through CenterOwner.
             window.Show(this);
+        }
+
+        /// <summary>Copie un texte (une adresse de partie) dans le presse-papiers.</summary>
+        public async Task CopierVersPressePapiersAsync(string texte)
+        {
+            if (Clipboard is not { } presse) return;
+            await presse.SetTextAsync(texte);
+            ToastCenter.Info(Loc.T("Fenetre.UrlCopiee"));
+        }
+
+        /// <summary>Un réglage de retour visuel a changé : chaque partie ouverte se redessine.</summary>
+        public void RefreshFeedback()
+        {
+            foreach (GameWindow gameWindow in OpenGames)
+            {
+                gameWindow.RefreshFeedback();
+            }
         }
     }
 }

@@ -39,9 +39,9 @@ public partial class MainWindow : Window
                 break;
             case MenuCommand.NewGame: NewGame(); break;
             case MenuCommand.OpenFromUrl: ShowOpenUrlSheet(); break;
-            case MenuCommand.OpenPgnFile: OpenPgn(); break;
+            case MenuCommand.OpenPgnFile: _ = OpenPgnGameAsync(); break;
             case MenuCommand.ImportLichessStudy: ShowImportLichessStudySheet(); break;
-            case MenuCommand.ImportStudiesFromPgn: ShowStudies(seedPgnImport: true, seedCreate: false); break;
+            case MenuCommand.ImportStudiesFromPgn: ShowStudies(importOnEntry: true, newStudyOnEntry: false); break;
             case MenuCommand.InstallPack: _ = InstallPackAsync(); break;
             case MenuCommand.CreatePack: _ = CreatePackAsync(); break;
             case MenuCommand.OpenRecentFile: OpenRecent(e.RecentIndex); break;
@@ -52,11 +52,11 @@ public partial class MainWindow : Window
             case MenuCommand.BrowseGames: ShowLibrary(); break;
             case MenuCommand.BrowseInsights: ShowInsights(); break;
             case MenuCommand.BrowseExercises: ShowExercises(); break;
-            case MenuCommand.NewStudy: ShowStudies(seedCreate: true); break;
+            case MenuCommand.NewStudy: ShowStudies(newStudyOnEntry: true); break;
             case MenuCommand.CreateExerciseFromPosition:
-                if (CurrentDisplayFen is { Length: > 0 } fen) CaptureExerciseFromFen(fen);
+                if (CurrentDisplayFen is { Length: > 0 } fen) CaptureExerciseFromFen(fen, null);
                 break;
-            case MenuCommand.ImportPgnToLibrary: ImportPgnFiles(); break;
+            case MenuCommand.ImportPgnToLibrary: _ = ImportLibraryAsync(); break;
             case MenuCommand.Settings: ShowSettings(); break;
             case MenuCommand.Quit: QuitApp(); break;
             case MenuCommand.ExportDiagnostic:
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
             RefreshBatchBarShape();
         };
         library.DeleteSelectedRequested += () => DeleteSelection();
-        library.ImportPgnRequested += () => ImportPgnFiles();
+        library.ImportPgnRequested += () => ImportLibraryAsync();
         library.ConnectAccountRequested += () => ShowAccountSheet();
         library.GamesTable.TableTrace = Trace;
         library.AnalyzeRequested += () => AnalyzeSelection();
@@ -406,13 +406,13 @@ public partial class MainWindow : Window
 
         // Le menu contextuel de ligne reprend les commandes déjà câblées du menu Jeu,
         // appliquées au jeu de la ligne cliquée.
-        library.ExportPdfRequested += () => ExportRowsAsPdf(_librarySelection);
-        library.ExportPgnRequested += () => ExportSelectionAsPgn();
-        library.AddToLibraryRequested += folder => ImportOnlineSelection(goToFolder: false, folderId: folder);
+        library.ExportPdfRequested += () => ExportPdfReportAsync(_librarySelection);
+        library.ExportPgnRequested += () => ExportSelectedPgnAsync();
+        library.AddToLibraryRequested += folder => ImportOnlineSelection(false, folderId: folder);
         library.AddTagRequested += tag => ApplyTagToRows(_librarySelection, tag, toggle: false);
         library.RowsAnalyzeRequested += rows => _ = AnalyzeRows(rows);
         library.RowsForceReanalyzeRequested += rows => _ = AnalyzeRows(rows, force: true);
-        library.RowsExportPdfRequested += rows => ExportRowsAsPdf(rows);
+        library.RowsExportPdfRequested += rows => ExportPdfReportAsync(rows);
         library.RowCopyUrlRequested += CopyRowUrl;
         library.RowsMoveToFolderRequested += (rows, folder) => MoveRowsToFolder(rows, folder);
         library.RowsToggleTagRequested += (rows, tag) => ApplyTagToRows(rows, tag, toggle: true);

@@ -66,7 +66,7 @@ public partial class SessionView
         UndoStateChanged?.Invoke();
         // The tree must be reloaded before looking up the saved FEN, because FindByFen searches
         // the tree built from the restored PGN.
-        await ReloadTreeAsync();
+        await ReloadTreeAsync(null);
         // If the saved position no longer exists in the restored tree, or no FEN was saved, the
         // cursor stays wherever the reload left it.
         if (step.Fen != null && FindByFen(step.Fen) is { } node)
@@ -239,7 +239,7 @@ public partial class SessionView
         };
         ToolbarVM.OnToggleInspector = () => ToggleInspector();
         ToolbarVM.OnToggleExplorer = () => Explorer.IsCollapsed = !Explorer.IsCollapsed;
-        ToolbarVM.OnGhostMenu = () => ShowGhostSourceMenu(Toolbar.GhostButton);
+        ToolbarVM.OnGhostMenu = () => OnGeneralMenuClick(Toolbar.GhostButton);
         WireGhostPanel();
         ToolbarVM.OnPositionBuilder = () => _host.ShowPositionBuilder(DisplayFen);
     }

@@ -119,7 +119,7 @@ public partial class SessionView : UserControl
         // The primary source and study sources cannot be toggled as extras; only other sources
         // flip in and out of the extra set.
         if (isPrimary) return;
-        if (source.Kind == GhostSourceKind.Study) return;
+        if (source.Kind == GhostKind.Study) return;
         // Remove returning false means the source was absent, so the same handler adds it on one
         // click and removes it on the next.
         if (!_ghostExtras.Remove(source))
@@ -286,7 +286,7 @@ public partial class SessionView : UserControl
             ? "(vide)"
             : string.Join(" ", _mainline.Select(m => $"{m.Ply}:{m.San}[{AnalysisOf(m)?.Classification ?? "—"}]"))));
         log.AppendLine($"    verdicts={_analyzedByNode.Count} nœuds={_tree.ByNodeId.Count} "
-            + $"longueur-ligne={_mainline.Count} clé-cache={ShortKey(_cacheKey)}");
+            + $"longueur-ligne={_mainline.Count} clé-cache={ShortenKey(_cacheKey)}");
         var enVariante = _tree.ByNodeId.Values
             .Where(n => !n.IsMainLineNode && AnalysisOf(n) != null)
             .Select(n => n.San + "[" + AnalysisOf(n)!.Classification + "]")

@@ -104,7 +104,7 @@ public partial class SessionView : UserControl
         Grid.SetRow(boardRow, 3);
         centerColumn.Children.Add(boardRow);
         // The eval bar is added before the board, so it comes first in the row's child order.
-        boardRow.Children.Add(Named(new EvalBarControl2(), "EvalBar"));
+        boardRow.Children.Add(Named(new EvalBarControl(), "EvalBar"));
         boardRow.Children.Add(Named(new BoardControl(), "Board"));
 
         var bottomBar = Named(new PlayerInfoBar { Margin = new Thickness(12, 0, 12, 4) }, "BottomBar");

@@ -192,10 +192,10 @@ public partial class SessionView
     private static BoardAnnotations? AnnotationsFrom(string? cal, string? csl)
     {
         var arrows = new List<BoardArrow>();
-        foreach (string token in chr(cal))
+        foreach (string token in SplitList(cal))
             if (BoardAnnotations.ParseArrow(token) is { } arrow) arrows.Add(arrow);
         var circles = new List<BoardCircle>();
-        foreach (string token in chr(csl))
+        foreach (string token in SplitList(csl))
             if (BoardAnnotations.ParseCircle(token) is { } circle) circles.Add(circle);
         return arrows.Count == 0 && circles.Count == 0 ? null : new BoardAnnotations(arrows, circles);
     }

@@ -395,12 +395,7 @@ namespace Dallenex.Windows.Views
             try
             {
                 StudyTreeAnalysis analyse = await _client.StudyTreeAsync(
-                    _pgn,
-                    assistedSide: null,
-                    studyMaxPlies: null,
-                    token: null,
-                    includeFamilies: true,
-                    _cancel.Token).ConfigureAwait(false);
+                    _pgn, fromCache: true, cancel: _cancel.Token).ConfigureAwait(false);
                 // An empty verdict list is treated as a cold cache and nothing is installed.
                 if (analyse.LineVerdicts.Count == 0) return;
                 await Dispatcher.UIThread.InvokeAsync(() =>

@@ -31,13 +31,13 @@ public partial class SessionView : UserControl
         for (int i = 0; i < _mainline.Count; i++)
         {
             // Moves with no recorded time are skipped, so they never set the scale.
-            if (TimeEnSecondesDuNud(i) is { } t && t > max) max = t;
+            if (TimeSpentOnMove(i) is { } t && t > max) max = t;
         }
         var lignes = new List<Inspector.TimeProfileRow>();
         for (int i = 0; i < _mainline.Count; i++)
         {
             var n = _mainline[i];
-            double? t = TimeEnSecondesDuNud(i);
+            double? t = TimeSpentOnMove(i);
             // Ratio is time over the longest move, clamped to 0.02–1. With max 60 s, a 0.5 s move
             // gets 0.02 rather than 0.008, so it stays visible. An untimed move gets exactly 0 and
             // the label "—".
@@ -105,17 +105,13 @@ public partial class SessionView : UserControl
         popover.Saved += text =>
         {
             CloseCommentEditor();
-            _session.SetComment(move, text);
-            MoveList.RefreshMove(move);
-            PersistNow();
+            _ = SaveNote(NoteIdOf(move), text);
         };
         popover.Deleted += () =>
         {
             CloseCommentEditor();
             // Deleting stores null, not an empty string.
-            _session.SetComment(move, null);
-            MoveList.RefreshMove(move);
-            PersistNow();
+            _ = SaveNote(NoteIdOf(move), null);
         };
         // Cancel only closes: the comment and the saved file are left as they were.
         popover.Cancelled += CloseCommentEditor;
@@ -173,7 +169,7 @@ public partial class SessionView : UserControl
     /// <summary>
     /// Au menu « Analyse » pour cocher « Pendule » s'il y en a une.
     /// </summary>
-    public bool HasClocks => _mainline.Any(n => n.Enum != null);
+    public bool HasClocks => _mainline.Any(n => n.Clock != null);
 
     /// <summary>
     /// Actions appelées des boutons et du menu (flip, analyse, mistakes, inspector,

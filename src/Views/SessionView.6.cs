@@ -98,7 +98,7 @@ public partial class SessionView : UserControl
                 var fenLib = DisplayFen;
                 // The library and study paths bump the sequence too, so any online reply still
                 // pending for the previous source is discarded when it arrives.
-                _ = RafraichirExplorateurBibliothequeAsync(fenLib, ++_explorerSeq);
+                _ = QueryLibraryAsync(fenLib, ++_explorerSeq);
                 return;
             }
             if (source == SourceStudies)

@@ -198,7 +198,7 @@ public partial class SessionView
         var localInspected = visible.FindIndex(v => v.FullIndex == _ghostLineIndex);
 
         var baseFen = GhostBaseFen();
-        Ghost.SetInfo(GhostHeaderLabel(), visible.Select(v => new GhostLineItem(v.Line.Normalized, v.Line.Badge, null)).ToList(), localInspected, _ghostStepIndex);
+        Ghost.SetInfo(GhostHeaderLabel(), visible.Select(v => GhostLineItemOf(v, baseFen)).ToList(), localInspected, _ghostStepIndex);
         Ghost.IsVisible = true;
 
         if (baseFen is not null && visible.Any(v => v.Line.Normalized.Count > 0))

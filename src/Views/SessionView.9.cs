@@ -485,7 +485,7 @@ public partial class SessionView
             landing = target?.Parent;
             // Only deletions of 5 moves or more ask for confirmation. Smaller ones go through
             // directly.
-            if (probe.Moves >= 5 && !await ConfirmDeletion(op == "deleteVariation", probe.Moves))
+            if (probe.Moves >= 5 && !await ConfirmDeleteAsync(op == "deleteVariation", probe.Moves))
             {
                 return;
             }
@@ -540,7 +540,7 @@ public partial class SessionView
     /// </summary>
     private async Task RenameBranch(HalfMove node)
     {
-        var first = await PromptBranchName(node.Name ?? "");
+        var first = await PromptForNameAsync(node.Name ?? "");
         if (first == null)
         {
             return;

@@ -57,6 +57,9 @@ public sealed class LibraryGameRecord
   [JsonPropertyName("lastMatchedAt")] public DateTime? LastMatchedAt { get; set; }
   [JsonPropertyName("analysisCacheKey")] public string? AnalysisCacheKey { get; set; }
 
+  /// <summary>Numérotation du document, tirée de la FEN de départ du PGN.</summary>
+  [JsonIgnore] public DocumentOrigin SourceDocument => DocumentOrigin.FromPgn(Pgn);
+
   public LibraryGameRecord Normalize()
   {
     // An older record keeps its folder under "collectionID". It is moved to FolderId unless a

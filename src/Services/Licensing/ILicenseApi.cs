@@ -40,4 +40,7 @@ public enum LicenseStatus
     ClockTampered = 6,
     Unknown = 7,
     NoLicense = 8,
+    Offline = 9,
+    Revoked = 10,
+    WrongVariant = 11,
 }

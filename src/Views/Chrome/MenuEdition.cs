@@ -14,6 +14,7 @@ namespace Dallenex.Windows.Views.Chrome {
         // logique : la retrouvaille est pour un menu, dont la fenêtre a perdu sa sélection en
         // s'ouvrant, pas pour une succession de rafraîchissements qui n'ont rien d'une ouverture.
         private readonly TitleBarMenu _menu;
+        private readonly TopLevel _fenetre;
         /// <summary>
         /// Null when no text field holds the focus; the selection bounds are then reset to zero.
         /// </summary>

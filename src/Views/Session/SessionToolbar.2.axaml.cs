@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -569,7 +570,7 @@ public partial class SessionToolbar : UserControl
         // OneWay keeps the check mark driven only by the view model; the mode changes through
         // SetArrowModeCommand with the ArrowMode as parameter, not by writing back the check
         // state.
-        item.Bind(MenuItem.IsCheckedProperty, new ReflectionBinding(checkedPath) { Mode = BindingMode.OneWay });
+        item.Bind(MenuItem.IsCheckedProperty, new Binding(checkedPath) { Mode = BindingMode.OneWay });
         item.Bind(MenuItem.CommandProperty, Bound("SetArrowModeCommand"));
         item.CommandParameter = mode;
         return item;

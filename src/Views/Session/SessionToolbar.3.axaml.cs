@@ -4,4 +4,6 @@ namespace Dallenex.Windows.Views.Session;
 
 public partial class SessionToolbar : UserControl
 {
+    // The tree is built in code (SessionToolbar.2); localized texts need no service provider.
+    private void InitializeComponent() => BuildLayout(null!, this);
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Avalonia.Controls;
@@ -127,7 +128,9 @@ public partial class AboutView : UserControl
         // Hides a warning left over from an earlier failed click, so it only ever reflects the
         // last attempt.
         LicenseError.IsVisible = false;
-        SettingsView.OpenUrl(licensePath);
+        // OpenUrl ne laisse passer que http(s) : un fichier local s'ouvre par le shell.
+        try { Process.Start(new ProcessStartInfo(licensePath) { UseShellExecute = true }); }
+        catch (Exception) { SignalerLicenceAbsente(); }
     }
 
     /// <summary>

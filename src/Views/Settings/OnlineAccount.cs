@@ -20,7 +20,7 @@ public sealed class OnlineAccount : INotifyPropertyChanged
     public System.Guid Id { get; } = System.Guid.NewGuid();
 
     public string PlatformDisplayName =>
-        Platform == OnlinePlatform.CC ? "Chess.com" : "Lichess";
+        Platform == OnlinePlatform.Chesscom ? "Chess.com" : "Lichess";
 
     public string Username
     {

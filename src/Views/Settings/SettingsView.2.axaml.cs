@@ -36,6 +36,7 @@ namespace Dallenex.Windows.Views.Settings
             await OnlineSettingsStore.SaveTokenAsync("lichess", token);
             Settings.LichessToken = token;
             LichessTokenBox.Text = string.Empty;
+            RefreshTokenState();
             // The verification task is started before the token is registered. The "detecting"
             // label stays visible only while that task is awaited. Afterwards the code reads the
             // username from Settings.LastDetectedLichessUsername, not from the task's result.
@@ -48,7 +49,7 @@ namespace Dallenex.Windows.Views.Settings
             // Otherwise the token stays stored with no card.
             if (!string.IsNullOrWhiteSpace(Settings.LastDetectedLichessUsername))
             {
-                SettingsStore.Shared.Save();
+                Settings.Save();
                 AddAccountPlatformCard(OnlinePlatform.Lichess, Settings.LastDetectedLichessUsername!);
             }
         }
@@ -58,6 +59,7 @@ namespace Dallenex.Windows.Views.Settings
             await OnlineSettingsStore.SaveTokenAsync("lichess", null);
             Settings.LichessToken = null;
             Settings.LastDetectedLichessUsername = null;
+            RefreshTokenState();
         }
 
         private void RefreshTokenState()
@@ -112,6 +114,16 @@ namespace Dallenex.Windows.Views.Settings
                 SetPrimary(account);
             NewUsernameBox.Text = string.Empty;
             AddAccountButton.IsEnabled = false;
+        }
+
+        /// <summary>Adds the account found for a platform token, unless that username is already listed.</summary>
+        private void AddAccountPlatformCard(OnlinePlatform platform, string username)
+        {
+            if (Settings.Accounts.Any(a => a.Platform == platform
+                    && string.Equals(a.Username, username, StringComparison.OrdinalIgnoreCase))) return;
+            var account = new OnlineAccount(platform, username);
+            Settings.Accounts.Add(account);
+            if (Settings.Accounts.Count(a => a.Platform == platform) == 1) SetPrimary(account);
         }
 
         public async Task ValidateAccountVisible(OnlineAccount account, bool justAdded = false)
@@ -371,7 +383,7 @@ namespace Dallenex.Windows.Views.Settings
         private void OnSoundPackChanged(object? sender, SelectionChangedEventArgs e)
         {
             if (_loading) return;
-            Settings.SoundPack = SoundPackCombo.SelectedIndex == 1 ? SoundPack.Custom : SoundPack.Chesscom;
+            Settings.SoundPack = SoundPackCombo.SelectedIndex == 1 ? SoundPack.Wood : SoundPack.Synth;
             SoundService.Shared.ReloadSounds();
         }
 
@@ -412,6 +424,8 @@ namespace Dallenex.Windows.Views.Settings
             StopRecording();
             _recordingRow = row;
             row.IsRecording = true;
+            // The keycap button hides while recording, so focus moves to the view to keep receiving keys.
+            Focus();
         }
 
         private void OnCancelRecording(object? sender, RoutedEventArgs e) => StopRecording();
@@ -622,6 +636,29 @@ namespace Dallenex.Windows.Views.Settings
             }
             // Statuses not listed above fall back to "not activated".
             return ("Non activée", "TextMuted", "IconCircle");
+        }
+
+        /// <summary>Redraws the licence tab from the current snapshot.</summary>
+        private void RefreshLicenseTab()
+        {
+            var (label, key, icon) = LicenseBadge();
+            LicenseStatusText.Text = label;
+            LicenseStatusIcon.Icon = icon;
+            if (FindThemeBrush(key) is { } brush)
+            {
+                LicenseStatusText.Foreground = brush;
+                LicenseStatusIcon.Foreground = brush;
+            }
+            LicenseKeyText.Text = _license.MaskedLicenseKey ?? _license.MagicCodeLabel;
+            ShowLicenseRow(LicenseKeyRow, LicenseKeySeparator, _license.HasStoredCredential);
+            LicenseEmailText.Text = _license.LicenseEmail;
+            ShowLicenseRow(LicenseEmailRow, LicenseEmailSeparator, !string.IsNullOrEmpty(_license.LicenseEmail));
+            LicenseCheckedText.Text = RelativeDate(_license.LastValidation);
+            ShowLicenseRow(LicenseCheckedRow, LicenseCheckedSeparator, _license.LastValidation is not null);
+            bool valid = _license.Status == LicenseStatus.Valid;
+            LicenseActivateButtons.IsVisible = !valid;
+            LicenseManageButtons.IsVisible = _license.HasStoredCredential;
+            RevalidateButton.IsEnabled = !_license.IsChecking;
         }
 
         private async void OnRevalidateLicense(object? sender, RoutedEventArgs e)

@@ -93,8 +93,7 @@ public partial class SettingsView : UserControl
         Etat(LicenseSheetStatus, Loc.T("Reglages.VerificationEnCours"));
         try
         {
-            var result = await License.ActivateAsync(key);
-            if (result.Success)
+            if (await License.ActivateAsync(key))
             {
                 // The entered key is erased only on success. On failure it stays in the box so the
                 // user can correct it.
@@ -103,8 +102,7 @@ public partial class SettingsView : UserControl
             }
             else
             {
-                Etat(LicenseSheetStatus,
-                    result.Message ?? Loc.T("Reglages.ActivationImpossible"), "erreur");
+                Etat(LicenseSheetStatus, Loc.T("Reglages.ActivationImpossible"), "erreur");
             }
         }
         catch (Exception ex)
@@ -138,7 +136,7 @@ public partial class SettingsView : UserControl
     }
 
     /// <summary>
-    /// Active via <see cref="License.ActivateWithConfirmationCodeAsync"/>.
+    /// Active via <see cref="License.ActivateMagicCodeAsync"/>.
     /// </summary>
     private async void OnActivateMagicCode(object? sender, RoutedEventArgs e)
     {
@@ -151,16 +149,14 @@ public partial class SettingsView : UserControl
         Etat(MagicCodeStatus, Loc.T("Reglages.ActivationEnCours"));
         try
         {
-            var result = await License.ActivateWithConfirmationCodeAsync(code);
-            if (result.Success)
+            if (await License.ActivateMagicCodeAsync(code) is not null)
             {
                 MagicCodeOverlay.IsVisible = false;
                 MagicCodeBox.Text = string.Empty;
             }
             else
             {
-                Etat(MagicCodeStatus,
-                    result.Message ?? Loc.T("Reglages.ActivationImpossible"), "erreur");
+                Etat(MagicCodeStatus, Loc.T("Reglages.ActivationImpossible"), "erreur");
             }
         }
         catch (Exception ex)
@@ -198,6 +194,14 @@ public partial class SettingsView : UserControl
         {
             AlertInput.Focus();
         }
+    }
+
+    /// <summary>Alerte d'information : se termine à la fermeture, quel que soit le bouton.</summary>
+    private Task ShowInfoAlertAsync(string title, string message)
+    {
+        var fermee = new TaskCompletionSource();
+        ShowAlert(title, message, "OK", () => fermee.TrySetResult(), () => fermee.TrySetResult());
+        return fermee.Task;
     }
 
     private void OnAlertConfirm(object? sender, RoutedEventArgs e)
@@ -348,9 +352,9 @@ public partial class SettingsView : UserControl
             // Le selecteur de dossier Avalonia n'expose pas de nom a la creation :
             // on range dans un sous-dossier horodate via CreateSubdirectoryAsync.
             // (Le cache d'analyse n'est pas exporte.)
-            var sousDossier = await picks[0].CreateSubdirectoryAsync(
+            var sousDossier = await picks[0].CreateFolderAsync(
                 $"Régence-{DateTime.Now:yyyy-MM-dd-HHmm}");
-            if (sousDossier.TryGetLocalPath() is not { } target)
+            if (sousDossier?.TryGetLocalPath() is not { } target)
             {
                 return;
             }

@@ -39,7 +39,7 @@ public partial class SettingsView : UserControl
         Grid.SetColumn(enabledSwitch, 0);
         enabledSwitch.Classes.Add("compact");
         // TwoWay binding writes the switch state back to IsEnabled.
-        enabledSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("IsEnabled") { Mode = BindingMode.TwoWay });
+        enabledSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("IsActive") { Mode = BindingMode.TwoWay });
         grid.Children.Add(enabledSwitch);
 
         var globeIcon = new IconView
@@ -62,7 +62,7 @@ public partial class SettingsView : UserControl
         info.Children.Add(header);
 
         var nameText = new TextBlock { FontWeight = FontWeight.SemiBold };
-        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Username"));
         BindResource(nameText, TextBlock.FontSizeProperty, "FontSizeBody");
         BindResource(nameText, TextBlock.FontFamilyProperty, "FontMono");
         BindResource(nameText, TextBlock.ForegroundProperty, "TextPrimary");
@@ -82,7 +82,7 @@ public partial class SettingsView : UserControl
         info.Children.Add(details);
 
         var subtitleText = new TextBlock();
-        subtitleText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitleText.Bind(TextBlock.TextProperty, new Binding("PlatformDisplayName"));
         BindResource(subtitleText, TextBlock.FontSizeProperty, "FontSizeCaption");
         BindResource(subtitleText, TextBlock.ForegroundProperty, "TextMuted");
         details.Children.Add(subtitleText);
@@ -91,7 +91,7 @@ public partial class SettingsView : UserControl
         BindResource(separatorText, TextBlock.FontSizeProperty, "FontSizeMicro");
         // Bound to the same IsTracked flag as the marker below, so the dot is never shown without
         // the "tracked" text.
-        separatorText.Bind(Visual.IsVisibleProperty, new Binding("IsTracked"));
+        separatorText.Bind(Visual.IsVisibleProperty, new Binding("IsFollowed"));
         BindResource(separatorText, TextBlock.ForegroundProperty, "TextSubtle");
         details.Children.Add(separatorText);
 
@@ -99,7 +99,7 @@ public partial class SettingsView : UserControl
         SetLocalized(trackedText, TextBlock.TextProperty, "Reglages.Suivi");
         BindResource(trackedText, TextBlock.FontSizeProperty, "FontSizeCaption");
         // Shares IsTracked with the separator above. Both appear and hide together.
-        trackedText.Bind(Visual.IsVisibleProperty, new Binding("IsTracked"));
+        trackedText.Bind(Visual.IsVisibleProperty, new Binding("IsFollowed"));
         BindResource(trackedText, TextBlock.ForegroundProperty, "TextMuted");
         details.Children.Add(trackedText);
 
@@ -108,7 +108,7 @@ public partial class SettingsView : UserControl
         includeStats.Classes.Add("small");
         SetLocalized(includeStats, ContentControl.ContentProperty, "Reglages.InclureMesStats");
         // TwoWay binding writes the checkbox state back to IncludeInStats.
-        includeStats.Bind(ToggleButton.IsCheckedProperty, new Binding("IncludeInStats") { Mode = BindingMode.TwoWay });
+        includeStats.Bind(ToggleButton.IsCheckedProperty, new Binding("IsMine") { Mode = BindingMode.TwoWay });
         grid.Children.Add(includeStats);
 
         var primaryButton = new Button
@@ -118,11 +118,11 @@ public partial class SettingsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(primaryButton, 4);
-        primaryButton.Bind(ContentControl.ContentProperty, new Binding("PrimaryButtonText"));
+        primaryButton.Bind(ContentControl.ContentProperty, new Binding("PrimaryButtonLabel"));
         BindResource(primaryButton, TemplatedControl.FontSizeProperty, "FontSizeCaption");
         // The button is disabled whenever CanSetPrimary is false, so the Click handler never fires
         // then.
-        primaryButton.Bind(InputElement.IsEnabledProperty, new Binding("CanSetPrimary"));
+        primaryButton.Bind(InputElement.IsEnabledProperty, new Binding("IsNotPrimary"));
         // An empty Binding sets Tag to the row's DataContext itself. OnSetPrimaryAccount acts only
         // when that value is a string.
         primaryButton.Bind(Control.TagProperty, new Binding());

@@ -77,7 +77,7 @@ public partial class SettingsView : UserControl
         var image = new Image { Stretch = Stretch.Uniform };
         // Left out of the accessibility tree; the tile's label already carries the theme's name.
         AutomationProperties.SetAccessibilityView(image, AccessibilityView.Raw);
-        image.Bind(Image.SourceProperty, new Binding("PreviewImage"));
+        image.Bind(Image.SourceProperty, new Binding("Texture"));
         RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.HighQuality);
         imageBorder.Child = image;
 
@@ -127,7 +127,7 @@ public partial class SettingsView : UserControl
 
         var label = new TextBlock();
         label.Classes.Add("tileLabel");
-        label.Bind(TextBlock.TextProperty, new Binding("Name"));
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
         // This label and the next swap on IsNotSelected and IsSelected. If those two are not
         // opposite, both names or neither will show.
         label.Bind(Visual.IsVisibleProperty, new Binding("IsNotSelected"));
@@ -136,12 +136,20 @@ public partial class SettingsView : UserControl
 
         var selectedLabel = new TextBlock();
         selectedLabel.Classes.Add("tileLabel");
-        selectedLabel.Bind(TextBlock.TextProperty, new Binding("Name"));
+        selectedLabel.Bind(TextBlock.TextProperty, new Binding("Label"));
         selectedLabel.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
         selectedLabel.Bind(TextBlock.ForegroundProperty, selectedLabel.GetResourceObservable("Accent"));
         content.Children.Add(selectedLabel);
 
         return button;
+    }
+
+    /// <summary>Une case de la vignette, peinte du pinceau Fill de sa SquareCell.</summary>
+    private static Control BuildSquareCell()
+    {
+        var cell = new Border();
+        cell.Bind(Border.BackgroundProperty, new Binding("Fill"));
+        return cell;
     }
 
     private static Panel BuildBoardPreviewPanel()

@@ -54,7 +54,7 @@ public partial class SettingsView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(modifiedDot, 0);
-            modifiedDot.Bind(Visual.IsVisibleProperty, new Binding("IsModified"));
+            modifiedDot.Bind(Visual.IsVisibleProperty, new Binding("IsCustom"));
             // Theme brushes are bound as resource observables rather than read once, so a theme
             // change repaints the row.
             modifiedDot.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, modifiedDot.GetResourceObservable("Accent"));
@@ -65,7 +65,7 @@ public partial class SettingsView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(label, 1);
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
             label.Bind(TextBlock.FontSizeProperty, label.GetResourceObservable("FontSizeBody"));
             label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("TextPrimary"));
             grid.Children.Add(label);
@@ -90,7 +90,7 @@ public partial class SettingsView : UserControl
                 ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_14(serviceProvider)),
                 ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_15(serviceProvider))
             };
-            keys.Bind(ItemsControl.ItemsSourceProperty, new Binding("Keys"));
+            keys.Bind(ItemsControl.ItemsSourceProperty, new Binding("Caps"));
             keysButton.Content = keys;
 
             var recordingBorder = new Border
@@ -157,6 +157,33 @@ public partial class SettingsView : UserControl
             root.Children.Add(divider);
 
             return root;
+        }
+
+        /// <summary>One key cap of a shortcut: the item is the cap's text.</summary>
+        public static object Build_15(IServiceProvider serviceProvider)
+        {
+            var cap = new Border { CornerRadius = new CornerRadius(4), Padding = new Thickness(6, 1, 6, 1) };
+            cap.Bind(Border.BackgroundProperty, cap.GetResourceObservable("BackgroundElevated"));
+            var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+            text.Bind(TextBlock.TextProperty, new Binding("."));
+            text.Bind(TextBlock.FontFamilyProperty, text.GetResourceObservable("FontMono"));
+            text.Bind(TextBlock.FontSizeProperty, text.GetResourceObservable("FontSizeCaption"));
+            text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("TextSecondary"));
+            cap.Child = text;
+            return cap;
+        }
+
+        private sealed record Context(SettingsView RootObject);
+
+        private static Context CreateContext(IServiceProvider provider) =>
+            new((SettingsView)((IRootObjectProvider)provider.GetService(typeof(IRootObjectProvider))!).RootObject);
+
+        /// <summary>Gives the row builders the view as their root object.</summary>
+        public sealed class RootProvider(SettingsView view) : IServiceProvider, IRootObjectProvider
+        {
+            public object RootObject => view;
+            public object IntermediateRootObject => view;
+            public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
         }
 
         public static object Build_14(IServiceProvider serviceProvider)

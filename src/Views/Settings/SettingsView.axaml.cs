@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Dallenex.Windows.Services.Licensing;
@@ -53,6 +54,14 @@ public partial class SettingsView : UserControl
             PaneShortcuts, PaneStorage, PaneLicense,
         };
 
+        // Row templates are built in code (see the builder pieces).
+        var root = new XamlClosure_29.RootProvider(this);
+        ShortcutsList.ItemTemplate = new FuncDataTemplate<ShortcutRow>((_, _) => (Control)XamlClosure_29.Build_13(root));
+        AccountsList.ItemTemplate = new FuncDataTemplate<OnlineAccount>((_, _) => BuildAccountRow());
+        BoardThemesGallery.ItemsPanel = new FuncTemplate<Panel?>(BuildBoardThemesPanel);
+        BoardThemesGallery.ItemTemplate = new FuncDataTemplate<BoardThemeInfo>((_, _) => BuildBoardThemeTile());
+        PieceStylesGallery.ItemsPanel = HorizontalWrapPanelTemplate;
+        PieceStylesGallery.ItemTemplate = new FuncDataTemplate<PieceStyleInfo>((_, _) => (Control)XamlClosure_29.Build_12(root));
         // Items sources are bound before LoadFromSettings, so the theme and style selection flags
         // it sets land on the items already shown.
         ShortcutsList.ItemsSource = Settings.Shortcuts;
@@ -127,7 +136,7 @@ public partial class SettingsView : UserControl
         SoundsEnabledToggle.IsChecked = Settings.SoundsEnabled;
         VolumeSlider.Value = Settings.SoundsVolume;
         // Index 1 is the Piece pack. Every other pack shows as index 0.
-        SoundPackCombo.SelectedIndex = Settings.SoundPack == SoundPack.Piece ? 1 : 0;
+        SoundPackCombo.SelectedIndex = Settings.SoundPack == SoundPack.Wood ? 1 : 0;
         RefreshSoundButtons();
 
         // Shortcuts.
@@ -225,7 +234,7 @@ public partial class SettingsView : UserControl
         if (exists != false) return;
         await ShowInfoAlertAsync(
             "Account Not Found",
-            $"There is no {platform.DisplayName()} account named \"{username}\".");
+            $"There is no {(platform == OnlinePlatform.Chesscom ? "Chess.com" : "Lichess")} account named \"{username}\".");
     }
 
     private void OnRemoveAccount(object? sender, RoutedEventArgs e)
@@ -245,6 +254,19 @@ public partial class SettingsView : UserControl
         // Stats are fetched only on the first expand. Collapsing and expanding again after a load
         // reuses them.
         if (stats.IsExpanded && !stats.HasLoaded) _ = LoadAccountStatsAsync(stats);
+    }
+
+    private static async Task LoadAccountStatsAsync(AccountStats stats)
+    {
+        // A failed fetch leaves HasLoaded false, so the next expand tries again.
+        try
+        {
+            var profile = await new CoreClient().ValidateAccountAsync(
+                stats.Account.Platform == OnlinePlatform.Chesscom ? "chesscom" : "lichess", stats.Account.Username);
+            stats.GamesCount = profile.GamesCount;
+            stats.HasLoaded = true;
+        }
+        catch { }
     }
 
     #endregion

@@ -37,7 +37,7 @@ namespace Dallenex.Windows.Views.Settings
                 tile.Classes.Add("tile");
                 // The click handler can tell which style was picked by reading the tile's Tag,
                 // which carries the item's Key.
-                tile.Bind(Control.TagProperty, new Binding("Key"));
+                tile.Bind(Control.TagProperty, new Binding("Id"));
                 // handledEventsToo is false, so a click that a child marks as handled never
                 // reaches the selection handler.
                 tile.AddHandler(Button.ClickEvent, context.RootObject.OnPieceStyleClick, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
@@ -58,7 +58,7 @@ namespace Dallenex.Windows.Views.Settings
                 // Panel children stack in insertion order, so the backdrop goes first to sit under
                 // the images, frames and badge.
                 preview.Children.Add(backdrop);
-                backdrop.Bind(Border.BackgroundProperty, new Binding("BackgroundBrush"));
+                backdrop.Bind(Border.BackgroundProperty, new Binding("SquareBrush"));
 
                 // Two 44-high images plus the 6 margin on each side give 56, which fills the
                 // preview height exactly.
@@ -77,14 +77,14 @@ namespace Dallenex.Windows.Views.Settings
                 // Raw view keeps the decorative previews out of the accessibility tree, leaving
                 // the name text as what assistive tools find.
                 AutomationProperties.SetAccessibilityView(firstImage, AccessibilityView.Raw);
-                firstImage.Bind(Image.SourceProperty, new Binding("WhitePreview"));
+                firstImage.Bind(Image.SourceProperty, new Binding("KingImage"));
                 firstImage.Stretch = Stretch.Uniform;
                 firstImage.Height = 44;
 
                 var secondImage = new Image();
                 images.Children.Add(secondImage);
                 AutomationProperties.SetAccessibilityView(secondImage, AccessibilityView.Raw);
-                secondImage.Bind(Image.SourceProperty, new Binding("BlackPreview"));
+                secondImage.Bind(Image.SourceProperty, new Binding("KnightImage"));
                 secondImage.Stretch = Stretch.Uniform;
                 secondImage.Height = 44;
 
@@ -145,8 +145,8 @@ namespace Dallenex.Windows.Views.Settings
                 content.Children.Add(label);
                 label.Classes.Add("tileLabel");
                 label.Bind(TextBlock.FontSizeProperty, label.GetResourceObservable("FontSizeCaption"));
-                label.Bind(TextBlock.TextProperty, new Binding("Name"));
-                label.Bind(Visual.IsVisibleProperty, new Binding("IsUnselected"));
+                label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+                label.Bind(Visual.IsVisibleProperty, new Binding("IsNotSelected"));
                 label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("TextMuted"));
 
                 // piece name while selected
@@ -154,7 +154,7 @@ namespace Dallenex.Windows.Views.Settings
                 content.Children.Add(selectedLabel);
                 selectedLabel.Classes.Add("tileLabel");
                 selectedLabel.Bind(TextBlock.FontSizeProperty, selectedLabel.GetResourceObservable("FontSizeCaption"));
-                selectedLabel.Bind(TextBlock.TextProperty, new Binding("Name"));
+                selectedLabel.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
                 selectedLabel.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
                 selectedLabel.Bind(TextBlock.ForegroundProperty, selectedLabel.GetResourceObservable("Accent"));
 

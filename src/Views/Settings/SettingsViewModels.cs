@@ -80,6 +80,9 @@ public enum ShortcutAction
     PromoteVariation,
     Undo,
     Redo,
+    GhostMove1,
+    GhostMove2,
+    GhostMove3,
 }
 
 /// <summary>Sound theme pack.</summary>
@@ -90,4 +93,21 @@ public enum SoundPack
     /// </summary>
     Synth,
     Wood,
+}
+
+/// <summary>Text scale steps, as the values stored in Settings.TextScale.</summary>
+public static class TextScaleMode
+{
+    public const double Normal = Services.CransDeTexte.Normal;
+    public const double Large = Services.CransDeTexte.Grand;
+    public const double ExtraLarge = Services.CransDeTexte.TresGrand;
+}
+
+/// <summary>Expandable stats of an online account, fetched on first expand.</summary>
+public sealed partial class AccountStats(OnlineAccount account) : ObservableObject
+{
+    public OnlineAccount Account { get; } = account;
+    [ObservableProperty] private bool _isExpanded;
+    [ObservableProperty] private bool _hasLoaded;
+    [ObservableProperty] private int? _gamesCount;
 }

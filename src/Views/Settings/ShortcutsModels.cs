@@ -35,6 +35,8 @@ public static class ShortcutsCatalog
         ShortcutAction.PromoteVariation         => Dallenex.Windows.Localization.Loc.T("Reglages.PromouvoirVariante"),
         ShortcutAction.Undo                      => Dallenex.Windows.Localization.Loc.T("Chrome.Annuler"),
         ShortcutAction.Redo                      => Dallenex.Windows.Localization.Loc.T("Reglages.Retablir"),
+        ShortcutAction.GhostMove1 or ShortcutAction.GhostMove2 or ShortcutAction.GhostMove3
+                                                => $"Jouer la ligne {action - ShortcutAction.GhostMove1 + 1} du moteur",
         _                                       => action.ToString(),
     };
 
@@ -85,6 +87,9 @@ public static class ShortcutsCatalog
             (ShortcutAction.PromoteVariation,     new ShortcutBinding("up",     ShortcutBinding.CommandBit | ShortcutBinding.ShiftBit)),
             (ShortcutAction.Undo,                 new ShortcutBinding("z",      ShortcutBinding.CommandBit)),
             (ShortcutAction.Redo,                 new ShortcutBinding("y",      ShortcutBinding.CommandBit)),
+            (ShortcutAction.GhostMove1,           new ShortcutBinding("1",      0)),
+            (ShortcutAction.GhostMove2,           new ShortcutBinding("2",      0)),
+            (ShortcutAction.GhostMove3,           new ShortcutBinding("3",      0)),
         };
 }
 

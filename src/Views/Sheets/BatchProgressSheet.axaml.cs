@@ -84,7 +84,7 @@ public partial class BatchProgressSheet : UserControl
         => total <= 0 ? 0 : Math.Min(1d, done / (double)total + (isRunning ? currentProgress / total : 0d));
 
     private IBrush? Find(string key)
-        => TryFindResource(key, out var r) ? r as IBrush : null;
+        => this.TryFindResource(key, out var r) ? r as IBrush : null;
 
     // ── Arrêt : jamais immédiat ──
     private void OnAskCancel(object? sender, RoutedEventArgs e) => CancelAlert.IsVisible = true;

@@ -45,6 +45,8 @@ public partial class Welcome2View : UserControl
 
     internal void RequestDemo() => DemoRequested?.Invoke(this, EventArgs.Empty);
 
+    private void OnDemo(object? sender, RoutedEventArgs e) => RequestDemo();
+
     private void OnBrowseGames(object? sender, RoutedEventArgs e)
         => BrowseGamesRequested?.Invoke(this, EventArgs.Empty);
 
