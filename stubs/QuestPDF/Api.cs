@@ -206,6 +206,14 @@ namespace QuestPDF.Fluent
     }
 
     /// <summary>The image always fits the area, keeping its aspect ratio (the only mode used).</summary>
+    public sealed class LayersDescriptor
+    {
+        private readonly LayersElement _layers;
+        internal LayersDescriptor(LayersElement layers) => _layers = layers;
+        public IContainer Layer() => _layers.Add(false);
+        public IContainer PrimaryLayer() => _layers.Add(true);
+    }
+
     public sealed class ImageDescriptor
     {
         internal ImageDescriptor() { }
@@ -306,6 +314,11 @@ namespace QuestPDF.Fluent
             Set(c, new ImageElement(Infrastructure.Image.FromBinaryData(data).Sk));
             return new ImageDescriptor();
         }
+
+        public static void Image(this IContainer c, Image image) => Set(c, new ImageElement(image.Sk));
+
+        public static void Layers(this IContainer c, Action<LayersDescriptor> compose) =>
+            compose(new LayersDescriptor(Set(c, new LayersElement())));
 
         public static void Svg(this IContainer c, Func<Size, string> svg) => Set(c, new SvgElement(svg));
         public static IContainer Section(this IContainer c, string name) => Set(c, new SectionBox(name));

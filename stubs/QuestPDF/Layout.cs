@@ -211,6 +211,26 @@ internal sealed class ImageElement(SKImage image) : IElement
     }
 }
 
+/// <summary>Layers drawn in order over the same area; the primary layer alone sets the size.</summary>
+internal sealed class LayersElement : IElement
+{
+    private readonly List<(Slot Slot, bool Primary)> _layers = new();
+
+    public Slot Add(bool primary)
+    {
+        var slot = new Slot();
+        _layers.Add((slot, primary));
+        return slot;
+    }
+
+    public Plan Measure(Size s) => _layers.FirstOrDefault(l => l.Primary).Slot?.Measure(s) ?? Plan.Empty;
+
+    public void Draw(Size s)
+    {
+        foreach (var (slot, _) in _layers) G.At(slot, 0, 0, s);
+    }
+}
+
 /// <summary>SVG built for the size it is given, scaled to fit it and centred.</summary>
 internal sealed class SvgElement(Func<Size, string> svg) : IElement
 {

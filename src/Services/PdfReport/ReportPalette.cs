@@ -49,6 +49,23 @@ internal static class ReportPalette
     public const string White = "#FFFFFFFF";
     public const string Black = "#FF000000";
 
+    /// <summary>Page and panel tones, and the text tones the document draws with.</summary>
+    public const string Surface = White;
+    public const string Surface2 = AccuracyBandBackground;
+    public const string Text = Ink;
+    public const string TextMuted = Muted;
+    public const string TextFaint = Tertiary;
+    public const string Accent = Gold;
+    public const string AccentLine = Rule;
+
+    /// <summary>The players' colour tokens: a grey ring keeps the white one visible on the page.</summary>
+    public static class Piece
+    {
+        public const string White = ReportPalette.White;
+        public const string Black = ReportPalette.Black;
+        public const string Outline = PlayerTokenRing;
+    }
+
     public const string Primary = "#D9000000";
     public const string Secondary = "#80000000";
     public const string Tertiary = "#42000000";
