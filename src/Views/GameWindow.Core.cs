@@ -23,7 +23,7 @@ public partial class GameWindow
         Resized += SurRedimensionnement;
         Closed += SurFermeture;
         Chrome.Menu.CommandInvoked += SurCommandeDeMenu;
-        this.GetObservable(WindowStateProperty).Subscribe(AjusterMargeRacine);
+        PropertyChanged += (_, e) => { if (e.Property == WindowStateProperty) AjusterMargeRacine(WindowState); };
         ToastCenter.Published += OnToast;
         Status.BatchTapped += () => MainWindow.Instance?.RouteMenuFromGameWindow(new MenuCommandEventArgs(MenuCommand.AnalysisQueue));
         MainWindow.RefreshMenuState(Chrome.Menu, true);
@@ -39,6 +39,9 @@ public partial class GameWindow
             ? (Connu(white) ? white : "?") + " – " + (Connu(black) ? black : "?")
             : title ?? _fallbackTitle;
     }
+
+    /// <summary>Un réglage de retour visuel a changé : l'échiquier se redessine.</summary>
+    public void RefreshFeedback() => _session?.RefreshFeedback();
 
     /// <summary>La capsule de la file d'analyse suit la file, une seule fois par fenêtre.</summary>
     public void AttachBatchCapsule()

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Dallenex.Windows.Services;
@@ -61,7 +62,7 @@ public partial class GameWindow
             using var bitmap = PositionImageRenderer.Rendre(session.CurrentFen, session.BoardFlipped);
             // File.Create overwrites a file that already exists at the chosen path.
             using var stream = File.Create(file.Path.LocalPath);
-            bitmap.Save(stream, new PngBitmapEncoderOptions());
+            bitmap.Save(stream);
             ToastCenter.Success(Loc.T("Fenetre.ImageEnregistree") + file.Name);
         }
         catch (Exception ex)

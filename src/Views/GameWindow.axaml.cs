@@ -584,14 +584,7 @@ public partial class GameWindow : Window
             case MenuCommand.ShowWelcome:
                 MainWindow.Instance?.ShowHub();
                 break;
-            // All seven commands in this group run the exercise capture from the displayed FEN;
-            // the others do nothing unless a FEN is displayed.
-            case MenuCommand.NewGame:
-            case MenuCommand.OpenPgnFile:
-            case MenuCommand.OpenFromUrl:
-            case MenuCommand.OpenRecentFile:
-            case MenuCommand.ClearRecents:
-            case MenuCommand.BrowseGames:
+            // The exercise capture runs from the displayed FEN, and only when one is displayed.
             case MenuCommand.CreateExerciseFromPosition:
                 if (CurrentDisplayFen is { Length: > 0 } fen)
                 {
@@ -600,6 +593,29 @@ public partial class GameWindow : Window
                 break;
             // After the main window handles the command, the menu state is re-read so both
             // windows' menus agree.
+            case MenuCommand.NewGame:
+            case MenuCommand.OpenPgnFile:
+            case MenuCommand.OpenFromUrl:
+            case MenuCommand.OpenRecentFile:
+            case MenuCommand.ClearRecents:
+            case MenuCommand.BrowseGames:
+            case MenuCommand.NewStudy:
+            case MenuCommand.ImportLichessStudy:
+            case MenuCommand.ImportStudiesFromPgn:
+            case MenuCommand.InstallPack:
+            case MenuCommand.CreatePack:
+            case MenuCommand.AnalysisQueue:
+            case MenuCommand.GuidedTour:
+            case MenuCommand.CheckForUpdates:
+            case MenuCommand.BoardThemeBrown:
+            case MenuCommand.BoardThemeBlue:
+            case MenuCommand.BoardThemeGreen:
+            case MenuCommand.BoardThemeGray:
+            case MenuCommand.BoardThemePurple:
+            case MenuCommand.BoardThemeWalnut:
+            case MenuCommand.BoardThemeOak:
+            case MenuCommand.BoardThemeMarble:
+            case MenuCommand.BoardThemeSlate:
             case MenuCommand.BrowseInsights:
             case MenuCommand.BrowseExercises:
             case MenuCommand.ImportPgnToLibrary:

@@ -218,7 +218,7 @@ public static class PieceSets
         {
             // A null property name means every property may have changed, so it is treated like a
             // piece style change.
-            if (e.PropertyName is null or nameof(Settings.Settings.PieceStyle))
+            if (e.PropertyName is null or nameof(Services.Settings.PieceStyle))
                 Use(Services.AppSettings.Current.PieceStyle);
         };
     }

@@ -38,7 +38,7 @@ public partial class SessionView : UserControl
         // === SIM-DEBUG : ce que montre le panneau ===
         LogEvalTrace($"=== partie analysée : {_analyzedByNode.Count} coups classifiés ===");
         LogEvalTrace("  " + string.Join(" ",
-            AnalyzedMainLine().Select(e => $"{e.node.Ply}:{e.move.San}={e.move.Classification}")));
+            AnalyzedMainLine().Select(e => $"{e.Node.Ply}:{e.Analysis.San}={e.Analysis.Classification}")));
         LogEvalTrace($"— on se place au ply {ply}");
         // === fin SIM-DEBUG ===
 
@@ -102,7 +102,7 @@ public partial class SessionView : UserControl
             LogEvalTrace($"  — état après {delai} ms —");
             LogEvalTrace("    position affichée   : " + DisplayFen);
             LogEvalTrace("    lignes du panneau   : " + string.Join(" | ",
-                _pv.Select(kv => $"{kv.Key}:{kv.Value.score} {string.Join(" ", kv.Value.moves.Take(3))}")));
+                _pv.Select(kv => $"{kv.Key}:{kv.Value.eval} {string.Join(" ", kv.Value.line.Take(3))}")));
             LogEvalTrace("    position des lignes : " +
                 (_lastLineFen.TryGetValue(1, out var f1) ? f1 : "(aucune ligne reçue)"));
             // === fin SIM-DEBUG ===
@@ -124,7 +124,7 @@ public partial class SessionView : UserControl
         LogEvalTrace("    position des lignes : " +
             (_lastLineFen.TryGetValue(1, out var f) ? f : "(aucune ligne reçue)"));
         LogEvalTrace("    lignes du panneau   : " + string.Join(" | ",
-            _pv.Select(kv => $"{kv.Key}:{kv.Value.score} {string.Join(" ", kv.Value.moves.Take(3))}")));
+            _pv.Select(kv => $"{kv.Key}:{kv.Value.eval} {string.Join(" ", kv.Value.line.Take(3))}")));
         LogEvalTrace("=== fin ===");
         // Write errors are swallowed, so a bad path leaves no file and no message.
         try { await File.WriteAllTextAsync(path, _evalTrace.ToString()).ConfigureAwait(true); }
@@ -170,7 +170,7 @@ public partial class SessionView : UserControl
         foreach (var n in _tree.ByNodeId.Values.OrderBy(n => n.NodeId))
             T($"  id={n.NodeId} parent={n.Parent?.NodeId.ToString() ?? "racine"} " +
               $"ply={n.Ply} {n.San} principale={n.IsMainLineNode}");
-        var rows = new MoveListRowModel(_tree.Head);
+        var rows = new MoveListRowModel(_tree.Head, VariationDisplayMode.All);
         T($"rangées={rows.Rows.Count} carrefours={rows.Rows.Count(r => r is CrossroadsRow)}");
         foreach (var row in rows.Rows.OfType<CrossroadsRow>())
             foreach (var opt in row.Options)

@@ -45,7 +45,7 @@ public partial class SessionView : UserControl
 
         }
 
-        TextBox box = new TextBox { Text = initial, PlaceholderText = Loc.T("SessionView.Explorer.PlaceholderName"), MinWidth = 280 };
+        TextBox box = new TextBox { Text = initial, Watermark = Loc.T("SessionView.Explorer.PlaceholderName"), MinWidth = 280 };
 
 
 
@@ -208,9 +208,9 @@ public partial class SessionView : UserControl
 
                 totalGames,
 
-                matchCount: 0,
+                movesFound: 0,
 
-                indexing: LibraryService.Store.IsRebuildingIndex));
+                indexBuilding: LibraryService.Store.IsRebuildingIndex));
 
             return;
 

@@ -92,7 +92,7 @@ public partial class SessionView : UserControl
             {
                 flyout.Items.Add(new Separator());
                 var study = new MenuItem { Header = Loc.T("Session.Etudes") };
-                foreach (var item in GhostStudyTreeItems(parentId: null, cumul: false))
+                foreach (var item in GhostStudyTreeItems(parentId: null, asCumul: false))
                     study.Items.Add(item);
                 flyout.Items.Add(study);
             }
@@ -174,7 +174,7 @@ public partial class SessionView : UserControl
 
             flyout.Items.Add(new Separator());
             var cumul = new MenuItem { Header = Loc.T("Session.CumulerFusionnerLignes") };
-            foreach (var item in GhostStudyTreeItems(parentId: null, cumul: true))
+            foreach (var item in GhostStudyTreeItems(parentId: null, asCumul: true))
                 cumul.Items.Add(item);
             foreach (var folder in folders)
                 cumul.Items.Add(GhostCumulItem($"Collection · {folder.Name}", CollectionSel(folder)));

@@ -138,8 +138,7 @@ namespace Dallenex.Windows.Views
             _client.Failed += OnFailed;
             try
             {
-                await _client.AnalyzeAsync(_pgn, AnalysisProfile.BatchDepth,
-                    streamSearchInfo: false, _cancel.Token);
+                await _client.AnalyzeAsync(_pgn, AnalysisProfile.BatchDepth, cancel: _cancel.Token);
                 // The quota is only counted when the client reports a complete pass; a cancelled,
                 // failed or partial run never consumes a trial slot.
                 quotaCompte = _client.LastAnalysisComplete;

@@ -17,6 +17,8 @@ using Dallenex.Windows.Views.MoveList;
 
 namespace Dallenex.Windows.Views
 {
+    using ArrowZone = Dallenex.Windows.Services.ArrowZone;
+
     public partial class SessionView : UserControl
     {
         private void SyncDesignationWithGhostLine()

@@ -44,7 +44,7 @@ public partial class SessionView : UserControl
             switch (cible.Kind)
             {
                 case ExplorerCibleKind.PartieEnLigne:
-                    _ = OuvrirPartieCiteeAsync(cible.BaseLichess, cible.IdEnLigne);
+                    _ = OpenOnlineGameAsync(cible.BaseLichess, cible.IdEnLigne);
                     break;
                 case ExplorerCibleKind.Etude:
                     OuvrirEtudeDepuisExplorateur(cible.Id);

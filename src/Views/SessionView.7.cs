@@ -437,7 +437,7 @@ public partial class SessionView : UserControl
             {
                 case GhostKind.Engine:
                     // Engine lines take one section per entry in _pv, in its order.
-                    list.AddRange(_pv.Values.Select(p => new GhostTabLine(p.sans, "Moteur", null)));
+                    list.AddRange(_pv.Values.Select(EngineTabLine));
                     break;
                 case GhostKind.Book:
                     Serve(l => l.Kind == "book", false, null);
@@ -471,7 +471,7 @@ public partial class SessionView : UserControl
         // Engine outside of others: section still shown without engine, showing PVs
         // we have (collection may not have continuation, engine didn't give empty card).
         if (sel.All(s => s.Kind != GhostKind.Engine))
-            list.AddRange(_pv.Values.Select(p => new GhostTabLine(p.sans, "Moteur", null)));
+            list.AddRange(_pv.Values.Select(EngineTabLine));
         _tabLinesKey = key;
         _tabLinesCache = list;
         return list;

@@ -201,9 +201,9 @@ public partial class SessionView
         Ghost.SetInfo(GhostHeaderLabel(), visible.Select(v => GhostLineItemOf(v, baseFen)).ToList(), localInspected, _ghostStepIndex);
         Ghost.IsVisible = true;
 
-        if (baseFen is not null && visible.Any(v => v.Line.Normalized.Count > 0))
+        if (baseFen is not null && visible.Any(v => v.Line.Moves.Count > 0))
         {
-            var paths = visible.Select(v => (IReadOnlyList<string>)v.Line.Normalized).ToList();
+            var paths = visible.Select(v => (IReadOnlyList<string>)v.Line.Moves).ToList();
             // Each refresh starts a new scoring round; incrementing the sequence makes any round
             // still running treat itself as outdated.
             _ = ScoreGhostLinesAsync(baseFen, paths, ++_ghostScoreSeq);

@@ -160,6 +160,13 @@ public partial class SessionView
 
     private bool InMainLine => _currentNode is null || _currentNode.IsMainLineNode;
 
+    /// <summary>Un réglage de retour visuel a changé : l'échiquier et ses flèches se redessinent.</summary>
+    public void RefreshFeedback()
+    {
+        RefreshBoard();
+        UpdateGhostUi();
+    }
+
     /// <summary>PGN d'une partie neuve depuis la position de départ standard.</summary>
     public static string NewGamePgn()
     {

@@ -183,14 +183,20 @@ public partial class SessionView
         var inGhost = _ghostActive && _ghostStepIndex >= 0;
         return TreeNavigationRules.ShouldArmForkSelector(
             AppSettings.Current.ForkPromptEnabled,
-            hasStateChange: true, teaching: false,
+            isAnalysisMode: true, forkChoiceOpen: false,
             designated, inGhost, realChildren);
     }
 
     private void Forward()
     {
         // When the fork selector arms, this step only opens the choice and does not move.
-        if (ShouldArmForkSelector()) return;
+        if (ShouldArmForkSelector())
+        {
+            _designated = VariationChoices[0];
+            MoveList.HighlightedMove = _designated;
+            RefreshTreePanels();
+            return;
+        }
         // Une variante DÉSIGNÉE prime sur la ligne retenue.
         if (_designated is { } designated && designated.Parent == _currentNode)
         {
@@ -398,12 +404,7 @@ public partial class SessionView
 
         // Les frères de la tête de variante, dans leur panneau.
         var siblings = CurrentSiblings;
-        Siblings.SetSiblings(siblings.Select(m => new SiblingInput(
-            m.NodeId.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            CompactLabel(m),
-            ReferenceEquals(m, _designated),
-            ReferenceEquals(m, _currentNode),
-            m.Alternatives.Count > 0)).ToList());
+        Siblings.SetSiblings(siblings.Select(m => SiblingInputOf(m, head!)).ToList());
         Siblings.IsVisible = siblings.Count > 1;
 
         // Des suites réelles sous le coup courant remplacent la liste des
@@ -411,14 +412,7 @@ public partial class SessionView
         var prospective = VariationChoices;
         var showProspective = prospective.Count > 1;
         var branchSource = showProspective ? (IReadOnlyList<HalfMove>)prospective : siblings;
-        Branches.SetBranches(showProspective, branchSource.Select(n => new BranchInput(
-            NodeId: n.NodeId.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            Title: n.Name ?? n.San,
-            Preview: PreviewOf(n),
-            IsDesignated: ReferenceEquals(n, _designated),
-            IsCurrent: ReferenceEquals(n, _currentNode),
-            IsNamed: n.Name != null,
-            IsMainLine: true)).ToList());
+        Branches.SetBranches(showProspective, branchSource.Select(n => BranchInputOf(n, head!, showProspective)).ToList());
     }
 
     /// <summary>Aperçu de la suite d'une branche : ses quatre demi-coups

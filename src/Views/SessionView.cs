@@ -135,7 +135,7 @@ public partial class SessionView : UserControl
     private bool _pendingPromotionFromDrop;
     private HalfMove? _ephemeralRoot;
     private HalfMove? _ephemeralTip;
-    private QueuedGameState? _queueState;
+    private QueuedGameState _queueState;
     private readonly Dictionary<HalfMove, HalfMove> _preferredChild = new();
     private HalfMove? _preferredFromRoot;
     private HalfMove? _designated;

@@ -26,7 +26,7 @@ public sealed class ExplorerMoveItem
     public required double BlackPercent { get; init; }
 
     /// <summary>Le détail par source sur ce coup.</summary>
-    public IReadOnlyList<ExplorerSourceItem> Sources { get; init; } = Array.Empty<ExplorerSourceItem>();
+    public IReadOnlyList<ExplorerSourceItem> Sources { get; set; } = Array.Empty<ExplorerSourceItem>();
 }
 
 /// <summary>Une source d'un coup, mise en forme prête à l'écran.</summary>

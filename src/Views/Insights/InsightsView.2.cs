@@ -43,7 +43,7 @@ public partial class InsightsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(dot, 0);
-        dot.Bind(Shape.FillProperty, new Binding("Color"));
+        dot.Bind(Shape.FillProperty, new Binding("Dot"));
         grid.Children.Add(dot);
 
         var label = new TextBlock
@@ -63,7 +63,7 @@ public partial class InsightsView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right
         };
         Grid.SetColumn(count, 2);
-        count.Bind(TextBlock.TextProperty, new Binding("Count"));
+        count.Bind(TextBlock.TextProperty, new Binding("CountText"));
         // Monospaced digits keep the right-aligned numbers lined up across rows.
         count.Bind(TextBlock.FontFamilyProperty, count.GetResourceObservable("FontMono"));
         count.Bind(TextBlock.FontSizeProperty, count.GetResourceObservable("FontSizeCaption"));
@@ -75,7 +75,7 @@ public partial class InsightsView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right
         };
         Grid.SetColumn(percent, 3);
-        percent.Bind(TextBlock.TextProperty, new Binding("Percent"));
+        percent.Bind(TextBlock.TextProperty, new Binding("ShareText"));
         percent.Bind(TextBlock.FontFamilyProperty, percent.GetResourceObservable("FontMono"));
         percent.Bind(TextBlock.FontSizeProperty, percent.GetResourceObservable("FontSizeCaption"));
         percent.Bind(TextBlock.ForegroundProperty, percent.GetResourceObservable("TextTertiary"));

@@ -76,7 +76,7 @@ public partial class AnalysisPanel : UserControl
             CornerRadius = new CornerRadius(2),
             Minimum = 0,
             Maximum = 1,
-            Background = Brush.Parse("#0FFFFFFF"),
+            Background = Avalonia.Media.Brush.Parse("#0FFFFFFF"),
         };
         Grid.SetColumn(bar, 2);
         bar.Bind(ForegroundProperty, new Binding("BarBrush"));

@@ -124,7 +124,7 @@ public partial class GhostPanel : UserControl
 
     private IBrush BrushRes(string cle, IBrush repli)
     {
-        return TryFindResource(cle, out var v) && v is IBrush b ? b : repli;
+        return this.TryFindResource(cle, out var v) && v is IBrush b ? b : repli;
     }
 
     private void OnArrowsToggleClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

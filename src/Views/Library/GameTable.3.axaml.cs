@@ -18,6 +18,13 @@ namespace Dallenex.Windows.Views.Library;
 
 public partial class GameTable : UserControl
 {
+    private TextBlock HeadWhite = null!, ArrowWhite = null!, HeadBlack = null!, ArrowBlack = null!, HeadResult = null!, ArrowResult = null!,
+        HeadTime = null!, ArrowTime = null!, HeadMoves = null!, HeadEco = null!, ArrowEco = null!, HeadDate = null!, ArrowDate = null!,
+        FooterLoading = null!, FooterCount = null!;
+    private Button HeadTimeButton = null!, LoadMoreButton = null!;
+    private Border Footer = null!;
+    private ListBox Rows = null!;
+
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
@@ -44,6 +51,12 @@ public partial class GameTable : UserControl
 
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
+
+        TextBlock T(string name) => nameScope.Get<TextBlock>(name);
+        (HeadWhite, ArrowWhite, HeadBlack, ArrowBlack, HeadResult, ArrowResult) = (T("HeadWhite"), T("ArrowWhite"), T("HeadBlack"), T("ArrowBlack"), T("HeadResult"), T("ArrowResult"));
+        (HeadTime, ArrowTime, HeadMoves, HeadEco, ArrowEco, HeadDate, ArrowDate) = (T("HeadTime"), T("ArrowTime"), T("HeadMoves"), T("HeadEco"), T("ArrowEco"), T("HeadDate"), T("ArrowDate"));
+        (FooterLoading, FooterCount, Footer, Rows) = (T("FooterLoading"), T("FooterCount"), nameScope.Get<Border>("Footer"), nameScope.Get<ListBox>("Rows"));
+        (HeadTimeButton, LoadMoreButton) = (nameScope.Get<Button>("HeadTimeButton"), nameScope.Get<Button>("LoadMoreButton"));
     }
 
     private void AddStyles()

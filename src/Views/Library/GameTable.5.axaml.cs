@@ -100,10 +100,10 @@ public partial class GameTable : UserControl
         tagsPanel.Bind(ToolTip.TipProperty, new Binding("TagsTooltip"));
         var tags = new ItemsControl();
         tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleTags"));
-        tags.ItemsPanel = new FuncTemplate<Panel?>(BuildTagPanel);
+        tags.ItemsPanel = new FuncTemplate<Panel?>(BuildTagDotsPanel);
         // The template ignores the item argument. The tag item's visuals bind through its
         // DataContext, which is the LibraryTag.
-        tags.ItemTemplate = new FuncDataTemplate<LibraryTag>((_, _) => BuildTagItem());
+        tags.ItemTemplate = new FuncDataTemplate<LibraryTag>((_, _) => BuildTagDot());
         tagsPanel.Children.Add(tags);
         // This text follows the visible tags and shows the count of tags that did not fit.
         var overflow = new TextBlock();

@@ -170,7 +170,7 @@ public partial class LibraryView : UserControl
 		_sortOptionId = LibrarySort.Sanitize(id);
 		Table.SetSort(null, false);
 		// updateGrid is false because the table sort was already reset just above.
-		RefreshSortMenu(updateGrid: false);
+		RefreshSortMenu(columnSortActive: false);
 		SortOptionChanged?.Invoke(_sortOptionId);
 	}
 

@@ -291,7 +291,7 @@ public partial class LibraryView
             _saveViewNameBox = new TextBox
             {
                 Width = 240,
-                PlaceholderText = Loc.T("Bibliotheque.MaVue"),
+                Watermark = Loc.T("Bibliotheque.MaVue"),
             };
             // Enter commits and Escape closes; both are marked handled so the key goes no further.
             _saveViewNameBox.KeyDown += (_, args) =>

@@ -341,7 +341,7 @@ public partial class PackComposerView : UserControl
 
         var searchBox = new TextBox
         {
-            PlaceholderText = "Rechercher",
+            Watermark = "Rechercher",
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(searchBox, 1);

@@ -6,4 +6,7 @@ public partial class SessionToolbar : UserControl
 {
     // The tree is built in code (SessionToolbar.2); localized texts need no service provider.
     private void InitializeComponent() => BuildLayout(null!, this);
+
+    /// <summary>The ghost button, anchor of the ghost menu.</summary>
+    internal Button GhostButton => this.FindControl<Button>("GhostButton")!;
 }

@@ -131,7 +131,7 @@ public partial class SmartFolderEditor : UserControl
         {
             var box = Register(new TextBox(), name);
             Localize(box, AutomationProperties.NameProperty, key);
-            Localize(box, TextBox.PlaceholderTextProperty, key);
+            Localize(box, TextBox.WatermarkProperty, key);
             return box;
         }
 
@@ -275,7 +275,7 @@ public partial class SmartFolderEditor : UserControl
 
         // Name
         var nameBox = Register(new TextBox(), "NameBox");
-        Localize(nameBox, TextBox.PlaceholderTextProperty, "Feuilles.MonDossierIntelligent");
+        Localize(nameBox, TextBox.WatermarkProperty, "Feuilles.MonDossierIntelligent");
         Localize(nameBox, AutomationProperties.NameProperty, "Feuilles.Nom");
         // Name edits drive whether saving is allowed.
         nameBox.TextChanged += OnNameChanged;
@@ -314,7 +314,7 @@ public partial class SmartFolderEditor : UserControl
         DockPanel.SetDock(openingSearch, Dock.Top);
         Localize(openingSearch, AutomationProperties.NameProperty, "Feuilles.RechercherOuverture");
         BindResource(openingSearch, TemplatedControl.FontSizeProperty, "FontSizeSectionTitle");
-        Localize(openingSearch, TextBox.PlaceholderTextProperty, "Feuilles.RechercherOuverture");
+        Localize(openingSearch, TextBox.WatermarkProperty, "Feuilles.RechercherOuverture");
         openingSearch.TextChanged += OnOpeningSearchChanged;
 
         // Each opening row comes from a template built per item, so rows keep no state between
