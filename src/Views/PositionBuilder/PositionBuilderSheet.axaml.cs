@@ -78,8 +78,8 @@ public partial class PositionBuilderSheet : UserControl
     {
         var button = new Button
         {
-            [!Button.CommandProperty] = new Binding("SelectKindCommand"),
-            [!AutomationProperties.NameProperty] = new Binding("Label"),
+            [!Button.CommandProperty] = new Binding("Activate"),
+            [!AutomationProperties.NameProperty] = new Binding("NomAccessible"),
             [!ToolTip.TipProperty] = new Binding("Tooltip")
         };
         button.Classes.Add("palette");
@@ -88,7 +88,7 @@ public partial class PositionBuilderSheet : UserControl
         button.BindClass("selected", new Binding("IsSelected"), null);
         var image = new Image
         {
-            [!Image.SourceProperty] = new Binding("Icon"),
+            [!Image.SourceProperty] = new Binding("Image"),
             Margin = new Thickness(3),
             [!Visual.IsVisibleProperty] = new Binding("!IsEraser")
         };
@@ -133,6 +133,6 @@ public partial class PositionBuilderSheet : UserControl
         FenBox.Text = text;
         // Only a failed load marks the text invalid; a successful load leaves the invalid flag as
         // it was.
-        if (!_model.TryLoadFen(text)) SetFenInvalid(fenInvalid: true);
+        if (!_model.TryLoadFen(text)) SetFenInvalid(true);
     }
 }

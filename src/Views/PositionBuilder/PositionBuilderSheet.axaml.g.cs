@@ -25,6 +25,18 @@ namespace Dallenex.Windows.Views.PositionBuilder {
 
         private const string MonospaceFonts = "Consolas, Cascadia Mono, Courier New";
 
+        private PositionBoardControl Board = null!;
+        private ItemsControl WhitePaletteRow = null!, BlackPaletteRow = null!, ValidationList = null!;
+        private RadioButton SideWhite = null!, SideBlack = null!;
+        private CheckBox WhiteOO = null!, WhiteOOO = null!, BlackOO = null!, BlackOOO = null!;
+        private TextBlock FlipLabel = null!, HalfmoveValue = null!, FullmoveValue = null!, ValidationTitle = null!, ValidationOk = null!, FenError = null!;
+        private IconView ValidationIcon = null!;
+        private TextBox FenBox = null!;
+        private Button CopyImageButton = null!, ApplyButton = null!;
+
+        // Pas de .axaml : l'arbre est construit par Populate.
+        private void InitializeComponent() => Populate(null!, this);
+
         private static void Populate(IServiceProvider serviceProvider, PositionBuilderSheet sheet) {
             var nameScope = new NameScope();
 
@@ -78,10 +90,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
                     new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x0DFFFFFFu)),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1.5d)),
                     new Setter(TemplatedControl.BorderBrushProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
-                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate {
-                        TargetType = typeof(Button),
-                        Content = (Func<IServiceProvider, object>)XamlClosure_26.Build_1,
-                    }),
+                    new Setter(TemplatedControl.TemplateProperty, PlainContentTemplate),
                 }
             });
             sheet.Styles.Add(new Style(x => x.OfType<Button>().Class("palette").Class("selected")) {
@@ -116,10 +125,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                     new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextSecondary")),
                     new Setter(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("BackgroundElevated")),
-                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate {
-                        TargetType = typeof(RadioButton),
-                        Content = (Func<IServiceProvider, object>)XamlClosure_26.Build_2,
-                    }),
+                    new Setter(TemplatedControl.TemplateProperty, SegmentTemplate),
                 }
             });
             sheet.Styles.Add(new Style(x => x.OfType<RadioButton>().Class("seg").Class(":checked")) {
@@ -152,7 +158,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
                 }
             });
 
-            ((ResourceDictionary)sheet.Resources).AddDeferred("ValidationLineTemplate", XamlClosure_26.Build_3);
+            sheet.Resources.Add("ValidationLineTemplate", ValidationLineTemplate);
 
             var root = new StackPanel { Margin = new Thickness(24d), Spacing = 18d };
             sheet.Content = root;
@@ -192,7 +198,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             flipIcon.VerticalAlignment = VerticalAlignment.Center;
             flipContent.Children.Add(flipIcon);
 
-            var flipLabel = Named(new TextBlock(), "FlipLabel");
+            var flipLabel = sheet.FlipLabel = Named(new TextBlock(), "FlipLabel");
             Localize(flipLabel, TextBlock.TextProperty, "Constructeur.BlancsBas");
             BindResource(flipLabel, TextBlock.FontSizeProperty, "FontSizeCaption");
             flipLabel.VerticalAlignment = VerticalAlignment.Center;
@@ -204,7 +210,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
                 HorizontalAlignment = HorizontalAlignment.Left,
             };
             boardColumn.Children.Add(boardFrame);
-            boardFrame.Child = Named(new PositionBoardControl(), "Board");
+            boardFrame.Child = sheet.Board = Named(new PositionBoardControl(), "Board");
 
             // Side panel
             var sidePanel = new StackPanel { Spacing = 14d, VerticalAlignment = VerticalAlignment.Top };
@@ -232,21 +238,14 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             paletteHint.VerticalAlignment = VerticalAlignment.Center;
             paletteHeader.Children.Add(paletteHint);
 
-            var whitePaletteRow = Named(new ItemsControl(), "WhitePaletteRow");
-            whitePaletteRow.ItemsPanel = new ItemsPanelTemplate {
-                Content = (Func<IServiceProvider, object>)XamlClosure_26.Build_5,
-            };
-            whitePaletteRow.ItemTemplate = new DataTemplate {
-                DataType = typeof(PaletteCell),
-                Content = (Func<IServiceProvider, object>)XamlClosure_26.Build_6,
-            };
+            var whitePaletteRow = sheet.WhitePaletteRow = Named(new ItemsControl(), "WhitePaletteRow");
+            whitePaletteRow.ItemsPanel = PaletteItemsPanel;
+            whitePaletteRow.ItemTemplate = PaletteButtonTemplate;
             paletteSection.Children.Add(whitePaletteRow);
 
-            var blackPaletteRow = Named(new ItemsControl(), "BlackPaletteRow");
+            var blackPaletteRow = sheet.BlackPaletteRow = Named(new ItemsControl(), "BlackPaletteRow");
             blackPaletteRow.Bind(ItemsControl.ItemTemplateProperty, whitePaletteRow.GetObservable(ItemsControl.ItemTemplateProperty));
-            blackPaletteRow.ItemsPanel = new ItemsPanelTemplate {
-                Content = (Func<IServiceProvider, object>)XamlClosure_26.Build_7,
-            };
+            blackPaletteRow.ItemsPanel = ButtonRowItemsPanel;
             paletteSection.Children.Add(blackPaletteRow);
 
             var firstRule = new Border();
@@ -266,14 +265,14 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             Grid.SetColumn(sideButtons, 1);
             sideToMoveRow.Children.Add(sideButtons);
 
-            var sideWhite = Named(new RadioButton(), "SideWhite");
+            var sideWhite = sheet.SideWhite = Named(new RadioButton(), "SideWhite");
             sideWhite.Classes.Add("seg");
             sideWhite.GroupName = "SideToMove";
             Localize(sideWhite, ContentControl.ContentProperty, "Constructeur.Blancs");
             sideWhite.IsCheckedChanged += sheet.OnSideToMoveChanged;
             sideButtons.Children.Add(sideWhite);
 
-            var sideBlack = Named(new RadioButton(), "SideBlack");
+            var sideBlack = sheet.SideBlack = Named(new RadioButton(), "SideBlack");
             sideBlack.Classes.Add("seg");
             sideBlack.GroupName = "SideToMove";
             Localize(sideBlack, ContentControl.ContentProperty, "Constructeur.Noirs");
@@ -291,13 +290,13 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             var whiteCastling = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12d };
             castlingSection.Children.Add(whiteCastling);
 
-            var whiteShort = Named(new CheckBox(), "WhiteOO");
+            var whiteShort = sheet.WhiteOO = Named(new CheckBox(), "WhiteOO");
             whiteShort.Classes.Add("castling");
             whiteShort.Content = "O-O (B)";
             whiteShort.IsCheckedChanged += sheet.OnCastlingChanged;
             whiteCastling.Children.Add(whiteShort);
 
-            var whiteLong = Named(new CheckBox(), "WhiteOOO");
+            var whiteLong = sheet.WhiteOOO = Named(new CheckBox(), "WhiteOOO");
             whiteLong.Classes.Add("castling");
             whiteLong.Content = "O-O-O (B)";
             whiteLong.IsCheckedChanged += sheet.OnCastlingChanged;
@@ -306,13 +305,13 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             var blackCastling = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12d };
             castlingSection.Children.Add(blackCastling);
 
-            var blackShort = Named(new CheckBox(), "BlackOO");
+            var blackShort = sheet.BlackOO = Named(new CheckBox(), "BlackOO");
             blackShort.Classes.Add("castling");
             blackShort.Content = "O-O (N)";
             blackShort.IsCheckedChanged += sheet.OnCastlingChanged;
             blackCastling.Children.Add(blackShort);
 
-            var blackLong = Named(new CheckBox(), "BlackOOO");
+            var blackLong = sheet.BlackOOO = Named(new CheckBox(), "BlackOOO");
             blackLong.Classes.Add("castling");
             blackLong.Content = "O-O-O (N)";
             blackLong.IsCheckedChanged += sheet.OnCastlingChanged;
@@ -339,7 +338,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             Grid.SetColumn(halfmoveControls, 1);
             halfmoveRow.Children.Add(halfmoveControls);
 
-            var halfmoveValue = Named(new TextBlock(), "HalfmoveValue");
+            var halfmoveValue = sheet.HalfmoveValue = Named(new TextBlock(), "HalfmoveValue");
             halfmoveValue.Classes.Add("metaValue");
             halfmoveValue.Text = "0";
             halfmoveControls.Children.Add(halfmoveValue);
@@ -371,7 +370,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             Grid.SetColumn(fullmoveControls, 1);
             fullmoveRow.Children.Add(fullmoveControls);
 
-            var fullmoveValue = Named(new TextBlock(), "FullmoveValue");
+            var fullmoveValue = sheet.FullmoveValue = Named(new TextBlock(), "FullmoveValue");
             fullmoveValue.Classes.Add("metaValue");
             fullmoveValue.Text = "1";
             fullmoveControls.Children.Add(fullmoveValue);
@@ -421,14 +420,14 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             var validationHeader = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4d };
             validationSection.Children.Add(validationHeader);
 
-            var validationIcon = Named(new IconView(), "ValidationIcon");
+            var validationIcon = sheet.ValidationIcon = Named(new IconView(), "ValidationIcon");
             validationIcon.Icon = "IconCheckmarkCircleFill";
             validationIcon.Size = 10d;
             BindResource(validationIcon, IconView.ForegroundProperty, "Success");
             validationIcon.VerticalAlignment = VerticalAlignment.Center;
             validationHeader.Children.Add(validationIcon);
 
-            var validationTitle = Named(new TextBlock(), "ValidationTitle");
+            var validationTitle = sheet.ValidationTitle = Named(new TextBlock(), "ValidationTitle");
             validationTitle.Classes.Add("sect");
             Localize(validationTitle, TextBlock.TextProperty, "Constructeur.Validation");
             validationHeader.Children.Add(validationTitle);
@@ -442,18 +441,16 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             var validationContent = new StackPanel();
             validationScroller.Content = validationContent;
 
-            var validationOk = Named(new TextBlock(), "ValidationOk");
+            var validationOk = sheet.ValidationOk = Named(new TextBlock(), "ValidationOk");
             Localize(validationOk, TextBlock.TextProperty, "Constructeur.PositionValidePreteAppliquer");
             BindResource(validationOk, TextBlock.FontSizeProperty, "FontSizeCaption");
             BindResource(validationOk, TextBlock.ForegroundProperty, "TextTertiary");
             validationOk.TextWrapping = TextWrapping.Wrap;
             validationContent.Children.Add(validationOk);
 
-            var validationList = Named(new ItemsControl(), "ValidationList");
+            var validationList = sheet.ValidationList = Named(new ItemsControl(), "ValidationList");
             validationList.ItemTemplate = sheet.Resources["ValidationLineTemplate"] as IDataTemplate;
-            validationList.ItemsPanel = new ItemsPanelTemplate {
-                Content = (Func<IServiceProvider, object>)XamlClosure_26.Build_8,
-            };
+            validationList.ItemsPanel = StackedItemsPanel;
             validationContent.Children.Add(validationList);
 
             // FEN
@@ -469,7 +466,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             var fenRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), ColumnSpacing = 6d };
             fenSection.Children.Add(fenRow);
 
-            var fenBox = Named(new TextBox(), "FenBox");
+            var fenBox = sheet.FenBox = Named(new TextBox(), "FenBox");
             Grid.SetColumn(fenBox, 0);
             BindResource(fenBox, TemplatedControl.FontSizeProperty, "FontSizeCaption");
             Localize(fenBox, AutomationProperties.NameProperty, "Constructeur.Fen");
@@ -495,7 +492,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             BindResource(pasteIcon, IconView.ForegroundProperty, "TextSecondary");
             pasteButton.Content = pasteIcon;
 
-            var fenError = Named(new TextBlock(), "FenError");
+            var fenError = sheet.FenError = Named(new TextBlock(), "FenError");
             Localize(fenError, TextBlock.TextProperty, "Constructeur.FenInvalideRienCharge");
             BindResource(fenError, TextBlock.FontSizeProperty, "FontSizeCaption");
             fenError.Foreground = new ImmutableSolidColorBrush(0xFFFF453Au);
@@ -506,7 +503,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             root.Children.Add(footer);
 
-            var copyImageButton = Named(new Button(), "CopyImageButton");
+            var copyImageButton = sheet.CopyImageButton = Named(new Button(), "CopyImageButton");
             Grid.SetColumn(copyImageButton, 0);
             copyImageButton.Click += sheet.OnCopyImage;
             Localize(copyImageButton, AutomationProperties.NameProperty, "Constructeur.CopiePositionEditeeComme");
@@ -536,7 +533,7 @@ namespace Dallenex.Windows.Views.PositionBuilder {
             cancelButton.Click += sheet.OnCancel;
             dialogButtons.Children.Add(cancelButton);
 
-            var applyButton = Named(new Button(), "ApplyButton");
+            var applyButton = sheet.ApplyButton = Named(new Button(), "ApplyButton");
             Localize(applyButton, ContentControl.ContentProperty, "Constructeur.AnalyserEchiquier");
             applyButton.IsDefault = true;
             applyButton.Click += sheet.OnApply;

@@ -362,4 +362,39 @@ public sealed partial class PositionDraft
     };
 
     public static PieceColor Opposite(PieceColor color) => color == PieceColor.White ? PieceColor.Black : PieceColor.White;
+
+    /// <summary>Position jouable : le camp qui n'a pas le trait n'est pas en échec.</summary>
+    private bool HasPosition
+    {
+        get
+        {
+            var idle = Opposite(SideToMove);
+            var king = Array.FindIndex(Pieces, p => p is { Kind: PieceKind.King } k && k.Color == idle);
+            return king < 0 || !Attacked(king, SideToMove);
+        }
+    }
+
+    /// <summary>La case est-elle attaquée par une pièce de <paramref name="by"/> ?</summary>
+    private bool Attacked(int sq, PieceColor by)
+    {
+        int f = Squares.FileNumber(sq), r = Squares.Rank(sq);
+        ChessPiece? At(int df, int dr) =>
+            f + df is >= 1 and <= 8 && r + dr is >= 1 and <= 8 ? Pieces[Squares.Index(f + df, r + dr)] : null;
+        bool Is(ChessPiece? p, params PieceKind[] kinds) => p is { } q && q.Color == by && kinds.Contains(q.Kind);
+        // A white pawn attacks upwards, so it stands one rank below the square.
+        var pawnRank = by == PieceColor.White ? -1 : 1;
+        if (Is(At(-1, pawnRank), PieceKind.Pawn) || Is(At(1, pawnRank), PieceKind.Pawn)) return true;
+        foreach (var (df, dr) in new[] { (1, 2), (2, 1), (2, -1), (1, -2), (-1, -2), (-2, -1), (-2, 1), (-1, 2) })
+            if (Is(At(df, dr), PieceKind.Knight)) return true;
+        for (var df = -1; df <= 1; df++)
+            for (var dr = -1; dr <= 1; dr++)
+            {
+                if (df == 0 && dr == 0) continue;
+                if (Is(At(df, dr), PieceKind.King)) return true;
+                var slider = df != 0 && dr != 0 ? PieceKind.Bishop : PieceKind.Rook;
+                for (var k = 1; f + df * k is >= 1 and <= 8 && r + dr * k is >= 1 and <= 8; k++)
+                    if (At(df * k, dr * k) is { } p) { if (Is(p, slider, PieceKind.Queen)) return true; break; }
+            }
+        return false;
+    }
 }
