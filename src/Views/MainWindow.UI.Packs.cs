@@ -414,8 +414,6 @@ public partial class MainWindow
         view.Cancelled += () =>
         {
             Veil.Children.Remove(veil);
-            // Cancelling discards the core's pending pack session.
-            CoreClient.ClearSession();
         };
         view.Confirmed += async choix =>
         {

@@ -36,7 +36,7 @@ public static class TrainingHost
         // uses the raw SAN since 'x' is never a suffix.
         var t = san.TrimEnd('!', '?');
         // Priority order: mate over check over capture, so "Bxf7+" plays the check sound.
-        SoundService.Shared.Play(t.EndsWith('#') ? SoundEffect.GameEnd
+        SoundService.Shared.Play(t.EndsWith('#') ? SoundEffect.Checkmate
             : t.EndsWith('+') ? SoundEffect.Check
             : san.Contains('x') ? SoundEffect.Capture
             : SoundEffect.Move);
@@ -573,9 +573,9 @@ public static class TrainingHost
             // The summary is recorded from PushState, so any path reaching the finished state
             // saves it; bilanConsigne keeps it to one record.
             if (s?.LineVerdict is not null) hasTreeAnalysis = true;
-            var phase = s is null ? TrainingPhase.ChoosingSide
-                : s.State == "finished" ? TrainingPhase.Finished
-                : TrainingPhase.SideChosen;
+            var phase = s is null ? TrainingPhase.ColorPicker
+                : s.State == "finished" ? TrainingPhase.Summary
+                : TrainingPhase.Running;
             // Séance finie : le bilan est consigné.
             if (s is not null && s.State == "finished")
                 EnregistrerRatesDepuis(s);

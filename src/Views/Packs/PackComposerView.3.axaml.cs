@@ -95,13 +95,13 @@ public partial class PackComposerView : UserControl
         checkAll.Classes.Add("linkish");
         checkAll.Bind(Button.CommandProperty, new Binding("CheckAllCommand"));
         // With no rows there is nothing to tick, so both buttons are disabled.
-        checkAll.Bind(InputElement.IsEnabledProperty, new Binding("HasRows"));
+        checkAll.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasRows"));
 
         var uncheckAll = new Button { Content = "Tout décocher" };
         checkButtons.Children.Add(uncheckAll);
         uncheckAll.Classes.Add("linkish");
         uncheckAll.Bind(Button.CommandProperty, new Binding("UncheckAllCommand"));
-        uncheckAll.Bind(InputElement.IsEnabledProperty, new Binding("HasRows"));
+        uncheckAll.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasRows"));
 
         var toolbarDivider = new Border { Height = 1 };
         // DockPanel places children in insertion order, so the divider sits under the toolbar. The
@@ -140,4 +140,8 @@ public partial class PackComposerView : UserControl
 
         return root;
     }
+
+    private static Panel BuildRowsPanel() => new StackPanel();
+    private static Control BuildItemRow() => (Control)XamlClosure_23.Build_6(null!);
+    private static Control BuildGameRow() => (Control)XamlClosure_23.Build_9(null!);
 }

@@ -41,13 +41,13 @@ public partial class PackComposerView : UserControl
                 Height = 6.0,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            dot.Bind(Shape.FillProperty, CreateBinding(XamlIlHelpers.kwy(), serviceProvider));
+            dot.Bind(Shape.FillProperty, new Binding(nameof(PackComposerTagRow.Dot)));
             // When hidden, the dot takes no layout space.
-            dot.Bind(Visual.IsVisibleProperty, CreateBinding(XamlIlHelpers.kxa(), serviceProvider));
+            dot.Bind(Visual.IsVisibleProperty, new Binding(nameof(PackComposerTagRow.HasDot)));
             panel.Children.Add(dot);
 
             var meta = new TextBlock();
-            meta.Bind(TextBlock.TextProperty, CreateBinding(XamlIlHelpers.kxd(), serviceProvider));
+            meta.Bind(TextBlock.TextProperty, new Binding(nameof(PackComposerTagRow.Name)));
             // Styles select the metadata text by this class name.
             meta.Classes.Add("rowMeta");
             panel.Children.Add(meta);

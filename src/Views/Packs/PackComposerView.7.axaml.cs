@@ -160,8 +160,8 @@ namespace Dallenex.Windows.Views.Packs {
                 // The breakdown panel and each chip come from sibling builders that share this
                 // service provider, so resource and theme lookups resolve the same way as for the
                 // row itself.
-                breakdown.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_10(serviceProvider));
-                breakdown.ItemTemplate = new FuncDataTemplate<PackComposerTagRow>((_, _) => (Control)Build_11(serviceProvider));
+                breakdown.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_7(serviceProvider));
+                breakdown.ItemTemplate = new FuncDataTemplate<PackComposerTagRow>((_, _) => (Control)Build_8(serviceProvider));
                 categories.Children.Add(breakdown);
 
                 // The result sits in the outer grid's auto column, so it stays at the right edge

@@ -224,7 +224,7 @@ public partial class PackComposerView : UserControl
         {
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Stretch,
-            ContentTemplate = new FuncDataTemplate<PackComposerTab>((_, _) => BuildTabPage()),
+            ContentTemplate = new FuncDataTemplate<PackComposerTab>((_, _) => BuildComposerLayout()),
         };
         // The path resolves against the view's own DataContext. Each change of SelectedTab swaps
         // the content and runs the template again.
@@ -306,8 +306,8 @@ public partial class PackComposerView : UserControl
         var tabs = new ItemsControl
         {
             VerticalAlignment = VerticalAlignment.Center,
-            ItemsPanel = new FuncTemplate<Panel?>(BuildTabsPanel),
-            ItemTemplate = new FuncDataTemplate<PackComposerTab>((_, _) => BuildTabButton()),
+            ItemsPanel = TabsPanelTemplate,
+            ItemTemplate = TabTemplate,
         };
         Grid.SetColumn(tabs, 0);
         // One tab button is generated per item in Tabs, and each button gets that item as its

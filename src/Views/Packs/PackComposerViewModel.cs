@@ -41,25 +41,25 @@ public sealed partial class PackComposerViewModel : ObservableObject
     public PackComposerViewModel()
     {
         Studies = new PackComposerTab(
-            tabName: "Études", tabIcon: "IconBooksVerticalFill",
-            singular: "étude", plural: "études",
-            allLabel: "Toutes les études", unboundedLabel: "Sans dossier",
-            boundPlural: "Dossiers", boundIcon: "IconFolder",
-            emptyMessage: "Aucune étude dans votre bibliothèque.");
+            title: "Études", icon: "IconBooksVerticalFill",
+            singulier: "étude", pluriel: "études",
+            libelleTout: "Toutes les études", libelleSansLieu: "Sans dossier",
+            enTeteLieux: "Dossiers", icoLieu: "IconFolder",
+            messageVide: "Aucune étude dans votre bibliothèque.");
 
         Exercises = new PackComposerTab(
-            tabName: "Exercices", tabIcon: "IconGraduationcapFill",
-            singular: "exercice", plural: "exercices",
-            allLabel: "Tous les exercices", unboundedLabel: "Sans lot",
-            boundPlural: "Lots", boundIcon: "IconTray",
-            emptyMessage: "Aucun exercice dans votre bibliothèque.");
+            title: "Exercices", icon: "IconGraduationcapFill",
+            singulier: "exercice", pluriel: "exercices",
+            libelleTout: "Tous les exercices", libelleSansLieu: "Sans lot",
+            enTeteLieux: "Lots", icoLieu: "IconTray",
+            messageVide: "Aucun exercice dans votre bibliothèque.");
 
         Games = new PackComposerTab(
-            tabName: "Parties", tabIcon: "IconSquareGrid3x3Fill",
-            singular: "partie", plural: "parties",
-            allLabel: "Toutes les parties", unboundedLabel: "Sans dossier",
-            boundPlural: "Dossiers", boundIcon: "IconFolder",
-            emptyMessage: "Aucune partie dans votre bibliothèque.");
+            title: "Parties", icon: "IconSquareGrid3x3Fill",
+            singulier: "partie", pluriel: "parties",
+            libelleTout: "Toutes les parties", libelleSansLieu: "Sans dossier",
+            enTeteLieux: "Dossiers", icoLieu: "IconFolder",
+            messageVide: "Aucune partie dans votre bibliothèque.");
 
         // This order sets both the order in which the tabs are displayed and the order in which
         // they are visited when wiring events and filtering.

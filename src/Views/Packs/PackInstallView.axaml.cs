@@ -20,6 +20,8 @@ namespace Dallenex.Windows.Views.Packs;
 /// </summary>
 public partial class PackInstallView : Avalonia.Controls.UserControl
 {
+    private void InitializeComponent() => BuildLayout();
+
     private void BuildLayout()
     {
         // The dialog has a fixed size, so the inner scroll viewers, not the window, absorb long
@@ -310,7 +312,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             {
                                 Classes = { "primary" },
                                 [!Button.CommandProperty] = new Binding("InstallCommand"),
-                                [!InputElement.IsEnabledProperty] = new Binding("CanInstall"),
+                                [!Avalonia.Input.InputElement.IsEnabledProperty] = new Binding("CanInstall"),
                             }, ContentControl.ContentProperty, "Paquets.Installer"),
                         },
                     },
@@ -389,8 +391,8 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             new ItemsControl
                             {
                                 [!ItemsControl.ItemsSourceProperty] = new Binding("Groups"),
-                                ItemsPanel = new FuncTemplate<Panel>(CreateGroupsPanel),
-                                ItemTemplate = new FuncDataTemplate<PackKindGroup>((_, _) => CreateGroupView()),
+                                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildSummaryPanel()),
+                                ItemTemplate = new FuncDataTemplate<PackKindGroup>((_, _) => BuildCountCard()),
                             },
                         },
                     },
@@ -439,8 +441,8 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                                     Content = new ItemsControl
                                     {
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("Entries"),
-                                        ItemsPanel = new FuncTemplate<Panel>(CreateEntriesPanel),
-                                        ItemTemplate = new FuncDataTemplate<PackEntryRow>((_, _) => CreateEntryView()),
+                                        ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildVirtualizingPanel()),
+                                        ItemTemplate = new FuncDataTemplate<PackEntryRow>((_, _) => (Control)XamlClosure_25.Build_6(null!)),
                                     },
                                 },
                             },
