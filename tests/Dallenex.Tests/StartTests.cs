@@ -1,0 +1,21 @@
+using Dallenex.Windows.Services;
+
+namespace Dallenex.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public async Task One_instance_per_session_and_a_second_launch_hands_its_pack_to_the_first()
+    {
+        using var premiere = InstanceUnique.Reclamer();
+        Assert.NotNull(premiere);
+        Assert.Null(InstanceUnique.Reclamer());
+
+        var recu = new TaskCompletionSource<string?>();
+        premiere!.EcouterLesReveils(p => recu.TrySetResult(p));
+        var reponse = InstanceUnique.ReveillerLExistante("/tmp/cours.dallenex");
+
+        Assert.Equal(InstanceUnique.ReponseAuReveil.Reveillee, reponse);
+        Assert.Equal("/tmp/cours.dallenex", await recu.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+}
