@@ -73,7 +73,7 @@ public sealed partial class Settings : ObservableObject
     [ObservableProperty] private bool _exercisesPreviewFlipped;
     [ObservableProperty] private string _insightsScope = "me";
     [ObservableProperty] private string? _insightsAccountFilter;
-    [ObservableProperty] private TimeGranularity _insightsGranularity = TimeGranularity.Month;
+    [ObservableProperty] private string? _insightsGranularity;
     [ObservableProperty] private string? _packAuthor;
     [ObservableProperty] private string? _lastDetectedLichessUsername;
 

@@ -18,7 +18,7 @@ namespace Dallenex.Windows.Views.Exercises;
 public partial class ExercisesBrowserView : UserControl
 {
     /// <summary>Exporte les exercices choisis dans un seul fichier PGN, chaque partie portant les balises de son dossier.</summary>
-    private async Task ExportRowsAsync(IReadOnlyList<ExerciseRow> rows, string suggested, Guid? rootLot)
+    private async Task ExportExercises(IReadOnlyList<ExerciseRow> rows, string suggested, Guid? rootLot = null)
     {
         if (rows.Count == 0) return;
         if (TopLevel.GetTopLevel(this) is not { } top) return;
@@ -58,6 +58,8 @@ public partial class ExercisesBrowserView : UserControl
             ToastCenter.Error(Loc.T("Exercices.ExportImpossible") + ex.Message);
         }
     }
+
+    private void OnImportFolder(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => ImportFolder();
 
     /// <summary>Importe tous les PGN d'un dossier choisi dans un nouveau dossier d'exercices du même nom ; les fichiers refusés sont notés au journal.</summary>
     private async void ImportFolder()

@@ -137,6 +137,8 @@ public sealed class LotRow
     /// </summary>
     public double Ratio => Count != 0 ? (double)Mastered / Count : 0;
     public bool ShowGauge => LotId.HasValue && Count > 0;
+    /// <summary>Only real lots can be reordered; the "no lot" row stays put.</summary>
+    public bool IsDraggable => LotId.HasValue;
     /// <summary>
     /// The gauge turns green only when every exercise is mastered and the lot is not empty. A 0/0
     /// lot stays blue.

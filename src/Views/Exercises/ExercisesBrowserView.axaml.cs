@@ -8,12 +8,15 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Views;
+using Dallenex.Windows.Views.Dialogs;
 
 namespace Dallenex.Windows.Views.Exercises;
 
@@ -376,6 +379,49 @@ public partial class ExercisesBrowserView : UserControl
         return item;
     }
 
+    private async Task<string?> PromptText(string title, string? watermark, string? initial)
+    {
+        var box = new TextBox { Text = initial ?? "", Watermark = watermark };
+        var dialog = new DialogBox(title, box);
+        await dialog.ShowDialog((Window)TopLevel.GetTopLevel(this)!);
+        return dialog.Result == DialogResult.Ok ? box.Text : null;
+    }
+
+    /// <summary>Annuler (0), premier choix (1) ou second choix (2, bouton absent si null).</summary>
+    private async Task<int> PromptThree(string title, string body, string first, string? second)
+    {
+        var choice = 0;
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        var dialog = new Window
+        {
+            Title = title, Width = 420, SizeToContent = SizeToContent.Height, CanResize = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Background = Application.Current?.FindResource("BackgroundPrimary") as IBrush,
+            Content = new StackPanel
+            {
+                Margin = new Thickness(16), Spacing = 12,
+                Children =
+                {
+                    new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
+                    new TextBlock { Text = body, TextWrapping = TextWrapping.Wrap },
+                    buttons,
+                },
+            },
+        };
+        void Add(string label, int value, bool primary)
+        {
+            var b = new Button { Content = label, IsCancel = value == 0, IsDefault = primary };
+            if (primary) b.Classes.Add("primary");
+            b.Click += (_, _) => { choice = value; dialog.Close(); };
+            buttons.Children.Add(b);
+        }
+        Add("Annuler", 0, false);
+        if (second is not null) Add(second, 2, false);
+        Add(first, 1, true);
+        await dialog.ShowDialog((Window)TopLevel.GetTopLevel(this)!);
+        return choice;
+    }
+
     /// <summary>
     /// With no third button, only the first choice (1) counts as a yes; cancel returns 0.
     /// </summary>
@@ -389,6 +435,7 @@ public partial class ExercisesBrowserView : UserControl
     private static readonly Regex RangEnTete = new(@"^\s*\d{1,3}\s*[—–-]\s*",
         RegexOptions.Compiled);
     private static readonly DataFormat<string> ExerciseIdsFormat = DataFormat.CreateStringApplicationFormat("dallenex-exercise-ids");
+    private static readonly DataFormat<string> ExerciseDataFormat = DataFormat.CreateStringApplicationFormat("dallenex-exercise");
     private static readonly DataFormat<string> LotIdFormat = DataFormat.CreateStringApplicationFormat("dallenex-lot-id");
 
     private bool IsSelectedLot(LotRow row) => row.LotId == _selectedLot;

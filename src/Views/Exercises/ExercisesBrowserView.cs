@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
@@ -45,14 +46,14 @@ public partial class ExercisesBrowserView : UserControl
         InitializeComponent();
         this.FindControl<ListBox>("LotList")!.ItemsSource = _lotRows;
         this.FindControl<ListBox>("ExerciseList")!.ItemsSource = _rows;
+        LotList.ItemTemplate = new FuncDataTemplate<LotRow>((_, _) => BuildLotRow());
+        ExerciseList.ItemTemplate = ExerciseRowTemplate;
         Store.Changed += OnStoreChanged;
         // The store is static and would otherwise keep a reference to this view and its handler
         // after it leaves the tree.
         DetachedFromVisualTree += (_, _) => Store.Changed -= OnStoreChanged;
         Reload();
     }
-
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
     /// <summary>
     /// Posting runs Refresh on the UI thread even when Store.Changed is raised elsewhere. It also

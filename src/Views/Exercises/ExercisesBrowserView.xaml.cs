@@ -329,3 +329,9 @@ public partial class ExercisesBrowserView : UserControl
             false, null, true, true, null, false, false));
     }
 }
+
+/// <summary>Filtres des sélecteurs de fichiers d'échecs.</summary>
+internal static class ChessFilePickers
+{
+    public static readonly FilePickerFileType PgnFilter = new("PGN") { Patterns = ["*.pgn"] };
+}

@@ -43,7 +43,7 @@ public partial class SmartFolderEditor : UserControl
         button.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
         // Binding IsEnabled also stops Click from firing, so a disabled row cannot be expanded or
         // collapsed.
-        button.Bind(InputElement.IsEnabledProperty, new Binding("IsEnabled"));
+        button.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("IsEnabled"));
         button.Bind(Visual.OpacityProperty, new Binding("RowOpacity"));
         row.Children.Add(button);
 

@@ -33,7 +33,7 @@ public partial class SmartFolderEditor : UserControl
 
         // Dynamic resource bindings let theme brushes and font sizes update when the active theme
         // changes, instead of being copied once at build time.
-        BindingBase Resource(string key) => new DynamicResourceExtension(key).ProvideValue(services);
+        IBinding Resource(string key) => new DynamicResourceExtension(key);
 
         void BindResource(AvaloniaObject target, AvaloniaProperty property, string key) =>
             target.Bind(property, Resource(key));
@@ -230,7 +230,7 @@ public partial class SmartFolderEditor : UserControl
             }
         });
 
-        ((ResourceDictionary)Resources).AddDeferred("EcoChipFill", _ => XamlClosure_34.Build_1(services));
+        ((ResourceDictionary)Resources).AddDeferred("EcoChipFill", _ => CreateMutedTextBrush());
 
         // Title bar
         var titleText = Register(new TextBlock { FontWeight = FontWeight.SemiBold }, "TitleText");

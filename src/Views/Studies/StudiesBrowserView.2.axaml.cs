@@ -77,5 +77,15 @@ namespace Dallenex.Windows.Views.Studies
         }
 
         internal static string? NullIfEmpty(string? s) => string.IsNullOrEmpty(s) ? null : s;
+
+        /// <summary>True while a drag started here is in flight.</summary>
+        private bool _dragTransferActive;
+
+        /// <summary>File paths compare case-insensitively on Windows only.</summary>
+        private static readonly System.StringComparer PathOrdinal =
+            System.OperatingSystem.IsWindows() ? System.StringComparer.OrdinalIgnoreCase : System.StringComparer.Ordinal;
+
+        /// <summary>The window hosting the view (owner of the dialogs and pickers).</summary>
+        private Window TopLevelWindow() => (Window)TopLevel.GetTopLevel(this)!;
     }
 }

@@ -374,6 +374,31 @@ public partial class StudiesBrowserView : UserControl
         return count >= 2 ? Store.FolderRelativePath(fid, Guid.Empty) : null;
     }
 
+    /// <summary>Exporte les études dans un seul fichier PGN ; chaque partie porte les
+    /// balises de son dossier (relatives à <paramref name="root"/> s'il est fourni).</summary>
+    private async Task ExportStudies(IReadOnlyList<StudyRow> rows, string? suggested = null, StudyFolderRecord? root = null)
+    {
+        if (rows.Count == 0) return;
+        var file = await TopLevelWindow().StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = Loc.T("Etudes.ExporterEtude"),
+            SuggestedFileName = StudiesStore.SanitizeFileName(suggested ?? "Etudes") + ".pgn",
+            DefaultExtension = "pgn",
+            FileTypeChoices = [new FilePickerFileType("Études PGN") { Patterns = ["*.pgn"] }],
+        });
+        if (file is null) return;
+        try
+        {
+            var blocks = rows.Select(r => LichessStudyWriter.WithFolderTags(
+                PgnText.Read(r.FilePath).TrimEnd(), root?.Name!, ExportFolderPath(r, root, rows.Count)!).TrimEnd()).ToList();
+            await using var stream = await file.OpenWriteAsync();
+            await using var writer = new StreamWriter(stream);
+            await writer.WriteAsync(string.Join("\n\n", blocks) + "\n");
+            ToastCenter.Info(rows.Count == 1 ? "Étude exportée" : rows.Count + " études exportées");
+        }
+        catch (Exception ex) { ToastCenter.Error(Loc.T("Etudes.EcritureImpossible") + ex.Message); }
+    }
+
     /// <summary>Exporte récursivement un dossier : toutes les études qu'il contient,
     /// sous-dossiers compris.</summary>
     private async Task ExportFolder(StudyFolderRecord folder)

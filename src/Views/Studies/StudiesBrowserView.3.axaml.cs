@@ -23,7 +23,7 @@ public partial class StudiesBrowserView
 {
     /// <summary>Importe un ou plusieurs fichiers PGN dans la bibliothèque. Un fichier à
     /// plusieurs parties, ou portant un tag StudyFolder, est confié à FileImportRequested.</summary>
-    private async System.Threading.Tasks.Task ImporterAsync()
+    private async System.Threading.Tasks.Task ImportStudies()
     {
         var top = TopLevel.GetTopLevel(this);
         if (top is null) return;
@@ -135,7 +135,7 @@ public partial class StudiesBrowserView
         var top = TopLevel.GetTopLevel(this) as Window;
         if (top is null) return null;
 
-        var box = new TextBox { Text = initial, PlaceholderText = libelle, MinWidth = 260 };
+        var box = new TextBox { Text = initial, Watermark = libelle, MinWidth = 260 };
         var ok = new Button { Content = Loc.T("Etudes.Creer"), Classes = { "primary" }, IsDefault = true };
         var annuler = new Button { Content = "Annuler", IsCancel = true };
 

@@ -11,11 +11,13 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
+using Dallenex.Windows.Views.Dialogs;
 
 namespace Dallenex.Windows.Views.Studies;
 

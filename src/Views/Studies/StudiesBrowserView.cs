@@ -99,6 +99,8 @@ public partial class StudiesBrowserView : UserControl
         InitializeComponent();
         FolderRows.ItemsSource = _folderRows;
         Rows.ItemsSource = _rows;
+        DetailMetrics.ItemTemplate = LigneDetailTemplate;
+        DetailDrills.ItemTemplate = LigneDetailTemplate;
         RefreshSortChecks();
         // Tunnel routing lets this view see key presses before the focused child control handles
         // them.
@@ -254,7 +256,7 @@ public partial class StudiesBrowserView : UserControl
                 Title = entry.Title,
                 FilePath = entry.FilePath,
                 Side = entry.StudyColor,
-                FolderPath = entry.FolderId is { } fid ? NormalizeFolderPath(Store.FolderPathName(fid)) : null,
+                FolderPath = entry.FolderId is { } fid ? NullIfEmpty(Store.FolderPathName(fid)) : null,
                 ModifiedAt = entry.ModifiedAt,
                 MetadataLoaded = meta != null,
                 MainLine = meta?.MainLineCount ?? 0,
@@ -310,16 +312,12 @@ public partial class StudiesBrowserView : UserControl
         {
             var path = row.FilePath;
             var id = row.Id;
-            // Loading and counting each document runs on the thread pool, one file at a time; each
-            // run gets its own PositionCache and NodeEngine, so no engine state is shared between
-            // files.
+            // Reading and counting each document runs on the thread pool, one file at a time.
             var (mainLine, variations, firstMoves, origin) = await Task.Run(() =>
             {
-                var document = StudyDocument.Load(path);
-                var cache = new PositionCache();
-                var engine = new NodeEngine(cache);
-                var (main, pvCount) = StudyMetadataBuilder.Count(document, engine);
-                return (main, pvCount, StudyMetadataBuilder.FirstMoves(document, engine), document.Origin);
+                var pgn = PgnText.Read(path);
+                var (main, pvCount, first) = StudyMetadataBuilder.Analyze(pgn);
+                return (main, pvCount, first, StudyMetadataBuilder.OriginOf(pgn));
             }).ConfigureAwait(true);
             Store.StoreMeta(id, new StoreMeta
             {

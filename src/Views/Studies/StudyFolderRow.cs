@@ -19,6 +19,9 @@ public sealed partial class StudyFolderRow
     /// <summary>True only for the root pseudo-folder — it isn't a real folder and won't save.</summary>
     public bool IsOrphan { get; init; }
 
+    /// <summary>A real folder of the store (not "all" nor the root pseudo-folder).</summary>
+    public bool IsFolder => FolderId is not null;
+
     public required string Label { get; init; }
 
     /// <summary>An icon name routed through <c>IconRegistry</c> — never a hardcoded glyph.</summary>

@@ -17,6 +17,8 @@ public sealed class StudyRow
     /// <summary>The side we study it from — a column of the list, not a tag.</summary>
     public StudySide? Side { get; init; }
 
+    public bool HasColor => Side is not null;
+
     /// <summary>
     /// A null side shows as "Noirs", the same as Black.
     /// </summary>

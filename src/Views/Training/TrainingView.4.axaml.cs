@@ -1,3 +1,5 @@
+using Dallenex.Windows.Chess;
+
 namespace Dallenex.Windows.Views.Training {
     public partial class TrainingView : Avalonia.Controls.UserControl {
         private static Avalonia.Controls.Control BuildPositionPreview() {

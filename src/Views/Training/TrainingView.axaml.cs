@@ -286,6 +286,16 @@ public partial class TrainingView : UserControl
     private void OnProbeUndoClick(object? sender, RoutedEventArgs e) => RepriseEssai();
     private void OnProbeClearClick(object? sender, RoutedEventArgs e) => EffacerEssais();
 
+    /// <summary>Un parcours pas à pas est-il ouvert ?</summary>
+    public bool EnRevue => _reviewStep is not null;
+
+    /// <summary>Masque de pause entre deux lignes ; il s'efface pendant un parcours.</summary>
+    private void ApplyTransition(TrainingLineTransition? t)
+    {
+        TransitionOverlay.DataContext = t;
+        TransitionOverlay.IsVisible = t != null && _reviewStep == null;
+    }
+
     /// <summary>Des coups joués sur le plateau à la place d'un coup du parcours ?</summary>
     public bool EnEssai
         => _essais.Count > 0;
@@ -599,7 +609,7 @@ public partial class TrainingView : UserControl
     {
         // A missing or non-brush resource gives Transparent, so a missing theme key hides the
         // colour instead of throwing.
-        return TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush b
+        return this.TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush b
             ? b
             : Brushes.Transparent;
     }
