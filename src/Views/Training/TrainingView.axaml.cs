@@ -576,7 +576,7 @@ public partial class TrainingView : UserControl
                 // Enter moves to the next line during a pause and starts a series from idle; in
                 // other phases it does nothing here.
                 if (_state.LineTransition != null) { NextRequested?.Invoke(); e.Handled = true; }
-                else if (_state.Phase == TrainingPhase.Idle) { StartRequested?.Invoke(ChosenColor); e.Handled = true; }
+                else if (_state.Phase == TrainingPhase.ColorPicker) { StartRequested?.Invoke(ChosenColor); e.Handled = true; }
                 break;
             case Key.R:
                 if (_state.LineTransition != null && _state.ReviewLine.Count > 0) { StartReview(); e.Handled = true; }

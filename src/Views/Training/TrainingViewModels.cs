@@ -29,10 +29,4 @@ public enum TrainingPhase
     ColorPicker,
     Running,
     Summary,
-
-    /// <summary>Noms employés par la séance (TrainingHost) pour les mêmes phases.</summary>
-    ChoosingSide = ColorPicker,
-    Idle = ColorPicker,
-    SideChosen = Running,
-    Finished = Summary,
 }
