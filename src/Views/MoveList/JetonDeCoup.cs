@@ -46,7 +46,7 @@ namespace Dallenex.Windows.Views.MoveList
         private Avalonia.Controls.TextBlock _eval;
         private Avalonia.Controls.Shapes.Rectangle _liserePointille;
 
-        private JetonDeCoup()
+        public JetonDeCoup()
         {
             _san = new Avalonia.Controls.TextBlock { VerticalAlignment = VerticalAlignment.Center };
             Child = _san;

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Dallenex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+486edd41e22ae5265b6ee009d4033e22d6340226")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b444396f20465f2aa05e33c52329b1f03f1abad5")]
 [assembly: System.Reflection.AssemblyProductAttribute("Dallenex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Dallenex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
