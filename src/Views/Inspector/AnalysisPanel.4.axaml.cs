@@ -23,6 +23,8 @@ public partial class AnalysisPanel : UserControl
             ColumnDefinitions = new ColumnDefinitions("36,*,36"),
             Margin = new Thickness(0, 3, 0, 3),
         };
+        // Fond de rangée : la ressource GabaritCoup du markup.
+        row.Bind(Panel.BackgroundProperty, row.GetResourceObservable("GabaritCoup"));
 
         // ── Left: white count ────────────────────────────────────────
         var whiteCount = new TextBlock
@@ -33,7 +35,7 @@ public partial class AnalysisPanel : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(whiteCount, 0);
-        whiteCount.Bind(TextBlock.TextProperty, new Binding("WhiteCountText"));
+        whiteCount.Bind(TextBlock.TextProperty, new Binding("WhiteCount"));
         // GetResourceObservable tracks the resource, so font sizes follow theme or resource
         // changes without rebuilding the row.
         whiteCount.Bind(TextBlock.FontSizeProperty, whiteCount.GetResourceObservable("FontSizeBody"));
@@ -70,7 +72,7 @@ public partial class AnalysisPanel : UserControl
         {
             Opacity = 0.18,
         };
-        badgeBackdrop.Bind(Shape.FillProperty, new Binding("BadgeBrush"));
+        badgeBackdrop.Bind(Shape.FillProperty, new Binding("Tint"));
         badge.Children.Add(badgeBackdrop);
 
         var badgeText = new TextBlock
@@ -79,9 +81,9 @@ public partial class AnalysisPanel : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Glyph"));
         badgeText.Bind(TextBlock.FontSizeProperty, badgeText.GetResourceObservable("FontSizeCaption"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeBrush"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("Tint"));
         badge.Children.Add(badgeText);
 
         var label = new TextBlock
@@ -103,7 +105,7 @@ public partial class AnalysisPanel : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(blackCount, 2);
-        blackCount.Bind(TextBlock.TextProperty, new Binding("BlackCountText"));
+        blackCount.Bind(TextBlock.TextProperty, new Binding("BlackCount"));
         blackCount.Bind(TextBlock.FontSizeProperty, blackCount.GetResourceObservable("FontSizeBody"));
         blackCount.Bind(TextBlock.ForegroundProperty, new Binding("BlackCountBrush"));
         blackCount.Bind(Control.TagProperty, new Binding());

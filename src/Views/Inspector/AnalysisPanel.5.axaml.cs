@@ -46,7 +46,7 @@ public partial class AnalysisPanel : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(rank, 0);
-        rank.Bind(TextBlock.TextProperty, new Binding("RankText"));
+        rank.Bind(TextBlock.TextProperty, new Binding("NumberLabel"));
         BindResource(rank, TextBlock.FontSizeProperty, "FontSizeCaption");
         BindResource(rank, TextBlock.FontFamilyProperty, "FontMono");
         BindResource(rank, TextBlock.ForegroundProperty, "TextTertiary");
@@ -59,10 +59,10 @@ public partial class AnalysisPanel : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         Grid.SetColumn(name, 1);
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("San"));
         BindResource(name, TextBlock.FontSizeProperty, "FontSizeCaption");
-        name.Bind(TextBlock.FontWeightProperty, new Binding("NameWeight"));
-        name.Bind(TextBlock.ForegroundProperty, new Binding("NameForeground"));
+        name.Bind(TextBlock.FontWeightProperty, new Binding("SanWeight"));
+        name.Bind(TextBlock.ForegroundProperty, new Binding("SanBrush"));
         grid.Children.Add(name);
 
         // Zero minimum sizes let the bar shrink into the star column and keep the 9-pixel height.
@@ -80,7 +80,7 @@ public partial class AnalysisPanel : UserControl
         };
         Grid.SetColumn(bar, 2);
         bar.Bind(ForegroundProperty, new Binding("BarBrush"));
-        bar.Bind(ProgressBar.ValueProperty, new Binding("Fraction"));
+        bar.Bind(ProgressBar.ValueProperty, new Binding("Ratio"));
         grid.Children.Add(bar);
 
         var value = new TextBlock
@@ -90,7 +90,7 @@ public partial class AnalysisPanel : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(value, 3);
-        value.Bind(TextBlock.TextProperty, new Binding("PercentText"));
+        value.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
         BindResource(value, TextBlock.FontSizeProperty, "FontSizeCaption");
         BindResource(value, TextBlock.FontFamilyProperty, "FontMono");
         BindResource(value, TextBlock.ForegroundProperty, "TextSecondary");

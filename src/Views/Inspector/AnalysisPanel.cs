@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -70,8 +71,15 @@ namespace Dallenex.Windows.Views.Inspector
         public AnalysisPanel()
         {
             InitializeComponent();
+            // Ressources des gabarits du markup : jetons de coup (survol → aperçu) et teintes des rangées.
+            Resources["GabaritJeton"] = CreatePvMoveTemplate();
+            Resources["TeinteAccent"] = CreateAccentTintBrush();
+            Resources["TeinteSubtile"] = CreateSubtleTintBrush();
             LinesItems.ItemsSource = _lines;
+            SummaryItems.ItemsPanel = new FuncTemplate<Panel?>(BuildCountRowsPanel);
+            SummaryItems.ItemTemplate = new FuncDataTemplate<ClassificationRow>((_, _) => BuildCountRow());
             SummaryItems.ItemsSource = _summary;
+            TimeProfileItems.ItemTemplate = new FuncDataTemplate<TimeProfileRow>((_, _) => BuildTimeRow());
             TimeProfileItems.ItemsSource = _timeRows;
             EvalGraph.PlySelected += ply => EvalPlySelected?.Invoke(ply);
             UpdateEvalVisibility();
