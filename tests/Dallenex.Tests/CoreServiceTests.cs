@@ -24,7 +24,7 @@ public class CoreServiceTests
         Assert.Equal("r1bqkbnr/pppp1ppp/2n5/1B2p3/4P3/5N2/PPPP1PPP/RNBQK2R b KQkq - 3 3", game.Moves[4].Fen);
         var variation = game.Nodes.Where(n => !n.Main && n.Id != 0).Select(n => n.San).ToList();
         Assert.Equal(["f4", "exf4"], variation);
-        Assert.Equal("$1", game.Nodes.Single(n => n.San == "Bb5").Nag);
+        Assert.Equal("good", game.Nodes.Single(n => n.San == "Bb5").Nag);
     }
 
     [Fact]

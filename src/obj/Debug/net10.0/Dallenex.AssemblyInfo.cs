@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Dallenex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b444396f20465f2aa05e33c52329b1f03f1abad5")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+79e61c227f9b805dd769be4ea849584d82803b7b")]
 [assembly: System.Reflection.AssemblyProductAttribute("Dallenex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Dallenex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
