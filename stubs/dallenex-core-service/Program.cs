@@ -64,6 +64,10 @@ public static class Program
         Games.Register();
         Info.Register();
         EngineRequests.Register();
+        AnalysisRequests.Register();
+        TrainingRequests.Register();
+        PacksRequests.Register();
+        OnlineRequests.Register();
         using var input = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
         var jobs = new List<Task>();
         while (input.ReadLine() is { } raw)

@@ -1,0 +1,9 @@
+// Stand-in for the maker's core service: requests of this area, registered by Program.Main.
+namespace CoreService;
+
+public static class AnalysisRequests
+{
+    public static void Register()
+    {
+    }
+}
