@@ -1,4 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using Dallenex.Windows.Services;
+using Dallenex.Windows.Views;
+using Dallenex.Windows.Views.Welcome2;
 
 namespace Dallenex.Tests;
 
@@ -17,5 +21,15 @@ public class StartTests
 
         Assert.Equal(InstanceUnique.ReponseAuReveil.Reveillee, reponse);
         Assert.Equal("/tmp/cours.dallenex", await recu.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [AvaloniaFact]
+    public void The_hub_opens_on_the_welcome_screen()
+    {
+        var hub = new MainWindow();
+        hub.Show();
+
+        Assert.IsType<Welcome2View>(hub.FindControl<ContentControl>("Host")!.Content);
+        hub.Close();
     }
 }
