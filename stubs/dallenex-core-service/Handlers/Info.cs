@@ -45,14 +45,16 @@ public static class Info
     static Reply ClassifyMove(Req r)
     {
         var p = r.P;
-        double? before = WinPercent(p.Int("beforeCp"), p.Int("beforeMate")), after = WinPercent(p.Int("afterCp"), p.Int("afterMate"));
-        var body = new JsonObject();
-        if (p.Bool("isTopEngineMove")) body["classification"] = "best";
-        else if (before is double b && after is double a)
-        {
-            double drop = b - a;
-            body["classification"] = drop <= 2 ? "excellent" : drop <= 5 ? "good" : drop <= 10 ? "inaccuracy" : drop <= 20 ? "mistake" : "blunder";
-        }
-        return new("classified", body);
+        return new("classified", new JsonObject().Put("classification",
+            Classify(p.Int("beforeCp"), p.Int("beforeMate"), p.Int("afterCp"), p.Int("afterMate"), p.Bool("isTopEngineMove"))));
+    }
+
+    /// <summary>The class key of a move from its scores (mover's view), null without both; shared with analyze.</summary>
+    public static string? Classify(int? beforeCp, int? beforeMate, int? afterCp, int? afterMate, bool isTopEngineMove)
+    {
+        if (isTopEngineMove) return "best";
+        if (WinPercent(beforeCp, beforeMate) is not double b || WinPercent(afterCp, afterMate) is not double a) return null;
+        double drop = b - a;
+        return drop <= 2 ? "excellent" : drop <= 5 ? "good" : drop <= 10 ? "inaccuracy" : drop <= 20 ? "mistake" : "blunder";
     }
 }
