@@ -64,7 +64,7 @@ public partial class ExercisesBrowserView : UserControl
 			TextTrimming = TextTrimming.CharacterEllipsis
 		};
 		Grid.SetColumn(name, 1);
-		name.Bind(TextBlock.TextProperty, new Binding("Name"));
+		name.Bind(TextBlock.TextProperty, new Binding("Label"));
 		header.Children.Add(name);
 
 		var caption = new TextBlock
@@ -73,7 +73,7 @@ public partial class ExercisesBrowserView : UserControl
 			VerticalAlignment = VerticalAlignment.Center
 		};
 		Grid.SetColumn(caption, 2);
-		caption.Bind(TextBlock.TextProperty, new Binding("CountText"));
+		caption.Bind(TextBlock.TextProperty, new Binding("Counter"));
 		caption.Bind(TextBlock.FontSizeProperty, caption.GetResourceObservable("FontSizeCaption"));
 		caption.Bind(TextBlock.ForegroundProperty, caption.GetResourceObservable("TextMuted"));
 		header.Children.Add(caption);
@@ -85,9 +85,9 @@ public partial class ExercisesBrowserView : UserControl
 			Minimum = 0,
 			Maximum = 1
 		};
-		progress.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
-		progress.Bind(ProgressBar.ForegroundProperty, new Binding("ProgressBrush"));
-		progress.Bind(Visual.IsVisibleProperty, new Binding("HasProgress"));
+		progress.Bind(ProgressBar.ValueProperty, new Binding("Ratio"));
+		progress.Bind(ProgressBar.ForegroundProperty, new Binding("GaugeBrush"));
+		progress.Bind(Visual.IsVisibleProperty, new Binding("ShowGauge"));
 		stack.Children.Add(progress);
 
 		return row;
