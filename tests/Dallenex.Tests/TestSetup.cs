@@ -9,7 +9,7 @@ namespace Dallenex.Tests;
 
 public static class TestApp
 {
-    /// <summary>Every test writes its settings, library and studies under a folder of its own.</summary>
+    /// <summary>The test run writes its settings, library and studies under a folder of its own.</summary>
     [ModuleInitializer]
     internal static void IsolateUserData()
     {
@@ -17,6 +17,8 @@ public static class TestApp
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        // The core service stand-in reads its online games from this folder (one file per user, study, game).
+        Environment.SetEnvironmentVariable("DALLENEX_STANDIN_ONLINE", Path.Combine(home, "online"));
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
