@@ -36,11 +36,11 @@ public partial class PackComposerView : UserControl
         button.Classes.Add("tab");
         // Classes "active" and "vide" toggle with the bound booleans, letting theme styles react
         // without code here.
-        button.BindClass("active", new Binding("IsActive"), null!);
+        button.BindClass("active", new Binding("IsCurrent"), null!);
         button.BindClass("vide", new Binding("IsEmpty"), null!);
         // Gives screen readers the title, since the visible content is a panel rather than text.
         button.Bind(AutomationProperties.NameProperty, new Binding("Title"));
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        button.Bind(Button.CommandProperty, new Binding("ActivateCommand"));
 
         var content = new StackPanel
         {
@@ -66,10 +66,10 @@ public partial class PackComposerView : UserControl
 
         var badge = new Border();
         badge.Classes.Add("tabBadge");
-        // Badge stays hidden unless HasBadge is true, so BadgeText may be empty otherwise.
+        // Badge stays hidden unless HasBadge is true, so Badge may be empty otherwise.
         badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
         var badgeText = new TextBlock();
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
         badge.Child = badgeText;
         content.Children.Add(badge);
 

@@ -56,7 +56,7 @@ public partial class PackComposerView : UserControl
         // the place rather than the row type.
         placesList.Styles.Add(new Style(x => x.OfType<ListBoxItem>())
         {
-            Setters = { new Setter(AutomationProperties.NameProperty, new Binding("Name")) }
+            Setters = { new Setter(AutomationProperties.NameProperty, new Binding("Label")) }
         });
         placesList.ItemTemplate = new FuncDataTemplate<PackComposerPlaceRow>((_, _) => BuildPlaceRow());
 
@@ -81,7 +81,7 @@ public partial class PackComposerView : UserControl
         var summary = new TextBlock();
         toolbarGrid.Children.Add(summary);
         Grid.SetColumn(summary, 0);
-        summary.Bind(TextBlock.TextProperty, new Binding("CompositionSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("CountText"));
         summary.Classes.Add("captionMedium");
         summary.VerticalAlignment = VerticalAlignment.Center;
         summary.Bind(TextBlock.ForegroundProperty, summary.GetResourceObservable("TextSecondary"));
@@ -93,15 +93,15 @@ public partial class PackComposerView : UserControl
         var checkAll = new Button { Content = "Tout cocher" };
         checkButtons.Children.Add(checkAll);
         checkAll.Classes.Add("linkish");
-        checkAll.Bind(Button.CommandProperty, new Binding("CheckAllCommand"));
+        checkAll.Bind(Button.CommandProperty, new Binding("SelectVisibleCommand"));
         // With no rows there is nothing to tick, so both buttons are disabled.
-        checkAll.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasRows"));
+        checkAll.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasVisibleRows"));
 
         var uncheckAll = new Button { Content = "Tout décocher" };
         checkButtons.Children.Add(uncheckAll);
         uncheckAll.Classes.Add("linkish");
-        uncheckAll.Bind(Button.CommandProperty, new Binding("UncheckAllCommand"));
-        uncheckAll.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasRows"));
+        uncheckAll.Bind(Button.CommandProperty, new Binding("ClearVisibleCommand"));
+        uncheckAll.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasVisibleRows"));
 
         var toolbarDivider = new Border { Height = 1 };
         // DockPanel places children in insertion order, so the divider sits under the toolbar. The
@@ -119,13 +119,13 @@ public partial class PackComposerView : UserControl
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
         content.Children.Add(scroller);
-        // The scroller and the empty message share one Panel cell. They bind to HasRows and
-        // !HasRows, so exactly one of them shows at a time.
-        scroller.Bind(Visual.IsVisibleProperty, new Binding("HasRows"));
+        // The scroller and the empty message share one Panel cell. They bind to HasVisibleRows and
+        // !HasVisibleRows, so exactly one of them shows at a time.
+        scroller.Bind(Visual.IsVisibleProperty, new Binding("HasVisibleRows"));
 
         var rows = new ItemsControl();
         scroller.Content = rows;
-        rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("CompositionRows"));
+        rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleRows"));
         rows.ItemsPanel = new FuncTemplate<Panel?>(() => BuildRowsPanel());
         // Composition rows mix entries and games. The template is picked by each row's runtime
         // type, so a row of another type gets no template here.
@@ -135,8 +135,8 @@ public partial class PackComposerView : UserControl
         var emptyMessage = new TextBlock();
         content.Children.Add(emptyMessage);
         emptyMessage.Classes.Add("emptyList");
-        emptyMessage.Bind(TextBlock.TextProperty, new Binding("EmptyMessage"));
-        emptyMessage.Bind(Visual.IsVisibleProperty, new Binding("!HasRows"));
+        emptyMessage.Bind(TextBlock.TextProperty, new Binding("EmptyText"));
+        emptyMessage.Bind(Visual.IsVisibleProperty, new Binding("!HasVisibleRows"));
 
         return root;
     }

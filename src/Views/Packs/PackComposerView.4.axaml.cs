@@ -21,7 +21,7 @@ namespace Dallenex.Windows.Views.Packs
 
         /// <summary>
         /// Builds a fresh row each time the template is applied; every binding resolves against the
-        /// row's DataContext, so the item must expose IsChecked, Icon, HasIcon, Name and CountText.
+        /// row's DataContext, so the item must expose SelectionState, Glyph, HasGlyph, Label and CountText.
         /// </summary>
         private static Control BuildPlaceRow()
         {
@@ -42,20 +42,20 @@ namespace Dallenex.Windows.Views.Packs
             };
             Grid.SetColumn(pick, 0);
             pick.Classes.Add("pick");
-            // TwoWay so ticking the box writes back to the item's IsChecked, not only reflects it.
-            pick.Bind(CheckBox.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
+            // TwoWay so ticking the box writes back to the item's SelectionState, not only reflects it.
+            pick.Bind(CheckBox.IsCheckedProperty, new Binding("SelectionState") { Mode = BindingMode.TwoWay });
             AutomationProperties.SetName(pick, "Cocher tout le contenu de ce lieu");
             ToolTip.SetTip(pick, "Cocher tout le contenu de ce lieu");
             row.Children.Add(pick);
 
             var icon = new IconView();
             Grid.SetColumn(icon, 1);
-            icon.Bind(IconView.IconProperty, new Binding("Icon"));
+            icon.Bind(IconView.IconProperty, new Binding("Glyph"));
             icon.Size = 12;
             icon.Margin = new Thickness(0, 0, 7, 0);
-            // A hidden icon takes no space in its Auto column, so the name moves left when HasIcon
+            // A hidden icon takes no space in its Auto column, so the name moves left when HasGlyph
             // is false.
-            icon.Bind(Visual.IsVisibleProperty, new Binding("HasIcon"));
+            icon.Bind(Visual.IsVisibleProperty, new Binding("HasGlyph"));
             icon.VerticalAlignment = VerticalAlignment.Center;
             // Follows the TextSecondary resource, so the icon colour updates when that resource
             // changes.
@@ -65,7 +65,7 @@ namespace Dallenex.Windows.Views.Packs
             var label = new TextBlock();
             Grid.SetColumn(label, 2);
             label.Classes.Add("placeLabel");
-            label.Bind(TextBlock.TextProperty, new Binding("Name"));
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
             row.Children.Add(label);
 
             var count = new TextBlock();

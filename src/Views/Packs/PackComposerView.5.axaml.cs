@@ -56,9 +56,9 @@ public partial class PackComposerView : UserControl
             side.Orientation = Orientation.Horizontal;
             side.Spacing = 4;
             side.Margin = new Thickness(0, 0, 8, 0);
-            side.Bind(Visual.IsVisibleProperty, new Binding("HasSideToMove"));
+            side.Bind(Visual.IsVisibleProperty, new Binding("HasSide"));
 
-            // Both ellipses sit stacked in one 7x7 panel; WhiteToMove and its negation keep
+            // Both ellipses sit stacked in one 7x7 panel; SideIsWhite and its negation keep
             // exactly one of them visible at a time.
             var dot = new Panel { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center };
             side.Children.Add(dot);
@@ -70,31 +70,31 @@ public partial class PackComposerView : UserControl
             whiteDot.Bind(Shape.FillProperty, whiteDot.GetResourceObservable("PieceWhite"));
             whiteDot.Bind(Shape.StrokeProperty, whiteDot.GetResourceObservable("BorderFaint"));
             whiteDot.StrokeThickness = 0.5;
-            whiteDot.Bind(Visual.IsVisibleProperty, new Binding("WhiteToMove"));
+            whiteDot.Bind(Visual.IsVisibleProperty, new Binding("SideIsWhite"));
 
             var blackDot = new Ellipse { Width = 7, Height = 7 };
             dot.Children.Add(blackDot);
             blackDot.Bind(Shape.FillProperty, blackDot.GetResourceObservable("PieceBlack"));
             blackDot.Bind(Shape.StrokeProperty, blackDot.GetResourceObservable("BorderFaint"));
             blackDot.StrokeThickness = 0.5;
-            // The "!" prefix negates the bound value, so this dot shows only when WhiteToMove is
+            // The "!" prefix negates the bound value, so this dot shows only when SideIsWhite is
             // false.
-            blackDot.Bind(Visual.IsVisibleProperty, new Binding("!WhiteToMove"));
+            blackDot.Bind(Visual.IsVisibleProperty, new Binding("!SideIsWhite"));
 
             var sideLabel = new TextBlock();
             side.Children.Add(sideLabel);
-            sideLabel.Bind(TextBlock.TextProperty, new Binding("SideToMoveLabel"));
+            sideLabel.Bind(TextBlock.TextProperty, new Binding("SideLabel"));
             sideLabel.Classes.Add("rowMeta");
 
             var summary = new TextBlock();
             metaGrid.Children.Add(summary);
             Grid.SetColumn(summary, 1);
-            summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("PlaceLabel"));
             summary.Classes.Add("rowMeta");
             // Trimming only has an effect because the star column caps the summary's width; in an
             // Auto column it would never be cut.
             summary.TextTrimming = TextTrimming.CharacterEllipsis;
-            summary.Bind(Visual.IsVisibleProperty, new Binding("HasSummary"));
+            summary.Bind(Visual.IsVisibleProperty, new Binding("HasPlaceLabel"));
 
             var tags = new ItemsControl();
             metaGrid.Children.Add(tags);

@@ -41,9 +41,9 @@ namespace Dallenex.Windows.Views.Packs {
                 };
                 Grid.SetColumn(pick, 0);
                 pick.Classes.Add("pick");
-                // TwoWay lets clicking the box write back into the item's IsChecked; with the
+                // TwoWay lets clicking the box write back into the item's IsSelected; with the
                 // default one-way mode the tick would show but never reach the item.
-                pick.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
+                pick.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
                 grid.Children.Add(pick);
 
                 var details = new StackPanel { Spacing = 2 };
@@ -83,16 +83,16 @@ namespace Dallenex.Windows.Views.Packs {
                 var whiteTitle = new TextBlock { Margin = new Thickness(0, 0, 6, 0) };
                 DockPanel.SetDock(whiteTitle, Dock.Left);
                 whiteTitle.Classes.Add("rowTitle");
-                whiteTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+                whiteTitle.Bind(TextBlock.TextProperty, new Binding("White"));
                 whiteSide.Children.Add(whiteTitle);
 
                 var whiteElo = new TextBlock();
                 DockPanel.SetDock(whiteElo, Dock.Left);
                 whiteElo.Classes.Add("rowElo");
-                whiteElo.Bind(TextBlock.TextProperty, new Binding("EloLabel"));
+                whiteElo.Bind(TextBlock.TextProperty, new Binding("WhiteElo"));
                 // The rating is hidden, not just left empty, when there is none, so the name is
                 // not followed by an empty gap.
-                whiteElo.Bind(Visual.IsVisibleProperty, new Binding("HasElo"));
+                whiteElo.Bind(Visual.IsVisibleProperty, new Binding("HasWhiteElo"));
                 whiteSide.Children.Add(whiteElo);
 
                 var separator = new TextBlock
@@ -128,14 +128,14 @@ namespace Dallenex.Windows.Views.Packs {
                 var blackTitle = new TextBlock { Margin = new Thickness(0, 0, 6, 0) };
                 DockPanel.SetDock(blackTitle, Dock.Left);
                 blackTitle.Classes.Add("rowTitle");
-                blackTitle.Bind(TextBlock.TextProperty, new Binding("Title2"));
+                blackTitle.Bind(TextBlock.TextProperty, new Binding("Black"));
                 blackSide.Children.Add(blackTitle);
 
                 var blackElo = new TextBlock();
                 DockPanel.SetDock(blackElo, Dock.Left);
                 blackElo.Classes.Add("rowElo");
-                blackElo.Bind(TextBlock.TextProperty, new Binding("Elo2Label"));
-                blackElo.Bind(Visual.IsVisibleProperty, new Binding("HasElo2"));
+                blackElo.Bind(TextBlock.TextProperty, new Binding("BlackElo"));
+                blackElo.Bind(Visual.IsVisibleProperty, new Binding("HasBlackElo"));
                 blackSide.Children.Add(blackElo);
 
                 var categories = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -146,17 +146,17 @@ namespace Dallenex.Windows.Views.Packs {
                 // out.
                 var summary = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
                 Grid.SetColumn(summary, 0);
-                summary.Bind(TextBlock.TextProperty, new Binding("CategorySummary"));
+                summary.Bind(TextBlock.TextProperty, new Binding("Meta"));
                 summary.Classes.Add("rowMeta");
-                // ShowSummary and ShowBreakdown are separate flags, and this code does not stop
+                // HasMeta and HasTags are separate flags, and this code does not stop
                 // both being true or both false; the item decides which of the two appears.
-                summary.Bind(Visual.IsVisibleProperty, new Binding("ShowSummary"));
+                summary.Bind(Visual.IsVisibleProperty, new Binding("HasMeta"));
                 categories.Children.Add(summary);
 
                 var breakdown = new ItemsControl { Margin = new Thickness(10, 0, 0, 0) };
                 Grid.SetColumn(breakdown, 1);
-                breakdown.Bind(Visual.IsVisibleProperty, new Binding("ShowBreakdown"));
-                breakdown.Bind(ItemsControl.ItemsSourceProperty, new Binding("CategoryBreakdown"));
+                breakdown.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
+                breakdown.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
                 // The breakdown panel and each chip come from sibling builders that share this
                 // service provider, so resource and theme lookups resolve the same way as for the
                 // row itself.
@@ -170,7 +170,7 @@ namespace Dallenex.Windows.Views.Packs {
                 Grid.SetColumn(result, 2);
                 result.Bind(TextBlock.TextProperty, new Binding("Result"));
                 result.Classes.Add("rowResult");
-                result.Bind(Visual.IsVisibleProperty, new Binding("ShowResult"));
+                result.Bind(Visual.IsVisibleProperty, new Binding("HasResult"));
                 grid.Children.Add(result);
 
                 return row;

@@ -226,9 +226,9 @@ public partial class PackComposerView : UserControl
             VerticalContentAlignment = VerticalAlignment.Stretch,
             ContentTemplate = new FuncDataTemplate<PackComposerTab>((_, _) => BuildComposerLayout()),
         };
-        // The path resolves against the view's own DataContext. Each change of SelectedTab swaps
+        // The path resolves against the view's own DataContext. Each change of Current swaps
         // the content and runs the template again.
-        page.Bind(ContentControl.ContentProperty, new Binding("SelectedTab"));
+        page.Bind(ContentControl.ContentProperty, new Binding("Current"));
         // This must stay the last child so the tab page fills the space between the toolbar and
         // the footer.
         root.Children.Add(page);
@@ -360,7 +360,7 @@ public partial class PackComposerView : UserControl
         Grid.SetColumn(clearButton, 2);
         clearButton.Classes.Add("quiet");
         // The clear button takes up space only while there is text to clear.
-        clearButton.Bind(Visual.IsVisibleProperty, new Binding("HasSearchText"));
+        clearButton.Bind(Visual.IsVisibleProperty, new Binding("HasSearch"));
         clearButton.Bind(Button.CommandProperty, new Binding("ClearSearchCommand"));
         AutomationProperties.SetName(clearButton, "Effacer la recherche");
         ToolTip.SetTip(clearButton, "Effacer la recherche");
@@ -396,7 +396,7 @@ public partial class PackComposerView : UserControl
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        summaryText.Bind(TextBlock.TextProperty, new Binding("SelectionSummary"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("TotalText"));
         summaryText.Classes.Add("captionMedium");
         BindResource(summaryText, TextBlock.ForegroundProperty, "TextSecondary");
         summary.Children.Add(summaryText);

@@ -62,7 +62,7 @@ public partial class PackInstallView : UserControl
       };
       // The dot's colour comes from the item's Brush; if it is null, the ellipse draws nothing but
       // still takes its 7x7 space.
-      dot.Bind(Shape.FillProperty, new Binding("Brush"));
+      dot.Bind(Shape.FillProperty, new Binding("Tint"));
       row.Children.Add(dot);
 
       var text = new TextBlock();

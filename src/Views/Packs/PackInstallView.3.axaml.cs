@@ -23,7 +23,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                 Margin = new Thickness(12d, 0d, 12d, 0d)
             };
             root.Children.Add(divider);
-            divider.Bind(Visual.IsVisibleProperty, new Binding("LeadingIsSummary"));
+            divider.Bind(Visual.IsVisibleProperty, new Binding("ShowSeparator"));
             // A resource observable rather than a one-off lookup, so the brush resolves once
             // attached and follows theme changes.
             divider.Bind(Border.BackgroundProperty, divider.GetResourceObservable("DividerSubtle"));
@@ -37,7 +37,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
             };
             root.Children.Add(row);
             // Opacity is on the row only, so the divider above stays at full strength.
-            row.Bind(Visual.OpacityProperty, new Binding("OpacityBinding"));
+            row.Bind(Visual.OpacityProperty, new Binding("RowOpacity"));
 
             var selectBox = new CheckBox
             {
@@ -48,10 +48,10 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
             row.Children.Add(selectBox);
             Grid.SetColumn(selectBox, 0);
             selectBox.Classes.Add("entry");
-            // TwoWay lets a click write back to Selected, while IsSelectedEnabled can lock the box
+            // TwoWay lets a click write back to IsSelected, while IsSelectable can lock the box
             // without hiding it.
-            selectBox.Bind(ToggleButton.IsCheckedProperty, new Binding("Selected") { Mode = BindingMode.TwoWay });
-            selectBox.Bind(InputElement.IsEnabledProperty, new Binding("IsSelectedEnabled"));
+            selectBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
+            selectBox.Bind(InputElement.IsEnabledProperty, new Binding("IsSelectable"));
 
             var nameText = new TextBlock
             {
@@ -60,9 +60,9 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
             };
             row.Children.Add(nameText);
             Grid.SetColumn(nameText, 1);
-            nameText.Bind(TextBlock.TextProperty, new Binding("MetadataOrFilename"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("DisplayTitle"));
             nameText.Classes.Add("body");
-            nameText.Bind(ToolTip.TipProperty, new Binding("FilenameTooltip"));
+            nameText.Bind(ToolTip.TipProperty, new Binding("LocalPath"));
             nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("TextPrimary"));
 
             var statusPanel = new StackPanel
@@ -82,14 +82,14 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             statusPanel.Children.Add(dot);
-            dot.Bind(Shape.FillProperty, new Binding("DotBrush"));
+            dot.Bind(Shape.FillProperty, new Binding("VerdictTint"));
 
             var statusText = new TextBlock();
             statusPanel.Children.Add(statusText);
-            statusText.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("VerdictLabel"));
             statusText.Classes.Add("caption");
-            // Reusing DotBrush keeps the label coloured the same as the dot.
-            statusText.Bind(TextBlock.ForegroundProperty, new Binding("DotBrush"));
+            // Reusing VerdictTint keeps the label coloured the same as the dot.
+            statusText.Bind(TextBlock.ForegroundProperty, new Binding("VerdictTint"));
 
             return root;
         }

@@ -189,8 +189,8 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("BadgeText"),
-                                [!Visual.IsVisibleProperty] = new Binding("HasBadge"),
+                                [!TextBlock.TextProperty] = new Binding("CoverEmoji"),
+                                [!Visual.IsVisibleProperty] = new Binding("HasCover"),
                                 [!TextBlock.FontSizeProperty] = Resource("FontSizeResultScore"),
                                 HorizontalAlignment = HorizontalAlignment.Center,
                                 VerticalAlignment = VerticalAlignment.Center,
@@ -199,7 +199,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             {
                                 Icon = "IconTrayFullFill",
                                 Size = 20,
-                                [!Visual.IsVisibleProperty] = new Binding("!HasBadge"),
+                                [!Visual.IsVisibleProperty] = new Binding("!HasCover"),
                                 HorizontalAlignment = HorizontalAlignment.Center,
                                 VerticalAlignment = VerticalAlignment.Center,
                                 [!IconView.ForegroundProperty] = Resource("Accent"),
@@ -214,7 +214,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                         {
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("Title"),
+                                [!TextBlock.TextProperty] = new Binding("PackName"),
                                 Classes = { "title" },
                                 TextWrapping = TextWrapping.Wrap,
                                 [!TextBlock.ForegroundProperty] = Resource("TextPrimary"),
@@ -227,7 +227,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                                 {
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("CountLabel"),
+                                        [!TextBlock.TextProperty] = new Binding("CreatedAtText"),
                                         Classes = { "caption" },
                                         [!TextBlock.ForegroundProperty] = Resource("TextMuted"),
                                     },
@@ -240,7 +240,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                                     },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("AuthorLabel"),
+                                        [!TextBlock.TextProperty] = new Binding("AuthorText"),
                                         Classes = { "caption" },
                                         [!Visual.IsVisibleProperty] = new Binding("HasAuthor"),
                                         [!TextBlock.ForegroundProperty] = Resource("TextMuted"),
@@ -253,7 +253,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                                     },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("VersionLabel"),
+                                        [!TextBlock.TextProperty] = new Binding("VersionText"),
                                         Classes = { "caption" },
                                         [!TextBlock.ForegroundProperty] = Resource("TextMuted"),
                                     },
@@ -289,8 +289,8 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 0,
-                        [!TextBlock.TextProperty] = new Binding("FooterMessage"),
-                        [!Visual.IsVisibleProperty] = new Binding("HasFooterMessage"),
+                        [!TextBlock.TextProperty] = new Binding("BlockReason"),
+                        [!Visual.IsVisibleProperty] = new Binding("HasBlockReason"),
                         Classes = { "caption" },
                         TextWrapping = TextWrapping.Wrap,
                         VerticalAlignment = VerticalAlignment.Center,
@@ -336,9 +336,9 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                 {
                     new Border
                     {
-                        // The update notice shows only while IsUpdate is true. The message text
-                        // itself comes from UpdateMessage.
-                        [!Visual.IsVisibleProperty] = new Binding("IsUpdate"),
+                        // The update notice shows only while HasInstalledNote is true. The message text
+                        // itself comes from InstalledNote.
+                        [!Visual.IsVisibleProperty] = new Binding("HasInstalledNote"),
                         [!Border.BackgroundProperty] = Resource("AccentFaint"),
                         [!Border.BorderBrushProperty] = Resource("AccentSoft"),
                         BorderThickness = new Thickness(1),
@@ -361,7 +361,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                                 new TextBlock
                                 {
                                     [Grid.ColumnProperty] = 1,
-                                    [!TextBlock.TextProperty] = new Binding("UpdateMessage"),
+                                    [!TextBlock.TextProperty] = new Binding("InstalledNote"),
                                     Classes = { "caption" },
                                     TextWrapping = TextWrapping.Wrap,
                                     [!TextBlock.ForegroundProperty] = Resource("TextSecondary"),
@@ -404,8 +404,8 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             new Button
                             {
                                 Classes = { "fold" },
-                                [!Button.CommandProperty] = new Binding("ToggleDetailsCommand"),
-                                [!AutomationProperties.NameProperty] = new Binding("DetailsToggleLabel"),
+                                [!Button.CommandProperty] = new Binding("ToggleDetailCommand"),
+                                [!AutomationProperties.NameProperty] = new Binding("DetailToggleLabel"),
                                 Content = new StackPanel
                                 {
                                     Orientation = Orientation.Horizontal,
@@ -415,14 +415,14 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                                         new IconView
                                         {
                                             // The chevron icon name comes from the view model so
-                                            // it can flip with IsDetailsExpanded.
-                                            [!IconView.IconProperty] = new Binding("DetailsChevronIcon"),
+                                            // it can flip with IsDetailExpanded.
+                                            [!IconView.IconProperty] = new Binding("DetailChevronIcon"),
                                             Size = 10,
                                             VerticalAlignment = VerticalAlignment.Center,
                                         },
                                         new TextBlock
                                         {
-                                            [!TextBlock.TextProperty] = new Binding("DetailsToggleLabel"),
+                                            [!TextBlock.TextProperty] = new Binding("DetailToggleLabel"),
                                             Classes = { "captionMedium" },
                                             VerticalAlignment = VerticalAlignment.Center,
                                         },
@@ -433,7 +433,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             {
                                 Classes = { "card" },
                                 Padding = new Thickness(0, 4, 0, 4),
-                                [!Visual.IsVisibleProperty] = new Binding("IsDetailsExpanded"),
+                                [!Visual.IsVisibleProperty] = new Binding("IsDetailExpanded"),
                                 Child = new ScrollViewer
                                 {
                                     MaxHeight = 280,
@@ -477,7 +477,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                     new Grid
                     {
                         ColumnDefinitions = new ColumnDefinitions("Auto,*"),
-                        [!Visual.IsVisibleProperty] = new Binding("HasNotes"),
+                        [!Visual.IsVisibleProperty] = new Binding("HasUnreadable"),
                         Children =
                         {
                             new IconView
@@ -492,7 +492,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             new TextBlock
                             {
                                 [Grid.ColumnProperty] = 1,
-                                [!TextBlock.TextProperty] = new Binding("Notes"),
+                                [!TextBlock.TextProperty] = new Binding("UnreadableText"),
                                 Classes = { "caption" },
                                 TextWrapping = TextWrapping.Wrap,
                                 [!TextBlock.ForegroundProperty] = Resource("TextSubtle"),
@@ -539,7 +539,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                                 {
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("ConflictSummary"),
+                                        [!TextBlock.TextProperty] = new Binding("ConflictHeadline"),
                                         Classes = { "bodyMedium" },
                                         TextWrapping = TextWrapping.Wrap,
                                         [!TextBlock.ForegroundProperty] = Resource("TextPrimary"),
@@ -570,7 +570,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                                         Spacing = 8,
                                         Children =
                                         {
-                                            BuildConflictChoice("Paquets.GarderMesVersions", "KeepMine"),
+                                            BuildConflictChoice("Paquets.GarderMesVersions", "ConflictKeepMine"),
                                             new Border
                                             {
                                                 Classes = { "badge" },
@@ -590,7 +590,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             {
                                 Children =
                                 {
-                                    BuildConflictChoice("Paquets.PrendreCellesDuPaquet", "TakeTheirs"),
+                                    BuildConflictChoice("Paquets.PrendreCellesDuPaquet", "ConflictTakeTheirs"),
                                     BuildChoiceHint("Paquets.PrendreCellesDuPaquetAide"),
                                 },
                             },
@@ -598,7 +598,7 @@ public partial class PackInstallView : Avalonia.Controls.UserControl
                             {
                                 Children =
                                 {
-                                    BuildConflictChoice("Paquets.InstallerLesDeux", "KeepBoth"),
+                                    BuildConflictChoice("Paquets.InstallerLesDeux", "ConflictKeepBoth"),
                                     BuildChoiceHint("Paquets.InstallerLesDeuxAide"),
                                 },
                             },
