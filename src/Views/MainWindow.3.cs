@@ -68,9 +68,6 @@ public partial class MainWindow : Window
 
         var trouvees = await LibraryService.Store.PositionHitsAsync(fen);
 
-        await RafraichirEtudesDeLaPositionAsync(fen);
-        LancerRechercheEnLigne(fen);
-
         // Only hits on the played line get a ply count. ToDictionary throws if two of
         // these hits share a GameId.
         _positionPlies = trouvees
@@ -79,6 +76,9 @@ public partial class MainWindow : Window
         // The membership set takes every hit's GameId, study hits included. Its size is the count
         // shown on the position place and in the studies header.
         _positionGameIds = trouvees.Select(h => h.GameId).ToHashSet();
+
+        await RafraichirEtudesDeLaPositionAsync(fen);
+        LancerRechercheEnLigne(fen);
     }
 
     // ─── Études liées à la position cherchée ───────────────────────────────────

@@ -4,6 +4,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -374,6 +375,7 @@ public partial class GameTable : UserControl
         // instead of overflowing.
         var rows = Register(nameScope, "Rows", new ListBox { SelectionMode = SelectionMode.Multiple });
         rows.Classes.Add("gameRows");
+        rows.ItemTemplate = new FuncDataTemplate<GameRow>((_, _) => BuildGameRow(null));
         ScrollViewer.SetHorizontalScrollBarVisibility(rows, ScrollBarVisibility.Disabled);
         Localize(rows, AutomationProperties.NameProperty, "Bibliotheque.ToutesParties");
 

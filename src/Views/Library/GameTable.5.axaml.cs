@@ -20,7 +20,7 @@ public partial class GameTable : UserControl
     private static Control BuildGameRow(IServiceProvider? services)
     {
         var row = new Grid();
-        row.Bind(Layoutable.MarginProperty, new Binding("RowMargin"));
+        row.Bind(Layoutable.MarginProperty, new Binding("RowPadding"));
         row.Bind(Visual.OpacityProperty, new Binding("RowOpacity"));
 
         // Each row is its own Grid. Fixed or capped widths keep the columns lined up from row to
@@ -46,9 +46,9 @@ public partial class GameTable : UserControl
         source.Bind(ToolTip.TipProperty, new Binding("SourceTooltip"));
         // All three source glyphs sit in the same 18x18 Panel. Each one appears only when its own
         // flag is true, and if more than one flag is true they draw on top of each other.
-        source.Children.Add(Glyph("▤", "FontSizeSectionTitle", "TextTertiary", "IsFromFile"));
-        source.Children.Add(Glyph("♞", "FontSizeSectionTitle", "TextTertiary", "IsFromLichess"));
-        var chessCom = Glyph("C", "FontSizeCaption", "ChesscomGreen", "IsFromChessCom");
+        source.Children.Add(Glyph("▤", "FontSizeSectionTitle", "TextTertiary", "IsLocalSource"));
+        source.Children.Add(Glyph("♞", "FontSizeSectionTitle", "TextTertiary", "IsLichessSource"));
+        var chessCom = Glyph("C", "FontSizeCaption", "ChesscomGreen", "IsChesscomSource");
         chessCom.FontWeight = FontWeight.SemiBold;
         source.Children.Add(chessCom);
         row.Children.Add(source);
@@ -70,20 +70,20 @@ public partial class GameTable : UserControl
         // Both colour dots share one Panel. UserIsWhite selects which dot shows, and HasUserColor
         // hides the pair when the user played neither side.
         var userColor = new Panel { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center };
-        userColor.Bind(Visual.IsVisibleProperty, new Binding("HasUserColor"));
+        userColor.Bind(Visual.IsVisibleProperty, new Binding("ShowWinnerDot"));
         var whiteDot = PieceDot(8, "PieceWhite");
-        whiteDot.Bind(Visual.IsVisibleProperty, new Binding("UserIsWhite"));
+        whiteDot.Bind(Visual.IsVisibleProperty, new Binding("WinnerIsWhite"));
         userColor.Children.Add(whiteDot);
         var blackDot = PieceDot(8, "PieceBlack");
-        blackDot.Bind(Visual.IsVisibleProperty, new Binding("!UserIsWhite"));
+        blackDot.Bind(Visual.IsVisibleProperty, new Binding("!WinnerIsWhite"));
         userColor.Children.Add(blackDot);
         result.Children.Add(userColor);
         var resultText = new TextBlock();
         resultText.Classes.Add("result");
         // The won and lost classes only toggle styling. When neither is true the text keeps the
         // plain "result" style.
-        resultText.BindClass("won", new Binding("IsWon"), null);
-        resultText.BindClass("lost", new Binding("IsLost"), null);
+        resultText.BindClass("won", new Binding("ResultWon"), null);
+        resultText.BindClass("lost", new Binding("ResultLost"), null);
         resultText.Bind(TextBlock.TextProperty, new Binding("ResultText"));
         result.Children.Add(resultText);
         row.Children.Add(result);
@@ -99,7 +99,7 @@ public partial class GameTable : UserControl
         Grid.SetColumn(tagsPanel, 4);
         tagsPanel.Bind(ToolTip.TipProperty, new Binding("TagsTooltip"));
         var tags = new ItemsControl();
-        tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleTags"));
+        tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("TagDots"));
         tags.ItemsPanel = new FuncTemplate<Panel?>(BuildTagDotsPanel);
         // The template ignores the item argument. The tag item's visuals bind through its
         // DataContext, which is the LibraryTag.
@@ -118,7 +118,7 @@ public partial class GameTable : UserControl
         Grid.SetColumn(timeControl, 5);
         timeControl.Classes.Add("cellMono");
         timeControl.Bind(TextBlock.TextProperty, new Binding("TimeControlText"));
-        timeControl.Bind(Visual.IsVisibleProperty, new Binding("HasTimeControl"));
+        timeControl.Bind(Visual.IsVisibleProperty, new Binding("ShowTimeControl"));
         row.Children.Add(timeControl);
 
         // This uses the same fixed-width approach as the time-control cell, so move counts stay
@@ -127,14 +127,14 @@ public partial class GameTable : UserControl
         Grid.SetColumn(moveCount, 6);
         moveCount.Classes.Add("cellMono");
         moveCount.Bind(TextBlock.TextProperty, new Binding("MoveCountText"));
-        moveCount.Bind(Visual.IsVisibleProperty, new Binding("HasMoveCount"));
+        moveCount.Bind(Visual.IsVisibleProperty, new Binding("ShowMoveCount"));
         row.Children.Add(moveCount);
 
         // Opening
         var opening = new TextBlock { Margin = new Thickness(0, 0, 12, 0), HorizontalAlignment = HorizontalAlignment.Left };
         Grid.SetColumn(opening, 7);
         opening.Classes.Add("cellEco");
-        opening.Bind(TextBlock.TextProperty, new Binding("OpeningText"));
+        opening.Bind(TextBlock.TextProperty, new Binding("EcoDisplay"));
         row.Children.Add(opening);
 
         // Analysis
@@ -158,7 +158,7 @@ public partial class GameTable : UserControl
             Margin = new Thickness(0, 0, 8, 0)
         };
         Grid.SetColumn(progressBar, 0);
-        progressBar.Bind(ProgressBar.ValueProperty, new Binding("AnalysisProgress"));
+        progressBar.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
         BindResource(progressBar, ProgressBar.ForegroundProperty, "Accent");
         BindResource(progressBar, ProgressBar.BackgroundProperty, "ProgressTrack");
         progress.Children.Add(progressBar);
@@ -167,13 +167,13 @@ public partial class GameTable : UserControl
         var percent = new TextBlock { Width = 38, TextAlignment = TextAlignment.Right };
         Grid.SetColumn(percent, 1);
         percent.Classes.Add("progressPct");
-        percent.Bind(TextBlock.TextProperty, new Binding("AnalysisProgressText"));
+        percent.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
         progress.Children.Add(percent);
         analysis.Children.Add(progress);
 
         var failure = new TextBlock();
-        failure.Bind(Visual.IsVisibleProperty, new Binding("HasAnalysisError"));
-        failure.Bind(TextBlock.TextProperty, new Binding("AnalysisErrorText"));
+        failure.Bind(Visual.IsVisibleProperty, new Binding("IsPartial"));
+        failure.Bind(TextBlock.TextProperty, new Binding("PartialText"));
         failure.Classes.Add("analysisNote");
         analysis.Children.Add(failure);
 
@@ -206,9 +206,9 @@ public partial class GameTable : UserControl
         var badges = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         // The badge strip is hidden as a whole by HasBadges. Each badge also hides itself through
         // its own flag.
-        badges.Bind(Visual.IsVisibleProperty, new Binding("HasBadges"));
-        badges.Children.Add(BuildBadge("‼", "BadgeBrilliant", "HasBrilliant", "BrilliantCount"));
-        badges.Children.Add(BuildBadge("!", "BadgeExcellent", "HasExcellent", "ExcellentCount"));
+        badges.Bind(Visual.IsVisibleProperty, new Binding("HasSpecialCounts"));
+        badges.Children.Add(BuildBadge("‼", "BadgeBrilliant", "HasBrilliant", "BrilliantText"));
+        badges.Children.Add(BuildBadge("!", "BadgeExcellent", "HasExcellent", "ExcellentText"));
         analyzed.Children.Add(badges);
         analysis.Children.Add(analyzed);
         row.Children.Add(analysis);
@@ -279,8 +279,8 @@ public partial class GameTable : UserControl
         // WhiteIsYou and WhiteName. Renaming a view-model property breaks the binding without any
         // compile-time error.
         name.BindClass("lost", new Binding(side + "Lost"), null);
-        name.BindClass("you", new Binding(side + "IsYou"), null);
-        name.Bind(TextBlock.TextProperty, new Binding(side + "Name"));
+        name.BindClass("you", new Binding("YouAre" + side), null);
+        name.Bind(TextBlock.TextProperty, new Binding(side));
         player.Children.Add(name);
 
         var elo = new TextBlock();
@@ -305,8 +305,8 @@ public partial class GameTable : UserControl
         value.Classes.Add("accuracy");
         // For "White" these paths become WhiteAccuracyGood, WhiteAccuracyPoor and
         // WhiteAccuracyText.
-        value.BindClass("pos", new Binding(side + "AccuracyGood"), null);
-        value.BindClass("neg", new Binding(side + "AccuracyPoor"), null);
+        value.BindClass("pos", new Binding(side + "AccuracyPositive"), null);
+        value.BindClass("neg", new Binding(side + "AccuracyNegative"), null);
         value.Bind(TextBlock.TextProperty, new Binding(side + "AccuracyText"));
         accuracy.Children.Add(value);
 
