@@ -147,20 +147,18 @@ partial class MainWindow
             },
         };
         Veil.Children.Add(veil);
-        view.Completed += (_, _) => Veil.Children.Remove(veil);
+        view.Completed += (_, _) => CloseOnboarding(veil);
         view.AddAccountsRequested += (_, _) =>
         {
-            Veil.Children.Remove(veil);
             AppSettings.Current.ActiveTab = SettingsTab.Accounts;
-            ShowSettings();
+            CloseOnboardingThenShowSettings(veil);
         };
         view.ConnectLichessRequested += (_, _) =>
         {
-            Veil.Children.Remove(veil);
             AppSettings.Current.ActiveTab = SettingsTab.Accounts;
-            ShowSettings();
+            CloseOnboardingThenShowSettings(veil);
         };
-        view.BrowseGamesRequested += (_, _) => Veil.Children.Remove(veil);
+        view.BrowseGamesRequested += (_, _) => CloseOnboardingThenShowLibrary(veil);
     }
 
     /// <summary>

@@ -131,6 +131,9 @@ public sealed class TitleBarMenu : Menu
         MenuCommand.TextScaleNormal, MenuCommand.TextScaleLarge, MenuCommand.TextScaleXLarge,
     };
 
+    // Le thème du Menu de base (sans lui, aucun gabarit : la barre reste vide).
+    protected override Type StyleKeyOverride => typeof(Menu);
+
     private readonly Dictionary<MenuCommand, MenuItem> _items = new();
     private readonly MenuItem _recents;
 
