@@ -115,6 +115,8 @@ namespace Dallenex.Windows.Views
                 if (e.Property == WindowStateProperty) AdjustMarginForState(WindowState);
             };
             ToastCenter.Published += OnToast;
+            BatchAnalysisQueue.Shared.Changed += OnBatchQueueChanged;
+            BatchAnalysisQueue.Shared.Finished += OnBatchQueueFinished;
             VeilleDuService.Change += OnServiceChange;
             AppSettings.Current.PropertyChanged += OnSettingsPropertyChanged;
             AttachLicense();
