@@ -305,6 +305,19 @@ public partial class SessionView
             _ = EcrireLigneAsync(_currentNode, sans);
         };
         Analysis.CountActivated += (cle, blancs) => CyclerParClassification(cle, blancs);
+        // The panel's own toggles and rows: the engine-arrows and tree-arrows switches, the
+        // alternative lines (clicked, hovered, folded), the eval graph and the time profile rows.
+        Analysis.EngineArrowsToggled += EngineGhost;
+        Analysis.AltArrowsToggled += TreeGhost;
+        Analysis.AltLineActivated += VariationsPile_VariationSelected;
+        Analysis.AltLineHovered += VariationsPile_VariationHovered;
+        Analysis.AltLinesCollapseToggled += RefreshAlternativeLines;
+        Analysis.EvalPlySelected += GoTo;
+        Analysis.TimeRowClicked += GoTo;
+        // The saved arrow switches apply from the first position, not only after a toggle.
+        Board.ShowAllRankedArrows = AppSettings.Current.EngineArrowsAll;
+        Analysis.SetEngineArrowsOn(AppSettings.Current.EngineArrowsAll);
+        Analysis.SetAltArrowsOn(AppSettings.Current.TreeArrowsAll);
     }
 
     private static readonly string[] MistakeClasses = { "inaccuracy", "mistake", "missed", "blunder" };

@@ -122,17 +122,25 @@ public partial class SessionView
             _rootComment = trimmed;          // la racine : pas de coup, mais la note d'ouverture a droit à la même édition
         }
         MoveList.RefreshMove(touched);       // l'icône de note de la liste n'attend pas un rechargement
+        // The Notes panel shows the current position's comment: an edit made elsewhere (the
+        // move's comment popover) must reach it too.
+        if (ReferenceEquals(node, _currentNode) && (node != null || treeNode == 0)) RefreshNotes();
         // Le texte affiché à l'instant est mis à jour ; l'écriture dans le PGN se fait sous verrou, pour que deux
         // écritures n'ouvrent pas le fichier en parallèle.
         await WithPgnLock(async () =>
         {
             try
             {
+                string before = _pgn;
                 var updated = await _client.AnnotateAsync(
                     _pgn, new[] { new AnnotateEdit(treeNode, ply, trimmed) }, _cancel.Token);
                 // The in-memory PGN is updated before the file write, so later edits build on this
                 // one even when the write fails or the game is not found in the file.
                 _pgn = updated;
+                // A comment is an edit like a NAG: it takes its own undo step. Without it, undoing
+                // an earlier edit restored a PGN from before the comment and lost it.
+                if (!string.Equals(before, updated, StringComparison.Ordinal))
+                    PushUndo(before, Loc.T("Feuilles.Commentaire"), node?.Fen ?? _startFen ?? "");
                 if (await WritePgnFile(updated)) ToastCenter.Success(Loc.T("Session.NoteEnregistree"));
                 else ToastCenter.Info(Loc.T("Session.NoteGardeeMemoire"));
             }

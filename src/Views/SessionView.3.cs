@@ -102,6 +102,7 @@ namespace Dallenex.Windows.Views
 
         private async Task Analyze()
         {
+            Journal.Ecrire("GWDBG", "Analyze entree game=" + (_game != null) + " analyzing=" + _analyzing);
             if (_game == null) return;
             // When the batch queue accepts this game as priority, that queue performs the analysis
             // and this view starts nothing of its own.
@@ -120,6 +121,7 @@ namespace Dallenex.Windows.Views
             // Le quota est compté au terme d'une analyse complète, pas au
             // clic, et débité sur le jour choisi au clic — minuit peut passer
             // pendant l'analyse.
+            Journal.Ecrire("GWDBG", "Analyze slot ok");
             string quotaDay = LicenseManager.Shared.CurrentTrialDayKey;
             bool quotaCompte = false;
             BatchAnalysisQueue.Trace("FENETRE lance SA PROPRE analyse id=" + BatchAnalysisQueue.Court(_host.LibraryGameId) + " (file enCours=" + BatchAnalysisQueue.Court(BatchAnalysisQueue.Shared.CurrentId) + ")");
@@ -241,6 +243,31 @@ namespace Dallenex.Windows.Views
                 RefreshSummary();
                 RefreshEvalGraph();
             }, TimeSpan.FromMilliseconds(150));
+        }
+
+        /// <summary>
+        /// Puts the live engine's best line on the bar. The engine scores from the side to move;
+        /// the bar reads from White, so Black-to-move scores are turned over (a mate in 0 means
+        /// the side to move is mated).
+        /// </summary>
+        private void SetEvalBarFromEngine(EngineLineRaw line)
+        {
+            bool blackToMove = DocumentOrigin.SideToMoveIsWhite(line.Fen) == false;
+            int? cp = line.Cp is { } c ? (blackToMove ? -c : c) : null;
+            int? mate = line.Mate is { } m
+                ? (m == 0 ? (blackToMove ? 1 : -1) : (blackToMove ? -m : m))
+                : null;
+            string text = _pv.TryGetValue(1, out var best) ? best.eval : EvalBar.EvalText ?? "";
+            SetEvalBar(WhiteWinPercent(cp, mate), text, "moteur");
+        }
+
+        /// <summary>White's winning chance (0–100) from a score seen from White: the logistic curve
+        /// Lichess uses, a mate counting as a certain result.</summary>
+        internal static double WhiteWinPercent(int? cp, int? mate)
+        {
+            if (mate is { } m) return m > 0 ? 100 : 0;
+            double c = Math.Clamp(cp ?? 0, -1000, 1000);
+            return 50 + 50 * (2 / (1 + Math.Exp(-0.00368208 * c)) - 1);
         }
 
         private void SetEvalBar(double winPercent, string evalText, string provenance)

@@ -354,6 +354,9 @@ public partial class SessionView : UserControl
                 return;
             // One slot per rank: a newer line replaces the older one of the same rank.
             _pvRaw[line.Rank] = line;
+            // The best line moves the eval bar, so the bar follows the live engine on every
+            // position, not only the positions a full analysis has scored.
+            if (line.Rank == 1) SetEvalBarFromEngine(line);
             // A waiter is satisfied only by a rank-1 line whose first move is legal in the arrival
             // position. That shows the line is about that position and not the one before the
             // move.

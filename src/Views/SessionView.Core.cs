@@ -124,6 +124,7 @@ public partial class SessionView
         Ghost.PropertyChanged += OnGhostPanelPropertyChanged;
         InspectorHost.PropertyChanged += InspectorWidthChanged;
         InspectorGrid.PropertyChanged += InspectorGridSizeChanged;
+        RootGrid.SizeChanged += (_, _) => ClampInspectorWidth();
         ColumnDivider.DragCompleted += MoveListSizeChanged;
         GhostSplitter.DragCompleted += (_, _) => RetenirHauteurs();
         ExplorerSplitter.DragCompleted += (_, _) => RetenirHauteurs();
@@ -493,6 +494,9 @@ public partial class SessionView
             {
                 Key.Home => Do(() => GoTo(0)),
                 Key.End => Do(ForwardToEnd),
+                // The preview badge promises « Entrée pour garder » : Enter keeps the explored
+                // moves as a variation, as the menu's « Garder la variante » does.
+                Key.Enter when Exploring && e.KeyModifiers == KeyModifiers.None => Do(MenuKeepVariation),
                 _ => false,
             },
         };
@@ -598,6 +602,10 @@ public partial class SessionView
     private void ClampInspectorWidth()
     {
         var col = RootGrid.ColumnDefinitions[2];
+        // The inspector grid is arranged before its parent's bounds are set: on the first layout
+        // pass RootGrid still reads 0 wide, and clamping then would pin the inspector to 240 px,
+        // too narrow for the analysis column beside the moves.
+        if (RootGrid.Bounds.Width <= 0) return;
         double max = Math.Max(240, RootGrid.Bounds.Width - 320 - 4);
         _inspectorWidthClamped = col.Width.IsAbsolute && col.Width.Value > max;
         if (_inspectorWidthClamped) col.Width = new GridLength(max);

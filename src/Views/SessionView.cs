@@ -110,7 +110,7 @@ public partial class SessionView : UserControl
     private GhostSourceSel _ghostPrimary;
     private string? _ghostCollectionPlayer;
     private readonly List<GhostSourceSel> _ghostExtras = new();
-    private IReadOnlyList<GhostSourceLine>? _repertoireLines;
+    private IReadOnlyList<GhostSourceLine> _repertoireLines = Array.Empty<GhostSourceLine>();
     private string? _repertoireKey;
     private int _repertoireSeq;
     private readonly HashSet<string> _ghostServiceKnows = new();

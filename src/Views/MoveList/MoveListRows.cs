@@ -98,6 +98,8 @@ public sealed class CrossroadsRow : MoveListRow
   public double? ReplacedLoss { get; }
   public override HalfMove? Anchor => Replaced;
   public double Indent => 34 + (Math.Min(Depth, CrossroadsRow.MaxIndentDepth) - 1) * 10;
+  /// <summary>The card's margin in the list: indented by depth, clear of the right edge.</summary>
+  public Thickness IndentMargin => new(Indent, 2, 8, 2);
 
   /// <summary>
   /// Whether the first option loses less than the replaced move by more than one.

@@ -28,7 +28,10 @@ public sealed class PairRow : MoveListRow
   /// </summary>
   public override HalfMove? Anchor => White ?? Black;
 
-  public string NumberLabel => $"{Number}.";
+  /// <summary>"12." for a row that opens on White's move; "12…" when the row holds only Black's
+  /// move (after a variation block, or a game that starts with Black to move).</summary>
+  public string NumberLabel => White is null && Black is not null ? $"{Number}…" : $"{Number}.";
+  public double NumberFontSize => 11 * MoveListControl.TextScale;
   public IBrush NumberBrush => Palette.MoveNumberBrush;
   private bool IsActive => White?.IsCurrent == true || Black?.IsCurrent == true;
 
@@ -72,6 +75,9 @@ public sealed class PairRow : MoveListRow
   /// <summary>Narrower number column in article mode so the pull-quote and the
   /// prose line up with the moves above rather than sitting in the gutter.</summary>
   public GridLength CommentGutter => new(CommentMode == CommentDisplayMode.Article ? 12 : 44);
+
+  /// <summary>The comment block sits under the moves, past the number gutter.</summary>
+  public Thickness CommentMargin => new(CommentGutter.Value, 1, 8, 3);
 
   public bool CommentIsArticle => CommentMode == CommentDisplayMode.Article;
 
