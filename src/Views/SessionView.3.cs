@@ -144,6 +144,7 @@ namespace Dallenex.Windows.Views
                 // The quota is only counted when the client reports a complete pass; a cancelled,
                 // failed or partial run never consumes a trial slot.
                 quotaCompte = _client.LastAnalysisComplete;
+                Journal.Ecrire("GWDBG", "AnalyzeAsync fini complet=" + quotaCompte);
             }
             catch (OperationCanceledException)
             {
@@ -151,6 +152,7 @@ namespace Dallenex.Windows.Views
             }
             catch (Exception ex)
             {
+                Journal.Ecrire("GWDBG", "Analyze exception " + ex);
                 Journal.Incident("analyse interrompue", ex);
                 Dispatcher.UIThread.Post(() =>
                     ToastCenter.Error(Loc.T("Session.CerveauAnalyseNonDemarre") + ex.Message));
@@ -380,6 +382,7 @@ namespace Dallenex.Windows.Views
 
         private void OnFailed(string msg)
         {
+            Journal.Ecrire("GWDBG", "OnFailed " + msg);
             Dispatcher.UIThread.Post(() =>
             {
                 _analyzing = false;

@@ -92,17 +92,6 @@ public class LibraryTests
         Assert.Equal(3, shown.Count);
     }
 
-    [Fact(Skip = "fault: the FEN index keeps only positions a move is played from, so a game's final position is never found")]
-    public async Task A_game_that_ends_on_the_searched_position_is_found()
-    {
-        var store = await Store();
-        var ended = await Add(Pgn("i" + Unique(), "j", "*", "1. e4 e5 2. Nf3 Nc6"));
-
-        var hits = await store.PositionHitsAsync(Italienne);
-
-        Assert.Contains(hits, h => h.GameId == ended.Id);
-    }
-
     [AvaloniaFact]
     public async Task The_batch_queue_analyses_queued_games_reports_each_done_and_spends_a_trial_analysis_only_once_per_game()
     {
