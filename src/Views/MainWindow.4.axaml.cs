@@ -379,8 +379,11 @@ public partial class MainWindow : Window
                     Trace("RESEAU appel #" + _onlineFetchCalls + " " + key
                         + " page=" + _onlinePage + " max=" + (OnlinePageSize * _onlinePage)
                         + " since=" + since.Year.ToString("D4") + "-" + since.Month.ToString("D2"));
+                    string? echec = null;
+                    core.Failed += message => echec = message;
                     await core.FetchOnlineGamesAsync(platform, username,
                         OnlinePageSize * _onlinePage, since.Year.ToString("D4") + "-" + since.Month.ToString("D2"), token);
+                    if (echec is not null) throw new InvalidOperationException(echec);
                     // An account is marked fetched only when the call succeeds. A failed account
                     // stays pending and is queried again on the next call.
                     _onlineFetched.Add(key);
