@@ -1,0 +1,165 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Dallenex.Windows.Chess;
+using Dallenex.Windows.Services;
+using Dallenex.Windows.Views;
+using Dallenex.Windows.Views.Chrome;
+using Dallenex.Windows.Views.Sheets;
+
+namespace Dallenex.Tests;
+
+/// <summary>The game window driven headless: open a PGN file, play on the board, annotate, save.</summary>
+public sealed class GameWindowTests : IDisposable
+{
+    private const string Partie = "[Event \"GW\"]\n[White \"A\"]\n[Black \"B\"]\n[Result \"*\"]\n\n1. e4 e5 2. Nf3 (2. f4 exf4) 2... Nc6 *\n";
+    private readonly bool _autoAnalyse = AppSettings.Current.AutoAnalyzeOnOpen;
+    private readonly string _dir = Directory.CreateTempSubdirectory("gw-").FullName;
+    private GameWindow? _window;
+
+    // The review on open would spend a trial analysis per window: switched off as in the settings.
+    public GameWindowTests() => AppSettings.Current.AutoAnalyzeOnOpen = false;
+
+    public void Dispose()
+    {
+        _window?.Close();
+        AppSettings.Current.AutoAnalyzeOnOpen = _autoAnalyse;
+    }
+
+    private async Task<SessionView> Open(string fileText, int rang = 0)
+    {
+        var path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".pgn");
+        File.WriteAllText(path, fileText);
+        var segments = PgnConteneur.Decouper(PgnText.Read(path));
+        var origine = segments.Count > 1 ? new PartieDeConteneur(path, rang, PgnConteneur.Empreinte(segments[rang].Texte)) : null;
+        _window = new GameWindow(segments[rang].Texte.Trim(), "gw", path, false, origine);
+        _window.Show();
+        var session = _window.GetVisualDescendants().OfType<SessionView>().Single();
+        await Until(() => session.MoveCount > 0);
+        return session;
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    /// <summary>Clicks a menu entry of the window's title bar, as a user would.</summary>
+    private void Menu(string libelle)
+    {
+        static IEnumerable<MenuItem> All(ItemsControl c) =>
+            c.Items.OfType<MenuItem>().SelectMany(i => All(i).Prepend(i));
+        var menu = _window!.GetLogicalDescendants().OfType<TitleBarMenu>().Single();
+        All(menu).First(i => (string?)i.Header == libelle).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    /// <summary>Drags a piece from one square to another with the mouse.</summary>
+    private void Drag(SessionView session, string from, string to)
+    {
+        var board = session.GetVisualDescendants().OfType<BoardControl>().Single();
+        Point At(string sq)
+        {
+            double w = board.Bounds.Width, h = board.Bounds.Height;
+            double size = Math.Max(Math.Floor((Math.Min(w, h) - 16) / 8) * 8, 240), s = size / 8;
+            var p = new Point(Math.Floor((w - size - 16) / 2) + 16 + (sq[0] - 'a' + .5) * s,
+                Math.Floor((h - size - 16) / 2) + ('8' - sq[1] + .5) * s);
+            return board.TranslatePoint(p, _window!)!.Value;
+        }
+        _window!.MouseDown(At(from), MouseButton.Left);
+        _window.MouseMove(At(to));
+        _window.MouseUp(At(to), MouseButton.Left);
+    }
+
+    private static Task<ParsedGame> Parse(string pgn) => new CoreClient().ParseAsync(pgn);
+
+    [AvaloniaFact]
+    public async Task Opening_a_pgn_file_fills_the_tree_with_its_main_line_and_its_variation()
+    {
+        var session = await Open(Partie);
+
+        Assert.Equal(4, session.MoveCount);
+        _window!.ShowSessionAt(["e4", "e5", "f4", "exf4"]);
+        Assert.Equal("rnbqkbnr/pppp1ppp/8/8/4Pp2/8/PPPP2PP/RNBQKBNR w KQkq - 0 3", session.DisplayFen);
+    }
+
+    [AvaloniaFact]
+    public async Task A_move_dropped_on_the_board_and_kept_is_written_as_a_variation_behind_a_backup()
+    {
+        var session = await Open(Partie);
+        var path = _window!.SourcePath!;
+        _window.ShowSessionAt(["e4", "e5"]);
+
+        Drag(session, "b1", "c3");
+        await Until(() => session.DisplayFen.StartsWith("rnbqkbnr/pppp1ppp/8/4p3/4P3/2N5/"));
+        Menu("Garder la variante");
+        await Until(() => File.ReadAllText(path).Contains("Nc3"));
+
+        var game = await Parse(File.ReadAllText(path));
+        Assert.Equal(["e4", "e5", "Nf3", "Nc6"], game.Moves.Select(m => m.San));
+        Assert.Contains(game.Nodes, n => !n.Main && n.San == "Nc3");
+        Assert.Equal(Partie, File.ReadAllText(path + ".bak"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_comment_and_a_nag_on_a_move_are_written_back_into_the_pgn()
+    {
+        var session = await Open(Partie);
+        var path = _window!.SourcePath!;
+        _window.ShowSessionAt(["e4", "e5", "Nf3"]);
+
+        Menu("Commenter…");
+        var popover = _window.GetVisualDescendants().OfType<CommentEditorPopover>().Single();
+        popover.GetLogicalDescendants().OfType<TextBox>().Single().Text = "Le cavalier sort.";
+        popover.GetLogicalDescendants().OfType<Button>().Single(b => b.Classes.Contains("primary"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => File.ReadAllText(path).Contains("Le cavalier sort."));
+        Menu("Gaffe (??)");
+        await Until(() => File.ReadAllText(path).Contains("$4"));
+
+        var nf3 = (await Parse(File.ReadAllText(path))).Nodes.Single(n => n.San == "Nf3");
+        Assert.Equal("blunder", nf3.Nag);
+        Assert.Equal("Le cavalier sort.", nf3.Comment);
+        Assert.Equal(session.CurrentPgn, File.ReadAllText(path));
+    }
+
+    private const string Premiere = "[Event \"Un\"]\n[Result \"*\"]\n\n1. d4 d5 *";
+
+    [AvaloniaFact]
+    public async Task Saving_a_game_of_a_multi_game_file_replaces_that_game_only()
+    {
+        var session = await Open(Premiere + "\n\n" + Partie, 1);
+        var path = _window!.SourcePath!;
+        _window.ShowSessionAt(["e4"]);
+        Menu("Bon coup (!)");
+        await Until(() => session.CurrentPgn.Contains("$1"));
+
+        Menu("Enregistrer");
+        await Until(() => PgnConteneur.Decouper(File.ReadAllText(path)).Count == 2 && File.ReadAllText(path).Contains("$1"));
+
+        var parties = PgnConteneur.Decouper(File.ReadAllText(path));
+        Assert.Equal(Premiere, parties[0].Texte.Trim());
+        Assert.Equal(session.CurrentPgn.Trim(), parties[1].Texte.Trim());
+    }
+
+    [AvaloniaFact]
+    public async Task Saving_leaves_the_file_alone_when_its_game_was_changed_elsewhere_meanwhile()
+    {
+        await Open(Premiere + "\n\n" + Partie, 1);
+        var path = _window!.SourcePath!;
+        var ailleurs = Premiere + "\n\n" + Partie.Replace("Nc6", "d6");
+        File.WriteAllText(path, ailleurs);
+
+        Menu("Enregistrer");
+        for (var i = 0; i < 10; i++) await Task.Delay(50);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(ailleurs, File.ReadAllText(path));
+    }
+}
