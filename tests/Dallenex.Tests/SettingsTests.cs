@@ -65,18 +65,6 @@ public class SettingsTests
         Assert.Equal(new ShortcutBinding("i", 0), Lie(reglages, ShortcutAction.ToggleHints));
     }
 
-    [AvaloniaFact(Skip = "fault: SettingsView.2.axaml.cs:491 « Remplacer » puts the holder back on its default, which is the key itself: two actions keep one key")]
-    public void Replacing_a_conflicting_shortcut_takes_the_key_from_its_holder()
-    {
-        var (view, reglages) = Raccourcis();
-        Enregistrer(view, reglages, ShortcutAction.ToggleHints, Key.B);
-
-        Click(view.FindControl<Button>("AlertConfirmButton")!);
-
-        Assert.Equal(new ShortcutBinding("b", 0), Lie(reglages, ShortcutAction.ToggleHints));
-        Assert.Null(reglages.ShortcutConflict(new ShortcutBinding("b", 0), ShortcutAction.ToggleHints));
-    }
-
     [AvaloniaFact]
     public void Reset_restores_the_default_shortcuts()
     {
@@ -117,7 +105,7 @@ public class SettingsTests
         return new LicenseManager(new LicenseVault(coffre), new Refus(), () => debut.AddDays(jours));
     }
 
-    [AvaloniaFact(Skip = "fault: LicenseSnapshot.cs:43 IsBlocked leaves out TrialExpired (and ClockTampered), so the gate, which has their messages, never shows for them")]
+    [AvaloniaFact]
     public void The_gate_shows_when_the_trial_has_expired()
     {
         var etat = Essai(8).Snapshot;

@@ -43,7 +43,8 @@ public sealed record LicenseSnapshot
     public bool IsBlocked => Status switch
     {
         LicenseStatus.Expired or LicenseStatus.Revoked or LicenseStatus.Disabled
-            or LicenseStatus.WrongVariant or LicenseStatus.NoLicense => true,
+            or LicenseStatus.WrongVariant or LicenseStatus.NoLicense
+            or LicenseStatus.TrialExpired or LicenseStatus.ClockTampered => true,
         _ => false,
     };
 }
