@@ -7,11 +7,11 @@ namespace Dallenex.Windows.ViewModels;
 
 public sealed partial class SessionToolbarViewModel : ObservableObject
 {
-    [ObservableProperty] private bool _isStudy;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsStudySession))] private bool _isStudy;
     [ObservableProperty] private string? _ecoCode;
-    [ObservableProperty] private string? _ecoName;
-    [ObservableProperty] private string _analyzeLabel = "Analyser";
-    [ObservableProperty] private string? _analyzeLabelReserve;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(SessionTitle))] private string? _ecoName;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(AnalyzeLabelWidest))] private string _analyzeLabel = "Analyser";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(AnalyzeLabelWidest))] private string? _analyzeLabelReserve;
     private bool _poseProgression;
 
     /// <summary>Pose le libellé du bouton d'analyse : le texte courant de la barre
@@ -27,7 +27,7 @@ public sealed partial class SessionToolbarViewModel : ObservableObject
         AnalyzeLabel = libelle;
         _poseProgression = false;
     }
-    [ObservableProperty] private bool _isAnalyzeEnabled = true;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanAnalyze))] private bool _isAnalyzeEnabled = true;
     [ObservableProperty] private string? _analyzeTooltip;
     [ObservableProperty] private string _ghostLabel = "Aperçu";
     /// <summary>
@@ -35,13 +35,15 @@ public sealed partial class SessionToolbarViewModel : ObservableObject
     /// stale values.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowEngineHints), nameof(ArrowIcon),
-        nameof(IsArrowAuto), nameof(IsArrowEngine), nameof(IsArrowStudy), nameof(IsArrowNone))]
+        nameof(IsArrowAuto), nameof(IsArrowEngine), nameof(IsArrowStudy), nameof(IsArrowNone),
+        nameof(AreArrowsShown), nameof(ArrowModeIcon), nameof(IsArrowModeAuto), nameof(IsArrowModeEngine),
+        nameof(IsArrowModeStudy), nameof(IsArrowModeNone))]
     private ArrowMode _arrowMode;
-    [ObservableProperty] private bool _showClassificationBadges;
-    [ObservableProperty] private bool _arrowPlaysLine;
-    [ObservableProperty] private bool _soundEnabled = true;
-    [ObservableProperty] private bool _explorerVisible;
-    [ObservableProperty] private bool _inspectorVisible;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowBadges))] private bool _showClassificationBadges;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAutoPlaying), nameof(AutoPlayLabel))] private bool _arrowPlaysLine;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSoundEnabled), nameof(SoundLabel))] private bool _soundEnabled = true;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsOpeningExplorerVisible))] private bool _explorerVisible;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAnalysisPanelVisible))] private bool _inspectorVisible;
 
     public bool HasEco => !string.IsNullOrEmpty(EcoCode);
     public string EcoCodeDisplay => HasEco ? EcoCode! : "—";
@@ -129,7 +131,49 @@ public sealed partial class SessionToolbarViewModel : ObservableObject
         OnPropertyChanged(nameof(HasEco));
         OnPropertyChanged(nameof(EcoCodeDisplay));
         OnPropertyChanged(nameof(EcoOpacity));
+        OnPropertyChanged(nameof(PositionText));
+        OnPropertyChanged(nameof(PositionTextOpacity));
     }
+
+    // ── Names the toolbar binds to (SessionToolbar.2.axaml.cs) ─────────────────────────────
+    // The toolbar is built in code against these names; each one reads or forwards to the
+    // member above that holds the state, so the session keeps setting a single property.
+
+    public bool IsStudySession => IsStudy;
+    public bool CanAnalyze => IsAnalyzeEnabled;
+    /// <summary>The widest text the analyze button will show, so its width never jumps: the
+    /// reservation a progress label made, else the longer of the current label and « Analyser ».</summary>
+    public string AnalyzeLabelWidest => AnalyzeLabelReserve
+        ?? (AnalyzeLabel.Length > "Analyser".Length ? AnalyzeLabel : "Analyser");
+    public bool AreArrowsShown => ShowEngineHints;
+    public string ArrowModeIcon => ArrowIcon;
+    public bool IsArrowModeAuto => IsArrowAuto;
+    public bool IsArrowModeEngine => IsArrowEngine;
+    public bool IsArrowModeStudy => IsArrowStudy;
+    public bool IsArrowModeNone => IsArrowNone;
+    public bool ShowBadges => ShowClassificationBadges;
+    /// <summary>The toolbar's "auto play" button is the ghost arrow that plays its line.</summary>
+    public bool IsAutoPlaying => ArrowPlaysLine;
+    public string AutoPlayLabel => ArrowTooltip;
+    public bool IsSoundEnabled => SoundEnabled;
+    public string SoundLabel => SoundTooltip;
+    public bool IsOpeningExplorerVisible => ExplorerVisible;
+    public bool IsAnalysisPanelVisible => InspectorVisible;
+    /// <summary>The center of the toolbar: the ECO code, then the opening's name.</summary>
+    public string PositionText => EcoCodeDisplay;
+    public double PositionTextOpacity => EcoOpacity;
+    public string? SessionTitle => EcoName;
+
+    [RelayCommand] private void AnalyzeGame() => OnAnalyze?.Invoke();
+    [RelayCommand] private void AnalyzeAllBranches() => OnAnalyzeTree?.Invoke();
+    [RelayCommand] private void Close() => OnHub?.Invoke();
+    [RelayCommand] private void EditPosition() => OnPositionBuilder?.Invoke();
+    [RelayCommand] private void FlipBoard() => OnFlip?.Invoke();
+    [RelayCommand] private void Ghost() => OnGhostMenu?.Invoke();
+    [RelayCommand] private void ToggleAnalysisPanel() => OnToggleInspector?.Invoke();
+    [RelayCommand] private void ToggleOpeningExplorer() => OnToggleExplorer?.Invoke();
+    [RelayCommand] private void ToggleAutoPlay() => OnToggleArrowPlaysLine?.Invoke();
+    [RelayCommand] private void SetArrowMode(ArrowMode mode) => OnChooseArrowMode?.Invoke(mode);
 
     // Un libellé posé hors de MontrerProgression efface aussi la réservation,
     // pour ne pas laisser de place fantôme.

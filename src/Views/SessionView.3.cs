@@ -102,7 +102,6 @@ namespace Dallenex.Windows.Views
 
         private async Task Analyze()
         {
-            Journal.Ecrire("GWDBG", "Analyze entree game=" + (_game != null) + " analyzing=" + _analyzing);
             if (_game == null) return;
             // When the batch queue accepts this game as priority, that queue performs the analysis
             // and this view starts nothing of its own.
@@ -121,7 +120,6 @@ namespace Dallenex.Windows.Views
             // Le quota est compté au terme d'une analyse complète, pas au
             // clic, et débité sur le jour choisi au clic — minuit peut passer
             // pendant l'analyse.
-            Journal.Ecrire("GWDBG", "Analyze slot ok");
             string quotaDay = LicenseManager.Shared.CurrentTrialDayKey;
             bool quotaCompte = false;
             BatchAnalysisQueue.Trace("FENETRE lance SA PROPRE analyse id=" + BatchAnalysisQueue.Court(_host.LibraryGameId) + " (file enCours=" + BatchAnalysisQueue.Court(BatchAnalysisQueue.Shared.CurrentId) + ")");
@@ -144,7 +142,6 @@ namespace Dallenex.Windows.Views
                 // The quota is only counted when the client reports a complete pass; a cancelled,
                 // failed or partial run never consumes a trial slot.
                 quotaCompte = _client.LastAnalysisComplete;
-                Journal.Ecrire("GWDBG", "AnalyzeAsync fini complet=" + quotaCompte);
             }
             catch (OperationCanceledException)
             {
@@ -152,7 +149,6 @@ namespace Dallenex.Windows.Views
             }
             catch (Exception ex)
             {
-                Journal.Ecrire("GWDBG", "Analyze exception " + ex);
                 Journal.Incident("analyse interrompue", ex);
                 Dispatcher.UIThread.Post(() =>
                     ToastCenter.Error(Loc.T("Session.CerveauAnalyseNonDemarre") + ex.Message));
@@ -382,7 +378,6 @@ namespace Dallenex.Windows.Views
 
         private void OnFailed(string msg)
         {
-            Journal.Ecrire("GWDBG", "OnFailed " + msg);
             Dispatcher.UIThread.Post(() =>
             {
                 _analyzing = false;

@@ -722,7 +722,12 @@ public partial class SessionView : UserControl
         };
         BrancherSourcesExplorateur();
         Services.LibraryService.Store.IndexRebuildStateChanged += OnIndexRebuildStateChanged;
-        _explorerSource = AppSettings.Current.ExplorerSource;
+        // No saved source (first run) or one this build does not know: the library, which the
+        // source label already shows for anything it does not name.
+        _explorerSource = AppSettings.Current.ExplorerSource is SourceStudies or SourceLichessMasters
+            or SourceLichessAllPlayers or SourceLibrary
+            ? AppSettings.Current.ExplorerSource
+            : SourceLibrary;
         // A missing or malformed folder id in settings gives null.
         _explorerStudyFolder = Guid.TryParse(AppSettings.Current.ExplorerStudyFolder, out var folderId)
             ? folderId : null;

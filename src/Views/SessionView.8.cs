@@ -285,12 +285,12 @@ public partial class SessionView
         if (seq != _ghostScoreSeq)
             return;     // l'Aperçu a bougé entre-temps
 
+        // Rien à calculer (tout en cache ou déjà en cours) : the panel that started this round was
+        // just drawn with every cached score, and a leaf still pending redraws it when its score
+        // lands. Redrawing here started a new round that found nothing to do either, and so on
+        // without end: the UI thread spun and the window stopped answering.
         if (aEvaluer.Count == 0)
-        {
-            // Rien à calculer (tout en cache ou déjà en cours) : le panneau affiche quand même.
-            Dispatcher.UIThread.Post(RefreshGhostPanel);
             return;
-        }
 
         foreach (var f in aEvaluer)
             _ghostScorePending.Add(f);
@@ -305,8 +305,10 @@ public partial class SessionView
                 if (_ghostScores.Count > 512)
                     _ghostScores.Clear();
                 _ghostScores[fen] = FormatQuickScore(fen, cp, mate);
-                if (seq == _ghostScoreSeq)
-                    RefreshGhostPanel();
+                // Every arrival redraws, even from an older round: the redraw itself opens a new
+                // round (bumping the sequence), so a round-bound check would keep the other leaves
+                // of this round from ever showing. The new round finds this leaf cached and stops.
+                RefreshGhostPanel();
             }));
         }
         catch { }

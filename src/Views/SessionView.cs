@@ -296,6 +296,9 @@ public partial class SessionView : UserControl
     private List<(int Index, string Eval, IReadOnlyList<string> Line)>? LotLinesForCurrentPosition()
     {
         var result = new List<(int, string, IReadOnlyList<string>)>();
+        // While exploring, the board shows the explored tip, not the current node: the stored
+        // lines belong to another position, and the live engine's lines are the right ones.
+        if (Exploring) return result;
         // An ephemeral preferred child is skipped, so only lines stored in real analysis are
         // offered.
         var node = (PreferredChild(_currentNode) is { IsEphemeral: false } pref)

@@ -134,9 +134,7 @@ public sealed class LicenseManager
     {
         // Valid licences bypass the quota and never contact the server.
         if (_status == LicenseStatus.Valid) return true;
-        Journal.Ecrire("GWDBG", "claim: avant machineId");
         var machineId = MachineId.Hashed();
-        Journal.Ecrire("GWDBG", "claim: machineId=" + (machineId != null));
         // Without a machine identifier the server cannot be asked, so only the local daily counter
         // is checked against the trial limit.
         if (machineId is null) return CountUsedToday() < LicenseConstants.TrialDailyAnalysisLimit;
@@ -146,7 +144,6 @@ public sealed class LicenseManager
         {
             // Sends the pending offline analyses plus this one; with a debt of 3 the server is
             // asked to count 4.
-            Journal.Ecrire("GWDBG", "claim: appel consume");
             var r = await _api.ConsumeAnalysisAsync(machineId, debt + 1, ct).ConfigureAwait(false);
             // Le serveur a confirmé le compte cumulé (hors-ligne + celle-ci)
             _vault.State.OfflineAnalysisDebt = 0;
@@ -166,8 +163,7 @@ public sealed class LicenseManager
         catch
         {
             // Hors-ligne : borne locale + dette
-            Journal.Ecrire("GWDBG", "claim: hors-ligne debt=" + debt);
-            if (debt >= OfflineAnalysisAllowance) return true; // GWDBG TEMP
+            if (debt >= OfflineAnalysisAllowance) return false;
             // With an allowance of 5, offline claims succeed five times (debt 0 to 4) and the
             // sixth is refused until the server is reached.
             _vault.State.OfflineAnalysisDebt = debt + 1;
