@@ -21,14 +21,20 @@ public sealed class GameWindowTests : IDisposable
     private const string Partie = "[Event \"GW\"]\n[White \"A\"]\n[Black \"B\"]\n[Result \"*\"]\n\n1. e4 e5 2. Nf3 (2. f4 exf4) 2... Nc6 *\n";
     private readonly bool _autoAnalyse = AppSettings.Current.AutoAnalyzeOnOpen;
     private readonly string _dir = Directory.CreateTempSubdirectory("gw-").FullName;
+    private readonly MainWindow _hub = new();
     private GameWindow? _window;
 
-    // The review on open would spend a trial analysis per window: switched off as in the settings.
-    public GameWindowTests() => AppSettings.Current.AutoAnalyzeOnOpen = false;
+    public GameWindowTests()
+    {
+        // The review on open would spend a trial analysis per window: switched off as in the settings.
+        AppSettings.Current.AutoAnalyzeOnOpen = false;
+        _hub.Show();
+    }
 
     public void Dispose()
     {
         _window?.Close();
+        _hub.Close();
         AppSettings.Current.AutoAnalyzeOnOpen = _autoAnalyse;
     }
 
@@ -38,8 +44,7 @@ public sealed class GameWindowTests : IDisposable
         File.WriteAllText(path, fileText);
         var segments = PgnConteneur.Decouper(PgnText.Read(path));
         var origine = segments.Count > 1 ? new PartieDeConteneur(path, rang, PgnConteneur.Empreinte(segments[rang].Texte)) : null;
-        _window = new GameWindow(segments[rang].Texte.Trim(), "gw", path, false, origine);
-        _window.Show();
+        _window = _hub.OpenGame(segments[rang].Texte.Trim(), "gw", path, false, null, origine)!;
         var session = _window.GetVisualDescendants().OfType<SessionView>().Single();
         await Until(() => session.MoveCount > 0);
         return session;
