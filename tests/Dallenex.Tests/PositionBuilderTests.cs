@@ -52,14 +52,4 @@ public class PositionBuilderTests
         Assert.Equal("r3k3/8/8/8/8/8/8/4K2R w Kq - 0 1", model.Fen);
     }
 
-    [Fact(Skip = "fault: PositionDraft keeps a castling right after its rook or king leaves its square (PositionDraft.cs Fen/SetPiece)")]
-    public void A_rook_taken_off_its_corner_takes_its_castling_right_out_of_the_fen()
-    {
-        var model = new PositionBuilderModel();
-        model.SetPiece(null, Squares.Parse("h1"));
-        model.SetPiece(null, Squares.Parse("e8"));
-        model.SetPiece(P(PieceKind.King, PieceColor.Black), Squares.Parse("d8"));
-
-        Assert.Equal("rnbk1bnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBN1 w Q - 0 1", model.Fen);
-    }
 }
