@@ -49,7 +49,7 @@ public static class AnalysisRequests
     /// One side's accuracy from its moves, as the client aggregates it (AnalysisResultsCache.AggregateAccuracy):
     /// mean of a volatility-weighted average and the harmonic mean, each move floored at 20.
     /// </summary>
-    static double SideAccuracy(List<(int Ply, double Accuracy)> moves, List<double> evalHistory)
+    internal static double SideAccuracy(List<(int Ply, double Accuracy)> moves, List<double> evalHistory)
     {
         if (moves.Count == 0) return 0;
         var w = moves.Select(m =>

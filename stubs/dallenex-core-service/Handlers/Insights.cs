@@ -100,7 +100,7 @@ public static class InsightsRequests
             for (int s = 0; s < 2; s++)
             {
                 var mine = entries.Where(e => (e.Ply % 2 == 1) == firstWhite == (s == 0)).ToList();
-                acc[s] = Aggregate(mine.Select(e => (e.Ply, e.A.Num("accuracy") ?? 0)).ToList(), hist);
+                acc[s] = AnalysisRequests.SideAccuracy(mine.Select(e => (e.Ply, e.A.Num("accuracy") ?? 0)).ToList(), hist);
                 var open = mine.Where(e => e.Ply <= 20).ToList();
                 if (open.Count > 0) ep[s] = open.Sum(e => Math.Max(0, (e.A.Num("winPercentBefore") ?? 0) - (e.A.Num("winPercentAfter") ?? 0)));
                 foreach (var e in mine)
@@ -109,23 +109,6 @@ public static class InsightsRequests
             return new(acc, ep, cls);
         }
         catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or FormatException) { return null; }
-    }
-
-    /// <summary>The app's aggregate: mean of the volatility-weighted mean and the harmonic mean, moves floored at 20.</summary>
-    static double Aggregate(List<(int Ply, double Acc)> moves, List<double> hist)
-    {
-        if (moves.Count == 0) return 0;
-        var w = moves.Select(m =>
-        {
-            int a = Math.Max(0, m.Ply - 2), b = Math.Min(hist.Count, m.Ply + 2);
-            if (b <= a) return 0.5;
-            var win = hist.Skip(a).Take(b - a).ToList();
-            double mean = win.Average();
-            return Math.Clamp(Math.Sqrt(win.Sum(x => (x - mean) * (x - mean)) / win.Count), 0.5, 12);
-        }).ToList();
-        var acc = moves.Select(m => Math.Max(m.Acc, 20)).ToList();
-        double weighted = acc.Zip(w, (x, y) => x * y).Sum() / w.Sum(), harmonic = acc.Count / acc.Sum(x => 1 / Math.Max(x, 1));
-        return (weighted + harmonic) / 2;
     }
 
     static (string Code, string Name)? Classify(string pgn)
