@@ -149,12 +149,6 @@ namespace Dallenex.Windows.Views.MoveList
             // Opacity is applied to the outer element only; once a row exists the move text is
             // reset to 1 so the two do not multiply, for example 0.5 × 0.5 = 0.25.
             Avalonia.Controls.Control enteteTexte = (Avalonia.Controls.Control)_rangee ?? _san;
-            _san.Text = coup.SanText;
-            _san.FontSize = coup.SanFontSize;
-            _san.FontWeight = coup.SanWeight;
-            _san.FontStyle = coup.SanStyle;
-            _san.Foreground = coup.SanBrush;
-            enteteTexte.Opacity = coup.ContentOpacity;
             if (_rangee != null) _san.Opacity = 1;
             enteteTexte.Opacity = coup.ContentOpacity;
             _san.Text = coup.SanText;
