@@ -51,6 +51,21 @@ public class ExerciseTests
     }
 
     [AvaloniaFact]
+    public async Task Choosing_another_lot_shows_its_exercises()
+    {
+        var (view, lot) = Importer(Exercice("Premier"));
+        var (_, second) = Importer(Exercice("Second"));
+        new Window { Content = view }.Show();
+        var lots = view.FindControl<ListBox>("LotList")!;
+        await Until(() => lots.Items.Cast<LotRow>().Any(r => r.Label == second));
+
+        lots.SelectedItem = lots.Items.Cast<LotRow>().Single(r => r.Label == second);
+        await Until(() => Rows(view).Select(r => r.Title).SequenceEqual(["01 — Second"]));
+        lots.SelectedItem = lots.Items.Cast<LotRow>().Single(r => r.Label == lot);
+        await Until(() => Rows(view).Select(r => r.Title).SequenceEqual(["01 — Premier"]));
+    }
+
+    [AvaloniaFact]
     public void A_captured_board_becomes_an_exercise_with_its_fen()
     {
         const string fen = "6k1/5ppp/8/8/8/8/5PPP/3r2K1 b - - 0 1";

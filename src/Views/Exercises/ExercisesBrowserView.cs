@@ -330,7 +330,8 @@ public partial class ExercisesBrowserView : UserControl
         // The old selection belongs to the previous lot's rows, so it is cleared before the list
         // is rebuilt.
         this.FindControl<ListBox>("ExerciseList")!.SelectedItems?.Clear();
-        Refresh();
+        // Posted, as OnStoreChanged does: the lot list is rebuilt once its own selection change is done.
+        Dispatcher.UIThread.Post(Refresh);
     }
 
     /// <summary>
