@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Views.Insights;
 
@@ -17,7 +19,7 @@ public class InsightsTests
     private static string Pgn(string white, string black, string result, string eco, string moves) =>
         $"[White \"{white}\"]\n[Black \"{black}\"]\n[Result \"{result}\"]\n[ECO \"{eco}\"]\n\n{moves} {result}\n";
 
-    [Fact]
+    [AvaloniaFact]
     public async Task The_dashboard_counts_my_wins_draws_and_losses_per_colour_and_per_opening()
     {
         var me = "Me" + Guid.NewGuid().ToString("N")[..10];
@@ -38,6 +40,12 @@ public class InsightsTests
         var black = report.OpeningStats.Single(o => o.UserColor == PieceColor.Black);
         Assert.Equal(("C20", 2, 1, 1, 0), (white.Eco, white.Games, white.Wins, white.Draws, white.Losses));
         Assert.Equal(("A40", 3, 1, 0, 1), (black.Eco, black.Games, black.Wins, black.Draws, black.Losses));
+
+        // No game analysed: the opening rows give no accuracy, rather than 0 %.
+        var view = new InsightsView();
+        view.SetReport(report);
+        var rows = view.FindControl<ItemsControl>("WhiteFamilies")!.Items.Cast<OpeningRowVm>();
+        Assert.Equal("—", rows.Single().AccuracyText);
     }
 
     [Fact]

@@ -158,6 +158,14 @@ public class SettingsTests
         };
     }
 
+    [Fact]
+    public void The_licence_texts_that_About_opens_ship_beside_the_program()
+    {
+        // AboutView opens Licenses/<name>.txt in the program's folder (here the test run's, which the build fills alike).
+        foreach (var nom in new[] { "Stockfish-GPLv3", "Stockfish-AUTHORS", "Pieces-ATTRIBUTION" })
+            Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "Licenses", nom + ".txt")), nom);
+    }
+
     [AvaloniaFact]
     public async Task A_diagnostic_export_writes_its_json()
     {

@@ -165,8 +165,9 @@ public partial class InsightsView : UserControl
             VerdictText = InsightsRules.VerdictLabel(f.Verdict, f.VerdictReliable),
             VerdictBrush = verdictColor,
             VerdictFill = InsightsPalette.Tinted(verdictColor, 0.12),
-            AccuracyText = InsightsFormat.Pct1(f.AvgAccuracy),
-            AccuracyBrush = InsightsPalette.Accuracy(this, f.AvgAccuracy),
+            // As the EP cell: no analysed game, no accuracy.
+            AccuracyText = f.AccuracyGames > 0 ? InsightsFormat.Pct1(f.AvgAccuracy) : "—",
+            AccuracyBrush = f.AccuracyGames > 0 ? InsightsPalette.Accuracy(this, f.AvgAccuracy) : ResolveBrush("TextSubtle", InsightsPalette.TextSubtleDark),
             AccuracyFontSize = EchelleDeTexte.Taille("FontSizeSectionTitle", 12),
             AccuracyFontWeight = FontWeight.SemiBold,
             EpText = ep ?? "—",
@@ -204,8 +205,9 @@ public partial class InsightsView : UserControl
             VerdictText = InsightsRules.VerdictLabel(v.Verdict, v.VerdictReliable),
             VerdictBrush = verdictColor,
             VerdictFill = InsightsPalette.Tinted(verdictColor, 0.12),
-            AccuracyText = InsightsFormat.Pct1(v.AvgAccuracy),
-            AccuracyBrush = InsightsPalette.Accuracy(this, v.AvgAccuracy),
+            // As the EP cell: no analysed game, no accuracy.
+            AccuracyText = v.AccuracyGames > 0 ? InsightsFormat.Pct1(v.AvgAccuracy) : "—",
+            AccuracyBrush = v.AccuracyGames > 0 ? InsightsPalette.Accuracy(this, v.AvgAccuracy) : ResolveBrush("TextSubtle", InsightsPalette.TextSubtleDark),
             AccuracyFontSize = EchelleDeTexte.Taille("FontSizeCaption", 11),
             AccuracyFontWeight = FontWeight.Normal,
             EpText = ep ?? "—",

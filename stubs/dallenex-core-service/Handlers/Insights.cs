@@ -174,7 +174,8 @@ public static class InsightsRequests
                 : dScore > 0.10 ? "strong" : dScore < -0.10 ? "weak" : "neutral";
             head["games"] = a.Games; head["wins"] = a.W; head["draws"] = a.D; head["losses"] = a.L;
             head["accuracyGames"] = a.AccN; head["openingDataGames"] = a.EpN;
-            head["avgAccuracy"] = R(a.AvgAcc); head["deltaVsGlobalAccuracy"] = R(dAcc); head["shrunkDeltaAccuracy"] = R(sAcc);
+            // No game with an accuracy: the average is left out (the protocol's absent number), not 0.
+            head.Put("avgAccuracy", a.AccN > 0 ? R(a.AvgAcc) : null); head["deltaVsGlobalAccuracy"] = R(dAcc); head["shrunkDeltaAccuracy"] = R(sAcc);
             head["avgOpeningEPLoss"] = R(a.AvgEp); head["deltaVsGlobalEPLoss"] = R(dEp); head["shrunkDeltaEPLoss"] = R(sEp);
             head["scoreRate"] = Math.Round(a.ScoreRate, 4); head["verdict"] = verdict; head["verdictReliable"] = a.Games >= MinReliable;
             return head;
