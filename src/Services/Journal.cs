@@ -48,7 +48,8 @@ public static class Journal
         {
             try
             {
-                if (_fichier is not null) _fichier.WriteLine(ligne);
+                // Chaque ligne va au bout du fichier : une autre instance peut y avoir écrit depuis.
+                if (_fichier is not null) { _fichier.BaseStream.Seek(0, SeekOrigin.End); _fichier.WriteLine(ligne); }
                 else
                 {
                     Directory.CreateDirectory(Dossier);

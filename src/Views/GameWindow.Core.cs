@@ -23,6 +23,7 @@ public partial class GameWindow
         Resized += SurRedimensionnement;
         Closed += SurFermeture;
         Chrome.Menu.CommandInvoked += SurCommandeDeMenu;
+        KeyDown += Chrome.Menu.LancerGeste;
         PropertyChanged += (_, e) => { if (e.Property == WindowStateProperty) AjusterMargeRacine(WindowState); };
         ToastCenter.Published += OnToast;
         Status.BatchTapped += () => MainWindow.Instance?.RouteMenuFromGameWindow(new MenuCommandEventArgs(MenuCommand.AnalysisQueue));

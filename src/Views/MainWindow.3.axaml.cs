@@ -121,11 +121,7 @@ partial class MainWindow
             },
         };
         Veil.Children.Add(veil);
-        sheet.Confirmed += index =>
-        {
-            Veil.Children.Remove(veil);
-            OpenPgnText(segments[index].Texte, fileName, sourcePath);
-        };
+        sheet.Confirmed += index => OpenSegment(veil, segments, sourcePath, fileName, index);
         sheet.Cancelled += () => Veil.Children.Remove(veil);
     }
 

@@ -99,6 +99,7 @@ namespace Dallenex.Windows.Views
             _edition = new MenuEdition(Chrome.Menu, this);
             Chrome.Menu.CommandInvoked += OnMenuCommand;
             KeyDown += OnWindowKeyDown;
+            KeyDown += Chrome.Menu.LancerGeste;
             Closing += OnHubClosing;
             Closed += OnWindowClosed;
             Opened += InstallDiagnostics;
@@ -226,8 +227,8 @@ namespace Dallenex.Windows.Views
                 host.ShowWelcome();
             }
             // A hub hidden by OnHubClosing comes back once the last game window is gone, so the
-            // application never sits with no visible window.
-            if (OpenGames.Count == 0 && Instance is { IsVisible: false })
+            // application never sits with no visible window; not while quitting, the hub is closed.
+            if (OpenGames.Count == 0 && Instance is { IsVisible: false, _quitte: false })
             {
                 Instance.ShowHub();
             }

@@ -12,6 +12,7 @@ using Dallenex.Windows.Services;
 using Dallenex.Windows.Views;
 using Dallenex.Windows.Views.Chrome;
 using Dallenex.Windows.Views.Sheets;
+using Dallenex.Windows.Views.Welcome2;
 
 namespace Dallenex.Tests;
 
@@ -166,5 +167,46 @@ public sealed class GameWindowTests : IDisposable
         Dispatcher.UIThread.RunJobs();
 
         Assert.Equal(ailleurs, File.ReadAllText(path));
+    }
+
+    [AvaloniaFact]
+    public async Task A_game_picked_from_a_multi_game_file_opens_as_that_game_of_the_file()
+    {
+        var path = Path.Combine(_dir, "deux.pgn");
+        File.WriteAllText(path, Premiere + "\n\n" + Partie);
+        RecentGames.AddFile(path);
+        _hub.ShowWelcome();
+        var recents = _hub.GetLogicalDescendants().OfType<ItemsControl>().Single(c => c.Name == "RecentsList");
+        recents.ItemsSource!.OfType<RecentRow>().First().Ouvrir.Execute(null);
+        await Until(() => _hub.GetVisualDescendants().OfType<Button>().Any(b => b.DataContext is GamePickerItem { Number: 2 }));
+
+        _hub.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext is GamePickerItem { Number: 2 })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        _window = MainWindow.FenetresDePartie[^1];
+
+        Assert.Equal(1, _window.OrigineConteneur?.Rang);
+    }
+
+    [AvaloniaFact]
+    public async Task Ctrl_S_in_a_game_window_saves_its_game()
+    {
+        var session = await Open(Partie);
+        var path = _window!.SourcePath!;
+        File.WriteAllText(path, "");  // emptied behind the window's back: only a save writes the game back
+
+        _window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+
+        await Until(() => File.ReadAllText(path) == session.CurrentPgn);
+    }
+
+    [AvaloniaFact]
+    public async Task Quitting_from_the_hub_with_a_game_open_closes_the_game_without_reshowing_the_hub()
+    {
+        await Open(Partie);
+
+        MainWindow.QuitApp();
+        _window!.Close();
+
+        Assert.False(_hub.IsVisible);
     }
 }

@@ -23,6 +23,18 @@ public class StartTests
         Assert.Equal("/tmp/cours.dallenex", await recu.Task.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
+    [Fact]
+    public void Each_journal_line_lands_at_the_end_of_the_file_after_another_instance_wrote()
+    {
+        Journal.Armer();
+        File.AppendAllText(Journal.Chemin, "une autre instance\n");
+        Journal.Ecrire("test", "puis celle-ci");
+
+        var lignes = File.ReadAllLines(Journal.Chemin);
+        Assert.Equal("une autre instance", lignes[^2]);
+        Assert.EndsWith("[test] puis celle-ci", lignes[^1]);
+    }
+
     [AvaloniaFact]
     public void The_hub_opens_on_the_welcome_screen()
     {

@@ -4,6 +4,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Dallenex.Windows.Localization;
+using Dallenex.Windows.Services;
 
 namespace Dallenex.Windows.Views.Chrome;
 
@@ -172,6 +173,19 @@ public sealed class TitleBarMenu : Menu
         vider.Click += (_, _) => CommandInvoked?.Invoke(this, new MenuCommandEventArgs(MenuCommand.ClearRecents));
         _items[MenuCommand.ClearRecents] = vider;
         SetRecentFiles(new List<string>());
+    }
+
+    /// <summary>
+    /// Le geste montré d'une entrée active lance sa commande, quand la touche arrive libre à la
+    /// fenêtre (ni prise avant elle, ni raccourci de l'échiquier) : InputGesture n'est qu'un libellé.
+    /// </summary>
+    public void LancerGeste(object? sender, KeyEventArgs e)
+    {
+        if (ShortcutResolver.Resolve(e) is not null) return;
+        var commande = _items.FirstOrDefault(p => p.Value.IsEnabled && p.Value.InputGesture?.Matches(e) == true).Key;
+        if (commande == MenuCommand.None) return;
+        e.Handled = true;
+        CommandInvoked?.Invoke(this, new MenuCommandEventArgs(commande));
     }
 
     public void SetEnabled(MenuCommand commande, bool actif)
