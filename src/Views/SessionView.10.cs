@@ -288,6 +288,9 @@ public partial class SessionView
             RequestEvaluation();
             UpdateGhostUi();
         };
+        BrancherMiniEchiquier(Review.PreviewBoardHost, out var mini);
+        // The review line starts before the played move, as its best move does.
+        Review.PreviewRequested += sans => _ = PeindreMiniEchiquierAsync(mini, sans, sans.Count - 1, _currentNode?.Parent?.Fen ?? _startFen);
         Analysis.LineHovered += rank =>
         {
             _hoveredLineIndex = rank;

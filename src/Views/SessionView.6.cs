@@ -190,12 +190,12 @@ public partial class SessionView : UserControl
                 WhiteWins = m.WhiteWins,
                 Draws = m.Draws,
                 BlackWins = m.BlackWins,
-                // Les parties du coup : identifiant "source:gameId".
+                // Les parties du coup : identifiant "base:gameId" (masters, lichess).
                 Sources = (m.Parties ?? System.Array.Empty<ExplorerGameRef>())
                     .Where(p => p.GameId.Length > 0)
                     .Select(p => new ExplorerSourceItem
                     {
-                        Id = source + ":" + p.GameId,
+                        Id = db + ":" + p.GameId,
                         Kind = ExplorerSourceRowKind.Game,
                         Title = p.Joueurs,
                         Trailing = string.Join(" · ", new[] { p.Annee, p.Cadence, p.Resultat }

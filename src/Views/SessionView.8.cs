@@ -380,6 +380,8 @@ public partial class SessionView
         };
 
         Ghost.ExploreRequested += (sans, upTo) => _ = ExplorerLigneApercuAsync(sans, upTo);
+        BrancherMiniEchiquier(Ghost.PreviewBoardHost, out var mini);
+        Ghost.PreviewRequested += (sans, upTo) => _ = PeindreMiniEchiquierAsync(mini, sans, upTo);
 
         // Flèches du panneau : préférence persistée.
         Ghost.SetArrowsOn(AppSettings.Current.GhostPanelArrows);

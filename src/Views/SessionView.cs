@@ -229,11 +229,11 @@ public partial class SessionView : UserControl
         hote.Content = mini;
     }
 
-    /// <summary>Sets <paramref name="mini"/> on SAN steps from the base position, up to <paramref name="upTo"/>.</summary>
-    private async Task PeindreMiniEchiquierAsync(BoardControl mini, IReadOnlyList<string> sans, int upTo)
+    /// <summary>Sets <paramref name="mini"/> on SAN steps from <paramref name="racine"/> (the base position if none), up to <paramref name="upTo"/>.</summary>
+    private async Task PeindreMiniEchiquierAsync(BoardControl mini, IReadOnlyList<string> sans, int upTo, string? racine = null)
     {
         if (sans.Count == 0) return;
-        string racine = EvaluationBaseFen;
+        racine ??= EvaluationBaseFen;
         if (string.IsNullOrEmpty(racine)) return;
         // Each call takes a new sequence number. A result that returns after a newer request has
         // started is dropped, so a slow expansion cannot overwrite a newer board.

@@ -11,6 +11,7 @@ using Dallenex.Windows.Chess;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Views;
 using Dallenex.Windows.Views.Chrome;
+using Dallenex.Windows.Views.InspectorPanels;
 using Dallenex.Windows.Views.Sheets;
 
 namespace Dallenex.Tests;
@@ -20,6 +21,7 @@ public sealed class GameWindowTests : IDisposable
 {
     private const string Partie = "[Event \"GW\"]\n[White \"A\"]\n[Black \"B\"]\n[Result \"*\"]\n\n1. e4 e5 2. Nf3 (2. f4 exf4) 2... Nc6 *\n";
     private readonly bool _autoAnalyse = AppSettings.Current.AutoAnalyzeOnOpen;
+    private readonly (string?, string) _sources = (AppSettings.Current.ExplorerSource, AppSettings.Current.GhostPrimarySource);
     private readonly string _dir = Directory.CreateTempSubdirectory("gw-").FullName;
     private readonly MainWindow _hub = new();
     private GameWindow? _window;
@@ -36,6 +38,7 @@ public sealed class GameWindowTests : IDisposable
         _window?.Close();
         _hub.Close();
         AppSettings.Current.AutoAnalyzeOnOpen = _autoAnalyse;
+        (AppSettings.Current.ExplorerSource, AppSettings.Current.GhostPrimarySource) = _sources;
     }
 
     private async Task<SessionView> Open(string fileText, int rang = 0)
@@ -132,6 +135,42 @@ public sealed class GameWindowTests : IDisposable
         Assert.Equal("blunder", nf3.Nag);
         Assert.Equal("Le cavalier sort.", nf3.Comment);
         Assert.Equal(session.CurrentPgn, File.ReadAllText(path));
+    }
+
+    [AvaloniaFact]
+    public async Task A_game_cited_by_the_masters_explorer_opens_in_a_game_window()
+    {
+        var id = Guid.NewGuid().ToString("N")[..8];
+        var masters = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("DALLENEX_STANDIN_ONLINE")!, "masters"));
+        File.WriteAllText(Path.Combine(masters.FullName, id + ".pgn"),
+            $"[White \"M{id}\"]\n[Black \"N\"]\n[Date \"2999.01.01\"]\n[GameId \"{id}\"]\n[Result \"1-0\"]\n\n1. e4 e5 1-0\n");
+        AppSettings.Current.ExplorerSource = "lichessMasters";
+        var session = await Open(Partie);
+
+        Button? cited = null;
+        await Until(() => (cited = session.GetLogicalDescendants().OfType<Button>()
+            .FirstOrDefault(b => b.Content is string s && s.Contains("M" + id))) != null);
+        cited!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => MainWindow.FenetresDePartie.Any(w => w != _window && w.GetVisualDescendants().OfType<SessionView>()
+            .Any(v => v.CurrentPgn.Contains("M" + id))));
+        MainWindow.FenetresDePartie.Single(w => w != _window).Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Hovering_a_move_of_a_ghost_line_shows_the_position_after_it_on_the_preview_board()
+    {
+        AppSettings.Current.GhostPrimarySource = "study:" + LibraryService.Studies.Save("[Event \"G\"]\n\n1. e4 e5 2. Nf3 Nc6 3. Bb5 *", "Ghost " + Guid.NewGuid());
+        var session = await Open(Partie);
+        _window!.ShowSessionAt(["e4", "e5"]);
+
+        var ghost = session.GetVisualDescendants().OfType<GhostPanel>().Single();
+        Point Move(int step) => ghost.GetVisualDescendants().OfType<Border>().Single(b => b.Tag is GhostMoveToken t && t.StepIndex == step)
+            .TranslatePoint(new Point(2, 2), _window)!.Value;
+        await Until(() => ghost.GetVisualDescendants().OfType<Border>().Any(b => b.Tag is GhostMoveToken));
+        // Into the line on its first move, then along it to Nc6.
+        _window.MouseMove(Move(0));
+        _window.MouseMove(Move(1));
+        await Until(() => ghost.PreviewBoardHost.Content is BoardControl { Fen: "r1bqkbnr/pppp1ppp/2n5/4p3/4P3/5N2/PPPP1PPP/RNBQKB1R w KQkq - 2 3" });
     }
 
     private const string Premiere = "[Event \"Un\"]\n[Result \"*\"]\n\n1. d4 d5 *";
