@@ -9,7 +9,7 @@ namespace Dallenex.Windows.Views;
 
 public partial class GameWindow
 {
-    public GameWindow(string pgn, string title, string? sourcePath, bool liveGame, PartieDeConteneur? origine)
+    public GameWindow(string pgn, string title, string? sourcePath, bool liveGame, PartieDeConteneur? origine, int? plyDOuverture)
     {
         InitializeComponent();
         _pgn = pgn;
@@ -17,6 +17,7 @@ public partial class GameWindow
         _liveGame = liveGame;
         SourcePath = sourcePath;
         OrigineConteneur = origine;
+        PlyDOuverture = plyDOuverture;
         Title = title;
         _edition = new MenuEdition(Chrome.Menu, this);
         RestaurerTaille();

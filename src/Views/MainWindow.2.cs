@@ -51,11 +51,11 @@ public partial class MainWindow : Window
         // The label carries the number of files found by the scan.
         var button = new Button { Content = "Importer « Parties PGN » (" + found.Count + ")" };
         button.Classes.Add("quiet");
-        button.Click += async (_, __) => { await ImportLibraryAsync(); };
+        WireScanImport(button, found);
         _library.ToolbarTrailingContent = button;
     }
 
-    /// Relit chaque fichier trouvé ; un enregistrement par fichier lisible,
+    /// Relit chaque fichier trouvé ; un enregistrement par partie de chaque fichier lisible,
     /// les fichiers illisibles sont comptés et journalisés.
     private static (List<LibraryGameRecord> records, int failed) RelirePourImport(IReadOnlyList<LibraryScanner.ScannedGame> found)
     {var        records = new List<LibraryGameRecord>(found.Count);
@@ -68,9 +68,9 @@ public partial class MainWindow : Window
                 Journal.Incident($"import du Bureau : fichier illisible", ex);
                 continue;
             }
-            records.Add(LibraryService.RecordFromPgn(text));
+            records.AddRange(PgnText.SplitGames(text).Select(p => LibraryService.RecordFromPgn(p)));
         }
-        // Every file in found ends up either in records or in failed.
+        // Every file in found ends up either as its games in records or in failed.
         return (records, failed);
     }
 

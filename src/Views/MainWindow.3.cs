@@ -260,7 +260,7 @@ public partial class MainWindow : Window
         // With no current FEN the builder keeps its own starting setup.
         if (!string.IsNullOrEmpty(initiale))
         {
-            builder.SetInitialFen(initiale);
+            builder.SetInitialFen(initiale + " 0 1");   // the place keeps four FEN fields (FenIndex.Normalize), the builder reads six
         }
 
         var fenetre = new Window

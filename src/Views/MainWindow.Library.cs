@@ -254,6 +254,7 @@ public partial class MainWindow
 			EcoCode = r.EcoCode,
 			EcoName = r.EcoName,
 			TimeControl = r.TimeControl,
+			MoveCount = (Studies.StudyMetadataBuilder.Analyze(r.Pgn).Plies + 1) / 2,
 			Source = r.Platform switch
 			{
 				"lichess" => GameSourceKind.Lichess,

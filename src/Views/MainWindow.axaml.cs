@@ -201,8 +201,7 @@ namespace Dallenex.Windows.Views
                 OpenLicenseSettings();
                 return null;
             }
-            var gameWindow = new GameWindow(pgn, title, sourcePath, liveGame, origineConteneur);
-            gameWindow.PlyDOuverture = plyDOuverture;
+            var gameWindow = new GameWindow(pgn, title, sourcePath, liveGame, origineConteneur, plyDOuverture);
             // Registered before Show so that counts and the hub's close handling see the new
             // window at once.
             OpenGames.Add(gameWindow);

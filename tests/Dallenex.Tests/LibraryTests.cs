@@ -1,7 +1,14 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Services.Licensing;
+using Dallenex.Windows.Views;
+using Dallenex.Windows.Views.Library;
+using Dallenex.Windows.Views.PositionBuilder;
 
 namespace Dallenex.Tests;
 
@@ -90,6 +97,35 @@ public class LibraryTests
         var shown = PlaceFilter.Apply(await store.GetGamesAsync(), BrowserPlace.Position(Italienne),
             positionGameIds: hits.Keys.ToHashSet());
         Assert.Equal(3, shown.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task A_game_found_by_a_position_search_shows_its_moves_and_opens_on_the_position_the_search_edits()
+    {
+        var game = await Add(Pgn("s" + Unique(), "t", "1-0", "1. e4 e5 2. Nf3 Nc6 3. Bb5 a6 4. Ba4"));
+        var autoAnalyse = AppSettings.Current.AutoAnalyzeOnOpen;
+        AppSettings.Current.AutoAnalyzeOnOpen = false;
+        var hub = new MainWindow();
+        hub.Show();
+        hub.RechercherCettePosition(Italienne);
+        var library = hub.GetLogicalDescendants().OfType<LibraryView>().Single();
+        int Row() => library.GamesTable.Games.ToList().FindIndex(r => r.Key == game.Id.ToString());
+        void Click(Func<Button, bool> which) =>
+            library.GetLogicalDescendants().OfType<Button>().Single(which).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 200 && Row() < 0; i++) await Task.Delay(50);
+
+        Assert.Equal("4", library.GamesTable.Games[Row()].MoveCountText);
+        library.GamesTable.SelectRows([Row()]);
+        Click(b => b.Name == "OpenButton");
+        var session = MainWindow.FenetresDePartie[^1].GetVisualDescendants().OfType<SessionView>().Single();
+        for (var i = 0; i < 200 && session.MoveCount == 0; i++) await Task.Delay(50);
+        Assert.Equal("r1bqkbnr/pppp1ppp/2n5/4p3/4P3/5N2/PPPP1PPP/RNBQKB1R w KQkq - 2 3", session.DisplayFen);
+        Click(b => b.Content as string == "Modifier la position");
+        Assert.Equal(Italienne, hub.OwnedWindows[^1].GetLogicalDescendants().OfType<PositionBuilderSheet>().Single().CurrentFen);
+
+        MainWindow.FenetresDePartie[^1].Close();
+        hub.Close();
+        AppSettings.Current.AutoAnalyzeOnOpen = autoAnalyse;
     }
 
     [AvaloniaFact]
