@@ -384,7 +384,10 @@ public sealed partial class CoreClient
         if (LegalCache.Count > 256) Alleger(LegalCache, 128);
         // The shared Task dedupes concurrent requests for one FEN; a cancellation by the first
         // caller fails every caller waiting on it.
-        return LegalCache.GetOrAdd(fen, f => ChargerLegalAsync(f, cancel));
+        var tache = LegalCache.GetOrAdd(fen, f => ChargerLegalAsync(f, cancel));
+        // A task that failed before it was cached (a token already cancelled) is dropped here too.
+        if (tache.IsFaulted || tache.IsCanceled) LegalCache.TryRemove(KeyValuePair.Create(fen, tache));
+        return tache;
     }
 
     private async Task<IReadOnlyList<LegalMove>> ChargerLegalAsync(string fen, CancellationToken cancel)

@@ -632,8 +632,9 @@ public static class TrainingHost
             _ = Task.Run(async () =>
             {
                 // Hors dossier, le camp choisi s'impose à chaque étude — une
-                // copie, la demande reste intacte.
-                var studies = request.IsFolderDrill
+                // copie, la demande reste intacte. Un exercice garde le sien
+                // (le trait de sa FEN) : sa séance n'offre pas de choix.
+                var studies = request.IsFolderDrill || request.FromExercises
                     ? request.Studies
                     : request.Studies.Select(s => s with { Color = side }).ToList();
                 TrainingSnapshot first;

@@ -49,6 +49,17 @@ public class CoreServiceTests
     }
 
     [Fact]
+    public async Task A_legal_moves_request_cancelled_before_it_starts_is_not_kept_for_the_next_caller()
+    {
+        // A view closed meanwhile (its token already cancelled) asks for the position its successor shows.
+        const string fen = "3r2k1/5ppp/8/8/8/8/5PPP/6K1 b - - 0 1";
+        var client = new CoreClient();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.LegalMovesAsync(fen, new CancellationToken(true)));
+
+        Assert.Contains((await client.LegalMovesAsync(fen)), m => m.San == "Rd1#");
+    }
+
+    [Fact]
     public async Task Adding_the_same_variation_twice_leaves_the_pgn_unchanged_the_second_time()
     {
         var client = new CoreClient();

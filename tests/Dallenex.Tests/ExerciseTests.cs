@@ -2,6 +2,9 @@ using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using Dallenex.Windows.Chess;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Views;
@@ -63,6 +66,27 @@ public class ExerciseTests
         await Until(() => Rows(view).Select(r => r.Title).SequenceEqual(["01 — Second"]));
         lots.SelectedItem = lots.Items.Cast<LotRow>().Single(r => r.Label == lot);
         await Until(() => Rows(view).Select(r => r.Title).SequenceEqual(["01 — Premier"]));
+    }
+
+    [AvaloniaFact]
+    public async Task An_exercise_with_black_to_move_is_practised_as_black()
+    {
+        Importer("[Event \"Noirs\"]\n[SetUp \"1\"]\n[FEN \"3r2k1/5ppp/8/8/8/8/5PPP/6K1 b - - 0 1\"]\n\n1... Rd1# *\n\n");
+        var (autoAnalyse, hub) = (AppSettings.Current.AutoAnalyzeOnOpen, new MainWindow());
+        AppSettings.Current.AutoAnalyzeOnOpen = false;
+        hub.Show();
+        hub.ShowExercises();
+        hub.GetVisualDescendants().OfType<ExercisesBrowserView>().Single().FindControl<Button>("TrainButton")!
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var fenetre = MainWindow.FenetresDePartie.Last();
+        var entrainement = fenetre.GetVisualDescendants().OfType<TrainingView>().Single();
+        entrainement.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Commencer")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        await Until(() => entrainement.Board is BoardControl { Flipped: true, MoveGesturesEnabled: true });
+        fenetre.Close();
+        hub.Close();
+        AppSettings.Current.AutoAnalyzeOnOpen = autoAnalyse;
     }
 
     [AvaloniaFact]
