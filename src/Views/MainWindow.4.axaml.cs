@@ -360,7 +360,8 @@ public partial class MainWindow : Window
                 // à la fin du chargement.
                 var sinceLastPaint = 0;
                 // The handler may fire off the UI thread, so each game is posted to the dispatcher
-                // before it touches the bucket, the seen set or the counter.
+                // before it touches the bucket, the seen set or the counter, at the priority of the
+                // await's continuation (Normal), so every game is in the bucket before it resumes.
                 core.OnlineGameReceived += dto => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
                     // Game ids already in the bucket, from an earlier page or a repeat in the
@@ -372,7 +373,7 @@ public partial class MainWindow : Window
                     if (++sinceLastPaint < 25) return;
                     sinceLastPaint = 0;
                     RecomposeLibrary();
-                });
+                }, Avalonia.Threading.DispatcherPriority.Normal);
                 try
                 {
                     _onlineFetchCalls++;

@@ -72,7 +72,7 @@ namespace Dallenex.Windows.Views
         private readonly HashSet<string> _onlineFetched = new();
         private IReadOnlySet<Guid> _ephemeralIds = new HashSet<Guid>();
         private bool _unifiedFetching;
-        private int _onlinePage;
+        private int _onlinePage = 1;
         private const int OnlinePageSize = 50;
         private const int OnlineMonthsPerPage = 3;
         private const int OnlineMaxMonths = 24;

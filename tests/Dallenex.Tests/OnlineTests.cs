@@ -3,10 +3,13 @@ using System.Web;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
+using Dallenex.Windows.Views;
 using Dallenex.Windows.Views.Library;
+using Dallenex.Windows.Views.Settings;
 using Dallenex.Windows.Views.Studies;
 
 namespace Dallenex.Tests;
@@ -95,6 +98,29 @@ public class OnlineTests
         Assert.False(canAdd);
         Assert.Equal($"✗  « {user} » est introuvable sur Lichess", status);
         Assert.Equal($"« {user} » est introuvable sur Lichess.", failed);
+    }
+
+    [AvaloniaFact]
+    public async Task An_account_of_the_settings_shows_all_its_games_when_the_library_first_opens()
+    {
+        var user = "w" + Unique();
+        Online($"lichess/{user}.pgn", string.Concat(Enumerable.Range(0, 6).Select(_ => Game(Unique(), user, "z", "1. e4 e5"))));
+        var account = new OnlineAccount(OnlinePlatform.Lichess, user);
+        AppSettings.Current.Accounts.Add(account);
+        var hub = new MainWindow();
+        hub.Show();
+
+        hub.ShowLibrary();
+        var library = hub.GetVisualDescendants().OfType<LibraryView>().Single();
+        // While the fetch runs (the refresh icon spins) the interface is kept busy: the games received queue up meanwhile.
+        for (int i = 0; i < 250 && !library.FindControl<Control>("RefreshIcon")!.Classes.Contains("spinning"); i++) await Task.Delay(20);
+        Thread.Sleep(2000);
+        var table = library.GamesTable;
+        for (int i = 0; i < 250 && table.Games.Count(g => g.White == user) < 6; i++) await Task.Delay(20);
+
+        AppSettings.Current.Accounts.Remove(account);
+        hub.Close();
+        Assert.Equal(6, table.Games.Count(g => g.White == user));
     }
 
     [Fact]

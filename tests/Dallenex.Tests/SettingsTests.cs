@@ -79,6 +79,32 @@ public class SettingsTests
         Assert.DoesNotContain(reglages.Shortcuts, r => r.IsCustom);
     }
 
+    [AvaloniaFact]
+    public async Task A_saved_lichess_token_is_checked_and_disconnect_empties_its_box()
+    {
+        var reglages = new Settings();
+        var view = new SettingsView(reglages);
+        new Window { Content = view }.Show();
+        var verification = view.FindControl<TextBlock>("UsernameDetectingText")!;
+        var verifie = false;
+        verification.PropertyChanged += (_, e) => verifie |= e.Property == Control.IsVisibleProperty && verification.IsVisible;
+        view.FindControl<TextBox>("LichessTokenBox")!.Text = "lip_" + Guid.NewGuid().ToString("N");
+
+        Click(view.FindControl<Button>("SaveTokenButton")!);
+        for (int i = 0; i < 750 && (!verifie || verification.IsVisible); i++) await Task.Delay(20);
+        Assert.True(verifie);
+        Assert.Empty(reglages.Accounts);
+
+        // Reopened, the settings show the stored token in its box.
+        var reouverte = new SettingsView(reglages);
+        new Window { Content = reouverte }.Show();
+        var boite = reouverte.FindControl<TextBox>("LichessTokenBox")!;
+        Click(reouverte.FindControl<Button>("DisconnectLichessButton")!);
+        for (int i = 0; i < 250 && boite.Text is { Length: > 0 }; i++) await Task.Delay(20);
+
+        Assert.Equal(("", false), (boite.Text, reglages.HasLichessToken));
+    }
+
     /// <summary>A licence API as a server that refuses every activation would answer; the trial calls fail as offline.</summary>
     private sealed class Refus : ILicenseApi
     {
