@@ -367,7 +367,7 @@ public static class LibraryService
 		return annotation.DisplayLines.Select((EngineLineRecord line) => new AnalyzedLine(line.Moves, line.EvalCentipawns.HasValue ? new int?((int)Math.Round(negate ? (0.0 - line.EvalCentipawns.GetValueOrDefault()) : line.EvalCentipawns.GetValueOrDefault())) : null, negate ? line.EvalMate.Negated() : line.EvalMate)).ToList();
 	}
 
-	public static async Task<bool> AnalyzeAndPersistAsync(LibraryGameRecord game, IProgress<QueueProgress> progress = null, CancellationToken cancel = default(CancellationToken), Action<AnalyzedMove> onMove = null, Action<double> onInitialEval = null)
+	public static async Task<bool> AnalyzeAndPersistAsync(LibraryGameRecord game, IProgress<QueueProgress> progress = null, CancellationToken cancel = default(CancellationToken), Action<AnalyzedMove> onMove = null, Action<double> onInitialEval = null, Action<string> onOpening = null)
 	{
 		// Only one game is analyzed at a time across the whole app. The gate is released in the
 		// outer finally, including on early returns.
@@ -419,6 +419,7 @@ public static class LibraryService
 			client.InitialEval += onInitial;
 			client.MoveAnalyzed += onAnalyzed;
 			client.Progress += onProgress;
+			client.Completed += onOpening;
 			try
 			{
 				await client.AnalyzeAsync(game.Pgn, AnalysisProfile.BatchDepth, BatchAnalysisQueue.Shared.ForceFresh, cancel).ConfigureAwait(continueOnCapturedContext: false);
@@ -428,6 +429,7 @@ public static class LibraryService
 				client.InitialEval -= onInitial;
 				client.MoveAnalyzed -= onAnalyzed;
 				client.Progress -= onProgress;
+				client.Completed -= onOpening;
 			}
 			if (byPly.Count == 0)
 			{

@@ -329,7 +329,7 @@ public partial class MainWindow : Window
                 }
                 // Figures for an analysed row are read from the analysis cache, and only when its
                 // record is still in _visible with a cache key.
-                if (q.CompletedOf(id) is not null)
+                if (q.CompletedOf(id) is { Success: true })
                 {
                     row.AnalysisState = AnalysisRowState.Analyzed;
                     var recordId = row.Key is not null ? Guid.Parse(row.Key) : (Guid?)null;

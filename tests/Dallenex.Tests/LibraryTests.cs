@@ -1,7 +1,11 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Services.Licensing;
+using Dallenex.Windows.Theme;
+using Dallenex.Windows.Views.Sheets;
 
 namespace Dallenex.Tests;
 
@@ -122,10 +126,33 @@ public class LibraryTests
         Assert.Equal(used + 2, LicenseManager.Shared.Snapshot.TrialAnalysesUsedToday);
         foreach (var g in games)
             Assert.True(LibraryService.Cache.IsAnalyzed((await LibraryService.Store.GetGameAsync(g.Id))!.AnalysisCacheKey!));
+        Assert.Equal(["A00", "B00"], (await Task.WhenAll(games.Select(g => LibraryService.Store.GetGameAsync(g.Id)))).Select(r => r!.EcoCode));
 
         var again = await Run([(await LibraryService.Store.GetGameAsync(games[0].Id))!]);
 
         Assert.True(again.Single().Success);
         Assert.Equal(used + 2, LicenseManager.Shared.Snapshot.TrialAnalysesUsedToday);
+    }
+
+    [AvaloniaFact]
+    public void The_batch_sheet_shows_each_finished_game_with_its_icon_and_its_accuracy_or_why_it_failed()
+    {
+        var sheet = new BatchProgressSheet();
+        sheet.SetState(new BatchProgressSheet.BatchProgressState
+        {
+            Total = 2,
+            Completed =
+            [
+                new BatchCompletedItem { Name = "a", Success = true, AverageAccuracy = 71.4 },
+                new BatchCompletedItem { Name = "b", Success = false, PartialText = "Limite d'essai atteinte" },
+            ],
+        });
+        var window = new Window { Content = sheet };
+        window.Show();
+        var shown = sheet.FindControl<ItemsControl>("CompletedRows")!.GetVisualDescendants().ToList();
+        window.Close();
+
+        Assert.Equal(["IconCheckmarkCircleFill", "IconXmarkCircleFill"], shown.OfType<IconView>().Select(i => i.Icon));
+        Assert.Equal(["a", "71 %", "b", "Limite d'essai atteinte"], shown.OfType<TextBlock>().Select(t => t.Text));
     }
 }
