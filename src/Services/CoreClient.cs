@@ -329,7 +329,7 @@ public sealed partial class CoreClient
         if (ExpandCache.Count > 512) Alleger(ExpandCache, 256);
         // The Task is cached, not the result: concurrent callers of the same line share a single
         // request. The token of the first caller applies to every caller that joins it.
-        return ExpandCache.GetOrAdd(key, _ => ChargerExpandAsync(key, fen, sanMoves, cancel));
+        return EnCache(ExpandCache, key, () => ChargerExpandAsync(key, fen, sanMoves, cancel));
     }
 
     private async Task<IReadOnlyList<LineStep>> ChargerExpandAsync(
@@ -384,9 +384,17 @@ public sealed partial class CoreClient
         if (LegalCache.Count > 256) Alleger(LegalCache, 128);
         // The shared Task dedupes concurrent requests for one FEN; a cancellation by the first
         // caller fails every caller waiting on it.
-        var tache = LegalCache.GetOrAdd(fen, f => ChargerLegalAsync(f, cancel));
-        // A task that failed before it was cached (a token already cancelled) is dropped here too.
-        if (tache.IsFaulted || tache.IsCanceled) LegalCache.TryRemove(KeyValuePair.Create(fen, tache));
+        return EnCache(LegalCache, fen, () => ChargerLegalAsync(fen, cancel));
+    }
+
+    /// <summary>
+    /// La tâche en cache d'une clé. Une tâche déjà en échec quand elle entre (un jeton déjà
+    /// annulé) en ressort aussitôt, comme les chargeurs retirent un échec plus tardif.
+    /// </summary>
+    private static Task<T> EnCache<T>(ConcurrentDictionary<string, Task<T>> cache, string cle, Func<Task<T>> charger)
+    {
+        var tache = cache.GetOrAdd(cle, _ => charger());
+        if (tache.IsFaulted || tache.IsCanceled) cache.TryRemove(KeyValuePair.Create(cle, tache));
         return tache;
     }
 
