@@ -155,16 +155,16 @@ public sealed class BatchAnalysisQueue : IProgress<LibraryService.QueueProgress>
                 lock (_gate) StopRequested = true;
                 return new CompletedGame(item.Id, item.Name, false, null, "Limite d'essai atteinte");
             }
-            string[]? ouverture = null;
+            (string Code, string? Nom)? ouverture = null;
             bool ok = await LibraryService.AnalyzeAndPersistAsync(item.Game, this, default,
                 m => Raise(() => MoveAnalyzed?.Invoke(item.Id, m)),
                 v => Raise(() => InitialEval?.Invoke(item.Id, v)),
-                eco => ouverture = eco?.Split(' ', 2)).ConfigureAwait(false);
+                eco => ouverture = eco is null ? null : CatalogueDOuvertures.SeparerEco(eco)).ConfigureAwait(false);
             if (ok && !enCache) LicenseManager.Shared.RecordFullAnalysis(jour);
             var cle = (await LibraryService.Store.GetGameAsync(item.Id).ConfigureAwait(false))?.AnalysisCacheKey;
             // L'ouverture trouvée par l'analyse (« C41 Philidor… ») rejoint la fiche de la partie.
             await LibraryService.Store.UpdateMetadataIfPresentAsync(item.Game.DedupeKey, cle,
-                ecoCode: ouverture?[0], ecoName: ouverture?.ElementAtOrDefault(1)).ConfigureAwait(false);
+                ecoCode: ouverture?.Code, ecoName: ouverture?.Nom).ConfigureAwait(false);
             double? precision = cle != null && cache.AccuracyPairFor(cle) is { } p ? (p.White + p.Black) / 2 : null;
             string? partiel = !ok && cle != null && cache.PartialCoverageFor(cle) is { } c ? $"{c.Item1}/{c.Item2} coups" : null;
             return new CompletedGame(item.Id, item.Name, ok, ok ? precision : null, partiel);

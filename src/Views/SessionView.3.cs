@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.IO;
 using Avalonia.Controls;
@@ -392,21 +391,10 @@ namespace Dallenex.Windows.Views
 
         private void SetEco(string eco)
         {
-            // A leading ECO code (a letter A to E and two digits) followed by whitespace is split
-            // into code and name; any other text is kept whole as the code with no name.
-            var m = Regex.Match(eco, @"^([A-E]\d{2})\s+(.*)$");
-            if (m.Success)
-            {
-                ToolbarVM.EcoCode = m.Groups[1].Value;
-                ToolbarVM.EcoName = m.Groups[2].Value;
-                RefreshInfoPanel(m.Groups[1].Value, m.Groups[2].Value);
-            }
-            else
-            {
-                ToolbarVM.EcoCode = eco;
-                ToolbarVM.EcoName = null;
-                RefreshInfoPanel(eco, null);
-            }
+            var (code, nom) = CatalogueDOuvertures.SeparerEco(eco);
+            ToolbarVM.EcoCode = code;
+            ToolbarVM.EcoName = nom;
+            RefreshInfoPanel(code, nom);
             MoveList.OpeningName = eco;
         }
 

@@ -78,6 +78,17 @@ public static class CatalogueDOuvertures
         return nom.Length <= LongueurMaximale ? nom : nom[..LongueurMaximale] + "…";
     }
 
+    /// <summary>
+    /// « C41 Philidor: 3.Bc4 » → (C41, Philidor: 3.Bc4). A leading ECO code (a letter A to E and
+    /// two digits) followed by whitespace is split off; any other text is kept whole as the code
+    /// with no name.
+    /// </summary>
+    public static (string Code, string? Nom) SeparerEco(string eco)
+    {
+        var m = Regex.Match(eco, @"^([A-E]\d{2})\s+(.*)$");
+        return m.Success ? (m.Groups[1].Value, m.Groups[2].Value) : (eco, null);
+    }
+
     private static readonly Regex PremierCoup = new(@"\s+\d+\.+", RegexOptions.Compiled);
     /// <summary>
     /// Any "..." cuts the name, with or without a preceding space.
