@@ -37,7 +37,8 @@ public sealed class BatchAnalysisQueue : IProgress<LibraryService.QueueProgress>
     public bool ForceFresh { get { lock (_gate) return _current?.Force ?? false; } }
 
     public Guid? CurrentId { get { lock (_gate) return _current?.Id; } }
-    public string CurrentName { get { lock (_gate) return _current?.Name ?? ""; } }
+    /// <summary>Null quand aucune partie n'est en cours.</summary>
+    public string? CurrentName { get { lock (_gate) return _current?.Name; } }
     public double CurrentProgress { get { lock (_gate) return _progress; } }
 
     /// <summary>Les parties en attente ; la partie en cours reste en tête.</summary>

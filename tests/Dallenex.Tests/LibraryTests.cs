@@ -105,6 +105,7 @@ public class LibraryTests
     public async Task A_game_found_by_a_position_search_shows_its_moves_and_opens_on_the_position_the_search_edits()
     {
         var game = await Add(Pgn("s" + Unique(), "t", "1-0", "1. e4 e5 2. Nf3 Nc6 3. Bb5 a6 4. Ba4"));
+        var packed = await Add(Pgn("p" + Unique(), "t", "1-0", "1.e4 e5 2.Nf3 Nc6 3.Bb5 a6 4.Ba4 Nf6"));
         var autoAnalyse = AppSettings.Current.AutoAnalyzeOnOpen;
         AppSettings.Current.AutoAnalyzeOnOpen = false;
         var hub = new MainWindow();
@@ -117,6 +118,7 @@ public class LibraryTests
         for (var i = 0; i < 200 && Row() < 0; i++) await Task.Delay(50);
 
         Assert.Equal("4", library.GamesTable.Games[Row()].MoveCountText);
+        Assert.Equal("4", library.GamesTable.Games.Single(r => r.Key == packed.Id.ToString()).MoveCountText);
         library.GamesTable.SelectRows([Row()]);
         Click(b => b.Name == "OpenButton");
         var session = MainWindow.FenetresDePartie[^1].GetVisualDescendants().OfType<SessionView>().Single();
@@ -156,6 +158,7 @@ public class LibraryTests
         var done = await Run(games);
 
         Assert.Equal(games.Select(g => g.Id), done.Select(c => c.Id));
+        Assert.Null(queue.CurrentName);  // the sheet's « En cours » row shows only for a game in progress
         Assert.All(done, c => Assert.True(c.Success && c.Accuracy is not null, c.PartialText));
         Assert.Equal(used + 2, LicenseManager.Shared.Snapshot.TrialAnalysesUsedToday);
         foreach (var g in games)

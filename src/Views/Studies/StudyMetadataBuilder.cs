@@ -156,9 +156,9 @@ public static class StudyMetadataBuilder
             if (c == ')') { yield return ")"; i++; continue; }
             if (c == '$') { i++; while (i < n && char.IsDigit(movetext[i])) i++; continue; }
             if (c == '.' || c == '*') { i++; continue; }
-            if (char.IsDigit(c))  // numéros 12. ou 12...
+            if (char.IsDigit(c))  // numéros 12. ou 12... (« 1.e4 » garde son coup ; « 1-0 » laisse « -0 », écarté plus bas)
             {
-                while (i < n && !char.IsWhiteSpace(movetext[i]) && movetext[i] != '(' && movetext[i] != ')' && movetext[i] != '{') i++;
+                while (i < n && (char.IsDigit(movetext[i]) || movetext[i] == '.')) i++;
                 continue;
             }
             int start = i;
