@@ -167,9 +167,9 @@ public sealed class GameWindowTests : IDisposable
         var ghost = session.GetVisualDescendants().OfType<GhostPanel>().Single();
         Point Move(int step) => ghost.GetVisualDescendants().OfType<Border>().Single(b => b.Tag is GhostMoveToken t && t.StepIndex == step)
             .TranslatePoint(new Point(2, 2), _window)!.Value;
-        await Until(() => ghost.GetVisualDescendants().OfType<Border>().Any(b => b.Tag is GhostMoveToken));
-        // Into the line on its first move, then along it to Nc6.
-        _window.MouseMove(Move(0));
+        // The panel keeps the start position's line until its coalesced refresh: wait for the line from e4 e5.
+        await Until(() => ghost.GetVisualDescendants().OfType<Border>().Any(b => b.Tag is GhostMoveToken { RawMoves: ["Nf3", ..] }));
+        // Straight into the line on its second move, Nc6.
         _window.MouseMove(Move(1));
         await Until(() => ghost.PreviewBoardHost.Content is BoardControl { Fen: "r1bqkbnr/pppp1ppp/2n5/4p3/4P3/5N2/PPPP1PPP/RNBQKB1R w KQkq - 2 3" });
     }
@@ -236,6 +236,30 @@ public sealed class GameWindowTests : IDisposable
         _window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
 
         await Until(() => File.ReadAllText(path) == session.CurrentPgn);
+    }
+
+    [AvaloniaFact]
+    public async Task Ctrl_Z_and_Ctrl_Y_undo_and_redo_the_last_edit_after_a_menu_was_opened_and_closed()
+    {
+        var session = await Open(Partie);
+        _window!.ShowSessionAt(["e4"]);
+        Menu("Bon coup (!)");
+        await Until(() => session.CurrentPgn.Contains("$1"));
+        Menu("Gaffe (??)");
+        await Until(() => session.CurrentPgn.Contains("$4"));
+        var edition = _window.GetLogicalDescendants().OfType<MenuItem>().Single(i => (string?)i.Header == "Édition");
+        var titre = edition.TranslatePoint(new Point(5, 5), _window)!.Value;
+        _window.MouseDown(titre, MouseButton.Left);
+        _window.MouseUp(titre, MouseButton.Left);
+        Assert.True(edition.IsSubMenuOpen);
+        _window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+
+        _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        await Until(() => session.CurrentPgn.Contains("$1"));
+        await Until(() => session.CanRedo);
+        Dispatcher.UIThread.RunJobs();  // the menu's Rétablir follows the undo state through a post
+        _window.KeyPressQwerty(PhysicalKey.Y, RawInputModifiers.Control);
+        await Until(() => session.CurrentPgn.Contains("$4"));
     }
 
     [AvaloniaFact]

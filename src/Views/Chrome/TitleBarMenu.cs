@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.VisualTree;
 using Dallenex.Windows.Localization;
 using Dallenex.Windows.Services;
 
@@ -177,11 +179,13 @@ public sealed class TitleBarMenu : Menu
 
     /// <summary>
     /// Le geste montré d'une entrée active lance sa commande, quand la touche arrive libre à la
-    /// fenêtre (ni prise avant elle, ni raccourci de l'échiquier) : InputGesture n'est qu'un libellé.
+    /// fenêtre (ni prise avant elle, ni raccourci de l'échiquier passé par la vue qui les tient,
+    /// où que soit le focus sinon) : InputGesture n'est qu'un libellé.
     /// </summary>
     public void LancerGeste(object? sender, KeyEventArgs e)
     {
-        if (ShortcutResolver.Resolve(e) is not null) return;
+        if (ShortcutResolver.Resolve(e) is not null && e.Source is Visual v
+            && v.GetSelfAndVisualAncestors().Any(a => a is SessionView or Training.TrainingView)) return;
         var commande = _items.FirstOrDefault(p => p.Value.IsEnabled && p.Value.InputGesture?.Matches(e) == true).Key;
         if (commande == MenuCommand.None) return;
         e.Handled = true;

@@ -160,8 +160,9 @@ public partial class GhostPanel : UserControl
     private void OnRowEntered(object? sender, PointerEventArgs e)
     {
         if (sender is not Control c || c.Tag is not GhostLineRow row) return;
+        // A move of this row raises its Entered first: the step it has just set is kept.
+        if (_hoveredLineIndex != row.Index) _hoveredStep = null;
         _hoveredLineIndex = row.Index;
-        _hoveredStep = null;
         OpenPreview(c, row);
     }
 
