@@ -118,6 +118,7 @@ namespace Dallenex.Windows.Views
             ToastCenter.Published += OnToast;
             BatchAnalysisQueue.Shared.Changed += OnBatchQueueChanged;
             BatchAnalysisQueue.Shared.Finished += OnBatchQueueFinished;
+            Status.BatchTapped += ShowBatchProgressSheet;
             VeilleDuService.Change += OnServiceChange;
             AppSettings.Current.PropertyChanged += OnSettingsPropertyChanged;
             AttachLicense();

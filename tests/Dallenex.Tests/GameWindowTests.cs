@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -160,7 +161,8 @@ public sealed class GameWindowTests : IDisposable
     [AvaloniaFact]
     public async Task Hovering_a_move_of_a_ghost_line_shows_the_position_after_it_on_the_preview_board()
     {
-        AppSettings.Current.GhostPrimarySource = "study:" + LibraryService.Studies.Save("[Event \"G\"]\n\n1. e4 e5 2. Nf3 Nc6 3. Bb5 *", "Ghost " + Guid.NewGuid());
+        var study = "Ghost " + Guid.NewGuid();
+        AppSettings.Current.GhostPrimarySource = "study:" + LibraryService.Studies.Save("[Event \"G\"]\n\n1. e4 e5 2. Nf3 Nc6 3. Bb5 *", study);
         var session = await Open(Partie);
         _window!.ShowSessionAt(["e4", "e5"]);
 
@@ -169,6 +171,28 @@ public sealed class GameWindowTests : IDisposable
             .TranslatePoint(new Point(2, 2), _window)!.Value;
         // The panel keeps the start position's line until its coalesced refresh: wait for the line from e4 e5.
         await Until(() => ghost.GetVisualDescendants().OfType<Border>().Any(b => b.Tag is GhostMoveToken { RawMoves: ["Nf3", ..] }));
+
+        async Task Follow(string source)
+        {
+            Popup? flyout = null;
+            using (Popup.IsOpenProperty.Changed.AddClassHandler<Popup>((p, _) => flyout ??= p))
+            {
+                session.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "GhostButton").Command!.Execute(null);
+                await Until(() => flyout is not null);
+            }
+            static IEnumerable<MenuItem> All(ItemsControl c) => c.Items.OfType<MenuItem>().SelectMany(i => All(i).Prepend(i));
+            All((ItemsControl)flyout!.Child!).First(i => i.Header is string h && h.EndsWith("  " + source)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            flyout.IsOpen = false;
+        }
+        // Engine, then the study again, twice: the second time the study's scored line is the very one
+        // the panel showed before it was cleared, and it shows again at once.
+        for (var i = 0; i < 2; i++)
+        {
+            await Follow("Moteur");
+            await Until(() => !ghost.IsVisible);
+            await Follow(study);
+            await Until(() => ghost.GetVisualDescendants().Any(c => c.DataContext is GhostLineRow { HasScore: true, RawMoves: ["Nf3", ..] }));
+        }
         // Straight into the line on its second move, Nc6.
         _window.MouseMove(Move(1));
         await Until(() => ghost.PreviewBoardHost.Content is BoardControl { Fen: "r1bqkbnr/pppp1ppp/2n5/4p3/4P3/5N2/PPPP1PPP/RNBQKB1R w KQkq - 2 3" });

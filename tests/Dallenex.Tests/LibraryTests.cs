@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
@@ -144,18 +145,30 @@ public class LibraryTests
         var queue = BatchAnalysisQueue.Shared;
         int used = LicenseManager.Shared.Snapshot.TrialAnalysesUsedToday;
 
-        async Task<IReadOnlyList<BatchAnalysisQueue.CompletedGame>> Run(IEnumerable<LibraryGameRecord> batch)
+        var hub = new MainWindow();
+        hub.Show();
+        var capsule = hub.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "BatchCapsule");
+
+        async Task<IReadOnlyList<BatchAnalysisQueue.CompletedGame>> Run(IEnumerable<LibraryGameRecord> batch, bool tapCapsule = false)
         {
             var finished = new TaskCompletionSource();
             void Done(int n, bool stopped) => finished.TrySetResult();
             queue.Finished += Done;
             queue.Enqueue(batch);
+            if (tapCapsule)
+            {
+                // The hub's status-bar capsule shows the running batch and opens its sheet.
+                Dispatcher.UIThread.RunJobs();
+                Assert.True(capsule.IsVisible);
+                capsule.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Assert.Single(hub.GetVisualDescendants().OfType<BatchProgressSheet>());
+            }
             await finished.Task.WaitAsync(TimeSpan.FromMinutes(2));
             queue.Finished -= Done;
             return queue.Completed;
         }
 
-        var done = await Run(games);
+        var done = await Run(games, tapCapsule: true);
 
         Assert.Equal(games.Select(g => g.Id), done.Select(c => c.Id));
         Assert.Null(queue.CurrentName);  // the sheet's « En cours » row shows only for a game in progress
@@ -169,6 +182,7 @@ public class LibraryTests
 
         Assert.True(again.Single().Success);
         Assert.Equal(used + 2, LicenseManager.Shared.Snapshot.TrialAnalysesUsedToday);
+        hub.Close();
     }
 
     [AvaloniaFact]

@@ -136,6 +136,7 @@ public partial class GhostPanel : UserControl
     {
         _rows.Clear();
         SourceLabel.Text = string.Empty;
+        _infoSignature = "";
         ClosePreview();
     }
 
