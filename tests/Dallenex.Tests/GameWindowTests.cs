@@ -1,8 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -61,11 +61,12 @@ public sealed class GameWindowTests : IDisposable
         Assert.True(done());
     }
 
+    private static IEnumerable<MenuItem> All(ItemsControl c) =>
+        c.Items.OfType<MenuItem>().SelectMany(i => All(i).Prepend(i));
+
     /// <summary>Clicks a menu entry of the window's title bar, as a user would.</summary>
     private void Menu(string libelle)
     {
-        static IEnumerable<MenuItem> All(ItemsControl c) =>
-            c.Items.OfType<MenuItem>().SelectMany(i => All(i).Prepend(i));
         var menu = _window!.GetLogicalDescendants().OfType<TitleBarMenu>().Single();
         All(menu).First(i => (string?)i.Header == libelle).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
     }
@@ -180,7 +181,6 @@ public sealed class GameWindowTests : IDisposable
                 session.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "GhostButton").Command!.Execute(null);
                 await Until(() => flyout is not null);
             }
-            static IEnumerable<MenuItem> All(ItemsControl c) => c.Items.OfType<MenuItem>().SelectMany(i => All(i).Prepend(i));
             All((ItemsControl)flyout!.Child!).First(i => i.Header is string h && h.EndsWith("  " + source)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             flyout.IsOpen = false;
         }
