@@ -35,6 +35,8 @@ public static class AppSettings
     private static Timer? _saveTimer;
     private static int _savePending;
     private static bool _flushHooked;
+    // Le fichier existait mais n'a pu être lu au chargement : il n'est pas écrasé par les défauts.
+    private static bool _lectureEchouee;
 
     public static Settings Current
     {
@@ -89,7 +91,7 @@ public static class AppSettings
         // fois la migration du coffre et la suite du chargement.
         string? texte = null;
         try { if (System.IO.File.Exists(FilePath)) texte = System.IO.File.ReadAllText(FilePath); }
-        catch { /* lecture échouée : ni migration ni réglages, défauts compris */ }
+        catch { _lectureEchouee = true; /* lecture échouée : ni migration ni réglages, défauts compris */ }
         SecretsVault.Shared.MigrateFromSettingsFile(FilePath, texte); // les jetons quittent le JSON
 
         // Départ à froid sur le défaut.
@@ -246,6 +248,11 @@ public static class AppSettings
         {
             try
             {
+                if (_lectureEchouee)
+                {
+                    SaveFailure.Report("Réglages NON enregistrés : le fichier existant n'a pu être lu au démarrage.");
+                    return;
+                }
                 var data = new Dictionary<string, object?>();
                 foreach (var p in SimpleProps())
                 {
