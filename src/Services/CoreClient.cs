@@ -151,8 +151,10 @@ public sealed partial class CoreClient
     {
         // Codes are normalised to upper case and deduplicated; only 3-character codes missing from
         // the cache go to the service.
-        var manquants = codes.Select(c => c.ToUpperInvariant()).Distinct()
-            .Where(c => c.Length == 3 && !EcoNameCache.ContainsKey(c)).ToList();
+        List<string> manquants;
+        lock (EcoNameCache)
+            manquants = codes.Select(c => c.ToUpperInvariant()).Distinct()
+                .Where(c => c.Length == 3 && !EcoNameCache.ContainsKey(c)).ToList();
         // With everything cached, no round trip: a list of codes already known answers at once.
         if (manquants.Count > 0)
         {
@@ -162,20 +164,22 @@ public sealed partial class CoreClient
             // On a service error nothing is cached, so the same codes are asked for again next
             // time.
             if (!IsError(reponse))
-                foreach (JsonProperty p in reponse.GetProperty("names").EnumerateObject())
-                    EcoNameCache[p.Name.ToUpperInvariant()] = p.Value.GetString() ?? "";
+                lock (EcoNameCache)
+                    foreach (JsonProperty p in reponse.GetProperty("names").EnumerateObject())
+                        EcoNameCache[p.Name.ToUpperInvariant()] = p.Value.GetString() ?? "";
         }
         // Filtered again on the cache, not on `manquants`: the result holds both old and new
         // codes, and codes left unnamed are absent rather than empty. Codes not 3 characters long
         // can still appear here if they were cached before.
-        return codes.Select(c => c.ToUpperInvariant()).Distinct()
-            .Where(EcoNameCache.ContainsKey)
-            .ToDictionary(c => c, c => EcoNameCache[c]);
+        lock (EcoNameCache)
+            return codes.Select(c => c.ToUpperInvariant()).Distinct()
+                .Where(EcoNameCache.ContainsKey)
+                .ToDictionary(c => c, c => EcoNameCache[c]);
     }
 
     /// <summary>
-    /// Plain static Dictionary shared by every instance, with no lock: concurrent calls to
-    /// EcoNamesAsync read and write it without synchronisation.
+    /// Plain static Dictionary shared by every instance; EcoNamesAsync reads and writes it
+    /// under a lock on the dictionary itself.
     /// </summary>
     private static readonly Dictionary<string, string> EcoNameCache = new();
 
