@@ -39,7 +39,7 @@ public class LibraryTests
         var u = Unique();
         var a = Pgn("A" + u, "B", "1-0", "1. e4 e5 2. Qh5 Nc6 3. Bc4 Nf6 4. Qxf7#");
         var file = Path.Combine(Path.GetTempPath(), u + ".pgn");
-        File.WriteAllText(file, a + Pgn("C" + u, "D", "0-1", "1. f3 e5 2. g4 Qh4#") + a);
+        File.WriteAllText(file, a + "[Date \"????.??.??\"]\n" + Pgn("C" + u, "D", "0-1", "1. f3 e5 2. g4 Qh4#") + a);
         int before = (await store.GetGamesAsync()).Count;
 
         var first = await store.ImportPgnFileAsync(file);
@@ -47,6 +47,7 @@ public class LibraryTests
         File.Delete(file);
 
         Assert.Equal((2, 1), (first.Imported.Count, first.Duplicates));
+        Assert.Null(first.Imported.Single(g => g.White == "C" + u).Date);
         Assert.Equal((0, 3), (second.Imported.Count, second.Duplicates));
         Assert.Equal(before + 2, (await store.GetGamesAsync()).Count);
     }

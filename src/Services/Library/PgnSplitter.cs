@@ -197,7 +197,7 @@ public static class PgnSplitter
         }
 
         var raw = tags.GetValueOrDefault("Date") ?? "";
-        if (raw.Length == 0 || raw == "?")
+        if (raw.Length == 0 || raw.StartsWith('?'))
         {
             return null;
         }
