@@ -12,6 +12,7 @@ namespace Dallenex.Windows.Services.Library;
 public sealed class TagStore
 {
     private readonly object _gate = new();
+    private readonly object _saveGate = new();
     private readonly string _path;
     private readonly List<TagRecord> _tags = new();
     private readonly Dictionary<Guid, TagRecord> _byId = new();
@@ -172,18 +173,21 @@ public sealed class TagStore
 
     private void Save()
     {
-        List<TagRecord> snapshot;
-        lock (_gate) snapshot = _tags.ToList();
+        lock (_saveGate)
+        {
+            List<TagRecord> snapshot;
+            lock (_gate) snapshot = _tags.ToList();
 
-        try
-        {
-            LibraryJson.WriteAtomic(_path, snapshot, LibraryJson.Pretty);
-        }
-        catch (Exception ex)
-        {
-            // A write failure is reported, not thrown; the in-memory change is kept even though it
-            // was not saved.
-            SaveFailed?.Invoke("Tags NON enregistrés : " + ex.Message);
+            try
+            {
+                LibraryJson.WriteAtomic(_path, snapshot, LibraryJson.Pretty);
+            }
+            catch (Exception ex)
+            {
+                // A write failure is reported, not thrown; the in-memory change is kept even though it
+                // was not saved.
+                SaveFailed?.Invoke("Tags NON enregistrés : " + ex.Message);
+            }
         }
     }
 }
