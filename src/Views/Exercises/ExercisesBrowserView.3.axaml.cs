@@ -23,7 +23,7 @@ public partial class ExercisesBrowserView : UserControl
     {
         var row = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto"),
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
         };
         // The transparent background makes the whole row, gaps included, receive pointer, context
@@ -74,8 +74,8 @@ public partial class ExercisesBrowserView : UserControl
             Background = new ImmutableSolidColorBrush(0x33F59E0Bu),
             Child = noSolutionText,
         };
-        // Both badges share column 2. When an exercise has no solution and also has a theme, the
-        // two badges overlap in the same cell.
+        // The no-solution badge sits in column 2 and the theme badge in column 3, so an exercise
+        // with no solution and a theme shows both badges side by side.
         Grid.SetColumn(noSolutionBadge, 2);
         noSolutionBadge.Bind(Visual.IsVisibleProperty, new Binding(nameof(ExerciseRow.ShowNoSolution)));
         SetLocalized(noSolutionBadge, ToolTip.TipProperty, "Exercices.SansSolutionAide");
@@ -95,7 +95,7 @@ public partial class ExercisesBrowserView : UserControl
             Background = new ImmutableSolidColorBrush(0x263692E7u),
             Child = themeText,
         };
-        Grid.SetColumn(themeBadge, 2);
+        Grid.SetColumn(themeBadge, 3);
         themeBadge.Bind(Visual.IsVisibleProperty, new Binding(nameof(ExerciseRow.ShowTheme)));
         row.Children.Add(themeBadge);
 
