@@ -62,7 +62,7 @@ public partial class AnalysisPanel : UserControl
 			// with no such named border is skipped.
 			if (this.FindControl<Border>($"LineBorder_{i}") is not { } border) continue;
 
-			if (i == hovered)
+			if (i + 1 == hovered)
 				Dallenex.Windows.Services.GabaritRuleFrameHelper.AddClass(border, "line-hover");
 			else
 				Dallenex.Windows.Services.GabaritRuleFrameHelper.RemoveClass(border, "line-hover");
