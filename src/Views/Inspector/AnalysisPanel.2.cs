@@ -72,7 +72,8 @@ public partial class AnalysisPanel : UserControl
         {
             // A failed lookup is swallowed and simply shows nothing, because an exception escaping
             // an async void handler would not reach any caller.
-            mm = await PreviewProvider(moves, pm.MoveIndex, default);
+            // The provider takes a move count: the glyph at MoveIndex 0 previews the board after it.
+            mm = await PreviewProvider(moves, pm.MoveIndex + 1, default);
         }
         catch { return; }
         // A null preview or a superseded sequence leaves the popup as it was rather than showing a

@@ -126,9 +126,9 @@ public partial class AnalysisPanel : UserControl
         MiniPreview? preview;
         try
         {
-            // Unlike the hover path, the clamped index is passed as the move count itself, not
-            // index + 1.
-            preview = await PreviewProvider(row.RawMoves, clampedIndex, CancellationToken.None);
+            // Like the hover path, the provider is asked for the board after clamped index + 1
+            // moves.
+            preview = await PreviewProvider(row.RawMoves, clampedIndex + 1, CancellationToken.None);
         }
         catch
         {
