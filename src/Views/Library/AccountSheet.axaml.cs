@@ -74,9 +74,14 @@ public partial class AccountSheet : UserControl
 
         VerifyButton.IsEnabled = false;
         Status("Vérification…", neutral: true);
+        var (platform, token) = (_platform, Token());
+        // A result that comes back after the username, token or platform was edited was not
+        // checked for the new input, so it is dropped.
+        bool Edited() => platform != _platform || username != (UsernameBox.Text?.Trim() ?? "") || token != Token();
         try
         {
             var profile = await Validator(_platform, username, Token());
+            if (Edited()) return;
             // A null result and a profile with Exists false are both reported as not found; only
             // an exception yields the error message.
             if (profile is { Exists: true })
@@ -98,6 +103,7 @@ public partial class AccountSheet : UserControl
         }
         catch (Exception ex)
         {
+            if (Edited()) return;
             Status($"Vérification impossible — {ex.Message}", Colors.IndianRed);
         }
         finally
