@@ -384,7 +384,7 @@ public partial class GameTable : UserControl
         rows.SelectionChanged += OnSelectionChanged;
         // Raw pointer press, move and release handlers are attached alongside selection so
         // gestures on rows can be tracked apart from the selection change itself.
-        rows.PointerPressed += OnGamePointerPressed;
+        rows.AddHandler(InputElement.PointerPressedEvent, OnGamePointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
         rows.PointerMoved += OnGamePointerMoved;
         rows.PointerReleased += OnGamePointerReleased;
         return rows;
