@@ -69,7 +69,7 @@ public sealed class GameRow : INotifyPropertyChanged
         get => _analysis;
         // Every flag derived from the state is notified, because the XAML binds to those flags
         // rather than to the state itself.
-        set { _analysis = value; Notify(nameof(AnalysisState)); Notify(nameof(IsAnalyzing)); Notify(nameof(IsQueued)); Notify(nameof(IsAnalyzed)); Notify(nameof(IsPartial)); Notify(nameof(HasSpecialCounts)); }
+        set { _analysis = value; Notify(nameof(AnalysisState)); Notify(nameof(IsAnalyzing)); Notify(nameof(IsQueued)); Notify(nameof(IsAnalyzed)); Notify(nameof(IsPartial)); Notify(nameof(HasSpecialCounts)); Notify(nameof(HasAccuracy)); }
     }
     private double _progress;
     public double Progress
