@@ -334,6 +334,7 @@ public partial class MainWindow : Window
         if (_library is null) return;
         if (force)
         {
+            if (_unifiedFetching) return;
             _onlineByAccount.Clear();
             _onlineFetched.Clear();
         }
