@@ -47,6 +47,7 @@ public sealed class CrossroadsView : ContentControl
     // Dropping the stored signature forces the next RebuildIfNeeded to rebuild, since the owner
     // found just above is part of the signature and may differ from the last rendered one.
     _signature = null;
+    Attach(DataContext as CrossroadsRow);
     RebuildIfNeeded();
   }
 
@@ -57,7 +58,7 @@ public sealed class CrossroadsView : ContentControl
     base.OnDetachedFromVisualTree(e);
     _attached = false;
     // Detaching unsubscribes from the row so a view out of the tree does not keep reacting to it;
-    // a later DataContext change subscribes again through Attach.
+    // re-attaching or a later DataContext change subscribes again through Attach.
     if (_row is not null) _row.PropertyChanged -= OnRowChanged;
     _row = null;
     _signature = null;
