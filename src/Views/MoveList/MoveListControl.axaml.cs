@@ -228,7 +228,9 @@ namespace Dallenex.Windows.Views.MoveList
             }
 
             _head = mainline.Count > 0 ? mainline[0] : null;
+            if (_current is not null) _current.IsCurrent = false;
             _current = null;
+            if (_highlighted is not null) _highlighted.IsHighlighted = false;
             _highlighted = null;
 
             Rebuild();
