@@ -131,8 +131,7 @@ public partial class PositionBuilderSheet : UserControl
         // The pasted text is shown before loading, so the user still sees it when the model
         // rejects it.
         FenBox.Text = text;
-        // Only a failed load marks the text invalid; a successful load leaves the invalid flag as
-        // it was.
-        if (!_model.TryLoadFen(text)) SetFenInvalid(true);
+        // The error state follows the load result, since a valid text may already match the box.
+        SetFenInvalid(!_model.TryLoadFen(text));
     }
 }

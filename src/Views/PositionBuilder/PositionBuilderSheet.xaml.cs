@@ -377,10 +377,9 @@ public partial class PositionBuilderSheet : UserControl
 
     private void LoadFenFromBox()
     {
-        // On success the model raises Changed, and SyncFromModel rewrites the box with the model's
-        // FEN and clears the error; only failure has to be reported here.
-        if (!_model.TryLoadFen(FenBox.Text ?? string.Empty))
-            SetFenInvalid(true);
+        // On success the model raises Changed and SyncFromModel rewrites the box with the model's
+        // FEN; the error state follows the load result here, since the box may already match.
+        SetFenInvalid(!_model.TryLoadFen(FenBox.Text ?? string.Empty));
     }
 
     private async void OnPasteFen(object? sender, RoutedEventArgs e)
