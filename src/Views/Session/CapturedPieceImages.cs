@@ -42,8 +42,8 @@ internal static class CapturedPieceImages
         {
             var bitmap = new Bitmap(AssetLoader.Open(
                 new Uri($"avares://Dallenex/Assets/Pieces/{name}.png")));
-            // Black pieces are loaded from the matching "b" asset and then inverted.
-            return lower ? Invert(bitmap) : bitmap;
+            // Black pieces are loaded from the matching "b" asset, which is already dark.
+            return bitmap;
         }
         catch
         {
