@@ -252,6 +252,14 @@ public partial class SessionView : UserControl
             // each in turn.
             item.Sources = await SourcesDeAsync(stat).ConfigureAwait(true);
 
+            if (seq != _explorerSeq || _explorerSource != SourceLibrary)
+
+            {
+
+                return;
+
+            }
+
             items.Add(item);
 
         }
