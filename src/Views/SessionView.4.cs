@@ -429,7 +429,8 @@ namespace Dallenex.Windows.Views
             // ask for the same position while the first request is still loading await that same
             // load instead of starting another.
             Task<Dictionary<string, (string From, string To)>?> loading = ChargerSanSquaresAsync(fen);
-            _sanSquares[fen] = loading;
+            if (!loading.IsCompleted || loading.Result != null)
+                _sanSquares[fen] = loading;
             return loading;
         }
 
