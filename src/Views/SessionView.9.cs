@@ -63,9 +63,11 @@ public partial class SessionView
         {
             try
             {
+                string before = _pgn;
                 var result = await _client.AddVariationAsync(_pgn, parentId, sans,
                     _cancel.Token);
                 _pgn = result;
+                PushUndo(before, "Ajout de variante", basedOn?.Fen ?? "");
                 // Success is set as soon as the new PGN is in memory. If the file write fails, the
                 // line is still kept and shown, and only the toast changes.
                 ok = true;

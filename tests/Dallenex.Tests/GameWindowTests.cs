@@ -106,6 +106,8 @@ public sealed class GameWindowTests : IDisposable
         var session = await Open(Partie);
         var path = _window!.SourcePath!;
         _window.ShowSessionAt(["e4", "e5"]);
+        Menu("Gaffe (??)");
+        await Until(() => session.CurrentPgn.Contains("$4"));
 
         Drag(session, "b1", "c3");
         await Until(() => session.DisplayFen.StartsWith("rnbqkbnr/pppp1ppp/8/4p3/4P3/2N5/"));
@@ -116,6 +118,10 @@ public sealed class GameWindowTests : IDisposable
         Assert.Equal(["e4", "e5", "Nf3", "Nc6"], game.Moves.Select(m => m.San));
         Assert.Contains(game.Nodes, n => !n.Main && n.San == "Nc3");
         Assert.Equal(Partie, File.ReadAllText(path + ".bak"));
+
+        _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        await Until(() => !session.CurrentPgn.Contains("Nc3"));
+        Assert.Contains("$4", session.CurrentPgn);
     }
 
     [AvaloniaFact]
