@@ -159,12 +159,15 @@ public class OnlineTests
 
         var study = await new CoreClient().LichessStudyAsync($"https://lichess.org/study/{id}");
         var (written, folder) = LichessStudyWriter.Write(LibraryService.Studies, study.StudyName,
-            study.Chapters.Select(c => new StudyChapterToWrite(c.Title, c.Pgn, null, c.FolderPath!)).ToList());
+            study.Chapters.Select(c => new StudyChapterToWrite(c.Title, c.Pgn, null, c.FolderPath!))
+                .Append(new StudyChapterToWrite("Sans en-tête", "1. c4 c5 *", null, "")).ToList());
 
         Assert.Equal(name, study.StudyName);
         Assert.Equal([(string?)null, "black"], study.Chapters.Select(c => c.Color));
-        Assert.Equal(2, written);
-        Assert.Equal(["Finale", "Ouverture"], LibraryService.Studies.Entries.Where(e => e.FolderId == folder).Select(e => e.Title).Order());
+        Assert.Equal(3, written);
+        var entries = LibraryService.Studies.Entries.Where(e => e.FolderId == folder).ToList();
+        Assert.Equal(["Finale", "Ouverture", "Sans en-tête"], entries.Select(e => e.Title).Order());
+        Assert.EndsWith("\n\n1. c4 c5 *", File.ReadAllText(entries.Single(e => e.Title == "Sans en-tête").FilePath).TrimEnd());
     }
 
     /// <summary>Answers as Lichess's token endpoint would, keeping the form it received.</summary>

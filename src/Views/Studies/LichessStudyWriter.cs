@@ -228,6 +228,10 @@ public static class LichessStudyWriter
         string? line;
         while ((line = reader.ReadLine()) is not null)
         {
+            // A line that is not a tag starts the movetext : it is left unread for the body.
+            if (line.Trim().Length != 0 && TagKey(line) is null)
+                break;
+
             // Each line is counted with one "\n". The last line may have none, which is why read
             // can reach past the end.
             read += line.Length + 1;
