@@ -59,7 +59,7 @@ public partial class StudiesBrowserView
                     var studyName = StudiesStore.ExtractHeaderTag(text, "StudyName")
                         ?? System.IO.Path.GetFileNameWithoutExtension(file.Name);
                     FileImportRequested?.Invoke(studyName, games);
-                    return;
+                    continue;
                 }
 
                 // A single study is named from its Event tag, or else from the file name.
