@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Dallenex.Windows.Views.Training;
-
-public partial class TrainingView : UserControl
-{
-}
