@@ -135,7 +135,7 @@ public sealed partial class SessionToolbarViewModel : ObservableObject
         OnPropertyChanged(nameof(PositionTextOpacity));
     }
 
-    // ── Names the toolbar binds to (SessionToolbar.2.axaml.cs) ─────────────────────────────
+    // ── Names the toolbar binds to (SessionToolbar.Layout.cs) ─────────────────────────────
     // The toolbar is built in code against these names; each one reads or forwards to the
     // member above that holds the state, so the session keeps setting a single property.
 
