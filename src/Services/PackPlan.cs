@@ -69,7 +69,7 @@ public sealed record PackPlanEntry(
 /// publisher left it blank; the preview card hides the row rather than
 /// rendering a stripe.</param>
 /// <param name="AuthorUrl">Optional contact URL. Mirrors the QR card's
-/// "ⓘ" author-link affordance handled in Phase 4B.</param>
+/// "ⓘ" author-link affordance.</param>
 /// <param name="Description">Free-form prose. Used as the card body when
 /// present.</param>
 /// <param name="CoverEmoji">Leading emoji shown in the preview card's header.

@@ -358,7 +358,7 @@ public partial class MainWindow
         RecentGames.AddOnline(game.Url, game.White, game.Black, game.Platform);
     }
 
-    /// <summary>Importe un paquet choisi par l'utilisateur (§6.6). L'analyse
+    /// <summary>Importe un paquet choisi par l'utilisateur. L'analyse
     /// du noyau précède l'affichage du contenu : un paquet se lit d'abord,
     /// il ne s'applique que sur accord.</summary>
     private async Task InstallPackAsync()
@@ -451,7 +451,7 @@ public partial class MainWindow
     }
 
     /// <summary>Choix du format et de l'auteur, puis écriture du paquet
-    /// (§3.3) par le noyau. Les chiffres des parties ne partent
+    /// par le noyau. Les chiffres des parties ne partent
     /// jamais.</summary>
     private void ShowPackIdentity(PackComposerSelection choix,
         IReadOnlyList<StudyEntry> etudes, IReadOnlyList<StudyEntry> exercices,

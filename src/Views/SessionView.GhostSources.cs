@@ -368,7 +368,7 @@ public partial class SessionView : UserControl
     private static void GhostLog(string message)
         => Console.Error.WriteLine("[apercu] " + message);
 
-    // ---- Unified Ghost Zone contract (proposal 004 §5) ----
+    // ---- Unified Ghost Zone contract ----
     //
     // ONE single list of rendered sections: indices in hexagrams, `applyPv`,
     // focus cycling key on it. Previously everything was rebuilt independently in three places
@@ -403,7 +403,7 @@ public partial class SessionView : UserControl
 
         // Source selection (the toolbar picker): engine, the book, and/or a collection.
         var sel = GhostSelection();
-        // Proposal 004 §6.13: the continuation tree bound to the CURRENT board
+        // The continuation tree bound to the CURRENT board
         // is the most immediately relevant source, so it takes the top of the dynamic zone
         // (right after the Revue) — ahead of the engine and anything else. Engine's
         // tab order (below) is untouched.

@@ -16,7 +16,7 @@ public enum CritereKind
 
 /// <summary>
 /// Facettes lisibles d'une recherche vivante (bandeau chips, page Critères) avec comportement testable.
-/// Vocabulaire clair : on parle d'ouvertures jouées, pas de codes bruts ; pas de notation §13.5.
+/// Vocabulaire clair : on parle d'ouvertures jouées, pas de codes bruts.
 /// </summary>
 public static class CriteresDeVue
 {

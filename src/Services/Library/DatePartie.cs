@@ -8,7 +8,7 @@ namespace Dallenex.Windows.Services.Library;
 /// </summary>
 public static class DatePartie
 {
-    /// <summary>Format par défaut des dates de partie (§8.2.1) : <c>22 juil. 21:15</c>.</summary>
+    /// <summary>Format par défaut des dates de partie : <c>22 juil. 21:15</c>.</summary>
     public const string Format = "d MMM HH:mm";
     /// <summary>
     /// A null date shows a dash rather than an empty string, so the slot stays visible in the list

@@ -1,12 +1,12 @@
 namespace Dallenex.Windows.Services.Library;
 
 /// <summary>
-/// Un exercice tel que vu par la Répétition espacée : dû ou non, déjà tenté ou non (Phase 10B).
+/// Un exercice tel que vu par la Répétition espacée : dû ou non, déjà tenté ou non.
 /// </summary>
 public readonly record struct ExerciseReviewItem(Guid Id, bool Due, bool Attempted);
 
 /// <summary>
-/// File quotidienne de la Répétition espacée (Phase 10B, §15.3) : on rejoue d'abord ce qui est dû (ou en
+/// File quotidienne de la Répétition espacée : on rejoue d'abord ce qui est dû (ou en
 /// retard), puis de nouveaux exercices non encore tentés jusqu'au quota de la session.
 /// </summary>
 public static class ExerciseReviewQueue

@@ -34,7 +34,7 @@ public sealed class ExerciseSessionRecord
 }
 
 /// <summary>
-/// Journal local des sessions d'exercices (§13.4) : 50 dernières sessions, une seule mémoire pour la section
+/// Journal local des sessions d'exercices : 50 dernières sessions, une seule mémoire pour la section
 /// « Session précédente » d'Entraînement.
 /// </summary>
 public sealed class ExerciseSessionLog

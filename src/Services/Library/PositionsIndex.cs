@@ -18,13 +18,12 @@ public readonly record struct IndexedGameInfo(
 public readonly record struct PlyOccurrence(string FenBefore, int Ply, string San, bool OnMainLine = true);
 
 /// <summary>
-/// Source dont un coup est issu : partie + ply + principale/variante (pour passer le coup dans l'éditeur,
-/// §10 — Positions ↔ Editeur). Value equality (GameId/ply/ligne).
+/// Source dont un coup est issu : partie + ply + principale/variante (pour passer le coup dans l'éditeur). Value equality (GameId/ply/ligne).
 /// </summary>
 public readonly record struct MoveSource(Guid GameId, int Ply, bool OnMainLine = true);
 
 /// <summary>
-/// Statistiques d'un coup (§7.3) : résultats des parties qui passent par ce coup,
+/// Statistiques d'un coup : résultats des parties qui passent par ce coup,
 /// parties distinctes. Value equality (record) : sert à la sélection MVVM.
 /// </summary>
 public sealed record MoveStat(

@@ -28,9 +28,8 @@ internal static class PdfReportService
     }
 
     /// <summary>
-    /// Assemble les données d'un rapport. Fallback silencieux (CDC §"PDF Report Export" :
-    /// "no invented values") : métadonnées/PGN manquants → "?" et rapport valide quand même
-    /// (CDC §"Data Integrity" : PGN visible comme fallback, validité du rapport indépendante
+    /// Assemble les données d'un rapport. Fallback silencieux ("no invented values") : métadonnées/PGN manquants → "?" et rapport valide quand même
+    /// (PGN visible comme fallback, validité du rapport indépendante
     /// de la complétude des métadonnées). <paramref name="pgn"/> = PGN de la partie choisie
     /// (single) ou partie par partie (batch).
     /// </summary>

@@ -9,7 +9,7 @@ using Dallenex.Windows.Services;
 namespace Dallenex.Windows.Views.Packs;
 
 /// <summary>
-/// ViewModel of the "read the flag, make the decision" page (PackPlan.md §7.2, §9). It never moves a
+/// ViewModel of the "read the flag, make the decision" page. It never moves a
 /// file, writes no status and calls nothing itself: it exposes the plan and the user's answers, and
 /// raises <see cref="InstallRequested"/> / <see cref="CancelRequested"/> for the window to act on. Keeping
 /// the page off the task layer keeps it renderable against a stubbed plan.
@@ -51,7 +51,7 @@ public sealed partial class PackInstallViewModel : ObservableObject
     [RelayCommand]
     private void ToggleDetail() => IsDetailExpanded = !IsDetailExpanded;
 
-    // ----- conflict policy (the three-way answer of §7.2) -----
+    // ----- conflict policy (the three-way answer) -----
 
     [ObservableProperty] private bool _hasConflicts;
     [ObservableProperty] private string _conflictHeadline = string.Empty;
@@ -59,10 +59,10 @@ public sealed partial class PackInstallViewModel : ObservableObject
     [ObservableProperty] private bool _conflictTakeTheirs;
     [ObservableProperty] private bool _conflictKeepBoth;
 
-    /// <summary>The policy the three choices map onto — the engine's own words (PackInstaller.md §8).</summary>
+    /// <summary>The policy the three choices map onto — the engine's own words.</summary>
     public string ConflictPolicy => ConflictTakeTheirs ? "takeTheirs" : ConflictKeepBoth ? "keepBoth" : "keepMine";
 
-    // ----- unreadable section (§7.9.1, Component.md §9.3) -----
+    // ----- unreadable section -----
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasUnreadable))] private string _unreadableText = string.Empty;
     public bool HasUnreadable => UnreadableText.Length > 0;
@@ -73,10 +73,10 @@ public sealed partial class PackInstallViewModel : ObservableObject
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasBlockReason))] private string _blockReason = string.Empty;
     public bool HasBlockReason => BlockReason.Length > 0;
 
-    /// <summary>Raised with the user's answers. The window installs the retained plan (§7.6.6).</summary>
+    /// <summary>Raised with the user's answers. The window installs the retained plan.</summary>
     public event Action<PackInstallChoice>? InstallRequested;
 
-    /// <summary>Raised when the user backs out (§4.12).</summary>
+    /// <summary>Raised when the user backs out.</summary>
     public event Action? CancelRequested;
 
     [RelayCommand]
@@ -96,7 +96,7 @@ public sealed partial class PackInstallViewModel : ObservableObject
     [RelayCommand]
     private void Cancel() => CancelRequested?.Invoke();
 
-    /// <summary>Fills the page from the plan the task retained (§7.6.3).</summary>
+    /// <summary>Fills the page from the plan the task retained.</summary>
     public void Load(PackPlan plan)
     {
         CoverEmoji = plan.CoverEmoji ?? string.Empty;
@@ -152,7 +152,7 @@ public sealed partial class PackInstallViewModel : ObservableObject
                 : Loc.T("Paquets.VousAvezVersionPlusAncienne", installed.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     plan.Version.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-    /// <summary>"3 new, 1 update" per kind, in the engine's kind order then any other kind (§7.5).</summary>
+    /// <summary>"3 new, 1 update" per kind, in the engine's kind order then any other kind.</summary>
     private static IReadOnlyList<PackKindGroup> ConstruireGroupes(PackPlan plan)
     {
         var groups = new List<PackKindGroup>();
@@ -227,7 +227,7 @@ public sealed partial class PackInstallViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Install is offered only with at least one selectable element checked (§7.2). When nothing is
+    /// Install is offered only with at least one selectable element checked. When nothing is
     /// checked the line explains why — "you already have everything in this pack" when there was nothing
     /// to install to begin with, which is a different, reassuring message from an empty selection.
     /// </summary>

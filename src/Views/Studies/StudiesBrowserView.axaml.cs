@@ -33,7 +33,7 @@ public partial class StudiesBrowserView
         // left out and only batch actions are offered.
         if (targets.Count > 1)
         {
-            // §3.28 — multi-sélection : déplacement, export et suppression appliqués à toute la sélection.
+            // Multi-sélection : déplacement, export et suppression appliqués à toute la sélection.
             menu.Items.Add(new MenuItem { Header = targets.Count + " études sélectionnées", IsEnabled = false });
             menu.Items.Add(new Separator());
             menu.Items.Add(MoveSubMenu(Loc.T("Etudes.DeplacerSelectionVers"), targets));
@@ -70,7 +70,7 @@ public partial class StudiesBrowserView
         return menu;
     }
 
-    /// <summary>§3.28 — déplace en lot et rafraîchit ; le reste de la sélection est effacé, car ses
+    /// <summary>Déplace en lot et rafraîchit ; le reste de la sélection est effacé, car ses
     /// lignes sont désormais ailleurs dans le classeur.</summary>
     private MenuItem MoveSubMenu(string header, IReadOnlyList<StudyRow> targets)
     {
@@ -95,7 +95,7 @@ public partial class StudiesBrowserView
         Refresh();
     }
 
-    /// §7.6.9 — writes (or removes) StudyColor in the .pgn headers, then reloads. Any existing StudyColor
+    /// Writes (or removes) StudyColor in the .pgn headers, then reloads. Any existing StudyColor
     /// line is stripped first and the new tag inserted as one "[StudyColor "White"]" line after the last
     /// header line.
     private void SetStudyColor(StudyRow row, StudySide? side)
@@ -342,7 +342,7 @@ public partial class StudiesBrowserView
         return item;
     }
 
-    /// <summary>Entrée cochable du sous-menu [§3.22] — la coche est rendue par Avalonia.</summary>
+    /// <summary>Entrée cochable du sous-menu — la coche est rendue par Avalonia.</summary>
     private static MenuItem Check(string header, bool isChecked, Action action)
     {
         var item = new MenuItem { Header = header, ToggleType = MenuItemToggleType.CheckBox, IsChecked = isChecked };
@@ -366,7 +366,7 @@ public partial class StudiesBrowserView
         return dialog.Result == DialogResult.Ok;
     }
 
-    // ---- glissement d'études (§3.20) ----
+    // ---- glissement d'études ----
 
     /// <summary>Le bouton gauche appuyé sur une ligne d'étude arme le glissement ; le départ du
     /// glissement effectif attend le premier mouvement assez net (<see cref="OnStudyPointerMoved"/>).</summary>
@@ -480,7 +480,7 @@ public partial class StudiesBrowserView
         if (sender is Border b) b.Classes.Remove("dropInsert");
     }
 
-    /// <summary>Retire les marqueurs de dépôt et de glissement de toutes les bordures de la vue (§3.20).</summary>
+    /// <summary>Retire les marqueurs de dépôt et de glissement de toutes les bordures de la vue.</summary>
     private void ClearDropMarkers()
     {
         foreach (var b in this.GetVisualDescendants().OfType<Border>())
