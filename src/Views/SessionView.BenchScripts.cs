@@ -22,7 +22,7 @@ public partial class SessionView : UserControl
     /// enters the first variation, plays e4 then e5 with 3000 ms pauses, and then leaves
     /// exploration.
     /// </summary>
-    private async Task Pm51CycleSuivantAsync(string script, string path)
+    private async Task CycleSuivantAsync(string script, string path)
     {
         _evalTraceOn = true;
         var parts = script.Split('|');
@@ -131,7 +131,7 @@ public partial class SessionView : UserControl
         catch { /* voie de test : rien à faire */ }
     }
     /// Variantes : coups dans la TRACE (pour le simulateur).
-    private async Task Pm49TraceVarianteAsync(string script, string path)
+    private async Task TraceVarianteAsync(string script, string path)
     {
         var log = new StringBuilder();
         void T(string s) => log.AppendLine(s);
@@ -177,19 +177,18 @@ public partial class SessionView : UserControl
                 T($"  au lieu de {row.Replaced.San} · {opt.Letter} " +
                   $"[{string.Join(" ", opt.Moves.Select(m => m.San))}]");
 
-        // === Pm53 : on commente le nœud courant, sur la variante ===
-        if (_currentNode is { } pm53Cible)
+        // === on commente le nœud courant, sur la variante ===
+        if (_currentNode is { } cible)
         {
-            T($"note sur {pm53Cible.San} (nœud {pm53Cible.NodeId}) …");
+            T($"note sur {cible.San} (nœud {cible.NodeId}) …");
             // The target is captured before the await, so the note goes to the node that was
             // current at this point.
-            await SaveNote(NoteIdOf(pm53Cible), "commentaire posé sur un coup de VARIANTE");
+            await SaveNote(NoteIdOf(cible), "commentaire posé sur un coup de VARIANTE");
             T("--- PGN après la note ---");
             T(_pgn.Trim());
             T("panneau NOTES : id=" + NoteIdOf(_currentNode) +
               " texte=" + (_currentNode?.Comment ?? "(vide)"));
         }
-        // === fin Pm53 ===
 
         try { File.WriteAllText(path, log.ToString()); }
         catch (Exception e) { ToastCenter.Error(Loc.T("Session.TraceVariante") + e.Message); }
