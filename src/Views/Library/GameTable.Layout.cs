@@ -370,7 +370,7 @@ public partial class GameTable : UserControl
 
     private ListBox BuildRows(INameScope nameScope)
     {
-        // Multiple selection lets clicks toggle rows without modifier keys. Horizontal scrolling
+        // Multiple selection lets Ctrl and Shift clicks add rows to the selection. Horizontal scrolling
         // is disabled so rows are measured to the viewport width and the star columns shrink
         // instead of overflowing.
         var rows = Register(nameScope, "Rows", new ListBox { SelectionMode = SelectionMode.Multiple });

@@ -96,7 +96,7 @@ public partial class SettingsView : UserControl
         DisconnectLichessButton.IsEnabled = false;
         // The token is read before it is cleared so the revocation call still receives it.
         var token = Settings.LichessToken;
-        // Revocation failures propagate out of this async void handler, but the finally block
+        // RevoquerAsync swallows its own failures, and the finally block
         // still clears the local token, so the account is always unlinked locally.
         try { await new LichessOAuth(null).RevoquerAsync(token); }
         finally
