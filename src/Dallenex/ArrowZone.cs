@@ -1,4 +1,4 @@
 namespace Dallenex;
 
-/// <summary>Le point d'ancrage du cercle — ADR 0012.</summary>
+/// <summary>Le point d'ancrage du cercle.</summary>
 public enum ArrowZone { Free, Engine, Tree, Corpus }

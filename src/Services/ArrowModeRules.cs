@@ -1,6 +1,6 @@
 namespace Dallenex.Windows.Services;
 
-/// <summary>Règles pures du mode d'affichage des flèches (ADR 0012)
+/// <summary>Règles pures du mode d'affichage des flèches
 /// et du point d'ancrage — aucun état : tables de vérité exhaustives.</summary>
 public static class ArrowModeRules
 {

@@ -3,7 +3,7 @@ using System.Net.NetworkInformation;
 namespace Dallenex.Windows.Services;
 
 /// <summary>
-/// Détection réseau minimaliste et honnête (fiche 24 section 8).
+/// Détection réseau minimaliste et honnête.
 /// Pas d'analyse moteur distante → aucun pipeline à couper de
 /// toute façon, mais l'accueil « Parties en ligne récentes » (et
 /// toute future fonction réseau optionnelle) annonce clairement

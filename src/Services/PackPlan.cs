@@ -51,7 +51,7 @@ public sealed record PackPlanEntry(
 
 /// <summary>
 /// The answer a preview gives once the harvester + Dallenex brain have run.
-/// Drives the importer view's "would-be" rows and, in Phase 5, lets the
+/// Drives the importer view's "would-be" rows and lets the
 /// importer apply those verdicts per item.
 /// </summary>
 /// <param name="PackId">Pack id on the wire — surfaced so the preview card can

@@ -3,8 +3,8 @@ using Dallenex.Windows.Localization;
 namespace Dallenex.Windows.Services;
 
 /// <summary>
-/// Ouverture d'une entrée « Parties en ligne récentes » (fiche 26
-/// section 7). On la rejoue EN LIGNE via l'URL conservée (arbre
+/// Ouverture d'une entrée « Parties en ligne récentes ».
+/// On la rejoue EN LIGNE via l'URL conservée (arbre
 /// d'analyse restauré complet) ; sans réseau, on explique
 /// calmement au lieu d'afficher une erreur.
 /// </summary>

@@ -11,7 +11,7 @@ namespace Dallenex.Windows.Services;
 /// <summary>État chiffré des secrets (DONNÉES, pas de la config).</summary>
 public sealed class SecretsState
 {
-    /// <summary>Jeton Lichess OAuth PKCE (fiche 24 section 3.4).</summary>
+    /// <summary>Jeton Lichess OAuth PKCE.</summary>
     [JsonPropertyName("lichessToken")]
     public string? LichessToken { get; set; }
 }
@@ -94,7 +94,7 @@ public sealed class SecretsVault
         }
     }
 
-    /// <summary>Jeton Lichess PKCE ; vide = anonyme (fiche 24).</summary>
+    /// <summary>Jeton Lichess PKCE ; vide = anonyme.</summary>
     public string LichessToken
     {
         get => State.LichessToken ?? string.Empty;

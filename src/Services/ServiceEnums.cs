@@ -12,7 +12,7 @@ public enum ArrowMode
     None = 3,
 }
 
-/// <summary>Le point d'ancrage du cercle — ADR 0012.</summary>
+/// <summary>Le point d'ancrage du cercle.</summary>
 public enum ArrowZone
 {
     Free = 0,

@@ -87,17 +87,17 @@ public partial class SessionView : UserControl
                 LogEvalTrace("coup illégal ici : " + daction);
                 break;
             }
-            // === SIM-DEBUG (pm49) ===
+            // === SIM-DEBUG ===
             LogEvalTrace("— on joue " + daction + " à la souris");
             // === fin SIM-DEBUG ===
             ApplyUserMove(coup);
 
-            // === SIM-DEBUG (pm49) ===
+            // === SIM-DEBUG ===
             LogEvalTrace("  AFFICHE  " + (Exploring ? "(exploration) " : "") + "fen=" + DisplayFen);
             LogEvalTrace("  base attendue = " + EvaluationBaseFen);
             // === fin SIM-DEBUG ===
 
-            // === SIM-DEBUG (pm49) ===
+            // === SIM-DEBUG ===
             await Task.Delay(delai).ConfigureAwait(true);
             LogEvalTrace($"  — état après {delai} ms —");
             LogEvalTrace("    position affichée   : " + DisplayFen);

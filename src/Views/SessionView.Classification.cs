@@ -156,7 +156,7 @@ public partial class SessionView : UserControl
     public (string Code, string Name) OpeningLabels => (ToolbarVM.EcoCode, ToolbarVM.EcoName);
 
     /// <summary>
-    /// FEN de la case examinée pour l'envoyer au bloc-notes (MA-1.1 : « envoyer la
+    /// FEN de la case examinée pour l'envoyer au bloc-notes (« envoyer la
     /// position au bloc-notes »). Sans case examinée, le FEN de départ.
     /// </summary>
     public string CurrentFen => _currentNode?.Fen ?? _startFen;
@@ -598,7 +598,7 @@ public partial class SessionView : UserControl
         return s;
     }
 
-    // == Classification du coup (S5-1) ==
+    // == Classification du coup ==
     // Clé de classification d'un coup (nom en minuscules), null si non classé.
 
     private static string? ClassificationKeyOf(HalfMove? node) =>

@@ -17,7 +17,7 @@ using Dallenex.Windows.Services.Library;
 namespace Dallenex.Windows.Views;
 
 /// <summary>
-/// Analysis session (proposal v1.5): square board, the current line on the line (cp +
+/// Analysis session: square board, the current line on the line (cp +
 /// difference), confrontation bar, suite filter, suggested moves AND dedicated line panel
 /// with evaluated principal variations. Scan the board, read the lines.
 /// Live data: backend line evolves as moves play, with a double depth (fast/deep)

@@ -28,7 +28,7 @@ using Dallenex.Windows.Chess;
 namespace Dallenex.Windows.Views;
 
 /// <summary>
-/// View 2 — a 3-column session (board | move list | inspector).
+/// A 3-column session (board | move list | inspector).
 /// </summary>
 public partial class SessionView : UserControl
 {

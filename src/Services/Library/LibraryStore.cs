@@ -61,7 +61,7 @@ public sealed class LibraryStore : IAsyncDisposable
         _dir = directory ?? LibraryPaths.LibraryDir;
         _replay = replay;
         LibraryPaths.EnsureDirectory(_dir);
-        // UCX-010 : les mutations des collections intelligentes sont persistées
+        // Les mutations des collections intelligentes sont persistées
         // par le même pipeline que le reste de la bibliothèque et déclenchent
         // donc le même ScheduleSave, puis `Changed` avec le kind `SmartFolders`.
         SmartFolders.Mutated += OnSmartFoldersMutated;
@@ -217,7 +217,7 @@ public sealed class LibraryStore : IAsyncDisposable
 
         if (File.Exists(GamesFile))
         {
-            // UCX-011 : tolérance aux entrées invalides. Les entrées
+            // Tolérance aux entrées invalides. Les entrées
             // corrompues sont écartées individuellement plutôt que d'invalider
             // toute la bibliothèque.
             // 1) Chemin normal : désérialisation directe du fichier.
@@ -395,7 +395,7 @@ public sealed class LibraryStore : IAsyncDisposable
     /// </summary>
     private void QuarantineCorruptGamesFile(string raw)
     {
-        // UCX-024 : l'archive `.corrupt-<hash>` est intentionnellement
+        // L'archive `.corrupt-<hash>` est intentionnellement
         // préservée (jamais renommée ni purgée par <see cref="FlushAsync"/>).
         // Raison : la corruption signale une perte d'historique utilisateur,
         // la copie sur disque rend possible une récupération manuelle.
@@ -988,7 +988,7 @@ public sealed class LibraryStore : IAsyncDisposable
         public int Total => Imported.Count + Duplicates + Unreadable;
     }
 
-    /// <summary>UCX-026 : la garde taille appartient au store — l'import PGN est
+    /// <summary>La garde taille appartient au store — l'import PGN est
     /// lu puis découpé en mémoire. Le fichier est inspecté en <c>Length</c>
     /// avant <see cref="PgnText.ReadAsync"/>.</summary>
     public const long MaxImportBytes = 64L * 1024 * 1024;
@@ -1328,7 +1328,7 @@ public sealed class LibraryStore : IAsyncDisposable
 
     public async Task<List<PositionHit>> PositionHitsAsync(string fen)
     {
-        // UCX-030 : sous verrou AUSSI. `PositionSearch.Trouver` parcourt
+        // Sous verrou AUSSI. `PositionSearch.Trouver` parcourt
         // l'index et les parties, qu'une mutation ou une reconstruction
         // peuvent modifier en parallèle.
         await _gate.WaitAsync().ConfigureAwait(false);
@@ -1417,7 +1417,7 @@ public sealed class LibraryStore : IAsyncDisposable
     }
 
     /// <summary>
-    /// UCX-025 : rapporte un échec d'écriture au plus une fois tant que le
+    /// Rapporte un échec d'écriture au plus une fois tant que le
     /// disque reste indisponible, pour éviter le spam d'événements UI.
     /// Remis à false par une écriture suivante qui réussit.
     /// </summary>
@@ -1529,7 +1529,7 @@ public sealed class LibraryStore : IAsyncDisposable
         Interlocked.Increment(ref WriteCount);
         LibraryPaths.EnsureDirectory(_dir);
         LibraryJson.WriteAtomic(FoldersFile, s.Folders);
-        // UCX-017 : écriture du fichier temporaire d'abord (le fichier-cible
+        // Écriture du fichier temporaire d'abord (le fichier-cible
         // reste intact), copie de l'ancien games.json vers games.json.bak, puis
         // commit du temporaire sur le fichier final.
         var tmpGames = LibraryJson.WriteTemp(GamesFile, s.Games);
@@ -1540,7 +1540,7 @@ public sealed class LibraryStore : IAsyncDisposable
         // `index.json` n'est écrit que si l'index chargé a été modifié.
         if (s.Index is not null)
             LibraryJson.WriteAtomic(IndexFile, s.Index);
-        // UCX-024 : l'archive `.corrupt-<hash>` n'est jamais nettoyée ici —
+        // L'archive `.corrupt-<hash>` n'est jamais nettoyée ici —
         // elle doit rester disponible pour une récupération manuelle.
         LibraryJson.WriteAtomic(SmartFoldersFile, s.SmartFolders);
     }
@@ -1559,7 +1559,7 @@ public sealed class LibraryStore : IAsyncDisposable
     }
 
     /// <summary>
-    /// UCX-021 — écrit le journal des rattrapages de date dans son propre
+    /// Écrit le journal des rattrapages de date dans son propre
     /// fichier. À appeler sous <c>_gate</c>.
     /// </summary>
     private void SaveDateBackfillLocked()

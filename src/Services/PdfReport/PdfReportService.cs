@@ -6,7 +6,7 @@ using QuestPDF.Infrastructure;
 namespace Dallenex.Windows.Services.PdfReport;
 
 /// <summary>
-/// Orchestration de l'export PDF (CDC v0.6.0, Phase 9). Assemble les données (PGN + cache
+/// Orchestration de l'export PDF. Assemble les données (PGN + cache
 /// d'analyse + FEN replay + flèches best si disponibles) puis délègue à QuestPDF.
 /// </summary>
 internal static class PdfReportService

@@ -361,7 +361,7 @@ namespace Dallenex.Windows.Views.Library
 
         private void OnLoadMore(object? sender, RoutedEventArgs e) => LoadMoreRequested?.Invoke();
 
-        // ----- v0.9.58 : menu contextuel de la liste + drag-and-drop -------
+        // ----- menu contextuel de la liste + drag-and-drop -------
 
         public event Action<int>? RowOpenRequested;
         public event Action<IReadOnlyList<int>>? RowsAnalyzeRequested;

@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace Dallenex.Windows.Views.Packs;
 
 /// <summary>
-/// A row on the pack review sheet (BES-REVIEW-002): one element of the bag,
+/// A row on the pack review sheet: one element of the bag,
 /// named by its OWN title (never the container's), with its kind and the
 /// destination verdict. Identical rows are not selectable — there is nothing to
 /// install — and are dimmed so genuine changes read first.
@@ -16,7 +16,7 @@ public sealed partial class PackEntryRow : ObservableObject
     /// </summary>
     public required string ItemId { get; init; }
 
-    /// <summary>The element's portability kind (BESCHESS-SEMANTICS-002).</summary>
+    /// <summary>The element's portability kind.</summary>
     public required string Kind { get; init; }
 
     /// <summary>

@@ -20,8 +20,7 @@ public sealed class PackCountLine
 }
 
 /// <summary>
-/// A kind group on the review or result sheet (BES-REVIEW-002,
-/// BES-RESULT-002): a kind header (« Études », « Exercices », « Parties ») with
+/// A kind group on the review or result sheet: a kind header (« Études », « Exercices », « Parties ») with
 /// its count summary lines.
 /// </summary>
 public sealed class PackKindGroup

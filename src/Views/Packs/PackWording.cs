@@ -5,7 +5,7 @@ using Dallenex.Windows.Localization;
 namespace Dallenex.Windows.Views.Packs;
 
 /// <summary>
-/// Player-facing wording for the pack review and result sheets (BES-PACKS-002).
+/// Player-facing wording for the pack review and result sheets.
 /// Pure helpers: kind titles, number- and gender-agreed nouns and count
 /// phrases, verdict badge texts and their design-system tints.
 /// </summary>
@@ -32,7 +32,7 @@ internal static class PackWording
 
     /// <summary>
     /// The item noun for an element kind, number-agreed. A kind outside the
-    /// known catalog falls back to the generic element noun (BESCHESS-POLISH-002).
+    /// known catalog falls back to the generic element noun.
     /// </summary>
     public static string Noun(string kind, bool one) => kind switch
     {
@@ -51,7 +51,7 @@ internal static class PackWording
     /// <summary>
     /// The comparison-summary count phrase: « 3 études nouvelles », « 1 étude mise à
     /// jour », « 2 études modifiées », « 4 parties identiques », agreeing in number
-    /// and gender (BESCHESS-POLISH-002).
+    /// and gender.
     /// </summary>
     public static string CountPhrase(string kind, string verdict, int n)
     {
