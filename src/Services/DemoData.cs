@@ -52,8 +52,8 @@ public static class DemoData
 
         // For the Italian line, 24 games with 13 wins and 6 draws give a score of (13 + 3) / 24 ≈
         // 0.67, matching the family entry below.
-        var italienne = Glf("C50", "Partie italienne", PieceColor.White, 24, 78.2, 13, 6, 5, 3.1, Verdict.Strong);
-        var sicilienne = Glf("B20", "Défense sicilienne", PieceColor.Black, 31, 69.4, 9, 8, 14, -4.2, Verdict.Weak);
+        var italienne = LigneDOuverture("C50", "Partie italienne", PieceColor.White, 24, 78.2, 13, 6, 5, 3.1, Verdict.Strong);
+        var sicilienne = LigneDOuverture("B20", "Défense sicilienne", PieceColor.Black, 31, 69.4, 9, 8, 14, -4.2, Verdict.Weak);
 
         // TotalGames 144 is the sum of the monthly game counts, and 128 analysed games equal the
         // 66 white plus 62 black games of UserColorStats.
@@ -62,13 +62,13 @@ public static class DemoData
             TotalGames = 144,
             AnalyzedGames = 128,
             DetectedUsernames = new List<string> { "Démonstration" },
-            UserColorStats = Gle(66, 62, 31, 15, 20, 24, 14, 24, 75.1, 72.3),
+            UserColorStats = StatsParCouleur(66, 62, 31, 15, 20, 24, 14, 24, 75.1, 72.3),
             GlobalScoreRate = 0.52,
             GlobalOpeningEPLoss = 4.6,
             AccuracyByTimeClass = new Dictionary<string, ColorStats>
             {
-                ["blitz"] = Gle(38, 35, 17, 8, 13, 13, 8, 14, 72.4, 70.1),
-                ["rapid"] = Gle(28, 27, 14, 7, 7, 11, 6, 10, 78.9, 75.6),
+                ["blitz"] = StatsParCouleur(38, 35, 17, 8, 13, 13, 8, 14, 72.4, 70.1),
+                ["rapid"] = StatsParCouleur(28, 27, 14, 7, 7, 11, 6, 10, 78.9, 75.6),
             },
             Timeline = timeline,
             TimelineGranularity = TimeGranularity.Month,
@@ -109,9 +109,9 @@ public static class DemoData
             DailyActivity = daily,
             EloRanges = new List<EloRangeStat>
             {
-                new() { Id = 0, Upper = 1400, Label = "< 1400", Stats = Gle(11, 9, 8, 2, 1, 6, 2, 1, 79.4, 77.0) },
-                new() { Id = 1, Lower = 1400, Upper = 1600, Label = "1400-1600", Stats = Gle(30, 28, 15, 7, 8, 11, 7, 10, 74.8, 72.5) },
-                new() { Id = 2, Lower = 1600, Label = "> 1600", Stats = Gle(25, 25, 8, 6, 11, 7, 5, 13, 71.2, 69.3) },
+                new() { Id = 0, Upper = 1400, Label = "< 1400", Stats = StatsParCouleur(11, 9, 8, 2, 1, 6, 2, 1, 79.4, 77.0) },
+                new() { Id = 1, Lower = 1400, Upper = 1600, Label = "1400-1600", Stats = StatsParCouleur(30, 28, 15, 7, 8, 11, 7, 10, 74.8, 72.5) },
+                new() { Id = 2, Lower = 1600, Label = "> 1600", Stats = StatsParCouleur(25, 25, 8, 6, 11, 7, 5, 13, 71.2, 69.3) },
             },
             Classifications = new ClassificationDistribution
             {
@@ -136,7 +136,7 @@ public static class DemoData
     /// Construit un <see cref="ColorStats"/> à partir des totaux par couleur ; la somme des précisions
     /// est déduite de la précision moyenne et du nombre de parties.
     /// </summary>
-    internal static ColorStats Gle(int wg, int bg, int ww, int wd, int wl, int bw, int bd, int bl, double wAcc, double bAcc) => new()
+    internal static ColorStats StatsParCouleur(int wg, int bg, int ww, int wd, int wl, int bw, int bd, int bl, double wAcc, double bAcc) => new()
     {
         WhiteGames = wg, BlackGames = bg,
         WhiteWins = ww, WhiteDraws = wd, WhiteLosses = wl,
@@ -146,7 +146,7 @@ public static class DemoData
     };
 
     /// <summary>Construit une ligne d'ouverture fictive ; le score, l'écart réduit et la perte sont déduits des valeurs données.</summary>
-    internal static OpeningStat Glf(string eco, string name, PieceColor color, int games, double acc,
+    internal static OpeningStat LigneDOuverture(string eco, string name, PieceColor color, int games, double acc,
         int w, int d, int l, double delta, Verdict verdict) => new()
     {
         Eco = eco, Name = name, UserColor = color, Owner = color, Games = games, AccuracyGames = games,

@@ -43,13 +43,13 @@ public static class LibraryService
 			return FenIndex.FromTree(parsed.StartFen, parsed.Nodes.Select((ParsedNode n) => (n.Id, n.Parent, n.Ply, n.San, n.Fen, n.Main)).ToList());
 		}
 		List<PlyOccurrence> list = new List<PlyOccurrence>(parsed.Moves.Count);
-		string startFen = parsed.StartFen;
+		string fenBefore = parsed.StartFen;
 		foreach (ParsedMove move in parsed.Moves)
 		{
 			// Each occurrence holds the position before the move, so the FEN is advanced only
 			// after adding it.
-			list.Add(new PlyOccurrence(startFen, move.Ply, move.San, true));
-			startFen = move.Fen;
+			list.Add(new PlyOccurrence(fenBefore, move.Ply, move.San, true));
+			fenBefore = move.Fen;
 		}
 		return list;
 	}
@@ -234,25 +234,23 @@ public static class LibraryService
 
 	public static LibraryGameRecord RecordFromPgn(string pgn, string platform = null, string url = null)
 	{
-		string text = url ?? Tag(pgn, "Link");
-		if (text == null)
+		string link = url ?? Tag(pgn, "Link");
+		if (link == null)
 		{
-			string text2 = Tag(pgn, "Site");
+			string site = Tag(pgn, "Site");
 			// Site is only used as a link when it looks like a URL, since it often holds a place
 			// name.
-			if (text2 != null && text2.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+			if (site != null && site.StartsWith("http", StringComparison.OrdinalIgnoreCase))
 			{
-				text = text2;
+				link = site;
 			}
 		}
-		int value;
-		int value2;
 		return new LibraryGameRecord
 		{
 			White = (Tag(pgn, "White") ?? "?"),
 			Black = (Tag(pgn, "Black") ?? "?"),
-			WhiteElo = (int.TryParse(Tag(pgn, "WhiteElo"), out value) ? new int?(value) : ((int?)null)),
-			BlackElo = (int.TryParse(Tag(pgn, "BlackElo"), out value2) ? new int?(value2) : ((int?)null)),
+			WhiteElo = (int.TryParse(Tag(pgn, "WhiteElo"), out int whiteElo) ? whiteElo : null),
+			BlackElo = (int.TryParse(Tag(pgn, "BlackElo"), out int blackElo) ? blackElo : null),
 			Result = (Tag(pgn, "Result") ?? "*"),
 			Date = PgnSplitter.ParsePreciseDate(new Dictionary<string, string>
 			{
@@ -264,7 +262,7 @@ public static class LibraryService
 			EcoCode = Tag(pgn, "ECO"),
 			EcoName = Tag(pgn, "Opening"),
 			Platform = platform,
-			Url = text,
+			Url = link,
 			Pgn = pgn
 		};
 	}
@@ -282,7 +280,7 @@ public static class LibraryService
 		libraryGameRecord.TimeControl = dto.TimeControl ?? libraryGameRecord.TimeControl;
 		libraryGameRecord.EcoCode = dto.EcoCode ?? libraryGameRecord.EcoCode;
 		libraryGameRecord.EcoName = dto.EcoName ?? libraryGameRecord.EcoName;
-		libraryGameRecord.Date = (dto.Date.HasValue ? new DateTime?(dto.Date.GetValueOrDefault().UtcDateTime) : libraryGameRecord.Date);
+		libraryGameRecord.Date = (dto.Date.HasValue ? dto.Date.Value.UtcDateTime : libraryGameRecord.Date);
 		return libraryGameRecord;
 	}
 
@@ -295,12 +293,12 @@ public static class LibraryService
 		};
 		// If the engine never reported a starting eval, 50 stands in as an even position.
 		record.EvalHistory.Add(initial ?? 50.0);
-		List<string> list = new List<string>();
+		List<string> sanPath = new List<string>();
 		foreach (ParsedMove move in moves)
 		{
 			// The SAN path is built before the lookup, so each entry's path ends with its own
 			// move.
-			list.Add(move.San);
+			sanPath.Add(move.San);
 			if (!byPly.TryGetValue(move.Ply, out var value))
 			{
 				// Entries stop at the first ply with no result, so the cache only holds an
@@ -310,25 +308,24 @@ public static class LibraryService
 			// The "before" value is the previous entry in EvalHistory, which starts with the
 			// initial eval. So the list always holds one more value than there are annotated
 			// moves.
-			double num = record.EvalHistory[record.EvalHistory.Count - 1];
+			double winPercentBefore = record.EvalHistory[record.EvalHistory.Count - 1];
 			record.EvalHistory.Add(value.WinPercent);
-			bool? num2 = DocumentOrigin.MoverIsWhiteReaching(move.Fen);
+			bool? reachedByWhite = DocumentOrigin.MoverIsWhiteReaching(move.Fen);
 			// The side that moved is read from the reached position when the FEN allows it. Ply
 			// parity from the start position is only a fallback, so games from custom positions
 			// still get the right perspective.
-			bool flag = num2 ?? origin.IsWhite(move.Ply);
+			bool whiteMoved = reachedByWhite ?? origin.IsWhite(move.Ply);
 			MoveAnnotationRecord moveAnnotationRecord = new MoveAnnotationRecord
 			{
 				Classification = value.Classification,
 				Accuracy = value.Accuracy,
-				WinPercentBefore = (flag ? num : (100.0 - num)),
-				WinPercentAfter = (flag ? value.WinPercent : (100.0 - value.WinPercent))
+				WinPercentBefore = (whiteMoved ? winPercentBefore : (100.0 - winPercentBefore)),
+				WinPercentAfter = (whiteMoved ? value.WinPercent : (100.0 - value.WinPercent))
 			};
 			IReadOnlyList<string> bestLine = value.BestLine;
 			// A full best line wins over a single best move. With neither, no fallback line is
 			// added.
-			List<string> list2 = ((bestLine != null && bestLine.Count > 0) ? new List<string>(bestLine) : (string.IsNullOrEmpty(value.Best) ? null : new List<string> { value.Best }));
-			List<string> list3 = list2;
+			List<string> fallbackLine = ((bestLine != null && bestLine.Count > 0) ? new List<string>(bestLine) : (string.IsNullOrEmpty(value.Best) ? null : new List<string> { value.Best }));
 			IReadOnlyList<AnalyzedLine> bestLines = value.BestLines;
 			if (bestLines != null && bestLines.Count > 0)
 			{
@@ -337,21 +334,21 @@ public static class LibraryService
 					moveAnnotationRecord.BestLines.Add(new EngineLineRecord
 					{
 						Moves = new List<string>(item.Moves),
-						EvalCentipawns = (flag ? item.Cp : item.Cp.Negated()),
-						EvalMate = (flag ? item.Mate : item.Mate.Negated())
+						EvalCentipawns = (whiteMoved ? item.Cp : item.Cp.Negated()),
+						EvalMate = (whiteMoved ? item.Mate : item.Mate.Negated())
 					});
 				}
 			}
-			else if (list3 != null)
+			else if (fallbackLine != null)
 			{
 				moveAnnotationRecord.BestLines.Add(new EngineLineRecord
 				{
-					Moves = list3
+					Moves = fallbackLine
 				});
 			}
 			record.Entries.Add(new CachedAnalysisEntryRecord
 			{
-				SanPath = string.Join(' ', list),
+				SanPath = string.Join(' ', sanPath),
 				Annotation = moveAnnotationRecord
 			});
 		}
@@ -386,8 +383,7 @@ public static class LibraryService
 			// engine below.
 			if (!BatchAnalysisQueue.Shared.ForceFresh)
 			{
-				CachedAnalysisRecord val = Cache.LoadValidated(key, sans.Count);
-				CachedAnalysisRecord record = val;
+				CachedAnalysisRecord record = Cache.LoadValidated(key, sans.Count);
 				// Only a complete cached record counts as a hit. A partial one leads to a full
 				// reanalysis.
 				if (record != null && record.IsComplete)
@@ -397,7 +393,6 @@ public static class LibraryService
 					return true;
 				}
 			}
-			CachedAnalysisRecord record2 = new CachedAnalysisRecord();
 			double? initial = null;
 			SortedDictionary<int, AnalyzedMove> byPly = new SortedDictionary<int, AnalyzedMove>();
 			Action<double> onInitial = delegate(double v)
@@ -436,17 +431,17 @@ public static class LibraryService
 				return false;
 			}
 			DocumentOrigin origin = DocumentOrigin.FromStartFen(parsed.StartFen);
-			record2 = BuildCacheRecord(parsed.Moves, byPly, initial, origin, parsed.StartFen);
+			CachedAnalysisRecord built = BuildCacheRecord(parsed.Moves, byPly, initial, origin, parsed.StartFen);
 			// If the save fails, the game is not linked to the key, so its record never points at
 			// a missing cache entry.
-			if (!Cache.Save(key, record2, origin))
+			if (!Cache.Save(key, built, origin))
 			{
 				return false;
 			}
 			await Store.SetAnalysisCacheKeyAsync(game.Id, key).ConfigureAwait(continueOnCapturedContext: false);
-			progress?.Report(new QueueProgress(game.Id, record2.IsComplete ? "done" : "partial", 1.0));
+			progress?.Report(new QueueProgress(game.Id, built.IsComplete ? "done" : "partial", 1.0));
 			// A partial run still gets saved and linked, but the method returns false.
-			return record2.IsComplete;
+			return built.IsComplete;
 		}
 		finally
 		{

@@ -48,9 +48,9 @@ public partial class SessionView : UserControl
         if (parts.Length > 3 && parts[3] == "variante")
         {
             // This is null when there is no current node, no next node, or no alternatives.
-            var dactions = _currentNode?.Next?.Alternatives.FirstOrDefault();
-            if (dactions == null) LogEvalTrace("  (aucune variante à ce nœud)");
-            else { LogEvalTrace($"— on entre dans la variante : {dactions.San} (ply {dactions.Ply})"); GoToNode(dactions); }
+            var variante = _currentNode?.Next?.Alternatives.FirstOrDefault();
+            if (variante == null) LogEvalTrace("  (aucune variante à ce nœud)");
+            else { LogEvalTrace($"— on entre dans la variante : {variante.San} (ply {variante.Ply})"); GoToNode(variante); }
         }
         // === fin ===
 
@@ -63,7 +63,6 @@ public partial class SessionView : UserControl
 
         foreach (var san in sans)
         {
-            var daction = san;
             IReadOnlyList<LegalMove> legal;
             try
             {
@@ -81,14 +80,14 @@ public partial class SessionView : UserControl
             }
             // Matching is an exact string comparison, so the script must use the same SAN spelling
             // the client returns.
-            var coup = legal.FirstOrDefault(m => m.San == daction);
+            var coup = legal.FirstOrDefault(m => m.San == san);
             if (coup == null)
             {
-                LogEvalTrace("coup illégal ici : " + daction);
+                LogEvalTrace("coup illégal ici : " + san);
                 break;
             }
             // === SIM-DEBUG ===
-            LogEvalTrace("— on joue " + daction + " à la souris");
+            LogEvalTrace("— on joue " + san + " à la souris");
             // === fin SIM-DEBUG ===
             ApplyUserMove(coup);
 
@@ -146,12 +145,11 @@ public partial class SessionView : UserControl
 
         foreach (var san in sans)
         {
-            var daction = san;
             IReadOnlyList<LegalMove> legal;
             try { legal = await _client.LegalMovesAsync(DisplayFen, _cancel.Token); }
             catch (Exception ex) { T("legalMoves : " + ex.Message); break; }
-            var coup = legal.FirstOrDefault(m => m.San == daction);
-            if (coup == null) { T("coup illégal ici : " + daction); break; }
+            var coup = legal.FirstOrDefault(m => m.San == san);
+            if (coup == null) { T("coup illégal ici : " + san); break; }
             ApplyUserMove(coup);
         }
 

@@ -154,9 +154,9 @@ public partial class SessionView
             // The last argument asks for a preview only: the server reports the branch root it
             // would delete and its move count without changing the PGN.
             var preview = await _client.TreeEditAsync(_pgn, inside.NodeId, "deleteVariation", null, true, _cancel.Token);
-            var delected = _tree.ByNodeId.GetValueOrDefault(preview.Target);
+            var racine = _tree.ByNodeId.GetValueOrDefault(preview.Target);
             Trace($"→ deleteVariation depuis {inside.San} (nœud {inside.NodeId}) : " +
-                $"racine de branche = {delected?.San ?? "?"} (nœud {preview.Target}), {preview.Moves} coups — " +
+                $"racine de branche = {racine?.San ?? "?"} (nœud {preview.Target}), {preview.Moves} coups — " +
                 $"alerte au-delà de 5 : {(preview.Moves >= 5 ? "oui" : "non")}");
             await TreeEdit(inside, "deleteVariation", null);
             Trace(_pgn);
