@@ -445,8 +445,8 @@ public partial class GameWindow : Window
                 _session?.MenuPrevMistake();
                 break;
             case MenuCommand.SearchThisPosition:
-                if (_session is { } position)
-                    MainWindow.Instance?.RechercherCettePosition(position.CurrentFen);
+                if (_session is { } session)
+                    MainWindow.Instance?.RechercherCettePosition(session.CurrentFen);
                 break;
             case MenuCommand.ReturnToPositionSearch:
                 MainWindow.Instance?.RevenirALaRechercheDePosition();

@@ -333,9 +333,9 @@ public partial class SessionView : UserControl
 
     private async System.Threading.Tasks.Task CopierUrlAsync(string url)
     {
-        var nuage = MainWindow.Instance;
-        if (nuage != null)
-            await nuage.CopierVersPressePapiersAsync(url);
+        var fenetre = MainWindow.Instance;
+        if (fenetre != null)
+            await fenetre.CopierVersPressePapiersAsync(url);
     }
 
     // == Lignes du moteur ==

@@ -511,7 +511,7 @@ public partial class SessionView
     {
         // An existing clock from the reader is never overwritten by the comment tag.
         foreach (var node in _mainline)
-            if (node.Clock is null && node.Comment is { } move && ClkRegex.Match(move) is { Success: true } cm)
+            if (node.Clock is null && node.Comment is { } comment && ClkRegex.Match(comment) is { Success: true } cm)
                 node.Clock = int.Parse(cm.Groups[1].Value) * 3600 + int.Parse(cm.Groups[2].Value) * 60
                              + double.Parse(cm.Groups[3].Value, CultureInfo.InvariantCulture);
         // The cache key depends on the start position and the mainline SAN, so any change to

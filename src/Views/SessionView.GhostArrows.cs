@@ -600,14 +600,14 @@ namespace Dallenex.Windows.Views
             }
 
             IReadOnlyList<string> line = Array.Empty<string>();
-            string lineFen = "";
+            string evalText = "";
             if (ReviewSelected)
             {
                 // Only the first engine line is used, together with its base position.
                 foreach (var pv in _pv.Values)
                 {
                     line = pv.Item2;
-                    lineFen = pv.Item1;
+                    evalText = pv.Item1;
                     break;
                 }
             }
@@ -631,7 +631,7 @@ namespace Dallenex.Windows.Views
             double winBefore = before != null ? before.WinPercent : _initialWinPercent ?? 50d;
             ReviewVM.Show(
                 Notation.Styled(analyzed.Best),
-                lineFen,
+                evalText,
                 continuation,
                 line,
                 Math.Abs(winBefore - analyzed.WinPercent),

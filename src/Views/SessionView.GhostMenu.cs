@@ -100,10 +100,10 @@ public partial class SessionView : UserControl
             if (folders.Count > 0)
             {
                 flyout.Items.Add(new Separator());
-                var chart = new MenuItem { Header = "Collections" };
+                var collections = new MenuItem { Header = "Collections" };
                 foreach (var folder in folders)
-                    chart.Items.Add(GhostPrimaryItem(folder.Name, "▦", CollectionSel(folder)));
-                flyout.Items.Add(chart);
+                    collections.Items.Add(GhostPrimaryItem(folder.Name, "▦", CollectionSel(folder)));
+                flyout.Items.Add(collections);
             }
 
             // Optionnel : n'apparaît que si la référence est une collection et que ses

@@ -134,8 +134,8 @@ public partial class SessionView
         b.AppendLine($"===== {step} =====");
         b.AppendLine($"actif={_ghostActive}  ligne={_ghostLineIndex}  coup={_ghostStepIndex}");
         b.AppendLine($"zone suivie     : {_ghostZone ?? "(aucune)"}");
-        var (chartLine, chartStep, has) = Analysis.SurlignageApercu;
-        b.AppendLine($"surlignage panneau : ligne={chartLine?.ToString() ?? "(aucune)"}  pas={chartStep?.ToString() ?? "(aucun)"}  lignes reçues={has}  lignes moteur={_pv.Count}  début bloc moteur={GhostEngineBlockStart()?.ToString() ?? "(aucun)"}");
+        var (panelLine, panelStep, hasLines) = Analysis.SurlignageApercu;
+        b.AppendLine($"surlignage panneau : ligne={panelLine?.ToString() ?? "(aucune)"}  pas={panelStep?.ToString() ?? "(aucun)"}  lignes reçues={hasLines}  lignes moteur={_pv.Count}  début bloc moteur={GhostEngineBlockStart()?.ToString() ?? "(aucun)"}");
         b.AppendLine($"suite désignée  : {_designated?.San ?? "(aucune)"}  rang={TreeChoiceRankOrNull()?.ToString() ?? "-"}  suites={VariationChoices.Count}");
         b.AppendLine($"position réelle : {Trace()}");
         b.AppendLine($"en-tête panneau : {GhostHeaderLabel()}");

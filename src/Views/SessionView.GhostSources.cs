@@ -397,8 +397,7 @@ public partial class SessionView : UserControl
         var list = new List<GhostTabLine>();
         if (ReviewAvailable)
         {
-            var reviseReps = ReviewLineMoves();
-            list.Add(new GhostTabLine(reviseReps ?? Array.Empty<string>(), "Revue", "◎", true));
+            list.Add(new GhostTabLine(ReviewLineMoves() ?? Array.Empty<string>(), "Revue", "◎", true));
         }
 
         // Source selection (the toolbar picker): engine, the book, and/or a collection.

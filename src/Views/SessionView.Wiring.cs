@@ -312,8 +312,8 @@ public partial class SessionView
         // alternative lines (clicked, hovered, folded), the eval graph and the time profile rows.
         Analysis.EngineArrowsToggled += EngineGhost;
         Analysis.AltArrowsToggled += TreeGhost;
-        Analysis.AltLineActivated += VariationsPile_VariationSelected;
-        Analysis.AltLineHovered += VariationsPile_VariationHovered;
+        Analysis.AltLineActivated += OnAltLineActivated;
+        Analysis.AltLineHovered += OnAltLineHovered;
         Analysis.AltLinesCollapseToggled += RefreshAlternativeLines;
         Analysis.EvalPlySelected += GoTo;
         Analysis.TimeRowClicked += GoTo;
@@ -373,7 +373,7 @@ public partial class SessionView
     /// <summary>
     /// Choisit une des variantes proposées au nœud courant.
     /// </summary>
-    private void VariationsPile_VariationSelected(int i)
+    private void OnAltLineActivated(int i)
     {
         var choices = VariationChoices;
         if (i >= 0 && i < choices.Count)
@@ -381,7 +381,7 @@ public partial class SessionView
             GoToNode(choices[i]);
         }
     }
-    private void VariationsPile_VariationHovered(int? i)
+    private void OnAltLineHovered(int? i)
     {
         var choices = VariationChoices;
         // A null or out-of-range index clears the highlight.

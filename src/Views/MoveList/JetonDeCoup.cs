@@ -271,7 +271,7 @@ namespace Dallenex.Windows.Views.MoveList
         /// ne dépend que des frères déjà présents avant lui.</summary>
         private T Inserer<T>(T enfant, int rang) where T : Avalonia.Controls.Control
         {
-            Avalonia.Controls.StackPanel pile = AssurerRangee();
+            Avalonia.Controls.StackPanel rangee = AssurerRangee();
             int index = 0;
             if (rang > 0 && _pastilleClasse != null) index++;
             // The move text is always in the row, so it is counted without testing.
@@ -280,7 +280,7 @@ namespace Dallenex.Windows.Views.MoveList
             if (rang > 3 && _horsLivre != null) index++;
             if (rang > 4 && _pointDeNote != null) index++;
             if (rang > 5 && _branche != null) index++;
-            pile.Children.Insert(index, enfant);
+            rangee.Children.Insert(index, enfant);
             return enfant;
         }
 

@@ -166,7 +166,7 @@ public sealed class MoveListPalette
         // Keys are tried in order, and the first that resolves to a Color or a solid-colour brush
         // wins. A resource of any other type is skipped and the next key is tried. If no key
         // matches, the given fallback is returned.
-        Color Eq(Color fallback, params string[] keys)
+        Color ResolveColor(Color fallback, params string[] keys)
         {
             foreach (var key in keys)
             {
@@ -177,32 +177,32 @@ public sealed class MoveListPalette
             return fallback;
         }
 
-        p.Accent = Eq(DefAccent, "AccentColor");
-        p.TextPrimary = Eq(DefTextPrimary, "TextPrimaryColor");
-        p.TextSecondary = Eq(DefTextSecondary, "TextSecondaryColor");
+        p.Accent = ResolveColor(DefAccent, "AccentColor");
+        p.TextPrimary = ResolveColor(DefTextPrimary, "TextPrimaryColor");
+        p.TextSecondary = ResolveColor(DefTextSecondary, "TextSecondaryColor");
         // The general theme key is preferred; the Ml-prefixed key is consulted only when the first
         // is absent or unusable.
-        p.TextTertiary = Eq(DefTextTertiary, "TextTertiaryColor", "MlTextTertiaryColor");
-        p.MoveHighlight = Eq(DefMoveHighlight, "MoveHighlightColor", "MlMoveHighlightColor");
-        p.MoveNumber = Eq(DefMoveNumber, "MoveNumberColor", "MlMoveNumberColor");
-        p.Divider = Eq(DefDivider, "DividerColor");
-        p.BackgroundElevated = Eq(DefElevated, "BackgroundElevatedColor");
-        p.BackgroundSubtle = Eq(DefSubtle, "BackgroundSubtleColor");
+        p.TextTertiary = ResolveColor(DefTextTertiary, "TextTertiaryColor", "MlTextTertiaryColor");
+        p.MoveHighlight = ResolveColor(DefMoveHighlight, "MoveHighlightColor", "MlMoveHighlightColor");
+        p.MoveNumber = ResolveColor(DefMoveNumber, "MoveNumberColor", "MlMoveNumberColor");
+        p.Divider = ResolveColor(DefDivider, "DividerColor");
+        p.BackgroundElevated = ResolveColor(DefElevated, "BackgroundElevatedColor");
+        p.BackgroundSubtle = ResolveColor(DefSubtle, "BackgroundSubtleColor");
         // These roles have no Def constants, so the fresh instance's initial values serve as the
         // fallback.
-        p.VariationDepth2 = Eq(p.VariationDepth2, "MlVariationDepth2Color");
-        p.VariationDepth3 = Eq(p.VariationDepth3, "MlVariationDepth3Color");
-        p.VariationDepth4 = Eq(p.VariationDepth4, "MlVariationDepth4Color");
-        p.SuccessColor = Eq(p.SuccessColor, "SuccessColor");
-        p.WarningColor = Eq(p.WarningColor, "WarningColor");
-        p.ErrorColor = Eq(p.ErrorColor, "ErrorColor");
+        p.VariationDepth2 = ResolveColor(p.VariationDepth2, "MlVariationDepth2Color");
+        p.VariationDepth3 = ResolveColor(p.VariationDepth3, "MlVariationDepth3Color");
+        p.VariationDepth4 = ResolveColor(p.VariationDepth4, "MlVariationDepth4Color");
+        p.SuccessColor = ResolveColor(p.SuccessColor, "SuccessColor");
+        p.WarningColor = ResolveColor(p.WarningColor, "WarningColor");
+        p.ErrorColor = ResolveColor(p.ErrorColor, "ErrorColor");
         foreach (var c in System.Enum.GetValues<MoveClassification>())
         {
             // Classifications missing from the constructor's table default to the secondary text
             // colour, matching ClassificationColor.
             var def = p._classification.TryGetValue(c, out var v) ? v : DefTextSecondary;
             // The "Color"-suffixed key is tried before the bare classification key.
-            p._classification[c] = Eq(def, MoveClassificationInfo.ResourceKey(c) + "Color",
+            p._classification[c] = ResolveColor(def, MoveClassificationInfo.ResourceKey(c) + "Color",
                                       MoveClassificationInfo.ResourceKey(c));
         }
 

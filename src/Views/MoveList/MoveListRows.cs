@@ -158,17 +158,17 @@ public sealed class MoveListRowModel
     var lastAddedMoveNumber = 1;
     // Flips once per emitted pair row so rows alternate in shading; crossroads rows do not flip
     // it.
-    var pairCount = false;
+    var isAltRow = false;
     for (var node = head; node != null; node = node.Next) {
       if (node.IsWhiteMove) {
         // A white move arriving while another is still pending means the earlier one had no black
         // reply, so it gets a row of its own.
         if (halfMove != null) {
           var saved = halfMove;
-          rows.Add(new PairRow(lastAddedMoveNumber, saved, null, pairCount));
+          rows.Add(new PairRow(lastAddedMoveNumber, saved, null, isAltRow));
           // The crossroads for a move goes right after the row that shows that move.
           AppendCrossroads(saved, mode, analysis, rows);
-          pairCount = !pairCount;
+          isAltRow = !isAltRow;
         }
 
         halfMove = node;
@@ -178,7 +178,7 @@ public sealed class MoveListRowModel
           lastAddedMoveNumber = node.MoveNumber;
         }
 
-        rows.Add(new PairRow(lastAddedMoveNumber, halfMove, node, pairCount));
+        rows.Add(new PairRow(lastAddedMoveNumber, halfMove, node, isAltRow));
         // White's alternatives are listed before black's, both below the shared row.
         if (halfMove != null) {
           var saved = halfMove;
@@ -187,14 +187,14 @@ public sealed class MoveListRowModel
 
         AppendCrossroads(node, mode, analysis, rows);
         halfMove = null;
-        pairCount = !pairCount;
+        isAltRow = !isAltRow;
       }
     }
 
     // A trailing white move with no black reply would otherwise be lost.
     if (halfMove != null) {
       var saved = halfMove;
-      rows.Add(new PairRow(lastAddedMoveNumber, saved, null, pairCount));
+      rows.Add(new PairRow(lastAddedMoveNumber, saved, null, isAltRow));
       AppendCrossroads(saved, mode, analysis, rows);
     }
     return rows;
@@ -221,9 +221,9 @@ public sealed class MoveListRowModel
       var start = group[i];
       var moves = CollectVariationMoves(start);
       // Nesting stops at the mode's maximum depth; deeper options get an empty list.
-      List<CrossroadsRow> look = depth < VariationDisplayModeInfo.MaxDepth(mode)
+      List<CrossroadsRow> subCrossroads = depth < VariationDisplayModeInfo.MaxDepth(mode)
           ? CollectSubCrossroads(moves, depth + 1, mode, analysis) : [];
-      options.Add(new CrossroadsOption(start, Letter(i), LossOf(start), look));
+      options.Add(new CrossroadsOption(start, Letter(i), LossOf(start), subCrossroads));
     }
 
     return new CrossroadsRow(node, options, depth, LossOf(node));
