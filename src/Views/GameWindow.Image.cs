@@ -44,8 +44,7 @@ public partial class GameWindow
         // which board is rendered.
         var session = _session;
         if (session is null) return;
-        var picker = StorageProvider;
-        var file = await picker.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = Loc.T("Chrome.EnregistrerPositionImage").TrimEnd('…'),
             SuggestedFileName = "position-" + DateTime.Now.ToString("yyyy-MM-dd",

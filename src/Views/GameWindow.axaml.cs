@@ -253,8 +253,7 @@ public partial class GameWindow : Window
         // The menu item is only enabled once analysis is available; this check covers calls made
         // before that state is refreshed.
         if (_session is null || !_session.IsAnalysisAvailable) return;
-        var picker = StorageProvider;
-        var file = await picker.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = Loc.T("Fenetre.ExporterPgnAvecAnalyse"),
             SuggestedFileName = SuggestedFileName() + "-analyse.pgn",
@@ -280,8 +279,7 @@ public partial class GameWindow : Window
     private async void SaveAs()
     {
         if (_session is null) return;
-        var picker = StorageProvider;
-        var file = await picker.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = Loc.T("Fenetre.EnregistrerPgn"),
             SuggestedFileName = SuggestedFileName() + ".pgn",
@@ -371,8 +369,7 @@ public partial class GameWindow : Window
             ToastCenter.Error(Loc.T("Fenetre.PartieSansCoupMettre"));
             return;
         }
-        var picker = StorageProvider;
-        var file = await picker.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = Loc.T("Fenetre.ExporterRapportPdf"),
             SuggestedFileName = PdfReportService.SuggestedFileName(input),

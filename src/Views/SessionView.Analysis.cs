@@ -313,10 +313,8 @@ namespace Dallenex.Windows.Views
                 return _initialWinPercent;
             }
 
-            foreach ((HalfMove node, AnalyzedMove analysis) entry in AnalyzedMainLine())
+            foreach ((HalfMove node, AnalyzedMove analysis) in AnalyzedMainLine())
             {
-                HalfMove node = entry.node;
-                AnalyzedMove analysis = entry.analysis;
                 if (node.Ply == ply)
                 {
                     return analysis.WinPercent;

@@ -194,8 +194,7 @@ public partial class SessionView : UserControl
     /// PGN COURANT : copie le PGN de la session.
     private async void OnCopierPgnClicked(object? sender, RoutedEventArgs e)
     {
-        var top = TopLevel.GetTopLevel(this);
-        var clip = top?.Clipboard;
+        var clip = TopLevel.GetTopLevel(this)?.Clipboard;
         // Without a top level or clipboard, for example when the view is detached, nothing is
         // copied and no toast is shown.
         if (clip == null) return;
@@ -206,8 +205,7 @@ public partial class SessionView : UserControl
     /// position de départ).
     private async void OnCopierFenClicked(object? sender, RoutedEventArgs e)
     {
-        var top = TopLevel.GetTopLevel(this);
-        var clip = top?.Clipboard;
+        var clip = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clip == null) return;
         // With no current node, the start position is copied.
         var fen = _currentNode?.Fen ?? _startFen;

@@ -217,7 +217,7 @@ public partial class SessionView : UserControl
         BuildTextScaleMenu();
         // Subscribers are told only after the size is applied and the menu rebuilt, so they see
         // the new checked entry.
-        TextScaleChanged?.Invoke((object)this, valeur);
+        TextScaleChanged?.Invoke(this, valeur);
     }
 
     public event EventHandler<double>? TextScaleChanged;

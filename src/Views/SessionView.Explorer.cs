@@ -95,16 +95,14 @@ public partial class SessionView : UserControl
         {
             if (source == SourceLibrary)
             {
-                var fenLib = DisplayFen;
                 // The library and study paths bump the sequence too, so any online reply still
                 // pending for the previous source is discarded when it arrives.
-                _ = QueryLibraryAsync(fenLib, ++_explorerSeq);
+                _ = QueryLibraryAsync(DisplayFen, ++_explorerSeq);
                 return;
             }
             if (source == SourceStudies)
             {
-                var fenEtudes = DisplayFen;
-                _ = RafraichirExplorateurEtudesAsync(fenEtudes, ++_explorerSeq);
+                _ = RafraichirExplorateurEtudesAsync(DisplayFen, ++_explorerSeq);
                 return;
             }
             // An unknown source clears the key so that returning to a valid source always

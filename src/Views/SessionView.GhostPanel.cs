@@ -203,7 +203,7 @@ public partial class SessionView
 
         if (baseFen is not null && visible.Any(v => v.Line.Moves.Count > 0))
         {
-            var paths = visible.Select(v => (IReadOnlyList<string>)v.Line.Moves).ToList();
+            var paths = visible.Select(v => v.Line.Moves).ToList();
             // Each refresh starts a new scoring round; incrementing the sequence makes any round
             // still running treat itself as outdated.
             _ = ScoreGhostLinesAsync(baseFen, paths, ++_ghostScoreSeq);

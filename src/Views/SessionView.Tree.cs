@@ -111,9 +111,8 @@ public partial class SessionView
         _analyzedByNode = AnalysisLedger.Rebind(verdicts, PathKeyByNode());
         foreach (var node in _tree.ByNodeId.Values)
         {
-            var noeud = node;
             var analyse = AnalysisOf(node);
-            noeud.Classification = analyse == null
+            node.Classification = analyse == null
                 ? null : MoveClassificationInfo.Parse(analyse.Classification);
         }
         RefreshSummary();
@@ -411,7 +410,7 @@ public partial class SessionView
         // frères dans le panneau des branches.
         var prospective = VariationChoices;
         var showProspective = prospective.Count > 1;
-        var branchSource = showProspective ? (IReadOnlyList<HalfMove>)prospective : siblings;
+        var branchSource = showProspective ? prospective : siblings;
         Branches.SetBranches(showProspective, branchSource.Select(n => BranchInputOf(n, head!, showProspective)).ToList());
     }
 

@@ -126,8 +126,7 @@ public partial class SessionView
         // la ligne principale à chaque pas.
         if (DeepestVariationFork() is { } alt)
         {
-            var san = alt.San;
-            Trace($"→ promoteToMainLine sur {san} (nœud {alt.NodeId})");
+            Trace($"→ promoteToMainLine sur {alt.San} (nœud {alt.NodeId})");
             await TreeEdit(alt, "promoteToMainLine", null);
             Trace(_pgn);
             Trace("   ligne principale relue : " + string.Join(" ", _mainline.Take(8).Select(m => m.San)));

@@ -32,11 +32,9 @@ public partial class SessionView : UserControl
         if (!string.IsNullOrEmpty(body))
         {
             var u = from t in body.Split(',') select t.Trim();
-            var v = from t in u where t.Length > 0 select t;
-            return v;
+            return from t in u where t.Length > 0 select t;
         }
-        IEnumerable<string> r = Array.Empty<string>();
-        return r;
+        return Array.Empty<string>();
     }
 
     private void ClearEngineArrows()

@@ -142,7 +142,7 @@ public partial class AnalysisPanel : UserControl
         PreviewMoves.Text = preview.MovesText;
         // Anchor to the line's container, falling back to the whole LinesItems when that container is not yet
         // realized.
-        PreviewPopup.PlacementTarget = LinesItems.ContainerFromIndex(lineIndex) ?? (Control)LinesItems;
+        PreviewPopup.PlacementTarget = LinesItems.ContainerFromIndex(lineIndex) ?? LinesItems;
         PreviewPopup.IsOpen = true;
     }
 

@@ -164,7 +164,7 @@ public partial class BranchesPanel : UserControl
                 Label = b.Label,
                 LabelBrush = labelBrush ?? PanelBrushes.Find(this, "TextPrimary", "#ffffff"),
                 ClassSymbol = b.Classification != null ? ClassSymbol(b.Classification) : string.Empty,
-                ClassBrush = (IBrush?)labelBrush ?? Brushes.Transparent,
+                ClassBrush = labelBrush ?? Brushes.Transparent,
                 Nag = b.Nag ?? string.Empty,
                 Name = b.Name ?? string.Empty,
                 Preview = b.Preview,
@@ -173,7 +173,7 @@ public partial class BranchesPanel : UserControl
                 MarkerIsAccent = accented,
                 MarkerHasTint = isProspective && !accented,
                 MarkerBrush = isProspective && !accented
-                    ? (IBrush)new SolidColorBrush(
+                    ? new SolidColorBrush(
                         Color.Parse(i - 1 < OptionTints.Length ? OptionTints[i - 1] : OptionTintOverflow))
                     : Brushes.Transparent,
                 RenameTooltip = b.Name is not { Length: > 0 }

@@ -164,10 +164,9 @@ public sealed class MoveListRowModel
         // A white move arriving while another is still pending means the earlier one had no black
         // reply, so it gets a row of its own.
         if (halfMove != null) {
-          var saved = halfMove;
-          rows.Add(new PairRow(lastAddedMoveNumber, saved, null, isAltRow));
+          rows.Add(new PairRow(lastAddedMoveNumber, halfMove, null, isAltRow));
           // The crossroads for a move goes right after the row that shows that move.
-          AppendCrossroads(saved, mode, analysis, rows);
+          AppendCrossroads(halfMove, mode, analysis, rows);
           isAltRow = !isAltRow;
         }
 
@@ -181,8 +180,7 @@ public sealed class MoveListRowModel
         rows.Add(new PairRow(lastAddedMoveNumber, halfMove, node, isAltRow));
         // White's alternatives are listed before black's, both below the shared row.
         if (halfMove != null) {
-          var saved = halfMove;
-          AppendCrossroads(saved, mode, analysis, rows);
+          AppendCrossroads(halfMove, mode, analysis, rows);
         }
 
         AppendCrossroads(node, mode, analysis, rows);
@@ -193,9 +191,8 @@ public sealed class MoveListRowModel
 
     // A trailing white move with no black reply would otherwise be lost.
     if (halfMove != null) {
-      var saved = halfMove;
-      rows.Add(new PairRow(lastAddedMoveNumber, saved, null, isAltRow));
-      AppendCrossroads(saved, mode, analysis, rows);
+      rows.Add(new PairRow(lastAddedMoveNumber, halfMove, null, isAltRow));
+      AppendCrossroads(halfMove, mode, analysis, rows);
     }
     return rows;
   }

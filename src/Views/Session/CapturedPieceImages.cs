@@ -40,10 +40,9 @@ internal static class CapturedPieceImages
         var name = (lower ? "b" : "w") + upper;
         try
         {
-            var bitmap = new Bitmap(AssetLoader.Open(
-                new Uri($"avares://Dallenex/Assets/Pieces/{name}.png")));
             // Black pieces are loaded from the matching "b" asset, which is already dark.
-            return bitmap;
+            return new Bitmap(AssetLoader.Open(
+                new Uri($"avares://Dallenex/Assets/Pieces/{name}.png")));
         }
         catch
         {
