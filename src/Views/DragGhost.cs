@@ -24,7 +24,7 @@ internal sealed class DragGhost : IDisposable
     private readonly Border _etiquette;
     private readonly InputElement _racine;
     private readonly EventHandler<DragEventArgs> _surSurvol;
-    bool _dispose;
+    bool _disposed;
 
     private DragGhost(OverlayLayer couche, Border etiquette, InputElement racine, EventHandler<DragEventArgs> surSurvol)
     {
@@ -132,8 +132,8 @@ internal sealed class DragGhost : IDisposable
     public void Dispose()
     {
         // Dispose can run more than once, but the handler and badge are removed only once.
-        if (_dispose) return;
-        _dispose = true;
+        if (_disposed) return;
+        _disposed = true;
         // The same delegate instance added in Montrer must be passed here, or the handler would
         // stay attached.
         _racine.RemoveHandler(DragDrop.DragOverEvent, _surSurvol);

@@ -352,7 +352,7 @@ public partial class MainWindow : Window
             _place.IncludesLocal, locals, _place.IncludesOnline, comptes, _onlineByAccount);
         // When the place already covers local and online games, its composition is the full corpus
         // and is reused. Otherwise a second, complete composition is built for the corpus.
-        var enLigne = _place.IncludesLocal && _place.IncludesOnline
+        var corpus = _place.IncludesLocal && _place.IncludesOnline
             ? compteRendu
             : UnifiedComposition.Compose(true, locals, true, comptes, _onlineByAccount);
         var cached = UnifiedComposition.CachedOnlineCount(_place.IncludesOnline, comptes, _onlineByAccount);
@@ -360,9 +360,9 @@ public partial class MainWindow : Window
             + "/" + locals.Count + " enLigne=" + (_place.IncludesOnline ? "versee" : "ecartee")
             + " enLigneEnCache=" + cached + " comptesActifs=" + comptes.Count + "[" + string.Join(",", comptes)
             + "] -> lieu=" + compteRendu.Games.Count + " dont en ligne non importees="
-            + compteRendu.EphemeralIds.Count + " ; corpus=" + enLigne.Games.Count
+            + compteRendu.EphemeralIds.Count + " ; corpus=" + corpus.Games.Count
             + " ; appels reseau cumules=" + _onlineFetchCalls);
-        return new LibraryComposition(compteRendu.Games, compteRendu.EphemeralIds, enLigne.Games);
+        return new LibraryComposition(compteRendu.Games, compteRendu.EphemeralIds, corpus.Games);
     }
 
     /// <summary>Les lieux de la colonne de gauche. Les comptes par dossier et par tag sont pris sur

@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         // The loop steps back page × 3 − 1 times from the current month, so the window covers page
         // × 3 months including this one. For example, page 1 gives the current month plus 2
         // earlier ones, and page 2 steps back 5 months.
-        for (var i = 1; i < _onlinePage * 3; i++) month = month.Previous();
+        for (var i = 1; i < _onlinePage * OnlineMonthsPerPage; i++) month = month.Previous();
         return month;
     }
 
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
             if (_onlinePage > 1 && afterCount == beforeCount) _onlineHistoryExhausted = true;
             // Fetching also stops once the requested span reaches OnlineMaxMonths. For example,
             // with a cap of 12, page 4 covers 12 months and ends the history.
-            if (_onlinePage * 3 >= OnlineMaxMonths) _onlineHistoryExhausted = true;
+            if (_onlinePage * OnlineMonthsPerPage >= OnlineMaxMonths) _onlineHistoryExhausted = true;
             _library?.SetLoading(false);
             await RecomposeLibrary();
         }

@@ -47,8 +47,8 @@ public partial class MainWindow : Window
                 // A missing or unreadable file is logged and skipped so the remaining files are
                 // still reported.
                 if (!File.Exists(path)) { Console.Error.WriteLine($"[pdf] ABSENT {path}"); continue; }
-                var pathArgument = await PgnText.ReadAsync(path);
-                var input = await PdfReportService.BuildAsync(pathArgument, userIsBlack);
+                var pgn = await PgnText.ReadAsync(path);
+                var input = await PdfReportService.BuildAsync(pgn, userIsBlack);
                 if (input is null) { Console.Error.WriteLine($"[pdf] ILLISIBLE {path}"); continue; }
                 var plan = ReportPlan.SelectCriticals(input);
                 Console.Error.WriteLine($"[pdf] {Path.GetFileName(path)} · {input.Moves.Count} demi-coups · " +

@@ -102,7 +102,7 @@ public partial class MainWindow : Window
                         {
                             "white" => StudyChapterColor.White,
                             "black" => StudyChapterColor.Black,
-                            _ => (StudyChapterColor?)null
+                            _ => null
                         }
                     });
                 }
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
             try
             {
                 var pgn = PgnText.Read(entry.FilePath);
-                var moves = StudyMetadataBuilder.Analyze(pgn).Item1;
+                var moves = StudyMetadataBuilder.Analyze(pgn).Plies;
                 LibraryService.Studies.CreateSnapshot(entry.FilePath, pgn, label, moves);
                 sheet.ClearLabel();
                 sheet.SetError(null);
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
                 if (snapshot is null) return;
 
                 var pgn = PgnText.Read(entry.FilePath);
-                var moves = StudyMetadataBuilder.Analyze(pgn).Item1;
+                var moves = StudyMetadataBuilder.Analyze(pgn).Plies;
                 LibraryService.Studies.CreateSnapshot(entry.FilePath, pgn, "auto · avant restauration", moves);
                 // The pre-restore snapshot is taken before the file is overwritten, so the current
                 // content can be recovered; if reading or snapshotting throws, the copy never runs

@@ -179,7 +179,7 @@ namespace Dallenex.Windows.Views
                 {
                     StudySide.White => TrainedSide.White,
                     StudySide.Black => TrainedSide.Black,
-                    _ => (TrainedSide?)null
+                    _ => null
                 },
                 entry.Title);
             var window = OpenGame(PgnText.Read(path), entry.Title, path);
@@ -448,13 +448,13 @@ namespace Dallenex.Windows.Views
             var games = await LibraryService.Store.GetGamesAsync();
 
             List<string> comptes = ClesDesComptesActifs();
-            (int parties, double heuressup) resume = await Task.Run(() =>
+            (int parties, double precisionMoyenne) resume = await Task.Run(() =>
             {
                 HashSet<string> cles = PartiesVisibles.Cles(games, OnlineKeys.KeysOfAccounts(comptes));
 
                 return LibraryService.Cache.WelcomeSummary(cles);
             });
-            Dispatcher.UIThread.Post(() => welcome.SetCounts(games.Count, resume.parties, resume.heuressup));
+            Dispatcher.UIThread.Post(() => welcome.SetCounts(games.Count, resume.parties, resume.precisionMoyenne));
         }
 
         public void ShowStudies(bool importOnEntry = false, bool newStudyOnEntry = false)

@@ -452,7 +452,7 @@ public partial class MainWindow : Window
             // The scan and re-read run off the UI thread. Only the store insert is awaited back in
             // this context.
             var relue = await Task.Run(() => RelirePourImport(LibraryScanner.Scan(null)));
-            await LibraryService.Store.AddGamesAsync(relue.Item1);
+            await LibraryService.Store.AddGamesAsync(relue.records);
         }
 
         await SwitchLibraryMode("all");

@@ -125,12 +125,12 @@ public static class TrainingHost
             if (promotionEnAttente is not { } attente) return;
             // Cleared before the await so the picker closes and the pending pair cannot be reused
             // by a second pick.
-            BranchemanChoix();
+            FermerChoixPromotion();
             try { await Soumettre(attente.From, attente.To, char.ToLowerInvariant(ev.Kind)); }
             catch { /* le feedback est signalé à l'intérieur */ }
         };
-        board.PromotionCancelled += (_, _) => BranchemanChoix();
-        void BranchemanChoix()
+        board.PromotionCancelled += (_, _) => FermerChoixPromotion();
+        void FermerChoixPromotion()
         {
             promotionEnAttente = null;
             board.PromotionSquare = null;
@@ -800,7 +800,7 @@ public static class TrainingHost
 
         // La fin de la page : la séance s'arrête et le gestionnaire des
         // lignes du moteur se débranche.
-        ((Avalonia.Controls.UserControl)view).DetachedFromVisualTree += (_, _) =>
+        view.DetachedFromVisualTree += (_, _) =>
         {
             // Cancelling the shared token ends every pending start, move, hint and opponent call
             // of this screen.
@@ -850,13 +850,13 @@ public static class TrainingHost
                     }).ToList(),
                 });
                 Note($"BILAN consigné — {rates.Count} à revoir sur {fin.TotalLines}");
-                MajAExamenSurFonds();
+                AfficherLesRates();
             }
             catch (Exception ex) { Note("BILAN non consigné : " + ex.Message); }
         }
 
         // Les exercices à revoir, affichés dans le bilan.
-        void MajAExamenSurFonds() => view.SetMisses(
+        void AfficherLesRates() => view.SetMisses(
             rates.Select(kv => new ExerciceRate
             {
                 Titre = kv.Value.Title,

@@ -112,10 +112,8 @@ namespace Dallenex.Windows.Views.Chrome {
             _champ = champ;
             if (champ == null) { _fin = _debut = 0; return; }
             champ.PropertyChanged += SurProprieteDuChamp;
-            int debut = champ.SelectionStart;
-            int fin = champ.SelectionEnd;
-            _debut = debut;
-            _fin = fin;
+            _debut = champ.SelectionStart;
+            _fin = champ.SelectionEnd;
         }
 
         // Retient la sélection à mesure qu'elle change, pendant que le champ a le focus :
@@ -125,10 +123,8 @@ namespace Dallenex.Windows.Views.Chrome {
             // kept.
             if (sender is not TextBox champ || !champ.IsFocused) return;
             if (e.Property != TextBox.SelectionStartProperty && e.Property != TextBox.SelectionEndProperty) return;
-            int debut = champ.SelectionStart;
-            int fin = champ.SelectionEnd;
-            _debut = debut;
-            _fin = fin;
+            _debut = champ.SelectionStart;
+            _fin = champ.SelectionEnd;
         }
 
         /// <summary>

@@ -121,7 +121,7 @@ public partial class ExercisesBrowserView : UserControl
         }
 
         ToastImport(folderName, imported, rejected);
-        _selectedLot = folder.Id;
+        SelectedLot = folder.Id;
         Reload();
     }
 
@@ -165,7 +165,7 @@ public partial class ExercisesBrowserView : UserControl
         Point delta = point.Position - origin;
         // A drag starts only once the pointer leaves a six-pixel square around the press point,
         // e.g. a move of (5, 5) keeps waiting, a move of (6, 0) starts it.
-        if (Math.Abs(delta.X) < 6 && Math.Abs(delta.Y) < 6) return;
+        if (Math.Abs(delta.X) < DragThreshold && Math.Abs(delta.Y) < DragThreshold) return;
 
         var item = new DataTransferItem();
         item.Set(LotIdFormat, lotId.ToString());

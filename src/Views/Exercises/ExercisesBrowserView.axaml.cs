@@ -56,7 +56,7 @@ public partial class ExercisesBrowserView : UserControl
     }
 
     private void OnNewExercise(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-        => NewExerciseRequested?.Invoke(_selectedLot);
+        => NewExerciseRequested?.Invoke(SelectedLot);
 
     // ----- markers ----------------------------------------------------------
     internal static string WithoutHeader(string pgn, string key)
@@ -223,7 +223,7 @@ public partial class ExercisesBrowserView : UserControl
         // A new lot is selected right away.
         var folder = Store.CreateFolder(name.Trim(), null);
         // The new lot is selected before the refresh so the list shows it as current.
-        _selectedLot = folder.Id;
+        SelectedLot = folder.Id;
         Refresh();
     }
 
@@ -257,7 +257,7 @@ public partial class ExercisesBrowserView : UserControl
         if (contained.Count == 0)
         {
             Store.DeleteFolder(id);
-            if (_selectedLot == id) _selectedLot = null;
+            if (SelectedLot == id) SelectedLot = null;
             Refresh();
             return;
         }
@@ -273,7 +273,7 @@ public partial class ExercisesBrowserView : UserControl
         Store.DeleteFolder(id);
         // The selection is dropped when its lot goes, so the view does not keep filtering on a
         // missing lot.
-        if (_selectedLot == id) _selectedLot = null;
+        if (SelectedLot == id) SelectedLot = null;
         Reload();
     }
 
@@ -438,5 +438,5 @@ public partial class ExercisesBrowserView : UserControl
     private static readonly DataFormat<string> ExerciseDataFormat = DataFormat.CreateStringApplicationFormat("dallenex-exercise");
     private static readonly DataFormat<string> LotIdFormat = DataFormat.CreateStringApplicationFormat("dallenex-lot-id");
 
-    private bool IsSelectedLot(LotRow row) => row.LotId == _selectedLot;
+    private bool IsSelectedLot(LotRow row) => row.LotId == SelectedLot;
 }

@@ -65,7 +65,7 @@ public partial class ExercisesBrowserView : UserControl
     public void Reload()
     {
         Store.Reload();
-        if (_selectedLot is null
+        if (SelectedLot is null
             && Guid.TryParse(AppSettings.Current.ExercisesLot, out var retenu)
             && Store.Folders.Any(f => f.Id == retenu))
         {
@@ -73,17 +73,17 @@ public partial class ExercisesBrowserView : UserControl
             // back to the settings.
             _selectedLotBacking = retenu;
         }
-        if (_selectedLot is null && Store.ChildFolders(null).FirstOrDefault() is { } first)
+        if (SelectedLot is null && Store.ChildFolders(null).FirstOrDefault() is { } first)
         {
             // Going through the property stores this fallback first lot as the new saved choice,
             // so the next Reload restores it.
-            _selectedLot = first.Id;
+            SelectedLot = first.Id;
         }
         Refresh();
     }
 
     /// <summary>Lot affiché, racine comprise : null sélectionne « Hors lot ».</summary>
-    private Guid? _selectedLot
+    private Guid? SelectedLot
     {
         get => _selectedLotBacking;
         set
@@ -118,7 +118,7 @@ public partial class ExercisesBrowserView : UserControl
                 LotId = null,
                 Label = Loc.T("Exercices.HorsLot"),
                 Count = orphans,
-                IsSelected = _selectedLot is null
+                IsSelected = SelectedLot is null
             });
         }
         foreach (var folder in Store.ChildFolders(null))
@@ -130,7 +130,7 @@ public partial class ExercisesBrowserView : UserControl
                 Label = folder.Name,
                 Count = inFolder.Count,
                 Mastered = inFolder.Count(MasteredEntry),
-                IsSelected = _selectedLot == folder.Id
+                IsSelected = SelectedLot == folder.Id
             });
         }
         var selectable = this.FindControl<ListBox>("LotList")!;
@@ -139,7 +139,7 @@ public partial class ExercisesBrowserView : UserControl
         _syncingLots = true;
         try
         {
-            selectable.SelectedItem = _lotRows.FirstOrDefault(r => r.LotId == _selectedLot);
+            selectable.SelectedItem = _lotRows.FirstOrDefault(r => r.LotId == SelectedLot);
         }
         finally
         {
@@ -162,7 +162,7 @@ public partial class ExercisesBrowserView : UserControl
     /// </summary>
     private List<StudyEntry> Ordered()
     {
-        var entries = _selectedLot is { } id
+        var entries = SelectedLot is { } id
             ? Store.EntriesInFolderRecursive(id).ToList()
             : Store.Entries.Where(e => e.FolderId is null).ToList();
         return entries
@@ -224,7 +224,7 @@ public partial class ExercisesBrowserView : UserControl
         var specs = block
             .Select(e => new TrainingStudySpec(e.FilePath, null, e.Id, SideOf(e), e.Title))
             .ToList();
-        var label = _selectedLot is { } lot
+        var label = SelectedLot is { } lot
             ? Store.FolderPathName(lot)
             : Loc.T("Exercices.HorsLot");
         TrainingRequested?.Invoke(new TrainingRequest(
@@ -322,11 +322,11 @@ public partial class ExercisesBrowserView : UserControl
             return;
         }
         // Selecting the lot already shown does nothing, so the exercise selection is kept.
-        if (row.LotId == _selectedLot)
+        if (row.LotId == SelectedLot)
         {
             return;
         }
-        _selectedLot = row.LotId;
+        SelectedLot = row.LotId;
         // The old selection belongs to the previous lot's rows, so it is cleared before the list
         // is rebuilt.
         this.FindControl<ListBox>("ExerciseList")!.SelectedItems?.Clear();
@@ -525,7 +525,7 @@ public partial class ExercisesBrowserView : UserControl
         {
             return;
         }
-        var row = (border as Control)?.DataContext as LotRow;
+        var row = border.DataContext as LotRow;
         if (LotFrom(e) is { } source)
         {
             // Réordonnancement des lots : dépôt sur un autre lot, hors « Hors lot ».
@@ -543,7 +543,7 @@ public partial class ExercisesBrowserView : UserControl
             e.DragEffects = drop ? DragDropEffects.Move : DragDropEffects.None;
             if (drop)
             {
-                (border as Control)?.Classes.Add("dropTarget");
+                border.Classes.Add("dropTarget");
             }
         }
         // Marking the event handled keeps parent handlers from overriding the drag effect set

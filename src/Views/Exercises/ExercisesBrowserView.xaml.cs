@@ -106,7 +106,7 @@ public partial class ExercisesBrowserView : UserControl
             }
         }
         ToastImport(name, ok, refuses);
-        _selectedLot = lot.Id;
+        SelectedLot = lot.Id;
         Reload();
     }
 
@@ -134,13 +134,13 @@ public partial class ExercisesBrowserView : UserControl
     internal static string WithHeader(string pgn, string key, string value)
     {
         var lignes = pgn.Split('\n').ToList();
-        var iEvent = lignes.FindIndex(l => l.TrimStart().StartsWith("[" + key + " ", StringComparison.Ordinal));
+        var iTag = lignes.FindIndex(l => l.TrimStart().StartsWith("[" + key + " ", StringComparison.Ordinal));
         // Double quotes in the value become single quotes, since a '"' would end the tag value
         // early.
         var tag = $"[{key} \"{value.Replace("\"", "'")}\"]";
         // The first matching tag is replaced in place; without a match the tag goes first. Later
         // duplicates of the same key stay.
-        if (iEvent >= 0) lignes[iEvent] = tag; else lignes.Insert(0, tag);
+        if (iTag >= 0) lignes[iTag] = tag; else lignes.Insert(0, tag);
         return string.Join("\n", lignes);
     }
 
@@ -251,8 +251,7 @@ public partial class ExercisesBrowserView : UserControl
         var debut = dernier < 0 ? 0 : dernier + 1;
         // Le thème déjà présent prime ; sinon, celui que le moteur dérive du motif.
         var themeExistant = StudiesStore.ExtractHeaderTag(pgn, "Theme");
-        var debutSansTags = lignes.Take(debut).ToList();
-        var texte = string.Join("\n", debutSansTags);
+        var texte = string.Join("\n", lignes.Take(debut).ToList());
         // The engine's theme is added only when the position has none, so an existing Theme is
         // never overwritten.
         if (!string.IsNullOrWhiteSpace(result.Theme) && string.IsNullOrWhiteSpace(themeExistant))

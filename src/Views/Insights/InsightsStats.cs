@@ -694,36 +694,33 @@ public static class InsightsPalette
 
     public static IBrush WinRateBrush( StyledElement hote, double winRate )
     {
-        var inline = InsightsRules.BandOfWinRate( winRate ) switch
+        return InsightsRules.BandOfWinRate( winRate ) switch
         {
             WinRateBand.Good => Success( hote ),
             WinRateBand.Poor => Error( hote ),
             _ => Pinceau( hote, "TextSecondaryColor", "#cccccc" ),
         };
-        return inline;
     }
 
     public static IBrush VerdictBrush( StyledElement hote, VerdictTone tone )
     {
-        var inline = tone switch
+        return tone switch
         {
             VerdictTone.Positive => Success( hote ),
             VerdictTone.Negative => Error( hote ),
             VerdictTone.Nuanced => Warning( hote ),
             _ => Pinceau( hote, "TextMutedColor", "#888899" ),
         };
-        return inline;
     }
 
     public static IBrush EpDeltaBrush( StyledElement hote, double shrunkDeltaEp )
     {
-        var inline = InsightsRules.BandOfEpDelta( shrunkDeltaEp ) switch
+        return InsightsRules.BandOfEpDelta( shrunkDeltaEp ) switch
         {
             EpDeltaBand.Worse => Error( hote ),
             EpDeltaBand.Better => Success( hote ),
             _ => Pinceau( hote, "TextTertiaryColor", "#aaaacc" ),
         };
-        return inline;
     }
 
     public static IBrush MasteryBrush( StyledElement hote, double pct )

@@ -28,8 +28,8 @@ public sealed class LigneCompteElo
         // language.
         Puces = compte.ByTimeClass
             .Select(p => new PuceElo(
-                Services.EloRecap.LabelOf(p.Item1).ToUpperInvariant(),
-                p.Item2.ToString(Localization.Loc.Culture)))
+                Services.EloRecap.LabelOf(p.TimeClass).ToUpperInvariant(),
+                p.Rating.ToString(Localization.Loc.Culture)))
             .ToList();
     }
 

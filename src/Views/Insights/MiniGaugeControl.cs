@@ -46,8 +46,7 @@ public sealed class MiniGaugeControl : ThemedChart
             _piste = new SolidColorBrush( Themed( InsightsPalette.BorderMutedDark, InsightsPalette.BorderMutedLight ), 0.5 );
         }
 
-        var piste = _piste;
-        ctx.FillRectangle( piste, new Rect( 0, y, Bounds.Width, ep ), (float)( ep / 2.0 ) );
+        ctx.FillRectangle( _piste, new Rect( 0, y, Bounds.Width, ep ), (float)( ep / 2.0 ) );
 
         // Values outside 0–100 are clamped, so 130 fills the whole width and −5 draws the track
         // alone; at 62.5 on a 200-wide control the fill is 125 wide.

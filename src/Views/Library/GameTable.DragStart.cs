@@ -20,7 +20,7 @@ public partial class GameTable : UserControl
             // move doesn't start one.
             if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) { ResetGameDrag(); return; }
             var diff = e.GetCurrentPoint(this).Position - origin;
-            if (Math.Abs(diff.X) >= 6 || Math.Abs(diff.Y) >= 6)
+            if (Math.Abs(diff.X) >= DragThreshold || Math.Abs(diff.Y) >= DragThreshold)
             {
                 // Drags the whole selection only when the pressed row is part of a multi-row
                 // selection; otherwise drags just that row.
@@ -33,7 +33,7 @@ public partial class GameTable : UserControl
                 // start a second one.
                 ResetGameDrag();
                 var preview = _games[indices[0]];
-                using var mouse = DragGhost.Montrer(this, $"{preview.White} – {preview.Black}", indices.Count, "♟");
+                using var ghost = DragGhost.Montrer(this, $"{preview.White} – {preview.Black}", indices.Count, "♟");
                 await DragDrop.DoDragDropAsync(trigger, data, DragDropEffects.Move);
             }
         }

@@ -69,15 +69,15 @@ public partial class GameTable : UserControl
         Grid.SetColumn(result, 3);
         // Both colour dots share one Panel. UserIsWhite selects which dot shows, and HasUserColor
         // hides the pair when the user played neither side.
-        var userColor = new Panel { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center };
-        userColor.Bind(Visual.IsVisibleProperty, new Binding("ShowWinnerDot"));
+        var winnerDot = new Panel { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center };
+        winnerDot.Bind(Visual.IsVisibleProperty, new Binding("ShowWinnerDot"));
         var whiteDot = PieceDot(8, "PieceWhite");
         whiteDot.Bind(Visual.IsVisibleProperty, new Binding("WinnerIsWhite"));
-        userColor.Children.Add(whiteDot);
+        winnerDot.Children.Add(whiteDot);
         var blackDot = PieceDot(8, "PieceBlack");
         blackDot.Bind(Visual.IsVisibleProperty, new Binding("!WinnerIsWhite"));
-        userColor.Children.Add(blackDot);
-        result.Children.Add(userColor);
+        winnerDot.Children.Add(blackDot);
+        result.Children.Add(winnerDot);
         var resultText = new TextBlock();
         resultText.Classes.Add("result");
         // The won and lost classes only toggle styling. When neither is true the text keeps the

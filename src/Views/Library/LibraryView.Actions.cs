@@ -42,14 +42,13 @@ public partial class LibraryView : UserControl
 			{
 				// Copies the loop variable so each click handler keeps the folder it was built
 				// for.
-				LibraryFolderRef f = folder;
 				MenuItem item = new MenuItem
 				{
-					Header = f.Name
+					Header = folder.Name
 				};
 				item.Click += delegate
 				{
-					AddToLibraryRequested?.Invoke(f.Id);
+					AddToLibraryRequested?.Invoke(folder.Id);
 				};
 				AddToLibraryFlyout.Items.Add(item);
 			}
@@ -70,16 +69,15 @@ public partial class LibraryView : UserControl
 		{
 			// The handler captures this local copy rather than the loop variable, matching the
 			// folder loop.
-			LibraryTag t = tag;
-			MenuItem item2 = new MenuItem
+			MenuItem item = new MenuItem
 			{
 				Header = tag.Name
 			};
-			item2.Click += delegate
+			item.Click += delegate
 			{
-				AddTagRequested?.Invoke(t.Id);
+				AddTagRequested?.Invoke(tag.Id);
 			};
-			TagsFlyout.Items.Add(item2);
+			TagsFlyout.Items.Add(item);
 		}
 	}
 

@@ -385,14 +385,14 @@ public partial class PositionBuilderSheet : UserControl
     private async void OnPasteFen(object? sender, RoutedEventArgs e)
     {
         // Coller = remplacer : charge si valide, signale la FEN invalide sinon.
-        var clavier = TopLevel.GetTopLevel(this)?.Clipboard;
-        if (clavier is null)
+        var pressePapiers = TopLevel.GetTopLevel(this)?.Clipboard;
+        if (pressePapiers is null)
             return;
         try
         {
             // The text is trimmed so stray spaces or line breaks from the clipboard don't count as
             // part of the FEN.
-            var texte = await clavier.GetTextAsync() ?? string.Empty;
+            var texte = await pressePapiers.GetTextAsync() ?? string.Empty;
             FenBox.Text = texte.Trim();
             LoadFenFromBox();
         }

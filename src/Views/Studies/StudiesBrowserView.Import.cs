@@ -96,7 +96,7 @@ public partial class StudiesBrowserView
 
         var d = pos.Position - _dragOrigin.Value;
         // Movement under 6 pixels on both axes still counts as a click, so no drag starts yet.
-        if (System.Math.Abs(d.X) < 6 && System.Math.Abs(d.Y) < 6) return;
+        if (System.Math.Abs(d.X) < DragThreshold && System.Math.Abs(d.Y) < DragThreshold) return;
 
         var selection = SelectedStudyRows();
         // The whole selection is dragged only when the pressed row belongs to it and it holds more

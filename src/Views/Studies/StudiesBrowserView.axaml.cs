@@ -229,12 +229,12 @@ public partial class StudiesBrowserView
         {
             // capturedPly is a fresh local on each pass, so every command activates its own ply.
             // Plies are 1-based to match CurrentPreviewPly.
-            var ply = i + 1; int capturedPly = ply;
+            var ply = i + 1;
             tokens.Add(new PreviewMoveItem
             {
                 Label = PreviewMoveLabel(_previewMoves[i].Ply, _previewMoves[i].San),
                 Ply = ply,
-                Activate = new RelayCommand(() => { _previewPly = capturedPly; RenderPreview(); }),
+                Activate = new RelayCommand(() => { _previewPly = ply; RenderPreview(); }),
             });
         }
         // The ellipsis token has Ply 0 and no command. It can still be marked current when the
@@ -460,7 +460,7 @@ public partial class StudiesBrowserView
         if (ids.Count == 0) return;
         // The folder row that is not a real folder stands for "no folder", so its studies are
         // cleared to a null folder id.
-        var targetId = folder.IsFolder ? folder.FolderId : (Guid?)null;
+        var targetId = folder.IsFolder ? folder.FolderId : null;
         foreach (var id in ids) Store.SetFolderId(id, targetId);
         e.Handled = true;
         ClearDropMarkers();

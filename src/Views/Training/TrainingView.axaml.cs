@@ -398,12 +398,12 @@ public partial class TrainingView : UserControl
         // and step n shows the position after move n, read from entry n - 1.
         string? fen = (_essais.Count > 0 ? _essais[^1] : null)?.Fen
             ?? (pas == 0 ? _reviewTrackStartFen : steps[pas - 1].Fen);
-        string? which = (_essais.Count > 0 ? _essais[^1] : null)?.From ?? (pas == 0 ? null : steps[pas - 1].From);
+        string? from = (_essais.Count > 0 ? _essais[^1] : null)?.From ?? (pas == 0 ? null : steps[pas - 1].From);
         string? to = (_essais.Count > 0 ? _essais[^1] : null)?.To ?? (pas == 0 ? null : steps[pas - 1].To);
         // A null or empty FEN (no start FEN at step 0) leaves the board as it is rather than
         // asking for an empty position.
         if (!string.IsNullOrEmpty(fen))
-            ReviewPositionRequested?.Invoke(fen, which, to);
+            ReviewPositionRequested?.Invoke(fen, from, to);
     }
 
     private void ApplyEngine(TrainingState s)
