@@ -208,13 +208,12 @@ public sealed partial class CoreClient
                 var emit = LineDetailReceived;
                 if (emit != null)
                 {
-                    int rank = rang;
                     int depthLine = root.TryGetProperty("depth", out var dl) ? dl.GetInt32() : 0;
                     // Raw values from the engine's side to move, not flipped: only the text for
                     // LineReceived is turned to White's view.
                     int? cp = root.TryGetProperty("cp", out var ecp) ? ecp.GetInt32() : (int?)null;
                     int? mate = root.TryGetProperty("mate", out var emate) ? emate.GetInt32() : (int?)null;
-                    emit(new EngineLineRaw(rank, depthLine, cp, mate, coups, fen));
+                    emit(new EngineLineRaw(rang, depthLine, cp, mate, coups, fen));
                 }
             },
             ev => ev == "line",

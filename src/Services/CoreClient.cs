@@ -803,11 +803,11 @@ public sealed partial class CoreClient
             double? cp = g.TryGetProperty("cp", out var a2) && a2.ValueKind == JsonValueKind.Number ? a2.GetDouble() : (double?)null;
             int? mate = g.TryGetProperty("mate", out var a3) && a3.ValueKind == JsonValueKind.Number ? a3.GetInt32() : (int?)null;
             // No winPercent means 50; outcome defaults to "equal", sound to true.
-            double print = g.TryGetProperty("winPercent", out var a4) ? a4.GetDouble() : 50;
+            double winPercent = g.TryGetProperty("winPercent", out var a4) ? a4.GetDouble() : 50;
             string outcome = Str(g, "outcome") ?? "equal";
             bool sound = !g.TryGetProperty("sound", out var a5) || a5.GetBoolean();
             bool punishes = g.TryGetProperty("teachesPunishment", out var a6) && a6.GetBoolean();
-            return new TrainingLineVerdict(cp, mate, print, outcome, sound, punishes);
+            return new TrainingLineVerdict(cp, mate, winPercent, outcome, sound, punishes);
         }
         TrainingLineVerdict? lineVerdict = null;
         // A lineVerdict that is not an object (null included) leaves LineVerdict null.

@@ -29,15 +29,15 @@ public static class DeadPosition
         // ignored.
         string placement = fen.Split(' ')[0];
         int minors = 0, bishops = 0;
-        bool? whiteSquareBishop = null, differentColour = null;
+        bool? whiteSquareBishop = null, secondBishopOnWhite = null;
         int whiteBishops = 0, blackBishops = 0;
-        // rank counts down from 7 for the eighth rank. empty tracks the file index from 0 to 7
+        // rank counts down from 7 for the eighth rank. file tracks the file index from 0 to 7
         // within the rank, advanced by digits and by each piece.
-        int rank = 7, empty = 0;
+        int rank = 7, file = 0;
         foreach (char c in placement)
         {
-            if (c == '/') { rank--; empty = 0; continue; }
-            if (char.IsDigit(c)) { empty += c - '0'; continue; }
+            if (c == '/') { rank--; file = 0; continue; }
+            if (char.IsDigit(c)) { file += c - '0'; continue; }
             switch (char.ToLowerInvariant(c))
             {
                 // Any pawn, queen or rook means mate may still be possible, so no dead draw is
@@ -48,11 +48,11 @@ public static class DeadPosition
                     minors++; bishops++;
                     // A square is light when file plus rank index is odd. For example, a8 gives 0
                     // + 7 = 7.
-                    bool whiteSquare = (empty + rank) % 2 == 1;
+                    bool whiteSquare = (file + rank) % 2 == 1;
                     // The first bishop's colour is kept. The second bishop's colour goes into
-                    // differentColour, so their equality below means both stand on one colour.
+                    // secondBishopOnWhite, so their equality below means both stand on one colour.
                     if (whiteSquareBishop is null) whiteSquareBishop = whiteSquare;
-                    else differentColour ??= whiteSquare;
+                    else secondBishopOnWhite ??= whiteSquare;
                     if (char.IsUpper(c)) whiteBishops++; else blackBishops++;
                     break;
                 case 'n':
@@ -62,7 +62,7 @@ public static class DeadPosition
                 case 'o':
                     break;
             }
-            empty++;
+            file++;
         }
         // Kings are not counted. minors totals bishops and knights of both sides.
         return minors switch
@@ -70,7 +70,7 @@ public static class DeadPosition
             0 => DeadPositionKind.BareKings,
             1 => DeadPositionKind.LonelyMinor,
             2 when bishops == 2 && whiteBishops == 1 && blackBishops == 1
-                 && whiteSquareBishop == differentColour =>
+                 && whiteSquareBishop == secondBishopOnWhite =>
                 DeadPositionKind.SameColourBishops,
             _ => null,
         };

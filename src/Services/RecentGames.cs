@@ -140,12 +140,11 @@ public static class RecentGames
             var store = Load();
             // Each list keeps up to Max entries, but the merged view is capped again. Up to 20
             // stored entries therefore yield at most 10 shown.
-            var merged = store.Files.Select(f => new RecentEntry(f.Path, null, f.OpenedAt))
+            return store.Files.Select(f => new RecentEntry(f.Path, null, f.OpenedAt))
                 .Concat(store.Online.Select(o => new RecentEntry(null, o, o.OpenedAt)))
                 .OrderByDescending(e => e.OpenedAt)
                 .Take(Max)
                 .ToList();
-            return merged;
         }
     }
 

@@ -281,7 +281,7 @@ public sealed class SoundService
     {
         var noise = NoiseTable(SeedFor(effect));
         int n = noise.Length;
-        float[] samples = effect switch
+        return effect switch
         {
             SoundEffect.Move => Render(0.10, (i, t) =>
                 noise[i % n] * Math.Exp(-t / 0.004) * 0.7 +
@@ -336,7 +336,6 @@ public sealed class SoundService
                     * Math.Exp(-t / 0.05) * 0.4),
             _ => Array.Empty<float>()
         };
-        return samples;
     }
 
     static float[] Render(double duration, Func<int, double, double> generator)

@@ -22,7 +22,7 @@ public static class CatalogueDOuvertures
     {
         // The key is the lower-cased name, so "Sicilian Defense" and "sicilian defense" merge; the
         // first spelling seen is the one kept.
-        var parDossier = new Dictionary<string, (string Eco, string Nom, int Parties)>(StringComparer.Ordinal);
+        var parNom = new Dictionary<string, (string Eco, string Nom, int Parties)>(StringComparer.Ordinal);
 
         foreach (var partie in parties)
         {
@@ -36,7 +36,7 @@ public static class CatalogueDOuvertures
 
             // The tuple is a value copy, so the changes below only take effect once written back
             // on the next step.
-            var entree = parDossier.TryGetValue(cle, out var dejaVu) ? dejaVu : (Eco: eco, Nom: nom, Parties: 0);
+            var entree = parNom.TryGetValue(cle, out var dejaVu) ? dejaVu : (Eco: eco, Nom: nom, Parties: 0);
             entree.Parties++;
 
             // Le premier code ECO non vide rencontré est retenu.
@@ -44,11 +44,11 @@ public static class CatalogueDOuvertures
 
             // Writing back is required; without it the count and ECO changes on the copy would be
             // lost.
-            parDossier[cle] = entree;
+            parNom[cle] = entree;
         }
 
         // Les plus jouées en tête, puis par nom.
-        return parDossier.Values
+        return parNom.Values
             .OrderByDescending(o => o.Parties)
             .ThenBy(o => o.Nom, StringComparer.OrdinalIgnoreCase)
             .Select(o => new OuvertureConnue(o.Eco, o.Nom, o.Parties))

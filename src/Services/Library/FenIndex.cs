@@ -224,7 +224,7 @@ public sealed class FenIndex
             occurrences[CleEnTexte(cle)] = enregistrements;
         }
         // The version written here must match FormatVersion.
-        return new PositionIndexFileRecord { Version = 3, GamesCount = gamesCount, Occurrences = occurrences };
+        return new PositionIndexFileRecord { Version = FormatVersion, GamesCount = gamesCount, Occurrences = occurrences };
     }
 
     /// <summary>Charge une photo persistée à la place du contenu courant. Les clés vides ou illisibles sont ignorées.</summary>

@@ -219,13 +219,12 @@ public static class LibraryQuery
             var needle = name.ToLowerInvariant();
             var w = g.White.ToLowerInvariant();
             var b = g.Black.ToLowerInvariant();
-            var ok = c.PlayerColor switch
+            return c.PlayerColor switch
             {
                 "white" => w.Contains(needle, StringComparison.Ordinal),
                 "black" => b.Contains(needle, StringComparison.Ordinal),
                 _ => w.Contains(needle, StringComparison.Ordinal) || b.Contains(needle, StringComparison.Ordinal),
             };
-            return ok;
         }
         return true;
     }
