@@ -80,7 +80,7 @@ public partial class AccountSheet : UserControl
         bool Edited() => platform != _platform || username != (UsernameBox.Text?.Trim() ?? "") || token != Token();
         try
         {
-            var profile = await Validator(_platform, username, Token());
+            var profile = await Validator(platform, username, token);
             if (Edited()) return;
             // A null result and a profile with Exists false are both reported as not found; only
             // an exception yields the error message.
