@@ -331,18 +331,18 @@ public partial class MainWindow : Window
     /// déjà chargés ne sont pas ré-interrogés ; <paramref name="force"/> ré-interroge tout (Rafraîchir).</summary>
     private async Task EnsureOnlineGamesAsync(bool force = false)
     {
-        if (_library is null) return;
+        // A fetch already running is left to finish: a forced refresh does not empty the buckets it fills.
+        if (_library is null || _unifiedFetching) return;
         if (force)
         {
-            if (_unifiedFetching) return;
             _onlineByAccount.Clear();
             _onlineFetched.Clear();
         }
         // Seuls les comptes pas encore chargés vont au réseau.
         var pending = ActiveOnlineAccounts().Where(a => !_onlineFetched.Contains(AccountKey(a.Platform, a.Username))).ToList();
-        // Nothing happens if no account is pending or a fetch is already running. The flag is
-        // raised right after this check, so a second call made during a fetch returns here.
-        if (pending.Count == 0 || _unifiedFetching) return;
+        // Nothing happens if no account is pending. The running flag is raised right after this
+        // check, so a second call made during a fetch returns at the top.
+        if (pending.Count == 0) return;
         _unifiedFetching = true;
         _library.SetLoading(true);
         var beforeCount = _onlineByAccount.Values.Sum(v => v.Count);
