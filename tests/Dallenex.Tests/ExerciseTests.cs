@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dallenex.Windows.Chess;
 using Dallenex.Windows.Services;
@@ -58,9 +59,17 @@ public class ExerciseTests
     {
         var (view, lot) = Importer(Exercice("Premier"));
         var (_, second) = Importer(Exercice("Second"));
-        new Window { Content = view }.Show();
+        var fenetre = new Window { Content = view };
+        fenetre.Show();
         var lots = view.FindControl<ListBox>("LotList")!;
         await Until(() => lots.Items.Cast<LotRow>().Any(r => r.Label == second));
+        // Shown again, the view still follows the store.
+        fenetre.Content = null;
+        fenetre.UpdateLayout();
+        fenetre.Content = view;
+        Dispatcher.UIThread.RunJobs();
+        var (_, troisieme) = Importer(Exercice("Troisième"));
+        await Until(() => lots.Items.Cast<LotRow>().Any(r => r.Label == troisieme));
 
         lots.SelectedItem = lots.Items.Cast<LotRow>().Single(r => r.Label == second);
         await Until(() => Rows(view).Select(r => r.Title).SequenceEqual(["01 — Second"]));

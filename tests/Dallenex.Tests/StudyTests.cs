@@ -7,6 +7,7 @@ using Dallenex.Windows.Services;
 using Dallenex.Windows.Services.Library;
 using Dallenex.Windows.Views;
 using Dallenex.Windows.Views.Sheets;
+using Dallenex.Windows.Views.Studies;
 using Dallenex.Windows.Views.Training;
 
 namespace Dallenex.Tests;
@@ -43,6 +44,24 @@ public class StudyTests
         var chapitres = LibraryService.Studies.EntriesInFolderRecursive(dossier.Id).Select(e => e.Title).Order();
         Assert.Equal(["Finale", "Ouverture"], chapitres);
         hub.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_study_list_shown_again_follows_the_store()
+    {
+        var view = new StudiesBrowserView();
+        var fenetre = new Window { Content = view };
+        fenetre.Show();
+        fenetre.Content = null;
+        fenetre.UpdateLayout();
+        fenetre.Content = view;
+        Dispatcher.UIThread.RunJobs();
+
+        var path = LibraryService.Studies.Save(DeuxLignes, "Revue " + Guid.NewGuid());
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains(view.FindControl<ListBox>("Rows")!.Items.Cast<StudyRow>(), r => r.FilePath == path);
+        fenetre.Close();
     }
 
     [Fact]

@@ -49,6 +49,8 @@ public partial class ExercisesBrowserView : UserControl
         LotList.ItemTemplate = new FuncDataTemplate<LotRow>((_, _) => BuildLotRow());
         ExerciseList.ItemTemplate = ExerciseRowTemplate;
         Store.Changed += OnStoreChanged;
+        // A view shown again listens to the store again; unsubscribing first keeps one handler.
+        AttachedToVisualTree += (_, _) => { Store.Changed -= OnStoreChanged; Store.Changed += OnStoreChanged; };
         // The store is static and would otherwise keep a reference to this view and its handler
         // after it leaves the tree.
         DetachedFromVisualTree += (_, _) => Store.Changed -= OnStoreChanged;

@@ -124,7 +124,7 @@ public partial class SettingsView : UserControl
         // then.
         primaryButton.Bind(InputElement.IsEnabledProperty, new Binding("IsNotPrimary"));
         // An empty Binding sets Tag to the row's DataContext itself. OnSetPrimaryAccount acts only
-        // when that value is a string.
+        // when that value is an account.
         primaryButton.Bind(Control.TagProperty, new Binding());
         primaryButton.Click += OnSetPrimaryAccount;
         grid.Children.Add(primaryButton);

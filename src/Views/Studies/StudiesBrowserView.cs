@@ -105,9 +105,9 @@ public partial class StudiesBrowserView : UserControl
         // Tunnel routing lets this view see key presses before the focused child control handles
         // them.
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
-        // Each attach reloads from disk, so the list is current when the view is shown again.
-        AttachedToVisualTree += (_, _) => Reload();
-        Store.Changed += OnStoreChanged;
+        // Each attach listens to the store again and reloads from disk, so the list is current
+        // when the view is shown again.
+        AttachedToVisualTree += (_, _) => { Store.Changed += OnStoreChanged; Reload(); };
         // Unsubscribing on detach keeps the store from holding this view alive after it leaves the
         // tree.
         DetachedFromVisualTree += (_, _) => Store.Changed -= OnStoreChanged;
